@@ -1,0 +1,10 @@
+namespace RALRANOR.Veresiye;
+
+/// <summary>
+/// Import target. Products is the default value, 0.
+/// </summary>
+internal enum ExcelImportType
+{
+    Products,
+    Customers
+}

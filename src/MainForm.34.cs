@@ -1,0 +1,933 @@
+using Microsoft.Win32;
+using System.Data;
+using System.Drawing.Drawing2D;
+using System.Drawing.Printing;
+using System.Globalization;
+
+namespace RALRANOR.Veresiye;
+
+public sealed partial class MainForm : Form
+{
+    private sealed partial class dn
+    {
+        internal void ash(string selectedSection)
+        {
+            // Layout is suspended while many panels change visibility. ResumeLayout is in finally
+            // so the stack is never left suspended.
+            stack.SuspendLayout();
+            try
+            {
+                foreach (KeyValuePair<string, Panel> sectionRow in sectionRows)
+                {
+                    // An empty key shows every section. No navigation button matches an empty key,
+                    // so none is highlighted.
+                    sectionRow.Value.Visible = selectedSection.Length == 0 || sectionRow.Key == selectedSection;
+                }
+
+                foreach (KeyValuePair<string, Button> navigationButton in navigationButtons)
+                {
+                    bool flag = navigationButton.Key == selectedSection;
+                    navigationButton.Value.BackColor = flag ? MainForm.Blue : Color.FromArgb(247, 250, 255);
+                    navigationButton.Value.ForeColor = (flag ? Color.White : navy);
+                }
+
+                // Jump back to the top, since the visible content has changed.
+                scroll.AutoScrollPosition = Point.Empty;
+            }
+            finally
+            {
+                stack.ResumeLayout(performLayout: true);
+            }
+        }
+    }
+
+    private sealed class dp
+    {
+        public (string Title, string[] Items, Color Line, Color Back) section;
+
+        public dn asi;
+
+        public dp()
+        {
+        }
+
+        internal bool asj((string Title, string Item, Color Color, string Subtitle, Action? Action) c)
+        {
+            return section.Items.Contains(c.Item);
+        }
+    }
+
+    private sealed class dq
+    {
+        public BufferedFlowLayoutPanel tiles;
+
+        public Panel container;
+
+        public dp ask;
+
+        public dq()
+        {
+        }
+
+        internal void asl()
+        {
+            int num = Math.Max(230, ask.asi.scroll.ClientSize.Width - 32);
+            // Between 1 and 3 tile columns, one per 295 units of usable width. A 932-wide client
+            // gives 900 usable, 3 columns, and tiles 900/3−13 = 287 wide.
+            int num2 = Math.Max(1, Math.Min(3, num / 295));
+            int width = Math.Max(205, num / num2 - 13);
+            foreach (Control control in tiles.Controls)
+            {
+                control.Width = width;
+            }
+
+            int num3 = (int)Math.Ceiling((double)tiles.Controls.Count / (double)num2);
+            // The container height is a 48 header, plus 117 per tile row, plus a 14 bottom gap.
+            // For 7 tiles in 3 columns that is 3 rows: 48+351+14 = 413.
+            container.Height = 48 + num3 * 117 + 14;
+        }
+
+        internal void asm(object? a, EventArgs b)
+        {
+            asl();
+        }
+    }
+
+    private sealed class dr
+    {
+        public (string Title, string Item, Color Color, string Subtitle, Action? Action) item;
+
+        public dq asn;
+
+        public dr()
+        {
+        }
+
+        internal void aso(object? sender, EventArgs e)
+        {
+            item.Action();
+        }
+    }
+
+    private sealed class ds
+    {
+        public Panel card;
+
+        public dr asp;
+
+        public ds()
+        {
+        }
+
+        internal void asq(object a, PaintEventArgs e)
+        {
+            // The gradient runs left to right from white to the section's line colour. The border
+            // uses the tile colour at alpha 88.
+            e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
+            using LinearGradientBrush linearGradientBrush = new LinearGradientBrush(card.ClientRectangle, Color.White, asp.asn.ask.section.Line, 0f);
+            e.Graphics.FillRectangle(linearGradientBrush, card.ClientRectangle);
+            using Pen pen = new Pen(Color.FromArgb(88, asp.item.Color), 1f);
+            // Width−1 and Height−1 keep the border inside the client area. Math.Max avoids
+            // negative sizes when the card is collapsed.
+            e.Graphics.DrawRectangle(pen, 0, 0, Math.Max(0, card.Width - 1), Math.Max(0, card.Height - 1));
+        }
+    }
+
+    private sealed class dt
+    {
+        public string sectionKey;
+
+        public dn asr;
+
+        public dt()
+        {
+        }
+
+        internal void ass(object? a, EventArgs b)
+        {
+            asr.ash(sectionKey);
+        }
+    }
+
+    private sealed class du
+    {
+        public ToolTip figureTips;
+
+        public DateTimePicker start;
+
+        public DateTimePicker end;
+
+        public ReportsService.Totals totals;
+
+        public bool cashPage;
+
+        public Label[] figures;
+
+        public int kind;
+
+        public DataTable? activeTable;
+
+        public DataGridView grid;
+
+        public Label info;
+
+        public Label footerInfo;
+
+        public MainForm ast;
+
+        public DateTime now;
+
+        public Form dialog;
+
+        public string[] titles;
+
+        public Action? asu;
+
+        public Action? asv;
+
+        public Action? asw;
+
+        public du()
+        {
+        }
+
+        internal void asx()
+        {
+            DateTime dateTime = start.Value;
+            DateTime startDate = dateTime.Date;
+            dateTime = end.Value;
+            // Only the date parts are compared, so equal days with different times are accepted.
+            if (startDate > dateTime.Date)
+            {
+                throw new InvalidOperationException("Başlangıç tarihi bitiş tarihinden sonra olamaz.");
+            }
+
+            dateTime = start.Value;
+            DateTime dateTime2 = dateTime.Date;
+            dateTime = end.Value;
+            DateTime dateTime3 = dateTime.Date;
+            totals = ReportsService.Summary(dateTime2, dateTime3);
+            string[] array;
+            if (!cashPage)
+            {
+                string[] obj = new string[5];
+                int num = 0;
+                long num2 = totals.Count;
+                obj[num] = num2.ToString("N0", CultureInfo.GetCultureInfo("tr-TR"));
+                obj[1] = ReportsService.Money(totals.Sales);
+                obj[2] = ReportsService.Money(totals.Cash);
+                obj[3] = ReportsService.Money(totals.Card);
+                obj[4] = ReportsService.Money(totals.Credit);
+                array = obj;
+            }
+            else
+            {
+                array = new string[5]
+                {
+                    ReportsService.Money(totals.OpeningCash),
+                    ReportsService.Money(totals.Cash),
+                    ReportsService.Money(totals.CashIn),
+                    ReportsService.Money(totals.CashOut),
+                    ReportsService.Money(totals.ClosingCash)
+                };
+            }
+
+            string[] array2 = array;
+            // Both branches fill exactly five values, so `figures` must hold at least five labels.
+            for (int i = 0; i < array2.Length; i++)
+            {
+                figures[i].Text = array2[i];
+            }
+
+            // Kinds 0 to 4 pick a specific report. Any other value falls through to daily profit.
+            DataTable dataTable = kind switch
+            {
+                0 => ReportsService.Periods(dateTime2, dateTime3, yearly: false),
+                1 => ReportsService.Periods(dateTime2, dateTime3, yearly: true),
+                2 => ReportsService.CashLedger(dateTime2, dateTime3),
+                3 => ReportsService.SalesDetail(dateTime2, dateTime3),
+                4 => ReportsService.ProductSales(dateTime2, dateTime3),
+                _ => ReportsService.DailyProfit(dateTime2, dateTime3),
+            };
+            activeTable = dataTable;
+            MainForm.BindReportGrid(grid, activeTable, cashPage);
+            info.Text = cashPage ? "Kayıtlı nakit hareketleri; kasa satışları silinemez." : ((kind == 0) ? "Gün gün satış ve ödeme dağılımı" : ((kind == 1) ? "Aylara göre satış ve ödeme dağılımı" : ((kind == 3) ? "Kaydedilmiş satış fişleri" : ((kind == 5) ? "KDV hariç satış ve satış anında kaydedilmiş maliyet; eski satışlarda güncel alış fiyatıyla tahmini maliyet" : "Ürüne göre adet ve satış tutarı"))));
+            // The footer shows the inclusive date range and the number of rows in the bound table.
+            footerInfo.Text = $"{dateTime2:dd.MM.yyyy} – {dateTime3:dd.MM.yyyy}   •   {activeTable.Rows.Count} satır";
+        }
+
+        internal void asy(DateTime a, DateTime b)
+        {
+            start.Value = a;
+            end.Value = b;
+            ast.Safe(asx);
+        }
+
+        internal void asz(object? a, EventArgs b)
+        {
+            asy(now, now);
+        }
+
+        internal void ata(object? a, EventArgs b)
+        {
+            asy(new DateTime(now.Year, now.Month, 1), now);
+        }
+
+        internal void atb(object? a, EventArgs b)
+        {
+            // The first to last day of the previous month. AddMonths wraps January back to
+            // December of the prior year.
+            DateTime dateTime = new DateTime(now.Year, now.Month, 1).AddMonths(-1);
+            asy(dateTime, dateTime.AddMonths(1).AddDays(-1.0));
+        }
+
+        internal void atc(object? a, EventArgs b)
+        {
+            // Twelve calendar months including the current one: the first day of the month 11
+            // months back, through today.
+            asy(new DateTime(now.Year, now.Month, 1).AddMonths(-11), now);
+        }
+
+        internal void atd(object? a, EventArgs b)
+        {
+            ast.Safe(asx);
+        }
+
+        internal void ate(object? a, EventArgs b)
+        {
+            // The permission is checked before the dialog opens. After a saved entry, both the
+            // report and the customer list are reloaded because an entry can post to a customer
+            // account.
+            if (ast.RequirePermission("COLLECTION", "Kasa giriş/çıkış") && MainForm.CashEntryDialog(dialog))
+            {
+                ast.Safe(asx);
+                ast.LoadCariler();
+            }
+        }
+
+        internal void atf(object? a, EventArgs b)
+        {
+            ast.Safe(atg);
+        }
+
+        internal void atg()
+        {
+            if (!ast.RequirePermission("COLLECTION", "Kasa ters işlem"))
+            {
+                return;
+            }
+
+            DataGridViewRow currentRow = grid.CurrentRow;
+            if (currentRow == null)
+            {
+                return;
+            }
+
+            // Only rows with a positive cash-record id can be reversed. Cash sales rows carry no
+            // such id and are refused with a message.
+            if (!int.TryParse(currentRow.Cells["Kasa Kayıt ID"].Value?.ToString(), out var result) || result <= 0)
+            {
+                RalranorDialogs.Show("Nakit satış kaydı bu ekrandan silinemez.", "RALRANOR Kasa", MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
+                return;
+            }
+
+            // A null reason means the user cancelled, and nothing is changed.
+            string text = ast.RequestReversalReason(dialog, "Seçili kasa hareketi ve varsa bağlı cari işlemi ters hareketle düzeltilecek.");
+            if (text != null)
+            {
+                ReportsService.DeleteCash(result, text);
+                asx();
+                ast.LoadCariler();
+            }
+        }
+
+        internal void ath(object? a, EventArgs b)
+        {
+            ast.Safe(asv ?? (asv = delegate
+            {
+                if (activeTable != null)
+                {
+                    MainForm.ExportReportXlsx(activeTable, titles[kind], start.Value, end.Value);
+                }
+            }));
+        }
+
+        internal void ati()
+        {
+            if (activeTable != null)
+            {
+                MainForm.ExportReportXlsx(activeTable, titles[kind], start.Value, end.Value);
+            }
+        }
+
+        internal void atj(object? a, EventArgs b)
+        {
+            ast.Safe(asw ?? (asw = delegate
+            {
+                if (activeTable != null)
+                {
+                    ast.PrintReport(activeTable, titles[kind], start.Value, end.Value);
+                }
+            }));
+        }
+
+        internal void atk()
+        {
+            if (activeTable != null)
+            {
+                ast.PrintReport(activeTable, titles[kind], start.Value, end.Value);
+            }
+        }
+
+        internal void atl(object? a, EventArgs b)
+        {
+            dialog.Close();
+        }
+    }
+
+    private sealed class dv
+    {
+        public Label label;
+
+        public du atm;
+
+        public dv()
+        {
+        }
+
+        internal void atn(object? a, EventArgs b)
+        {
+            atm.figureTips.SetToolTip(label, label.Text);
+        }
+    }
+
+    private sealed class dw
+    {
+        public ComboBox customer;
+
+        public ComboBox kind;
+
+        public DateTimePicker when;
+
+        public NumericUpDown amount;
+
+        public TextBox description;
+
+        public Form form;
+
+        public dw()
+        {
+        }
+
+        internal void ato()
+        {
+            // A customer can be picked only for kind indices 2 and above.
+            customer.Enabled = kind.SelectedIndex >= 2;
+        }
+
+        internal void atp(object? a, EventArgs b)
+        {
+            ato();
+        }
+
+        internal void atq(object? a, EventArgs b)
+        {
+            try
+            {
+                int selectedIndex = kind.SelectedIndex;
+                bool flag = selectedIndex >= 2;
+                // The customer id is passed only for customer-linked kinds, and is null if no
+                // customer is selected.
+                int? customerId = ((!flag || customer.SelectedValue == null) ? ((int?)null) : Convert.ToInt32(customer.SelectedValue));
+                // The second argument is true only for indices 0 and 2. The last argument is true
+                // from index 2 up, which is the same rule that enables the customer box.
+                ReportsService.AddCash(when.Value.Date, selectedIndex == 0 || selectedIndex == 2, amount.Value, description.Text, customerId, flag);
+                form.DialogResult = DialogResult.OK;
+                form.Close();
+            }
+            catch (Exception ex)
+            {
+                RalranorDialogs.Show(ex.Message, "Kasa", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+            }
+        }
+
+        internal void atr(object? a, EventArgs b)
+        {
+            form.Close();
+        }
+    }
+
+    private sealed class dx
+    {
+        public int position;
+
+        public int pageNumber;
+
+        public MainForm ats;
+
+        public string heading;
+
+        public DateTime from;
+
+        public DateTime to;
+
+        public DataTable source;
+
+        public DataColumn[] cols;
+
+        public dx()
+        {
+        }
+
+        internal void att(object? a, PrintEventArgs b)
+        {
+            // BeginPrint resets the cursor so a preview followed by a real print, or a second
+            // print, starts again at row 0 and page 1.
+            position = 0;
+            pageNumber = 0;
+        }
+
+        internal void atu(object? a, PrintPageEventArgs e)
+        {
+            dy dy = new dy();
+            dy.atv = this;
+            if (e.Graphics == null)
+            {
+                return;
+            }
+
+            dy.g = e.Graphics;
+            dy.g.SmoothingMode = SmoothingMode.AntiAlias;
+            int num = pageNumber;
+            pageNumber = num + 1;
+            dy.x = e.MarginBounds.Left;
+            dy.y = e.MarginBounds.Top;
+            dy.width = e.MarginBounds.Width;
+            using Font font = new Font(UiFonts.Family, 17f, FontStyle.Bold);
+            using Font font2 = new Font(UiFonts.Family, 10f, FontStyle.Bold);
+            using Font font3 = new Font(UiFonts.Family, 8f, FontStyle.Bold);
+            using Font font4 = new Font(UiFonts.Family, 8f);
+            using SolidBrush solidBrush = new SolidBrush(Color.FromArgb(90, 108, 135));
+            // Each GDI object is created inside the previous one's try, so whichever were created
+            // are disposed in reverse order even if a later constructor throws.
+            dy.navyBrush = new SolidBrush(MainForm.Ink);
+            try
+            {
+                dy.paleBrush = new SolidBrush(Color.FromArgb(233, 241, 251));
+                try
+                {
+                    dy.altBrush = new SolidBrush(Color.FromArgb(247, 250, 254));
+                    try
+                    {
+                        dy.linePen = new Pen(Color.FromArgb(215, 225, 238));
+                        try
+                        {
+                            dy.sf = new StringFormat
+                            {
+                                Trimming = StringTrimming.EllipsisCharacter,
+                                FormatFlags = StringFormatFlags.NoWrap,
+                                LineAlignment = StringAlignment.Center
+                            };
+                            try
+                            {
+                                using Image image = ats.CompanyLogo();
+                                if (image != null)
+                                {
+                                    // Scale the logo to fit a 145×50 box while keeping its aspect
+                                    // ratio. A 290×50 image gets factor min(0.5, 1) = 0.5 and is
+                                    // drawn 145×25.
+                                    float num2 = Math.Min(145f / (float)image.Width, 50f / (float)image.Height);
+                                    dy.g.DrawImage(image, dy.x, dy.y, (float)image.Width * num2, (float)image.Height * num2);
+                                    dy.y += 55f;
+                                }
+
+                                dy.g.FillRectangle(dy.navyBrush, dy.x, dy.y, dy.width, 55f);
+                                dy.g.DrawString(ats.GetSetting("firma", "RALRANOR VERESİYE").ToUpper(CultureInfo.GetCultureInfo("tr-TR")), font, Brushes.White, new RectangleF(dy.x + 14f, dy.y + 6f, dy.width - 28f, 41f));
+                                dy.y += 65f;
+                                dy.g.DrawString(heading.ToUpper(CultureInfo.GetCultureInfo("tr-TR")) + "  •  RAPOR DÖKÜMÜ", font2, dy.navyBrush, dy.x, dy.y);
+                                dy.y += 25f;
+                                dy.g.DrawString($"Dönem: {from:dd.MM.yyyy} – {to:dd.MM.yyyy}    |    Düzenleme: {DateTime.Now:dd.MM.yyyy HH:mm}    |    Sayfa {pageNumber}", font4, solidBrush, dy.x, dy.y);
+                                dy.y += 19f;
+                                dy.g.DrawString("Bilgilendirme amaçlı rapordur; mali fatura yerine geçmez.", font4, solidBrush, dy.x, dy.y);
+                                dy.y += 27f;
+                                dy.g.DrawLine(dy.linePen, dy.x, dy.y, dy.x + dy.width, dy.y);
+                                dy.y += 9f;
+                                // The row count appears only under the first page's header.
+                                if (pageNumber == 1)
+                                {
+                                    dy.g.DrawString($"Satır sayısı: {source.Rows.Count:N0}", font2, dy.navyBrush, dy.x, dy.y);
+                                    dy.y += 32f;
+                                }
+
+                                // Column widths are relative weights: text columns get 1.8, date
+                                // and period columns get 0.9, and all others get 1.1. For Tarih,
+                                // Ürün and Tutar on a 760-wide margin, the total is 3.8, which
+                                // gives widths of 180, 360 and 220.
+                                float[] array = cols.Select(delegate (DataColumn c)
+                                {
+                                    return (c.ColumnName.Contains("Açıklama") || c.ColumnName.Contains("Ürün")) ? 1.8f : ((c.ColumnName.Contains("Dönem") || c.ColumnName.Contains("Tarih")) ? 0.9f : 1.1f);
+                                }).ToArray();
+                                dy.totalWeight = array.Sum();
+                                dy.widths = array.Select((float w) => dy.width * w / dy.totalWeight).ToArray();
+                                dy.atx(cols.Select((DataColumn c) => c.ColumnName).ToArray(), font3, 38f, header: true, alternate: false);
+                                // Remember where this page started so the loop below can tell
+                                // whether it printed any rows.
+                                int num3 = position;
+                                // Keep 74 units clear above the bottom margin for the closing
+                                // summary line and the footer. Rows that do not fit stay at
+                                // `position` for the next page, because `position` lives on this
+                                // object across PrintPage calls.
+                                while (position < source.Rows.Count && dy.y + 74f < (float)e.MarginBounds.Bottom)
+                                {
+                                    DataRow row = source.Rows[position];
+                                    // Striping follows the absolute row index, so the alternation
+                                    // continues correctly across page breaks.
+                                    dy.atx(cols.Select((DataColumn c) => Convert.ToString(row[c], CultureInfo.GetCultureInfo("tr-TR")) ?? "").ToArray(), font4, 31f, header: false, position % 2 == 1);
+                                    num = position;
+                                    position = num + 1;
+                                }
+
+                                // If not even one row fit under the header, one row is printed
+                                // anyway. Without this forced row, `position` would never advance,
+                                // HasMorePages would stay true, and printing would never end.
+                                if (num3 == position && position < source.Rows.Count)
+                                {
+                                    DataRowCollection rows = source.Rows;
+                                    num = position;
+                                    position = num + 1;
+                                    DataRow row = rows[num];
+                                    dy.atx(cols.Select((DataColumn c) => Convert.ToString(row[c]) ?? "").ToArray(), font4, 31f, header: false, alternate: false);
+                                }
+
+                                bool flag = position >= source.Rows.Count;
+                                if (flag)
+                                {
+                                    dy.y += 21f;
+                                    dy.g.DrawString($"Dönem: {from:dd.MM.yyyy} - {to:dd.MM.yyyy}  •  Toplam {source.Rows.Count:N0} kayıt", font2, dy.navyBrush, dy.x, dy.y);
+                                }
+
+                                dy.g.DrawLine(dy.linePen, dy.x, e.MarginBounds.Bottom - 24, dy.x + dy.width, e.MarginBounds.Bottom - 24);
+                                dy.g.DrawString("RALRANOR VERESİYE  |  Cari • POS • Stok", font4, solidBrush, dy.x, e.MarginBounds.Bottom - 20);
+                                // Another page is requested until every row has been drawn. The
+                                // summary line above is printed only on the last page.
+                                e.HasMorePages = !flag;
+                            }
+                            finally
+                            {
+                                dy.sf?.Dispose();
+                            }
+                        }
+                        finally
+                        {
+                            dy.linePen?.Dispose();
+                        }
+                    }
+                    finally
+                    {
+                        dy.altBrush?.Dispose();
+                    }
+                }
+                finally
+                {
+                    dy.paleBrush?.Dispose();
+                }
+            }
+            finally
+            {
+                dy.navyBrush?.Dispose();
+            }
+        }
+    }
+
+    private sealed class dy
+    {
+        public float width;
+
+        public float totalWeight;
+
+        public Graphics? g;
+
+        public SolidBrush paleBrush;
+
+        public SolidBrush altBrush;
+
+        public float x;
+
+        public float y;
+
+        public StringFormat sf;
+
+        public SolidBrush navyBrush;
+
+        public float[] widths;
+
+        public Pen linePen;
+
+        public dx atv;
+
+        public dy()
+        {
+        }
+
+        internal float atw(float w)
+        {
+            return width * w / totalWeight;
+        }
+
+        internal void atx(string[] values, Font font, float height, bool header, bool alternate)
+        {
+            g.FillRectangle((!header) ? (alternate ? altBrush : Brushes.White) : paleBrush, x, y, width, height);
+            float num = x;
+            for (int i = 0; i < atv.cols.Length; i++)
+            {
+                // Columns chosen by name (amounts, balances, Veresiye) are right-aligned. Renaming
+                // a report column changes its alignment.
+                bool alignment = atv.cols[i].ColumnName.Contains("Satış") || atv.cols[i].ColumnName.Contains("Giriş") || atv.cols[i].ColumnName.Contains("Çıkış") || atv.cols[i].ColumnName.Contains("Tutar") || atv.cols[i].ColumnName.Contains("Bakiye") || atv.cols[i].ColumnName.Contains("Net") || atv.cols[i].ColumnName == "Veresiye";
+                sf.Alignment = (alignment ? StringAlignment.Far : StringAlignment.Near);
+                // 5 units of padding on each side and 2 above and below. The StringFormat trims
+                // with an ellipsis and never wraps, so every row keeps its fixed height.
+                g.DrawString(values[i], font, navyBrush, new RectangleF(num + 5f, y + 2f, widths[i] - 10f, height - 4f), sf);
+                num += widths[i];
+            }
+
+            g.DrawLine(linePen, x, y + height, x + width, y + height);
+            y += height;
+        }
+    }
+
+    private sealed class dz
+    {
+        public DataRow row;
+
+        public dz()
+        {
+        }
+
+        internal string aty(DataColumn c)
+        {
+            return Convert.ToString(row[c], CultureInfo.GetCultureInfo("tr-TR")) ?? "";
+        }
+    }
+
+    private sealed class ea
+    {
+        public DataRow row;
+
+        public ea()
+        {
+        }
+
+        internal string atz(DataColumn c)
+        {
+            return Convert.ToString(row[c]) ?? "";
+        }
+    }
+
+    private sealed class eb
+    {
+        public Form dialog;
+
+        public MainForm aua;
+
+        public eb()
+        {
+        }
+
+        internal void aub(ToolStripMenuItem action)
+        {
+            if (!action.Enabled || dialog.IsDisposed)
+            {
+                return;
+            }
+
+            // Snapshot the forms open before the action runs. Any visible form not in this set
+            // afterwards was opened by the action.
+            HashSet<Form> existingForms = Application.OpenForms.Cast<Form>().ToHashSet();
+            int remaining;
+            try
+            {
+                action.PerformClick();
+            }
+            finally
+            {
+                if (!dialog.IsDisposed && dialog.Visible)
+                {
+                    // If the action opened no new window, the stock centre is reactivated at once.
+                    // Otherwise that waits until every window the action opened has closed.
+                    Form[] array = Application.OpenForms.Cast<Form>().Where((Form f) => !existingForms.Contains(f) && f != dialog && f.Visible && !f.IsDisposed).ToArray();
+                    if (array.Length == 0)
+                    {
+                        dialog.Activate();
+                        dialog.BringToFront();
+                    }
+                    else
+                    {
+                        // The closed-handlers below share this single counter, so only the last
+                        // window to close reactivates the dialog.
+                        remaining = array.Length;
+                        Form[] array2 = array;
+                        foreach (Form form in array2)
+                        {
+                            form.FormClosed += delegate
+                            {
+                                remaining--;
+                                if (remaining == 0 && !dialog.IsDisposed && dialog.Visible)
+                                {
+                                    dialog.Activate();
+                                    dialog.BringToFront();
+                                }
+                            };
+                        }
+                    }
+                }
+            }
+        }
+
+        internal void auc(object? a, EventArgs b)
+        {
+            dialog.Close();
+        }
+
+        internal void aud(object? a, FormClosedEventArgs b)
+        {
+            // Clear the shared reference only when it still points at this dialog, so a newer
+            // stock centre instance is not dropped.
+            if (aua.modernStockCenter == dialog)
+            {
+                aua.modernStockCenter = null;
+            }
+
+            dialog.Dispose();
+        }
+    }
+
+    private sealed class ee
+    {
+        public ToolStripMenuItem action;
+
+        public eb auj;
+
+        public ee()
+        {
+        }
+
+        internal void auk(object? sender, EventArgs args)
+        {
+            // Enabled is checked again at click time because menu items can be disabled after the
+            // button is wired.
+            if (action.Enabled)
+            {
+                auj.aub(action);
+            }
+        }
+    }
+
+    private sealed partial class ei
+    {
+        public FlowLayoutPanel menuButtons;
+
+        public Button moreButton;
+
+        public Button excelButton;
+
+        public ComboBox categoryPicker;
+
+        public DataGridView grid;
+
+        public MainForm auo;
+
+        public TextBox query;
+
+        public CheckBox onlyLow;
+
+        public Action onReloaded;
+
+        public ContextMenuStrip extras;
+
+        public ToolStripItem editMenuItem;
+
+        public ToolStripItem pluAddItem;
+
+        public ToolStripItem pluRemoveItem;
+
+        public ToolStripItem inactiveItem;
+
+        public ToolStripItem activeItem;
+
+        public ToolStripItem deleteItem;
+
+        public ContextMenuStrip stockRowMenu;
+
+        public EventHandler aup;
+
+        public EventHandler auq;
+
+        public ei()
+        {
+        }
+
+        internal void aur()
+        {
+            if (menuButtons.FlowDirection != FlowDirection.TopDown)
+            {
+                return;
+            }
+
+            // Buttons are stretched only in a vertical list, to the client width minus 24 with a
+            // floor of 140.
+            int width = Math.Max(140, menuButtons.ClientSize.Width - 24);
+            foreach (Control control in menuButtons.Controls)
+            {
+                control.Width = width;
+            }
+        }
+
+        internal void aus(object? a, EventArgs b)
+        {
+            aur();
+        }
+
+        internal void aut(string title, Color bg, EventHandler action)
+        {
+            Button button = MainForm.Action(title, bg, action, 210);
+            button.Font = new Font(UiFonts.Family, 9f, FontStyle.Bold);
+            button.Height = 39;
+            button.Margin = new Padding(2, 3, 2, 3);
+            button.TextAlign = ContentAlignment.MiddleLeft;
+            menuButtons.Controls.Add(button);
+            // These buttons are found by their title text, so renaming the captions breaks these
+            // lookups.
+            if (title.Contains("Diğer İşlemler"))
+            {
+                moreButton = button;
+            }
+
+            if (title.Contains("Excel / Yazdır"))
+            {
+                excelButton = button;
+            }
+
+            aur();
+        }
+
+        internal void auu()
+        {
+            string text = categoryPicker.SelectedItem?.ToString() ?? "Tüm Kategoriler";
+            categoryPicker.Items.Clear();
+            categoryPicker.Items.Add("Tüm Kategoriler");
+            categoryPicker.Items.Add("(Kategorisiz)");
+            // Only active products with a non-blank category are listed. Blank and null categories
+            // are covered by the fixed "(Kategorisiz)" entry.
+            foreach (DataRow row in Db.Query("SELECT DISTINCT kategori FROM urunler WHERE aktif=1 AND TRIM(COALESCE(kategori,''))<>'' ORDER BY kategori").Rows)
+            {
+                categoryPicker.Items.Add(row["kategori"].ToString());
+            }
+
+            // Restore the previous selection by its text. If that category no longer exists, fall
+            // back to "Tüm Kategoriler". Clear left the index at -1, so this assignment always
+            // raises SelectedIndexChanged.
+            int num = categoryPicker.Items.IndexOf(text);
+            categoryPicker.SelectedIndex = ((num < 0) ? 0 : num);
+        }
+    }
+}
