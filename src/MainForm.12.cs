@@ -9,14 +9,10 @@ namespace RALRANOR.Veresiye;
 
 public sealed partial class MainForm : Form
 {
-    private System.Windows.Forms.Timer b503ReminderTimer = new() { Interval = 30000 };
-    private DateTime b503NextPopup = DateTime.MinValue;
-    private DateTime b503DismissedDay = DateTime.MinValue;
     /// <summary>
     /// A revoked session or changed permission is noticed within 15 seconds.
     /// </summary>
     private System.Windows.Forms.Timer securitySessionTimer = new() { Interval = 15000 };
-    private Color navy = Color.FromArgb(16, 47, 90);
     private bool warningSoundEnabled = true;
     private bool warningSpeechEnabled = true;
     private System.Windows.Forms.Timer cariSearchDebounce = new() { Interval = 220 };

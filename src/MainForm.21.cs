@@ -9,9 +9,6 @@ namespace RALRANOR.Veresiye;
 
 public sealed partial class MainForm : Form
 {
-    private Form? customerScreen;
-    private readonly NumericUpDown tutar;
-    private const int PluPageSize = 48;
 
     private static bool IsInsideDirectory(string path, string root)
     {
