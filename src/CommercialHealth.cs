@@ -98,7 +98,7 @@ internal static class CommercialHealth
         }
         catch (Exception ex) { Add("Otomatik yedek", false, ex.Message); }
         checks.AddRange(CommercialFinanceAudit.Run());
-        var full = FullSystemBackup.Status(); Add("Tam sistem yedeği", full.Ok, full.Detail);
+        var full = FullSystemBackup.Status(); Add("Tam sistem yedeği", full.Recent, full.Text);
         // This check always fails.
         Add("Güncelleme", false, "Bu adayda güncelleme devre dışı; ticari dağıtım henüz onaylanmadı.");
         Add("Veri klasörü konumu", Db.DataDir.StartsWith(DataLocations.DataDir, StringComparison.OrdinalIgnoreCase), $"Veri yolu: {Db.DataDir}. Program Files içinde canlı veri tutulmamalı.");

@@ -46,9 +46,24 @@ namespace RALRANOR.Veresiye
             }
         }
 
+        extension(string text)
+        {
+            public string Replace(string oldValue, string? newValue, StringComparison comparison)
+            {
+                var result = new StringBuilder(); int start = 0, at;
+                while ((at = text.IndexOf(oldValue, start, comparison)) >= 0) { result.Append(text, start, at - start).Append(newValue); start = at + oldValue.Length; }
+                return result.Append(text, start, text.Length - start).ToString();
+            }
+        }
+
         extension(float)
         {
             public static bool IsFinite(float f) => !float.IsNaN(f) && !float.IsInfinity(f);
+        }
+
+        extension(ArgumentNullException)
+        {
+            public static void ThrowIfNull(object? argument, [CallerArgumentExpression("argument")] string? paramName = null) { if (argument is null) throw new ArgumentNullException(paramName); }
         }
 
         extension(Path)

@@ -312,4 +312,35 @@ CommercialAudit.EnsureSchema();}
     static void ImportBackup(string backupFile){
         using var source=new SqliteConnection(new SqliteConnectionStringBuilder{DataSource=backupFile,Mode=SqliteOpenMode.ReadOnly}.ToString());source.Open();
         using var destination=Open();source.BackupDatabase(destination);
-    }}
+    }
+    internal static string DatabasePath=>DbPath;
+    /// <summary>Like Execute, but a null value goes in as NULL and the changed row count is returned.</summary>
+    internal static int Exec(string sql,params (string,object?)[] args){using var c=Open();using var cmd=c.CreateCommand();cmd.CommandText=sql;foreach(var(k,v)in args)cmd.Parameters.AddWithValue(k,v??DBNull.Value);return cmd.ExecuteNonQuery();}
+    internal static object? Scalar(string sql,params (string,object?)[] args){using var c=Open();using var cmd=c.CreateCommand();cmd.CommandText=sql;foreach(var(k,v)in args)cmd.Parameters.AddWithValue(k,v??DBNull.Value);var r=cmd.ExecuteScalar();return r is DBNull?null:r;}
+    internal static DataTable Rows(string sql,params (string,object?)[] args)=>Query(sql,args);
+    /// <summary>The stock code the next product gets: the prefix setting and the next row id, as ProductService writes it.</summary>
+    internal static string NextSku(int year)=>(Scalar("SELECT deger FROM ayarlar WHERE anahtar=@k",("@k","stok_kodu_on_ek"))?.ToString()??"STK-")+Convert.ToInt64(Scalar("SELECT COALESCE((SELECT seq FROM sqlite_sequence WHERE name='urunler'),0)+1")).ToString("D6",System.Globalization.CultureInfo.InvariantCulture);
+    /// <summary>Next serial of the year's in-store barcodes (MainForm.BarcodeText: 2, two year digits, nine serial digits).</summary>
+    internal static int NextBarcodeNumber(int year)=>Convert.ToInt32(Scalar("SELECT COALESCE(MAX(CAST(substr(barkod,4,9) AS INTEGER)),0)+1 FROM urunler WHERE length(barkod)=12 AND barkod LIKE @p",("@p","2"+(year%100).ToString("D2",System.Globalization.CultureInfo.InvariantCulture)+"%")));
+    internal static bool BarcodeExists(string barcode,int exceptId)=>Convert.ToInt64(Scalar("SELECT COUNT(*) FROM urunler WHERE barkod=@b AND id<>@id",("@b",barcode),("@id",exceptId)))>0;
+    /// <summary>Gives the product the PLU number when no other product holds it; false when nothing changed.</summary>
+    internal static bool AddToPluSet(int pluNo,int id)=>pluNo>0&&Exec("UPDATE urunler SET plu=@n WHERE id=@id AND aktif=1 AND NOT EXISTS(SELECT 1 FROM urunler WHERE plu=@n AND id<>@id)",("@n",pluNo),("@id",id))==1;
+    internal static void RemoveFromPluSet(int pluNo,int id)=>Exec("UPDATE urunler SET plu=0 WHERE id=@id AND plu=@n",("@n",pluNo),("@id",id));
+    internal static void SetProductInactive(int id,bool inactive)=>Exec("UPDATE urunler SET aktif=@a WHERE id=@id",("@a",inactive?0:1),("@id",id));
+    internal static void ArchiveProduct(int id)=>SetProductInactive(id,true);
+    /// <summary>Active products, optionally only those at or below their critical stock, filtered by name, barcode, code or category.</summary>
+    internal static DataTable InventoryItems(bool onlyLow,string query="")=>Query("""
+SELECT kod 'Stok Kodu',barkod 'Barkod',ad 'Ürün',kategori 'Kategori',printf('%.3f',stok_milli/1000.0) 'Stok',birim 'Birim',printf('%.2f',satis_kurus/100.0) 'Satış Fiyatı'
+FROM urunler WHERE aktif=1 AND (@low=0 OR (kritik_stok_milli>0 AND stok_milli<=kritik_stok_milli))
+ AND (@q='' OR ad LIKE @like OR barkod LIKE @like OR kod LIKE @like OR kategori LIKE @like) ORDER BY ad
+""",("@low",onlyLow?1:0),("@q",query.Trim()),("@like","%"+query.Trim()+"%"));
+    /// <summary>The code printed on a label: the barcode, or the stock code when the barcode is blank.</summary>
+    internal static string LabeledBarcode(int id)=>Scalar("SELECT COALESCE(NULLIF(TRIM(barkod),''),kod) FROM urunler WHERE id=@id",("@id",id))?.ToString()??"";
+    internal static DataRow? ProductLabelInfo(int id){var t=Query("SELECT id,ad,barkod,kod,kategori,birim,satis_kurus FROM urunler WHERE id=@id",("@id",id));return t.Rows.Count>0?t.Rows[0]:null;}
+    /// <summary>Active products whose sale price changed in the last three months, with the latest change.</summary>
+    internal static DataRow[] PriceChangeReviewRows()=>Query("""
+SELECT u.id,u.kod 'STOK KODU',u.barkod 'BARKOD',u.ad 'ÜRÜN ADI',u.kategori 'KATEGORİ',printf('%.2f',l.eski_kurus/100.0) 'ESKİ FİYAT',printf('%.2f',u.satis_kurus/100.0) 'YENİ FİYAT',l.zaman 'DEĞİŞİM'
+FROM urunler u JOIN ralranor_fiyat_degisim_logu l ON l.id=(SELECT MAX(id) FROM ralranor_fiyat_degisim_logu WHERE urun_id=u.id AND zaman>=datetime('now','-3 months'))
+WHERE u.aktif=1 ORDER BY u.kategori,u.ad
+""").Rows.Cast<DataRow>().ToArray();
+}

@@ -10,8 +10,8 @@ static internal class DeviceActivityLog
     /// </summary>
     internal static void Record(string source, string status, string transactionId,
                                 int? productId = null, string product = "",
-                                long? quantityMilli = null, long? amountCents = null,
-                                string detail = "")
+                                long? quantityMilli = null, long? amountKurus = null,
+                                string description = "")
     {
         // Any other source throws before the database is touched.
         if (source != "TERAZI_TEST" && source != "POS_TEST")
@@ -25,8 +25,8 @@ static internal class DeviceActivityLog
             ("@date", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")), ("@source", source),
             ("@state", status), ("@key", transactionId), ("@productId", productId ?? (object)DBNull.Value),
             ("@product", product), ("@quantity", quantityMilli ?? (object)DBNull.Value),
-            ("@amount", amountCents ?? (object)DBNull.Value),
+            ("@amount", amountKurus ?? (object)DBNull.Value),
             ("@user", AuthService.CurrentUser?.Name ?? "Bilinmiyor"),
-            ("@detail", detail.Length > 400 ? detail[..400] : detail));
+            ("@detail", description.Length > 400 ? description[..400] : description));
     }
 }

@@ -52,28 +52,14 @@ public sealed partial class MainForm : Form
             var grid=new DataGridView{Dock=DockStyle.Fill,ReadOnly=true,AllowUserToAddRows=false,AllowUserToDeleteRows=false,MultiSelect=false,SelectionMode=DataGridViewSelectionMode.FullRowSelect,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill,RowHeadersVisible=false};
             grid.Columns.Add("id","ID");grid.Columns["id"]!.Visible=false;
             foreach(var c in new[]{("ad","Cari"),("telefon","Telefon"),("date","İşlem tarihi"),("total","Borç"),("remaining","Kalan (FIFO)"),("due","Ödeme günü"),("status","Durum")})grid.Columns.Add(c.Item1,c.Item2);
-            void load()
-            {
-                grid.Rows.Clear();
-                // With the box unchecked, this reads the same filtered set as the badge, so the
-                // counts agree.
-                var data=B503DebtReminders.Read(!filter.Checked);
-                foreach(DataRow r in data.Rows)
-                {
-                    int index=grid.Rows.Add();
-                    foreach(DataGridViewColumn col in grid.Columns)
-                    {
-                        // The hidden id column is filled from cari_id, and the remaining columns
-                        // map by name.
-                        var source=col.Name=="id"?"cari_id":col.Name;
-                        if(data.Columns.Contains(source))grid.Rows[index].Cells[col.Index].Value=r[source];
-                    }
-                }
-            }
+            // The reminder state fills every column (hidden id is the movement id) and edits the
+            // selected row's due date.
+            var state=new ReminderState{owner=this,grid=grid,filter=filter,head=head,dlg=dlg};
+            void load()=>state.LoadReminders();
             filter.CheckedChanged+=(_,_)=>load();
             var bar=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=62,Padding=new(8),WrapContents=false,AutoScroll=true};
             Button act(string t,Action a){var b=new Button{Text=t,AutoSize=true};b.Click+=(_,_)=>a();bar.Controls.Add(b);return b;}
-            var snooze=act("Ödeme Tarihini Düzenle",()=>GoDate("collection_due"));snooze.Enabled=AuthService.Can("COLLECTION");
+            var snooze=act("Ödeme Tarihini Düzenle",state.EditDueDate);snooze.Enabled=AuthService.Can("COLLECTION");
             act("Yenile",load);
             act("15 dk sonra hatırlat",()=>dlg.DialogResult=DialogResult.Yes);
             var close=act(automatic?"Bugün kapat":"Kapat",()=>dlg.Close());dlg.CancelButton=close;

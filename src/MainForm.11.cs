@@ -154,7 +154,7 @@ public sealed partial class MainForm : Form
         cmd.Parameters.AddWithValue("@limit", cents);
         cmd.ExecuteNonQuery();
     }
-    private static void VerifyCariRiskInsideSale(SqliteConnection connection, SqliteTransaction tx, int customerId, long newDebtCents)
+    internal static void VerifyCariRiskInsideSale(SqliteConnection connection, SqliteTransaction tx, int customerId, long newDebtCents)
     {
         // Runs on the sale's own transaction, so it sees rows that transaction has already
         // written. The message tells the user nothing was saved, so callers must roll back the

@@ -74,11 +74,11 @@ public sealed partial class MainForm : Form
         // utility menu, 9 = accounts). Inserting or reordering entries means updating every index.
         var twoNavButtons=new[]{
             Action("▣  2. Ekran",Color.FromArgb(35,107,155),(_,_)=>ToggleSecondMonitorScreen(),100),
-            Action("Ana Sayfa",Color.FromArgb(55,92,141),(_,_)=>ShowHome(),100),Action("Hızlı Satış",Blue,(_,_)=>ShowSaleScreen(),100),Action("BHS",Color.FromArgb(20,110,223),(_,_)=>PaymentWorkflow.OpenHome(this),72),
-            Action("Stok Yönetimi",Blue,(_,_)=>ShowStockScreen(),100),Action("Ürün Ekle",Green,(_,_)=>ShowProductCreateScreen(),100),Action("Raporlar",Orange,(_,_)=>ShowReportsScreen(),100),
-            Action("Ayarlar",Color.FromArgb(55,92,141),(_,_)=>ShowSettingsScreen(),100),Action("Hakkında",Color.FromArgb(88,107,139),(_,_)=>ShowAboutScreen(),100),
-            Action("Cari Hesaplar",Color.FromArgb(30,82,152),(_,_)=>ShowHome(),140)};
-        var utility=new ContextMenuStrip();utility.Items.Add("Yardımcı İşlemler (F8)",null,(_,_)=>ShowUtilityMenuAt());utility.Items.Add("Hızlı Arama (Ctrl+F)",null,(_,_)=>OpenFastSearch());utility.Items.Add("Gün Sonu (Ctrl+Shift+G)",null,(_,_)=>CariRapor.GunSonuRaporu.ShowFor(this));
+            Action("Ana Sayfa",Color.FromArgb(55,92,141),(_,_)=>ShowHome(),100),Action("Hızlı Satış",Blue,(_,_)=>ShowMainScreen(),100),Action("BHS",Color.FromArgb(20,110,223),(_,_)=>ShowBhsScreen(),72),
+            Action("Stok Yönetimi",Blue,(_,_)=>ShowStockScreen(),100),Action("Ürün Ekle",Green,(_,_)=>EditProduct(false,0),100),Action("Raporlar",Orange,(_,_)=>ShowReports(),100),
+            Action("Ayarlar",Color.FromArgb(55,92,141),(_,_)=>ShowSettings(),100),Action("Hakkında",Color.FromArgb(88,107,139),(_,_)=>ShowAbout(),100),
+            Action("Cari Hesaplar",Color.FromArgb(30,82,152),(_,_)=>ShowCariWorkspace(),140)};
+        var utility=new ContextMenuStrip();utility.Items.Add("Yardımcı İşlemler (F8)",null,(_,_)=>OpenProductivityCenter());utility.Items.Add("Hızlı Arama (Ctrl+F)",null,(_,_)=>OpenProductivityCenter(1));utility.Items.Add("Gün Sonu (Ctrl+Shift+G)",null,(_,_)=>OpenProductivityCenter(2));
         twoNavButtons[8].ContextMenuStrip=utility;
         // Application.Idle is a static event. Unhooking on close stops it calling into a closed
         // form.
@@ -139,9 +139,9 @@ public sealed partial class MainForm : Form
         compactActions.DragEnter+=CariActionDragEnter;compactActions.DragOver+=CariActionDragOver;compactActions.DragDrop+=CariActionDragDrop;
         // All actions are registered before the stored order is applied, so the order finds every
         // tile present.
-        AddCariAction("purchase","▤","Alış Faturası",Color.FromArgb(21,117,139),(_,_)=>CariPurchaseFromAction(),"Tedarikçi faturası gir ve stokları otomatik artır");
-        AddCariAction("new","＋","Yeni",Blue,(_,_)=>NewCari(),"Yeni cari hesabı oluştur");AddCariAction("edit","✎","Düzenle",Ink,(_,_)=>EditCari(),"Seçili cariyi düzenle");AddCariAction("delete","×","Sil",Red,(_,_)=>DeleteCari(),"Seçili cariyi sil");AddCariAction("card","▣","Kart",Green,(_,_)=>OpenCari(),"Seçili cari kartını aç");AddCariAction("sale","◈","Satış",Orange,(_,_)=>CariSaleFromAction(),"Seçili cari için satış yap");AddCariAction("refund","↶","İade",Color.FromArgb(180,62,77),(_,_)=>CariRefundFromAction(),"Seçili cari hesabın satışlarından tam iade yap");AddCariAction("statement","▤","Ekstre",Color.FromArgb(92,84,177),(_,_)=>CariStatementFromAction(),"Seçili carinin hesap ekstresini aç");
-        AddCariAction("price","₺","Fiyat Gör",Blue,(_,_)=>PriceDisplayFromAction(),"Ürün fiyatını büyük puntolu pencerede görüntüle");
+        AddCariAction("purchase","▤","Alış Faturası",Color.FromArgb(21,117,139),(_,_)=>OpenPurchaseInvoice(false,null),"Tedarikçi faturası gir ve stokları otomatik artır");
+        AddCariAction("new","＋","Yeni",Blue,(_,_)=>NewCari(),"Yeni cari hesabı oluştur");AddCariAction("edit","✎","Düzenle",Ink,(_,_)=>EditCari(false),"Seçili cariyi düzenle");AddCariAction("delete","×","Sil",Red,(_,_)=>DeleteCari(),"Seçili cariyi sil");AddCariAction("card","▣","Kart",Green,(_,_)=>OpenCariDetail(),"Seçili cari kartını aç");AddCariAction("sale","◈","Satış",Orange,(_,_)=>PrepareSaleForCustomer(),"Seçili cari için satış yap");AddCariAction("refund","↶","İade",Color.FromArgb(180,62,77),(_,_)=>OpenSelectedCariSales(true),"Seçili cari hesabın satışlarından tam iade yap");AddCariAction("statement","▤","Ekstre",Color.FromArgb(92,84,177),(_,_)=>PrintStatement(),"Seçili carinin hesap ekstresini aç");
+        AddCariAction("price","₺","Fiyat Gör",Blue,(_,_)=>ShowPriceLookup(),"Ürün fiyatını büyük puntolu pencerede görüntüle");
         AddCariAction("second","▣","2. Ekran",Color.FromArgb(20,124,172),(_,_)=>ToggleSecondMonitorScreen(),"İkinci monitörde müşteri satış ekranını aç veya kapat");
         ApplyCariMenuOrder(CariMenuOrder.LoadForUser(AuthService.CurrentUser?.Name));compactActions.ClientSizeChanged+=(_,_)=>CariMenuWrap();CariMenuWrap();
         var customerList=new TableLayoutPanel {Dock=DockStyle.Fill,ColumnCount=1,RowCount=2,Margin=Padding.Empty};customerList.RowStyles.Add(new RowStyle(SizeType.Absolute,49));customerList.RowStyles.Add(new RowStyle(SizeType.Percent,100));
@@ -164,7 +164,7 @@ public sealed partial class MainForm : Form
         var saleHeader=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,RowCount=1,BackColor=Color.FromArgb(230,241,255),Padding=new Padding(12,5,12,5),Margin=new Padding(3)};
         saleHeader.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));saleHeader.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,176));
         selectedSaleCustomerBanner.Dock=DockStyle.Fill;selectedSaleCustomerBanner.Font=new Font(UiFonts.Family,12,FontStyle.Bold);selectedSaleCustomerBanner.ForeColor=Ink;selectedSaleCustomerBanner.TextAlign=ContentAlignment.MiddleLeft;saleHeader.Controls.Add(selectedSaleCustomerBanner,0,0);
-        var changeSaleCustomer=Action("Cari Seç / Değiştir",Blue,(_,_)=>BackToCariSelection(),170);changeSaleCustomer.Dock=DockStyle.Fill;saleHeader.Controls.Add(changeSaleCustomer,1,0);
+        var changeSaleCustomer=Action("Cari Seç / Değiştir",Blue,(_,_)=>ShowCariWorkspace(),170);changeSaleCustomer.Dock=DockStyle.Fill;saleHeader.Controls.Add(changeSaleCustomer,1,0);
         saleScreenLayout.Controls.Add(saleHeader,0,0);saleScreenLayout.Controls.Add(BuildSalesPanel(),0,1);saleScreen.Controls.Add(saleScreenLayout);
         stockScreen=new BufferedPanel{Dock=DockStyle.Fill,BackColor=Color.FromArgb(237,244,252),Visible=false};
         cariSaleScreen=BuildDedicatedCariSaleScreen();
@@ -186,5 +186,54 @@ public sealed partial class MainForm : Form
         // that it reruns on ResizeEnd, not on every Resize.
         Shown+=(_,_)=>{ApplyResponsiveLayout();StartInitialContentScroll();};ResizeEnd+=(_,_)=>ApplyResponsiveLayout();
         ResumeLayout(true);
+
+        // The action menu: one tile per key. While "Menüyü Düzenle" is ticked a tile is dragged to
+        // a new place instead of running its action.
+        void AddCariAction(string key,string glyph,string text,Color color,EventHandler click,string hint)
+        {
+            var tile=new CariActionTile(key,glyph+"  "+text,color);cariTooltips.SetToolTip(tile,hint);
+            tile.Click+=(s,e)=>{if(!isMenuEditing)click(s,e);};
+            tile.MouseDown+=(_,e)=>{if(isMenuEditing&&e.Button==MouseButtons.Left){pressedTile=tile;dragStart=e.Location;}};
+            tile.MouseUp+=(_,_)=>pressedTile=null;
+            tile.MouseMove+=(_,e)=>{if(pressedTile!=tile||e.Button!=MouseButtons.Left)return;var size=SystemInformation.DragSize;if(Math.Abs(e.X-dragStart.X)<size.Width&&Math.Abs(e.Y-dragStart.Y)<size.Height)return;pressedTile=null;tile.DoDragDrop(tile.Key,DragDropEffects.Move);};
+            tile.AllowDrop=true;tile.DragEnter+=CariActionDragEnter;tile.DragOver+=CariActionDragOver;tile.DragDrop+=CariActionDragDrop;
+            actionButtons[key]=tile;compactActions.Controls.Add(tile);
+        }
+        void CariActionDragEnter(object? sender,DragEventArgs e)=>e.Effect=isMenuEditing&&e.Data?.GetDataPresent(typeof(string))==true?DragDropEffects.Move:DragDropEffects.None;
+        void CariActionDragOver(object? sender,DragEventArgs e)=>CariActionDragEnter(sender,e);
+        // The dragged tile takes the place of the tile it is dropped on; dropped below the tiles
+        // it goes last.
+        void CariActionDragDrop(object? sender,DragEventArgs e)
+        {
+            if(!isMenuEditing||e.Data?.GetData(typeof(string)) is not string key)return;
+            var target=compactActions.GetChildAtPoint(compactActions.PointToClient(new Point(e.X,e.Y))) as CariActionTile;
+            int from=Array.IndexOf(menuOrder,key),to=target==null?menuOrder.Length-1:Array.IndexOf(menuOrder,target.Key);
+            if(from<0||to<0||from==to)return;
+            var order=menuOrder.ToList();order.RemoveAt(from);order.Insert(to,key);menuOrder=order.ToArray();ApplyActionOrder();
+        }
+        // Unknown keys in a saved order are dropped, and actions it lacks keep their default
+        // place after the saved ones.
+        void ApplyCariMenuOrder(string[]? saved){var known=actionButtons.Keys.ToArray();menuOrder=(saved??[]).Where(known.Contains).Concat(known).Distinct().ToArray();ApplyActionOrder();}
+        void ResetMenu(){menuOrder=actionButtons.Keys.ToArray();ApplyActionOrder();}
+        void ApplyActionOrder()
+        {
+            compactActions.SuspendLayout();
+            for(int i=0;i<menuOrder.Length;i++)compactActions.Controls.SetChildIndex(actionButtons[menuOrder[i]],i);
+            compactActions.ResumeLayout(true);
+        }
+        void ApplyMenuVisual()
+        {
+            foreach(var tile in actionButtons.Values){tile.BackColor=isMenuEditing?Color.FromArgb(255,248,225):Color.White;tile.Cursor=isMenuEditing?Cursors.SizeAll:Cursors.Hand;tile.FlatAppearance.BorderColor=isMenuEditing?tile.Accent:Color.FromArgb(214,225,240);}
+        }
+        void CariMenuWrap(){int width=Math.Max(100,compactActions.ClientSize.Width-2);foreach(Control tile in compactActions.Controls)tile.Width=width;}
+        string CurrentMenuUser()=>AuthService.CurrentUser?.Name??"";
+        // Below 1280×760 the summary tiles and the action column shrink. Work is done only when
+        // the mode flips.
+        void ApplyResponsiveLayout()
+        {
+            bool compact=ClientSize.Width<1280||ClientSize.Height<760;if(compactMode==compact)return;compactMode=compact;
+            body.ColumnStyles[0].Width=compact?140:166;if(top.Visible)page.RowStyles[1].Height=compact?84:108;CariMenuWrap();
+        }
+        void StartInitialContentScroll()=>BeginInvoke(new Action(()=>{compactActions.AutoScrollPosition=Point.Empty;if(cariler.Rows.Count>0)cariler.FirstDisplayedScrollingRowIndex=0;}));
     }
 }

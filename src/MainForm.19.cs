@@ -64,7 +64,7 @@ public sealed partial class MainForm : Form
         Put(CariText("▤  Yedekleme ve Kurtarma", 18, false, cariNavy), 46);
         Put(new Label { Text = "Program verilerini güvenli biçimde yedekleyin, doğrulayın ve gerektiğinde geri yükleyin.", ForeColor = Color.FromArgb(68, 94, 128), Font = new Font(UiFonts.Family, 10), TextAlign = ContentAlignment.MiddleLeft }, 40);
         Put(new Panel { BackColor = Color.FromArgb(207, 220, 240), Height = 1, Margin = new Padding(0, 14, 0, 16) }, 31);
-        Put(PathRow("Veri Klasörü (Data)", DataLocations.DataDir, "Klasörü Aç", () => WindowsActions.Open(DataLocations.DataDir)), 58);
+        Put(PathRow("Veri Klasörü (Data)", DataLocations.DataDir, "Klasörü Aç", () => OpenExternal(DataLocations.DataDir)), 58);
         Put(B503BackupLocationRow(), 82);
         var statusRow = new TableLayoutPanel { ColumnCount = 2, RowCount = 1, Margin = new Padding(0, 4, 0, 4) };
         statusRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180)); statusRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));

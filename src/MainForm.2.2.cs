@@ -15,6 +15,9 @@ public sealed partial class MainForm
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 205));
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         page.Controls.Add(layout);
+        var ctx = new ScaleSettingsContext { layout = layout, page = page, owner = this };
+        void AddRow(TableLayoutPanel _, string caption, Control control, int height) => ctx.AddRow(caption, control, height);
+        void UpdateScaleFieldState() => ctx.UpdateConnectionFields();
         var banner = new Label
         {
             Text = "TERAZİ ENTEGRASYONU  •  TEST / HAZIRLIK MODU",
@@ -61,6 +64,7 @@ public sealed partial class MainForm
             Text = "Henüz test yapılmadı. Gerçek donanım bağlantısı desteklenmiyor.",
             ForeColor = Color.FromArgb(35, 95, 133), TextAlign = ContentAlignment.MiddleLeft
         };
+        (ctx.vendor, ctx.model, ctx.connection, ctx.serial, ctx.baud, ctx.host, ctx.port, ctx.status) = (vendor, model, connection, serial, baud, host, port, status);
         connection.SelectedIndexChanged += (_, _) => UpdateScaleFieldState();
         UpdateScaleFieldState();
         var save = new Button
@@ -69,27 +73,7 @@ public sealed partial class MainForm
             Height = 42, BackColor = Color.FromArgb(24, 118, 174), ForeColor = Color.White
         };
         save.FlatStyle = FlatStyle.Flat;
-        save.Click += (_, _) =>
-        {
-            try
-            {
-                var old = existing ?? new DeviceProfile();
-                string conn = connection.SelectedIndex == 1 ? DeviceConnection.Tcp
-                    : connection.SelectedIndex == 2 ? DeviceConnection.WeightedBarcode : DeviceConnection.Serial;
-                var profile = DeviceIntegrationManager.CreateSafeProfile(DeviceKind.Scale, vendor.SelectedItem?.ToString() ?? "",
-                    model.Text, conn, serial.Text, int.Parse(baud.SelectedItem?.ToString() ?? "9600"),
-                    host.Text, (int)port.Value, old.Id, can_read_value: true, can_open_drawer: false,
-                    can_print_receipt: false, value_type: DeviceValueType.Weight, value_unit: "kg",
-                    value_divisor: RALRANOR.Veresiye.Weighing.RetailWeightRules.ScaleWeightDivisorFromBarcodeDigits(RALRANOR.Veresiye.Weighing.RetailWeightRules.ScaleWeightBarcodeDigitsCount));
-                var store = DeviceProfileStore.ReadSafe();
-                store.Profiles = store.Profiles.Where(p => p.Kind != DeviceKind.Scale).Append(profile).ToList();
-                DeviceProfileStore.Write(store);
-                status.Text = "Terazi entegrasyonu veritabanına kaydedildi. Değer yalnızca açık kontrol penceresinde okunur.";
-                this.Dark("Terazi ayarı kaydedildi. Bu işlem ağırlık okumaz ve stok/satış oluşturmaz.", "RALRANOR | Başarılı",
-                    icon: MessageBoxIcon.Information);
-            }
-            catch (Exception ex) { this.Dark("Terazi ayarı kaydedilemedi: " + ex.Message, "RALRANOR | Hata", icon: MessageBoxIcon.Error); }
-        };
+        save.Click += ctx.OnSaveProfileClick;
         AddRow(layout, "", save, 54);
         var simWeight = new NumericUpDown
         {
@@ -97,6 +81,7 @@ public sealed partial class MainForm
             Value = 1.750M, ThousandsSeparator = false
         };
         var simCode = new TextBox { MaxLength = 32, Text = "PLU-001" };
+        (ctx.simWeight, ctx.simCode) = (simWeight, simCode);
         AddRow(layout, "Örnek ağırlık (kg)", simWeight, 42);
         NumericEntryUx.SelectOnEnter(simWeight);
         AddRow(layout, "Örnek ürün kodu", simCode, 42);
@@ -106,6 +91,7 @@ public sealed partial class MainForm
             BackColor = Color.FromArgb(38, 142, 105), ForeColor = Color.White
         };
         createSample.FlatStyle = FlatStyle.Flat;
+        createSample.Click += ctx.OnSimulateClick;
         AddRow(layout, "", createSample, 54);
         var sendSample = new Button
         {
@@ -113,6 +99,7 @@ public sealed partial class MainForm
             BackColor = Color.FromArgb(25, 96, 158), ForeColor = Color.White
         };
         sendSample.FlatStyle = FlatStyle.Flat;
+        sendSample.Click += ctx.OnAddToBasketClick;
         AddRow(layout, "", sendSample, 56);
         AddRow(layout, "Sonuç", status, 70);
         OrganizeDeviceSettings(page, layout, false);
@@ -124,7 +111,7 @@ public sealed partial class MainForm
         if (pendingPluScaleProductId != productId) return;
         var product = Db.Query(
             "SELECT plu,birim FROM urunler WHERE id=@id AND aktif=1",
-            new("@id", productId));
+            ("@id", productId));
         string unit = product.Rows.Count == 1
             ? product.Rows[0]["birim"]?.ToString()?.Trim().ToLowerInvariant() ?? ""
             : "";

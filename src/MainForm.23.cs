@@ -19,7 +19,7 @@ public sealed partial class MainForm : Form
     private void PreviewPurchaseDocument(string file,Form owner,ComboBox suppliers,TextBox invoiceNo,DateTimePicker invoiceDate,List<PurchaseInvoices.Line> items,Action refresh)
     {
         if(!File.Exists(file)) return;
-        PurchaseDocumentImporter.Document document;
+        PurchaseDocumentImporter.Draft document;
         try { document=PurchaseDocumentImporter.Load(file); }
         catch(Exception ex){RalranorDialogs.Show(owner,"Dosya aktarılamadı: "+ex.Message,"PDF / XML Fatura",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
         DataTable productsTable=Db.Query("SELECT id,ad,barkod FROM urunler WHERE aktif=1 ORDER BY ad");
@@ -83,29 +83,8 @@ public sealed partial class MainForm : Form
         layout.Controls.Add(grid,0,2);
         var bottom=new Panel{Dock=DockStyle.Fill,BackColor=Color.White};
         var cancel=Action("Vazgeç",Ink,(_,_)=>preview.Close(),120); cancel.Dock=DockStyle.Right;
-        var apply=Action("✓ Satırlara Aktar (Kaydetmez)",Green,(_,_)=>
-        {
-            // The caller's existing lines are replaced, not appended to.
-            items.Clear();
-            foreach(DataRow row in table.Rows)
-            {
-                if(row["StokÜrün"]==DBNull.Value) continue;
-                // Every id in this column came from productsTable or the combo list, so First
-                // finds a match.
-                var stockId=Convert.ToInt64(row["StokÜrün"]); var name=productOptions.First(x=>x.Id==stockId).Name;
-                items.Add(new PurchaseInvoices.Line{ProductId=stockId,ProductName=name,Quantity=Convert.ToDecimal(row["Miktar"]),UnitNet=Convert.ToDecimal(row["BirimNet"]),VatPercent=Convert.ToInt32(row["KDV"])});
-            }
-            if(items.Count==0){RalranorDialogs.Show(preview,"Hiçbir satır satırına aktarılmadı.","Fatura Ürünü Seçin",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
-            if(document.InvoiceNo.Length>0) invoiceNo.Text=document.InvoiceNo;
-            // The date is only taken if it is not in the future and at most 3651 days old, about
-            // ten years; otherwise the picker keeps its value.
-            if(document.InvoiceDate.HasValue&&document.InvoiceDate.Value<=DateTime.Today&&document.InvoiceDate.Value>=DateTime.Today.AddDays(-3651)) invoiceDate.Value=document.InvoiceDate.Value;
-            // Selects the first supplier whose display name contains the document's supplier name,
-            // ignoring case. If none matches, the selection is left unchanged.
-            if(document.SupplierName.Length>0)for(int i=0;i<suppliers.Items.Count;i++)if(suppliers.Items[i] is PurchasePick ppick && ppick.Name.Contains(document.SupplierName,StringComparison.CurrentCultureIgnoreCase)){suppliers.SelectedIndex=i;break;}
-            // The caller refreshes from the new lines before the preview closes.
-            refresh(); preview.Close();
-        },260); apply.Dock=DockStyle.Right;
+        var context=new DocumentPreview{preview=preview,grid=grid,table=table,productOptions=productOptions,items=items,document=document,invoiceNo=invoiceNo,invoiceDate=invoiceDate,suppliers=suppliers,owner=owner,refresh=refresh};
+        var apply=Action("✓ Satırlara Aktar (Kaydetmez)",Green,context.OnApplyClick,260); apply.Dock=DockStyle.Right;
         bottom.Controls.Add(cancel);bottom.Controls.Add(apply);layout.Controls.Add(bottom,0,3);
         preview.ShowDialog(owner);
         }
@@ -137,23 +116,10 @@ public sealed partial class MainForm : Form
         layout.Controls.Add(summary,0,2);
         var grid=Grid();GridTheme(grid);grid.ReadOnly=true;grid.RowTemplate.Height=37;
         layout.Controls.Add(grid,0,3);
-        void LoadReport(){
-            // Parameters are positional, so they must be added in the order from, to, then cari,
-            // matching the ? placeholders.
-            string supplierClause=((PurchasePick?)suppliers.SelectedItem)?.Id>0?"AND b.cari_id=?":"";
-            var parameters=new List<(string,object?)>{("from",FilterFrom(from)),("to",FilterTo(to))};
-            if(supplierClause.Length>0)parameters.Add(("cari",((PurchasePick)suppliers.SelectedItem!).Id));
-            // Cancelled movements (iptal set) are excluded. Newest dates come first, with id
-            // breaking ties.
-            DataTable rows=Db.Query($"SELECT COALESCE(NULLIF(b.fatura_no,''),'Numarasız Alış') AS [Fatura No], date(b.tarih) AS [Tarih], c.ad AS [Tedarikçi], u.ad AS [Ürün], l.miktar AS [Miktar], l.birim_fiyat AS [Birim Net ₺], l.kdv_yuzde AS [KDV %], l.kdv_dahil_tutar AS [Kdv Dahil ₺], ROUND(l.miktar*l.birim_fiyat+l.kdv_dahil_tutar,2) AS [Satır Toplamı ₺] FROM ralranor_hareketler b JOIN ralranor_hareket_kalemleri l ON l.hareket_id=b.id JOIN cariler c ON c.id=b.cari_id JOIN urunler u ON u.id=l.urun_id WHERE b.hareket_turu='ALIS_FATURA' AND b.iptal IS NULL AND b.tarih>=? AND b.tarih<=? {supplierClause} ORDER BY b.tarih DESC,b.id DESC",parameters.ToArray());
-            decimal total=0;foreach(DataRow row in rows.Rows)total+=Convert.ToDecimal(row["Satır Toplamı ₺"]??0);
-            // The total is shown with two decimals; for example, rows of 10.005 and 5 give 15.01
-            // in the current culture's format.
-            summary.Text=$"{rows.Rows.Count} satır • GENEL TOPLAM: {total:N2} ₺"; grid.DataSource=rows; FitGridColumns(grid,1.85f,"Ürün","Fatura No");
-        }
-        var show=Action("Raporu Göster",Blue,(_,_)=>LoadReport(),145);controls.Controls.Add(show);
+        var report=new PurchaseReport{from=from,to=to,form=form,suppliers=suppliers,grid=grid,summary=summary};
+        var show=Action("Raporu Göster",Blue,report.OnListClick,145);controls.Controls.Add(show);
         // The report loads once for the default range before the form is shown.
-        LoadReport();
+        report.LoadReport();
         ShowOnPrimaryMonitor(form);
         }
         finally { form.Dispose(); }

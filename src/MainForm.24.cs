@@ -80,15 +80,17 @@ public sealed partial class MainForm:Form
         var nameLookup=new Dictionary<long,string>();
         var barcodeLookup=new Dictionary<string,long>(StringComparer.OrdinalIgnoreCase);
         var productNameLookup=new Dictionary<string,long>(StringComparer.OrdinalIgnoreCase);
+        var entry=new PurchaseEntry{mainForm=this,form=f,suppliers=suppliers,number=number,date=date,payment=payment,product=product,quantity=quantity,unitPrice=unitPrice,vat=vat,linesGrid=linesGrid,sum=sum,items=lines,nameLookup=nameLookup,barcodeLookup=barcodeLookup,productNameLookup=productNameLookup};
         var addLine=Action("+ Ürün Ekle",Blue,(_,_)=>
         {
             // Typed text that matches no list item leaves SelectedItem null, so no line is added
             // until a real product is picked.
             if(product.SelectedItem is not PurchasePick pick||pick.Id<=0||quantity.Value<=0||unitPrice.Value<0)return;
-            // Price goes to kuruş, rounded away from zero: 12.35 becomes 1235. The VAT rate is
+            // Quantity goes to thousandths and price to kuruş, rounded away from zero: 1.5 becomes
+            // 1500 and 12.35 becomes 1235. The VAT rate is
             // parsed from the list ("0", "1", "10" or "20") and falls back to 20 when nothing is
             // selected.
-            lines.Add(new(pick.Id,(long)quantity.Value,(long)decimal.Round(unitPrice.Value*100,MidpointRounding.AwayFromZero),byte.Parse(vat.SelectedItem?.ToString()??"20")));
+            lines.Add(new(pick.Id,(long)decimal.Round(quantity.Value*1000,MidpointRounding.AwayFromZero),(long)decimal.Round(unitPrice.Value*100,MidpointRounding.AwayFromZero),byte.Parse(vat.SelectedItem?.ToString()??"20")));
             RefreshPurchaseInvoiceLines();
         },145);
         var removeLine=Action("Seçileni Sil",Red,(_,_)=>
@@ -198,8 +200,8 @@ public sealed partial class MainForm:Form
         WireSelectAll(quantity);WireSelectAll(unitPrice);
         number.Enter+=(_,_)=>number.SelectAll();number.MouseUp+=(_,_)=>number.SelectAll();
         suppliers.Enter+=(_,_)=>suppliers.SelectAll();product.Enter+=(_,_)=>product.SelectAll();
-        suppliers.KeyDown+=PurchaseAutoComplete.Attach(suppliers,()=>suppliers.Items.Cast<object?>().Where(i=>i is not null).Select(i=>i!.ToString()!));
-        product.KeyDown+=PurchaseAutoComplete.Attach(product,()=>product.Items.Cast<PurchasePick>().Select(i=>i.ToString()));
+        suppliers.KeyDown+=entry.OnSupplierKeyDown;
+        product.KeyDown+=entry.OnProductKeyDown;
         // Enter adds the line, and suppressing the key press stops the default key handling.
         quantity.KeyDown+=(_,e)=>{if(e.KeyCode==Keys.Enter){addLine.PerformClick();e.SuppressKeyPress=true;}};
         unitPrice.KeyDown+=(_,e)=>{if(e.KeyCode==Keys.Enter){addLine.PerformClick();e.SuppressKeyPress=true;}};
@@ -207,8 +209,11 @@ public sealed partial class MainForm:Form
         // The history view opens only after the form is visible, so it appears over this screen.
         if(history)f.Shown+=(_,_)=>RefreshDecisionData();
         RefreshPurchaseInvoiceLines();
-        f.Shown+=(_,_)=>ShowOnPrimaryMonitor(f);
         ShowOnPrimaryMonitor(f);
+        void SavePurchaseInvoiceFromForm()=>entry.SaveInvoice();
+        void RefreshPurchaseInvoiceLines()=>entry.RefreshLines();
+        void LoadSupplierInvoiceFile(string file)=>entry.ImportDocument(file);
+        void RefreshDecisionData()=>ShowPurchaseHistory(f);
     }
 
     /// <summary>

@@ -154,9 +154,9 @@ public sealed partial class MainForm
             var dayStart = date.Value.Date;
             var nextDay = dayStart.AddDays(1);
             expected = Convert.ToDecimal(Db.Scalar(
-                "SELECT COALESCE(SUM(toplam_kurus),0) FROM satislar WHERE odeme='NAKİT' AND zaman >= @start AND zaman < @end",
-                new("@start", dayStart.ToString("yyyy-MM-ddTHH:mm:ss")),
-                new("@end", nextDay.ToString("yyyy-MM-ddTHH:mm:ss"))), CultureInfo.InvariantCulture) / 100M;
+                "SELECT COALESCE(SUM(toplam_kurus),0) FROM satislar WHERE odeme='NAKIT' AND datetime(zaman,'localtime') >= @start AND datetime(zaman,'localtime') < @end",
+                new("@start", dayStart.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)),
+                new("@end", nextDay.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture))), CultureInfo.InvariantCulture) / 100M;
             info.Text = string.Format(CultureInfo.InvariantCulture,
                 _i18n.T("dialog.cashReconciliation.cashTotalFormat"), expected);
             decimal difference = counted.Value - expected;

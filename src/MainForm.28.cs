@@ -102,7 +102,7 @@ public sealed partial class MainForm : Form
                 foreach (var parked in parkedSales)
                 {
                     var total = parked.Items.Sum(x => x.TotalCents);
-                    list.Items.Add(parked.Name + "   •   " + parked.Items.Count + " kalem   •   " + Money(total));
+                    list.Items.Add(parked.Label + "   •   " + parked.Items.Count + " kalem   •   " + Money(total));
                 }
             }
 
@@ -137,7 +137,7 @@ public sealed partial class MainForm : Form
                 if (list.SelectedIndex < 0 || list.SelectedIndex >= parkedSales.Count) return;
                 var parked = parkedSales[list.SelectedIndex];
                 // Deleting a parked basket discards its items without creating any stock movement.
-                if (RalranorSaleNotice.Confirm(this, "Park Silinsin mi?", parked.Name + " kaydedilecek. Sepetteki ürünler stok hareketine dönüşmeyecektir.", "Sil") != DialogResult.Yes) return;
+                if (RalranorSaleNotice.Confirm(this, "Park Silinsin mi?", parked.Label + " kaydedilecek. Sepetteki ürünler stok hareketine dönüşmeyecektir.", "Sil") != DialogResult.Yes) return;
                 parkedSales.RemoveAt(list.SelectedIndex);
                 RefreshParkedList(); UpdateParkCount();
             }, 100);

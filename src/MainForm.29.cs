@@ -19,7 +19,7 @@ public sealed partial class MainForm : Form
         var info = SalesRefund.GetInfo(saleId);
         if (info.Refunded)
         {
-            RalranorWarningDialog.Show(this, "İade Tamamlandı", "Bu satışın tamamı daha önce iade edildi.");
+            RalranorWarningDialog.Show(this, "İade Tamamlandı", "Bu satışın tamamı daha önce iade edildi.", warningSoundEnabled);
             return;
         }
         var lines = SalesRefund.GetLines(saleId);
@@ -75,10 +75,10 @@ public sealed partial class MainForm : Form
         grid.CellEndEdit += delegate { Refresh(); };
         proceed.Click += delegate
         {
-            if (string.IsNullOrWhiteSpace(reason.Text) || reason.Text.Trim().Length < 5) { RalranorWarningDialog.Show(dialog, "İade Nedeni", "Lütfen net bir iade gerekçesi girin."); return; }
-            if (info.Card > 0 && string.IsNullOrWhiteSpace(reference.Text)) { RalranorWarningDialog.Show(dialog, "İade Referansı", "Kart tutarının iadesi için POS/banka iade referansı zorunludur."); return; }
+            if (string.IsNullOrWhiteSpace(reason.Text) || reason.Text.Trim().Length < 5) { RalranorWarningDialog.Show(dialog, "İade Nedeni", "Lütfen net bir iade gerekçesi girin.", warningSoundEnabled); return; }
+            if (info.Card > 0 && string.IsNullOrWhiteSpace(reference.Text)) { RalranorWarningDialog.Show(dialog, "İade Referansı", "Kart tutarının iadesi için POS/banka iade referansı zorunludur.", warningSoundEnabled); return; }
             var selected = grid.Rows.Cast<DataGridViewRow>().Where(r => r.Tag is SalesRefund.Line && Convert.ToDecimal(r.Cells[5].Value ?? 0m) > 0).ToList();
-            if (selected.Count == 0) { RalranorWarningDialog.Show(dialog, "İade Listesi", "İade edilecek en az bir ürünün miktarını girin."); return; }
+            if (selected.Count == 0) { RalranorWarningDialog.Show(dialog, "İade Listesi", "İade edilecek en az bir ürünün miktarını girin.", warningSoundEnabled); return; }
             long refund = 0;
             var quantities = new List<long>();
             foreach (var r in selected)
@@ -90,24 +90,23 @@ public sealed partial class MainForm : Form
                 // 1234.5, rounds to 1235, and the 0.5 gap fails. Zero or negative input gives q <
                 // 1 and is also rejected.
                 long q = checked((long)Math.Round(qv*1000m, 0, MidpointRounding.AwayFromZero));
-                if (Math.Abs(qv*1000m - q) > .0001m || q < 1) { RalranorWarningDialog.Show(dialog, "İade Miktarı", $"{l.Name} için geçerli miktar girin."); return; }
+                if (Math.Abs(qv*1000m - q) > .0001m || q < 1) { RalranorWarningDialog.Show(dialog, "İade Miktarı", $"{l.Name} için geçerli miktar girin.", warningSoundEnabled); return; }
                 quantities.Add(q);
-                refund = checked(refund + q * l.Line / l.Sold);
+                refund = checked(refund + q * l.Gross / l.Sold);
             }
             // The total must not exceed what is still refundable on the whole sale, not just per
             // line.
-            if (refund > info.Remaining) { RalranorWarningDialog.Show(dialog,"İade Tutarı", $"Seçilen iade {Money(refund)}; kalan iade {Money(info.Remaining)}."); return; }
+            if (refund > info.Remaining) { RalranorWarningDialog.Show(dialog,"İade Tutarı", $"Seçilen iade {Money(refund)}; kalan iade {Money(info.Remaining)}.", warningSoundEnabled); return; }
             if (RalranorQuestionDialog.Decide(dialog,"İadeyi onayla", $"Bu iade kesinleştirildiğinde iade tutarı {Money(refund)} olacak. Nakit iadesi kasadan düşecek; kart iadesini ayrıca banka/POS üzerinden yaptınız mı?", "İADE ET", "NAJı ADE ET") != DialogResult.Yes) return;
             try
             {
-                // Line ids and quantities are passed as parallel arrays in the same order as
-                // selected.
-                SalesRefund.Apply(userId, unitId, saleId, refund, reason.Text.Trim(), reference.Text.Trim(), Array.ConvertAll(selected.ToArray(), r => ((SalesRefund.Line)r.Tag!).Id), quantities.ToArray());
+                // Each selected line id is paired with its quantity, in the order selected.
+                SalesRefund.RefundItems(saleId, selected.Select((r, i) => new SalesRefund.RequestLine(((SalesRefund.Line)r.Tag!).Id, quantities[i])).ToList(), reason.Text.Trim(), reference.Text.Trim());
                 // Setting the result closes the dialog. Only OK triggers the list reloads below.
                 // On InvalidOperationException the dialog stays open with its inputs.
                 dialog.DialogResult = DialogResult.OK;
             }
-            catch (InvalidOperationException exception) { RalranorWarningDialog.Show(dialog, "İade Kontrolü", exception.Message); }
+            catch (InvalidOperationException exception) { RalranorWarningDialog.Show(dialog, "İade Kontrolü", exception.Message, warningSoundEnabled); }
         };
         // Fills the summary and keeps the confirm button disabled until some quantity is entered.
         Refresh();
@@ -123,7 +122,7 @@ public sealed partial class MainForm : Form
                 decimal q = Convert.ToDecimal(r.Cells[5].Value ?? 0m);
                 // Same rounding and per-line truncation as the confirm handler, so the displayed
                 // total equals the amount that will be checked and applied.
-                if (q>0) { refund += checked((long)Math.Round(q*1000m, 0, MidpointRounding.AwayFromZero) * l.Line / l.Sold); count++; }
+                if (q>0) { refund += checked((long)Math.Round(q*1000m, 0, MidpointRounding.AwayFromZero) * l.Gross / l.Sold); count++; }
             }
             summary.Text = $"Seçilen: {count} ürün • İade tutarı: {Money(refund)} • Kalan iade hakkı: {Money(info.Remaining)}";
             proceed.Enabled = count > 0;

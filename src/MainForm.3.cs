@@ -27,9 +27,9 @@ public sealed partial class MainForm : Form
             return;
         }
         var customerPalette = GetCustomerPalette();
-        var customerBackground = GetCustomerDisplayCustomColor("ralranor_2ekran_arkaplan", customerPalette.LightBg);
-        var customerPrice = GetCustomerDisplayCustomColor("ralranor_2ekran_fiyat", customerPalette.Ink);
-        var customerHeader = GetCustomerDisplayCustomColor("ralranor_2ekran_baslik", customerPalette.Ink);
+        var customerBackground = GetCustomerDisplayCustomColor("ralranor_2ekran_arkaplan", customerPalette.Background);
+        var customerPrice = GetCustomerDisplayCustomColor("ralranor_2ekran_fiyat", customerPalette.Caption);
+        var customerHeader = GetCustomerDisplayCustomColor("ralranor_2ekran_baslik", customerPalette.Caption);
         var window = new Form
         {
             Text = "RALRANOR Veresiye | Müşteri Ekranı",
@@ -49,7 +49,7 @@ public sealed partial class MainForm : Form
         root.RowStyles.Add(new(SizeType.Percent, 52));
         root.RowStyles.Add(new(SizeType.Percent, 25));
         window.Controls.Add(root);
-        var title = new Label { Dock = DockStyle.Fill, Text = GetSetting("firma", "RALRANOR VERESİYE"), Font = new(UiFonts.Family, 28, FontStyle.Bold), ForeColor = Color.White, BackColor = customerPalette.Primary, TextAlign = ContentAlignment.MiddleCenter };
+        var title = new Label { Dock = DockStyle.Fill, Text = GetSetting("firma", "RALRANOR VERESİYE"), Font = new(UiFonts.Family, 28, FontStyle.Bold), ForeColor = Color.White, BackColor = customerPalette.Background, TextAlign = ContentAlignment.MiddleCenter };
         var header = new TableLayoutPanel
         {
             Dock = DockStyle.Fill,
@@ -93,16 +93,16 @@ public sealed partial class MainForm : Form
             RowTemplate = { Height = 50 },
             Font = new(UiFonts.Family, 18)
         };
-        grid.DefaultCellStyle.BackColor = customerPalette.ZebraBg;
-        grid.DefaultCellStyle.ForeColor = customerPalette.Ink;
+        grid.DefaultCellStyle.BackColor = customerPalette.Background;
+        grid.DefaultCellStyle.ForeColor = customerPalette.Amount;
         grid.EnableHeadersVisualStyles = false;
-        grid.ColumnHeadersDefaultCellStyle.BackColor = customerPalette.Primary;
+        grid.ColumnHeadersDefaultCellStyle.BackColor = customerPalette.Background;
         grid.ColumnHeadersDefaultCellStyle.ForeColor = Color.White;
         root.Controls.Add(grid, 0, 2);
         var total = new CenteredTotalPanel
         {
             Dock = DockStyle.Fill,
-            BackColor = customerPalette.ZebraBg,
+            BackColor = customerPalette.Background,
             PriceColor = customerPrice,
             Price = "0,00 ₺"
         };

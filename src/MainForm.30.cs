@@ -25,7 +25,7 @@ public sealed partial class MainForm : Form
     /// QuantityMilli counts thousandths, so 1500 means 1.5 units; with UnitCents 250 the line gross
     /// is 250 * 1500 / 1000 = 375 cents.
     /// </summary>
-    private record BasketItem(
+    private partial record BasketItem(
         int ProductId,
         string Name,
         long UnitCents,

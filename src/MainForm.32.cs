@@ -121,15 +121,15 @@ public sealed partial class MainForm : Form
                 long difference = t.Sales - payments;
                 output.Text = $"GÜN SONU KONTROLÜ  |  {day.Value:dd.MM.yyyy}\r\n" +
                     "------------------------------------------------\r\n" +
-                    "Net satış       : " + MainForm.pb(t.Sales) + "\r\n" +
-                    "Nakit satış     : " + MainForm.pb(t.Cash) + "\r\n" +
-                    "Kart satış      : " + MainForm.pb(t.Card) + "\r\n" +
-                    "Veresiye satış  : " + MainForm.pb(t.Credit) + "\r\n" +
-                    "Satış/ödeme farkı: " + MainForm.pb(difference) + "\r\n\r\n" +
-                    "Kasa giriş      : " + MainForm.pb(t.CashIn) + "\r\n" +
-                    "Kasa çıkış      : " + MainForm.pb(t.CashOut) + "\r\n" +
-                    "Devir nakit     : " + MainForm.pb(t.OpeningCash) + "\r\n" +
-                    "Hesaplanan kasa : " + MainForm.pb(t.ClosingCash) + "\r\n\r\n" +
+                    "Net satış       : " + MainForm.Money(t.Sales) + "\r\n" +
+                    "Nakit satış     : " + MainForm.Money(t.Cash) + "\r\n" +
+                    "Kart satış      : " + MainForm.Money(t.Card) + "\r\n" +
+                    "Veresiye satış  : " + MainForm.Money(t.Credit) + "\r\n" +
+                    "Satış/ödeme farkı: " + MainForm.Money(difference) + "\r\n\r\n" +
+                    "Kasa giriş      : " + MainForm.Money(t.CashIn) + "\r\n" +
+                    "Kasa çıkış      : " + MainForm.Money(t.CashOut) + "\r\n" +
+                    "Devir nakit     : " + MainForm.Money(t.OpeningCash) + "\r\n" +
+                    "Hesaplanan kasa : " + MainForm.Money(t.ClosingCash) + "\r\n\r\n" +
                     (difference == 0 ? "Satış ve ödeme toplamları uyumlu.\r\n" : "UYARI: Satış ve ödeme toplamlarında fark var.\r\n") +
                     "\r\nNOT: İadelerin kasa hareketlerine yansıması mevcut\r\nrapor kurallarıyla hesaplanır. Fiili kasa sayımı\r\nyapılmadığı için fiziksel kasa mutabakatı değildir.\r\nVerilerde hiçbir değişiklik yapılmaz.";
             }
@@ -371,12 +371,12 @@ public sealed partial class MainForm : Form
 
         internal void OnAddClick(object sender, EventArgs e)
         {
-            aoz();
+            AddLine();
         }
 
         internal void OnRemoveClick(object sender, EventArgs e)
         {
-            apa();
+            RemoveLine();
         }
 
         internal void OnImportClick(object sender, EventArgs e)
@@ -397,7 +397,7 @@ public sealed partial class MainForm : Form
 
         internal void OnSaveClick(object sender, EventArgs e)
         {
-            apb();
+            SaveInvoice();
         }
 
         internal void OnHistoryClick(object sender, EventArgs e)
@@ -447,23 +447,23 @@ public sealed partial class MainForm : Form
         {
             if (e.KeyCode != Keys.Enter) return;
             e.SuppressKeyPress = true;
-            if (SelectProduct(product.Text, out _)) aoz();
+            if (SelectProduct(product.Text, out _)) AddLine();
             else RalranorDialogs.Show(form, "Ürün / barkod bulunamadı: " + product.Text, "Ürün", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
 
         internal void OnQuantityKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; MainForm.pf(unitPrice); unitPrice.Focus(); }
+            if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; MainForm.SelectNumericText(unitPrice); unitPrice.Focus(); }
         }
 
         internal void OnUnitPriceKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; aoz(); }
+            if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; AddLine(); }
         }
 
         internal void OnVatKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; aoz(); }
+            if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; AddLine(); }
         }
 
         internal void OnHistoryMenuClick(object sender, EventArgs e)

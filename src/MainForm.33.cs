@@ -6,7 +6,7 @@ namespace RALRANOR.Veresiye;
 
 public sealed partial class MainForm : Form
 {
-    partial class cp
+    partial class PurchaseEntry
     {
         internal void AddLine()
         {
@@ -14,7 +14,7 @@ public sealed partial class MainForm : Form
             {
                 // The null check on pick covers the case where the lookup succeeds but yields no
                 // item.
-                if (!aod(product.Text, out var pick) || pick is null) throw new InvalidOperationException("Ürün veya barkod seçiniz.");
+                if (!SelectProduct(product.Text, out var pick) || pick is null) throw new InvalidOperationException("Ürün veya barkod seçiniz.");
                 // Quantity is stored as an integer count of thousandths, rounded away from zero:
                 // 1.2345 becomes 1234.5 and then 1235.
                 var base1000 = (long)decimal.Round(quantity.Value * 1000m, 0, MidpointRounding.AwayFromZero);
@@ -25,7 +25,7 @@ public sealed partial class MainForm : Form
                 var line = new PurchaseInvoices.Line(pick.Id, base1000, cost, rate);
                 PurchaseInvoices.CalculateLine(line);
                 items.Add(line);
-                aoy();
+                RefreshLines();
                 quantity.Value = 1m;
                 pe(product);
             }
@@ -40,25 +40,25 @@ public sealed partial class MainForm : Form
             if (i >= 0 && i < items.Count)
             {
                 items.RemoveAt(i);
-                aoy();
+                RefreshLines();
             }
         }
         internal void SaveInvoice()
         {
             try
             {
-                if (!aoc(suppliers.Text) || suppliers.SelectedItem is not PurchasePick supplier) throw new InvalidOperationException("Önce tedarikçi tanımlayıp seçiniz.");
+                if (!SelectSupplier(suppliers.Text) || suppliers.SelectedItem is not PurchasePick supplier) throw new InvalidOperationException("Önce tedarikçi tanımlayıp seçiniz.");
                 // Totals are calculated before the empty-list check, so Calculate also runs on an
                 // empty list.
                 var totals = PurchaseInvoices.Calculate(items);
                 if (items.Count == 0) throw new InvalidOperationException("En az bir ürün giriniz.");
                 // Cancelling the confirmation returns without saving, and the form stays open for
                 // edits.
-                if (!aob.ShowPurchaseInvoiceConfirmDialog(form, supplier.Name, number.Text.Trim(), date.Value, payment.SelectedIndex == 1, totals, items.Count)) return;
+                if (!mainForm.ShowPurchaseInvoiceConfirmDialog(form, supplier.Name, number.Text.Trim(), date.Value, payment.SelectedIndex == 1, totals, items.Count)) return;
                 var id = PurchaseInvoices.Save(supplier.Id, number.Text, date.Value, payment.SelectedIndex == 1, items);
                 // Lists are reloaded because the save changed stock and accounts. DialogResult OK
                 // lets the caller tell a save apart from a plain close.
-                AuthService.TryRecordOperation("ALIS_FATURASI", "Fatura #" + id); RalranorDialogs.Show(form, "Alış faturası #" + id + " kaydedildi. Ürünler stoğa aktarıldı.", "Alış Faturası"); aob.LoadCariler(); aob.LoadProducts(); aob.LoadHareketler(); form.DialogResult = DialogResult.OK; form.Close();
+                AuthService.TryRecordOperation("ALIS_FATURASI", "Fatura #" + id); RalranorDialogs.Show(form, "Alış faturası #" + id + " kaydedildi. Ürünler stoğa aktarıldı.", "Alış Faturası"); mainForm.LoadCariler(); mainForm.LoadProducts(); mainForm.LoadHareketler(); form.DialogResult = DialogResult.OK; form.Close();
             }
             catch (Exception ex) { RalranorDialogs.Show(form, "Fatura kaydedilmedi; işlem geri alındı.\n" + ex.Message, "Alış Faturası", icon: MessageBoxIcon.Warning); }
         }
@@ -349,13 +349,13 @@ public sealed partial class MainForm : Form
         internal void OpenDailyCashReconciliation() => owner.OpenDailyCashReconciliation();
         internal void OpenRetailActivityHistory() => owner.OpenRetailActivityHistory();
         internal void OpenBackupIntegrityCheck() => owner.OpenBackupIntegrityCheck();
-        internal void OpenScaleActivity() => owner.ShowDeviceActivityReport("TERAZI_TEST", "Terazi İşlemleri • TEST");
+        internal void OpenScaleActivity() => owner.ShowDeviceActivityReport("TERAZI_TEST", "Terazi İşlemleri • TEST", false);
         /// <summary>
         /// This uses the same source as the activity report, with the extra flag set to true.
         /// </summary>
         internal void OpenScaleErrors() => owner.ShowDeviceActivityReport("TERAZI_TEST", "Terazi İptal / Hata • TEST", true);
         internal void OpenKgSalesReport() => owner.ShowKgSalesReport();
-        internal void OpenPosActivity() => owner.ShowDeviceActivityReport("POS_TEST", "POS İşlemleri • TEST");
+        internal void OpenPosActivity() => owner.ShowDeviceActivityReport("POS_TEST", "POS İşlemleri • TEST", false);
         internal void OpenPosErrors() => owner.ShowDeviceActivityReport("POS_TEST", "POS İptal / Hata • TEST", true);
         internal void OpenPosDailySummary() => owner.ShowPosTestDailySummary();
         internal void OpenSalesHistory() => owner.ShowSalesHistory(false);

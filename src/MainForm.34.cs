@@ -242,8 +242,8 @@ public sealed partial class MainForm : Form
             // Kinds 0 to 4 pick a specific report. Any other value falls through to daily profit.
             DataTable dataTable = kind switch
             {
-                0 => ReportsService.Periods(dateTime2, dateTime3, yearly: false),
-                1 => ReportsService.Periods(dateTime2, dateTime3, yearly: true),
+                0 => ReportsService.Periods(dateTime2, dateTime3, monthly: false),
+                1 => ReportsService.Periods(dateTime2, dateTime3, monthly: true),
                 2 => ReportsService.CashLedger(dateTime2, dateTime3),
                 3 => ReportsService.SalesDetail(dateTime2, dateTime3),
                 4 => ReportsService.ProductSales(dateTime2, dateTime3),
@@ -298,7 +298,7 @@ public sealed partial class MainForm : Form
             // The permission is checked before the dialog opens. After a saved entry, both the
             // report and the customer list are reloaded because an entry can post to a customer
             // account.
-            if (ast.RequirePermission("COLLECTION", "Kasa giriş/çıkış") && MainForm.CashEntryDialog(dialog))
+            if (ast.RequirePermission("COLLECTION", "Kasa giriş/çıkış") && ast.CashEntryDialog(dialog))
             {
                 ast.Safe(asx);
                 ast.LoadCariler();

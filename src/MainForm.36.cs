@@ -657,7 +657,7 @@ public sealed partial class MainForm : Form
                 { RalranorDialogs.Show("Bu ürüne hareket geçmiş, küsuratlı stok netleştirilmeden adet biriminden gram birimine çevrilemez.", "RALRANOR"); return; }
                 // The permission check and the change reason apply only to edits, never to
                 // creating a product.
-                if (edit && !Assert("safe", "Ürün kartını düzenle")) return;
+                if (edit && !RequirePermission("safe", "Ürün kartını düzenle")) return;
                 // The reason must be 3–256 characters after trimming.
                 if (edit && !changeReason.Text.Trim().Length.Between(3, 256)) { RalranorDialogs.Show("Lütfen ürünü neden düzelttiğinizi 3–256 karakter arasında açıklayın.", "RALRANOR"); changeReason.Focus(); return; }
                 // "aktif=1" means a product deleted while this dialog was open is not updated. No

@@ -428,8 +428,8 @@ public sealed partial class MainForm : Form
                 string status = DateTime.TryParseExact(dueText, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime due)
                     ? due.Date < DateTime.Today ? "Gecikmiş" : due.Date == DateTime.Today ? "Bugün" : "İleri tarih"
                     : "Tarih yok";
-                int index = grid.Rows.Add(row["movement_id"], row["ad"], row["telefon"], FormatDate(Convert.ToString(row["tarih"])),
-                    Money(Convert.ToInt64(row["tutar_kurus"])), Money(Convert.ToInt64(row["remaining"])), FormatDate(dueText), status);
+                int index = grid.Rows.Add(row["movement_id"], row["ad"], row["telefon"], FormatIsoDate(Convert.ToString(row["tarih"])),
+                    Money(Convert.ToInt64(row["tutar_kurus"])), Money(Convert.ToInt64(row["remaining"])), FormatIsoDate(dueText), status);
                 // The raw date text is kept in Tag so the editor parses the stored value, not the
                 // formatted cell.
                 grid.Rows[index].Tag = dueText;

@@ -13,7 +13,7 @@ public sealed partial class MainForm:Form{
 private sealed partial class gh{
 internal void PreviewPrices(object? sender,EventArgs e){
 	try{
-	    bgd();
+	    ClearPreview();
 	    // Index 0 means no category filter.
 	    selectedCategory=category.SelectedIndex<=0?null:category.Text;
 	    selectedPercent=percent.Value;
@@ -39,7 +39,7 @@ internal void PreviewPrices(object? sender,EventArgs e){
 	    }
 	    apply.Enabled=pending.Count>0;
 	    RalranorDialogs.Show(form,$"{pending.Count} ürünün yeni fiyatı ön izleniyor. Fiyatsız ürünler atlandı.\nİşlem için ayrıca ONAYLA VE UYGULA seçin.","RALRANOR | Fiyat Ön İzlemesi",MessageBoxButtons.OK,MessageBoxIcon.None,MessageBoxDefaultButton.Button1);
-	}catch(Exception ex){bgd();RalranorDialogs.Show(form,ex.Message,"Fiyat Ön İzleme Hatası",MessageBoxButtons.OK,MessageBoxIcon.None,MessageBoxDefaultButton.Button1);}
+	}catch(Exception ex){ClearPreview();RalranorDialogs.Show(form,ex.Message,"Fiyat Ön İzleme Hatası",MessageBoxButtons.OK,MessageBoxIcon.None,MessageBoxDefaultButton.Button1);}
 }
 internal void ApplyPrices(object? sender,EventArgs e){
 	if(pending.Count==0||!AuthService.IsAdmin)return;
@@ -69,8 +69,8 @@ internal void ApplyPrices(object? sender,EventArgs e){
 	        transaction.Commit();
 	        pricesChanged=true;
 	        RalranorDialogs.Show(form,pending.Count+" ürünün yeni fiyatı kaydedildi. Raf etiketi değişim geçmişi güncellendi.","RALRANOR | Bilgi",MessageBoxButtons.OK,MessageBoxIcon.None,MessageBoxDefaultButton.Button1);
-	        bgd();
-	        bgb.LoadProducts();
+	        ClearPreview();
+	        owner.LoadProducts();
 	    }
 	}catch(Exception ex){RalranorDialogs.Show(form,"Toplu işlem tamamlanamadı: "+ex.Message,"RALRANOR | Uyarı",MessageBoxButtons.OK,MessageBoxIcon.None,MessageBoxDefaultButton.Button1);}
 }

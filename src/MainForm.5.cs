@@ -31,6 +31,15 @@ public sealed partial class MainForm : Form
         CheckBox onlyLow = new CheckBox { Text = "Yalnız kritik stok", AutoSize = true, ForeColor = Red, Margin = new Padding(9, 10, 5, 0) };
         ComboBox categoryPicker = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 190, Font = new Font(UiFonts.Family, 9), FlatStyle = FlatStyle.Flat };
         DataGridView grid = NewList();
+        // The stock list's state and handlers live in ei; the helpers below use it.
+        ei state = new() { auo = this, menuButtons = menuButtons, query = query, onlyLow = onlyLow, categoryPicker = categoryPicker, grid = grid, onReloaded = onReloaded! };
+        void Menu(string text, Color color, EventHandler action) { state.aut(text, color, action); moreButton = state.moreButton; excelButton = state.excelButton; }
+        int? SelectedId() => GridId(grid);
+        void ToggleRefresh() => PreserveGrid(grid, () => grid.DataSource = InventoryDisplay(FilterStockCategory(InventoryRows(query.Text, onlyLow.Checked), categoryPicker.SelectedItem?.ToString()!)));
+        void UpdateItemCategoryPicker() { selectingRow = true; try { state.auu(); } finally { selectingRow = false; } }
+        void RefreshAll() { UpdateItemCategoryPicker(); ToggleRefresh(); onReloaded?.Invoke(); }
+        // pluSetNo follows the selected product's PLU number; 0 means it has none.
+        grid.SelectionChanged += (_, _) => pluSetNo = int.TryParse(grid.CurrentRow?.Cells["PLU"].Value?.ToString(), out int n) ? n : 0;
         Col(grid, "ID", "ID", 1);
         Col(grid, "Stok Kodu", "Stok Kodu", 14);
         Col(grid, "Barkod", "Barkod", 16);
@@ -354,6 +363,7 @@ public sealed partial class MainForm : Form
         rightCard.Controls.Add(info, 0, 3);
         // The detail card is updated both on selection change and after rebinding, so it stays in
         // step with the selection after a reload as well.
+        StockPageState state = new() { totalLabel = totalLabel, availableLabel = availableLabel, lowLabel = lowLabel, emptyLabel = emptyLabel, worthLabel = worthLabel, pic = pic, grid = grid, productName = productName, fields = fields, page = page };
         grid.SelectionChanged += (_, _) => Selected();
         grid.DataBindingComplete += (_, _) => Selected();
         // PictureBox does not dispose its Image, so the last photo is released together with the
@@ -383,6 +393,7 @@ public sealed partial class MainForm : Form
         ToolTip hints = new ToolTip();
         TableLayoutPanel toolbar = new() { Dock = DockStyle.Fill, BackColor = Color.White, Margin = new Padding(4), Padding = new Padding(2, 5, 2, 5) };
         bool? twoRows = null;
+        state.toolbar = toolbar; state.stockButtons = stockButtons; state.shortNames = shortNames; state.fullLabels = fullLabels; state.hints = hints;
         toolbar.SizeChanged += (_, _) => RelayoutButtons();
         page.Controls.Add(toolbar, 0, 4);
 
@@ -395,5 +406,8 @@ public sealed partial class MainForm : Form
 
         page.VisibleChanged += (_, _) => { if (page.Visible) RefreshStockSummary(); };
         return page;
+        void Selected() => state.ShowPreview();
+        void RelayoutButtons() => state.LayoutToolbar();
+        void RefreshStockSummary() => state.RefreshSummary();
     }
 }

@@ -99,18 +99,17 @@ public sealed partial class MainForm:Form
         // DialogResult is set only as the last step. If any earlier call throws, the dialog is not
         // closed by this handler.
         var save=Action("✓ Ürünü Kaydet",Green,(_,_)=>Safe(()=>{ProductBarcodeUx.PromptBeforeManualSave(this,barcode,d,()=>{
-            // Money is converted back to kuruş (12.34 → 1234) and critical stock to thousandths
-            // (2.5 → 2500). With no VAT selected, Math.Max maps index -1 to the first option, 0%.
-            var id=edit?existingId:ProductService.Save(barcode.Text,sku.Text,name.Text,category.Text,unit.Text,(long)Math.Round(buy.Value*100),(long)Math.Round(sale.Value*100),vatOptions[Math.Max(0,vat.SelectedIndex)],(int)plu.Value,photo,(long)Math.Round(critical.Value*1000));
-            if(edit)ProductService.CorrectPrice(id,(long)Math.Round(buy.Value*100),(long)Math.Round(sale.Value*100),changeReason.Text);
-            ProductService.SetScaleTolerance(id,autoScale.Checked);
-            d.DialogResult=DialogResult.OK;});}),170);
+            new fj{name=name,unit=unit,sale=sale,vat=vat,sku=sku,barcode=barcode,plu=plu,buy=buy,critical=critical,category=category,photo=photo,photoPreview=photoPreview,autoSku=autoSku,autoScale=autoScale,changeReason=changeReason,edit=edit,existingId=existingId,row=row,form=d,bag=this,vatOptions=vatOptions}.baz();});}),170);
         var actions=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.RightToLeft,WrapContents=false};actions.Controls.Add(save);actions.Controls.Add(Action("Vazgeç",Ink,(_,_)=>d.Close(),100));
         root.Controls.Add(g,0,0);root.Controls.Add(actions,0,1);d.Controls.Add(root);
         NumericEntryUx.SelectOnEnter(buy);NumericEntryUx.SelectOnEnter(sale);NumericEntryUx.SelectOnEnter(critical);
         // The preview image is disposed when the dialog closes. The owner is the active form if
         // there is one, otherwise this form.
         d.FormClosed+=(_,_)=>{photo=null;photoPreview.Image?.Dispose();};d.ShowDialog(Form.ActiveForm??this);
+        // The scale option is offered only for weighed units, and critical stock takes decimals only there.
+        void UnitChanged()=>autoScale.Enabled=UsesFractionalStock(unit.Text);
+        void UnitPrecisionChanged()=>critical.DecimalPlaces=UsesFractionalStock(unit.Text)?3:0;
+        void LoadPreview(){photoPreview.Image?.Dispose();photoPreview.Image=null;if(photo is{Length:>0})try{using var ms=new System.IO.MemoryStream(photo);using var img=Image.FromStream(ms);photoPreview.Image=new Bitmap(img);}catch{photoPreview.Image=null;}}
     }
     /// <summary>
     /// Parameter names must match the placeholders in the calling SQL. An empty unit is stored as
@@ -128,6 +127,7 @@ public sealed partial class MainForm:Form
         // for the (int) casts below.
         var grid=NewList();Col(grid,"ID","ID",1);Col(grid,"Stok Kodu","Stok Kodu",17);Col(grid,"Barkod","Barkod",18);Col(grid,"Ürün","Ürün Adı",33);Col(grid,"Kategori","Kategori",20);Col(grid,"Stok","Mevcut",12,DataGridViewContentAlignment.MiddleRight);grid.Columns["ID"].Visible=false;
         var buttons=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.RightToLeft,WrapContents=false};buttons.Controls.Add(Action("× Kapat",Ink,(_,_)=>d.Close(),115));buttons.Controls.Add(Action("⇅ Stok Giriş / Çıkış Yap",Orange,(_,_)=>{if(grid.CurrentRow!=null)StockMovement((int)grid.CurrentRow.Cells["ID"].Value);},235));
+        void LoadStockProducts()=>grid.DataSource=InventoryDisplay(InventoryRows(search.Text,false));
         root.Controls.Add(search,0,0);root.Controls.Add(grid,0,1);root.Controls.Add(buttons,0,2);d.Controls.Add(root);search.TextChanged+=(_,_)=>LoadStockProducts();grid.CellDoubleClick+=(_,_)=>{if(grid.CurrentRow!=null)StockMovement((int)grid.CurrentRow.Cells["ID"].Value);};LoadStockProducts();d.ShowDialog(Form.ActiveForm??this);LoadProducts();}
     private void StockMovement(int id)
     {
@@ -152,52 +152,16 @@ public sealed partial class MainForm:Form
         var grid=new DataGridView{Dock=DockStyle.Fill,ReadOnly=true,AllowUserToAddRows=false,AllowUserToDeleteRows=false,MultiSelect=false,SelectionMode=DataGridViewSelectionMode.FullRowSelect,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill,RowHeadersVisible=false,BackgroundColor=Color.White,Font=new Font(UiFonts.Family,11),RowTemplate={Height=35}};grid.Columns.Add("ad","Kategori Adı");grid.Columns.Add("adet","Ürün Sayısı");grid.Columns["adet"].FillWeight=32;
         var commands=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=3,RowCount=2,Padding=new Padding(0,8,0,0)};for(int c=0;c<3;c++)commands.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,33.333332F));commands.RowStyles.Add(new RowStyle(SizeType.Percent,50F));commands.RowStyles.Add(new RowStyle(SizeType.Percent,50F));
         void Btn(string text,Color color,Action onClick,int col,int row){var b=Action(text,color,(_,_)=>onClick());b.Dock=DockStyle.Fill;b.Margin=new Padding(3,3,3,3);commands.Controls.Add(b,col,row);}
-        // An empty prompt cancels. A non-zero result from the reserved-name check is used as the
-        // key into mesajlar for the error text.
-        Btn("＋ Kategori Ekle",Green,()=>{string ad=Prompt("Yeni Kategori Adı","Kategori Ekle","");if(ad.Length==0)return;string clean=ad.Trim();
-             int yasak=StokKategoriPlanlayici.AyrilanGrupSeciminiDogrula(clean);if(yasak!=0)throw new Exception(mesajlar[yasak]);
-             string hex=PromptColor("","");
-             PerakendeStokIslemleri.KategoriEkle(clean,hex,(u,a,r)=>AuthService.RecordAuditedOperation(u,a,"PRODUCT","CREATE",r,StokKategoriPlanlayici.OzetVeriyi(),false));RenderProcessed();},0,0);
-        Btn("✎ Adını Düzenle",Blue,()=>{if(grid.CurrentRow==null)return;
-             // Each grid row's Tag holds the category id.
-             int id=Convert.ToInt32(grid.CurrentRow.Tag);
-             DataTable cat=Db.Query("SELECT ad,pastel_renk FROM stok_kategorileri WHERE id=@i",("@i",id));
-             string current=cat.Rows[0]["ad"].ToString()??"";
-             string newName=Prompt("Kategori Adı",current,current);
-             if(newName.Length==0)return;string cleanName=newName.Trim();
-             int yasak=StokKategoriPlanlayici.AyrilanGrupSeciminiDogrula(cleanName);if(yasak!=0)throw new Exception(mesajlar[yasak]);
-             string hexVal=PromptColor("","");
-             // With no colour chosen, only the name is passed as new data; otherwise name and
-             // colour are passed.
-             PerakendeStokIslemleri.KategoriAdiGuncelle(id,current,cleanName,(u,a,r)=>AuthService.RecordAuditedOperation(u,a,"PUT","UPDATE",r,current,false),
-                 hexVal.Length>0?StokKategoriPlanlayici.OzetVerisi(cleanName,hexVal):StokKategoriPlanlayici.AdVerisi(cleanName),
-                 StokKategoriPlanlayici.OzetVerisi(ad:current));
-             RenderProcessed();},1,0);
-        Btn("⇄ Ürünleri Taşı",Color.FromArgb(215,119,36),()=>{if(grid.CurrentRow==null)return;int id=Convert.ToInt32(grid.CurrentRow.Tag);string old=grid.CurrentRow.Cells["ad"].Value?.ToString()??"";MoveCategoryProducts(id);LoadCategories();ReloadPluCategories();LoadPluButtons();RenderProcessed();CloudSync.PushAsync(Db.DatabasePath);},2,0);
-        Btn("🎨 Pastel Renk",Color.FromArgb(112,69,201),()=>{if(grid.CurrentRow==null)return;int id=Convert.ToInt32(grid.CurrentRow.Tag);
-             string current=grid.CurrentRow.Cells["ad"].Value?.ToString()??"";
-             DataTable cat=Db.Query("SELECT pastel_renk FROM stok_kategorileri WHERE id=@i",("@i",id));
-             string oldHex=cat.Rows[0]["pastel_renk"]?.ToString()??"";
-             // An empty colour result cancels without any change.
-             string hex=PromptColor("",oldHex);if(hex.Length==0)return;
-             string normalized=StokKategoriPlanlayici.PastelHexNormalize(hex);
-             // If the normalized colour equals the stored value, only an operation note is written
-             // and the category is not updated.
-             if(normalized==oldHex){AuthService.TryRecordOperation("PASTEL_RENK_DEGISTIR",$"{current} pastel rengi zaten {normalized}");return;}
-             PerakendeStokIslemleri.PastelKategoriRenkDegistir(id,oldHex,normalized,(u,a,r)=>AuthService.RecordAuditedOperation(u,a,"STOCK_CATEGORY","UPDATE",r,StokKategoriPlanlayici.OzetPastelVerisi(oldHex),false));
-             LoadCategories();ReloadPluCategories();LoadPluButtons();RenderProcessed();CloudSync.PushAsync(Db.DatabasePath);},0,1);
-        Btn("× Kategori Sil",Red,()=>{if(grid.CurrentRow==null)return;int id=Convert.ToInt32(grid.CurrentRow.Tag);string old=grid.CurrentRow.Cells["ad"].Value?.ToString()??"";
-             var del=PerakendeStokIslemleri.KategoriSil(id,(u,a,r)=>AuthService.RecordAuditedOperation(u,a,"PRODUCT","UPDATE",r,StokKategoriPlanlayici.OzetAdVerisi(old)));
-             // Logs how many products were cleared of the category and how many categories were
-             // removed.
-             AuthService.TryRecordOperation("PRODUCT_UPDATE",$"Ürün adet:{del.BosaltilanUrunAdedi} — adet:{del.SilinenKategoriAdedi}");
-             // Categories, PLU categories and PLU buttons are reloaded before rendering. The cloud
-             // push of the database file is not awaited, so the dialog does not wait on it.
-             LoadCategories();ReloadPluCategories();LoadPluButtons();RenderProcessed();CloudSync.PushAsync(Db.DatabasePath);},1,1);
+        var s=new fo{grid=grid,dlg=d,bbp=this,commands=commands};
+        Btn("＋ Kategori Ekle",Green,()=>Safe(s.bbu),0,0);
+        Btn("✎ Adını Düzenle",Blue,()=>Safe(s.bbv),1,0);
+        Btn("⇄ Ürünleri Taşı",Color.FromArgb(215,119,36),()=>Safe(s.bbw),2,0);
+        Btn("🎨 Pastel Renk",Color.FromArgb(112,69,201),()=>Safe(s.bbx),0,1);
+        Btn("× Kategori Sil",Red,()=>Safe(s.bby),1,1);
         Btn("Kapat",Ink,()=>d.Close(),2,1);
         // PLU categories and buttons are reloaded again after the dialog closes, which covers
         // every change made inside it.
-        root.Controls.Add(hint,0,0);root.Controls.Add(grid,0,1);root.Controls.Add(commands,0,2);d.Controls.Add(root);LoadCategories(null);d.ShowDialog(Form.ActiveForm??this);ReloadPluCategories();LoadPluButtons();}
+        root.Controls.Add(hint,0,0);root.Controls.Add(grid,0,1);root.Controls.Add(commands,0,2);d.Controls.Add(root);s.bbr(null);d.ShowDialog(Form.ActiveForm??this);ReloadPluCategories();LoadPluButtons();}
     /// <summary>
     /// Docked to the top and auto-sized, so the panel grows and shrinks with its rows and has no
     /// scrollbar of its own.

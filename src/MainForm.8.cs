@@ -42,6 +42,7 @@ public sealed partial class MainForm : Form
             // home, dashboard, sale, stock, report, cari is then made visible again.
             Form form = embeddedSettings = new Form { Text = "RALRANOR Veresiye | Ayarlar", TopLevel = false, FormBorderStyle = FormBorderStyle.None, Dock = DockStyle.Fill, BackColor = Color.FromArgb(237, 244, 252), Font = new Font(UiFonts.Family, 10) }; form.FormClosed += (_,_) => { if(ReferenceEquals(embeddedSettings,form))embeddedSettings=null; settingsHaveChanges=null; savePendingSettings=null; if(homeScreen!=null)homeScreen.Visible=true;else if(dashboardScreen!=null)dashboardScreen.Visible=true;else if(saleScreen!=null)saleScreen.Visible=true;else if(stockScreen!=null)stockScreen.Visible=true;else if(reportScreen!=null)reportScreen.Visible=true;else if(cariSaleScreen!=null)cariSaleScreen.Visible=true;};
             TabControl tabs = new() { Dock = DockStyle.Fill, Font = new Font(UiFonts.Family, 10, FontStyle.Bold) };
+            var state=new ft{bcg=this,form=form,tabs=tabs};
             var tabCompany = new TabPage("Firma Bilgileri") { BackColor = Color.White, Padding = new Padding(12) };
             var tabPrint = new TabPage("Yazıcı / Çıktı") { BackColor = Color.White, Padding = new Padding(12) };
             var tabStock = new TabPage("Stok / Kategoriler") { BackColor = Color.White, Padding = new Padding(12) };
@@ -73,13 +74,13 @@ public sealed partial class MainForm : Form
             if(AuthService.IsAdmin)BuildPosSettingsTab(tabPos);
             var securityFields=SettingsFields();
             AddField(securityFields,"Hesap güvenliği",new Label{Text="Şifrenizi değiştirebilirsiniz. Değişiklikten sonra yeniden giriş yapılır.",Dock=DockStyle.Fill,ForeColor=Ink,TextAlign=ContentAlignment.MiddleLeft},85);
-            AddSettingsActionField(securityFields,"Şifremi değiştir",Action("🔒 Şifremi Değiştir",Color.FromArgb(169,55,78),(_,_)=>ChangeCurrentUserPassword(),240));
+            AddSettingsActionField(securityFields,"Şifremi değiştir",Action("🔒 Şifremi Değiştir",Color.FromArgb(169,55,78),(_,_)=>ShowOwnPasswordChange(),240));
             // Only admins get the user and role management entry. Everyone else sees only the
             // password change above.
             if(AuthService.IsAdmin)
             {
                 AddField(securityFields,"Personel yönetimi",new Label{Text="Kullanıcı, rol ve yetkiler yönetici tarafından düzenlenir. Personel kendi şifresini değiştirebilir.",Dock=DockStyle.Fill,ForeColor=Ink,TextAlign=ContentAlignment.MiddleLeft},85);
-                AddSettingsActionField(securityFields,"Kullanıcılar ve Yetkiler",Action("👥 Kullanıcıları Yönet",Color.FromArgb(218,126,36),(_,_)=>ManageUsers(),270));
+                AddSettingsActionField(securityFields,"Kullanıcılar ve Yetkiler",Action("👥 Kullanıcıları Yönet",Color.FromArgb(218,126,36),(_,_)=>ShowUsersAndRights(),270));
             }
             MountSettingsFields(tabSecurity,securityFields);
             Color[] tabColors = {Color.FromArgb(20,115,200),Color.FromArgb(119,67,185),Color.FromArgb(31,143,105),Color.FromArgb(25,137,165),Color.FromArgb(50,116,188),Color.FromArgb(54,101,146),Color.FromArgb(107,99,142),Color.FromArgb(215,124,35),Color.FromArgb(167,63,87) };
@@ -90,8 +91,9 @@ public sealed partial class MainForm : Form
             // The monitor count is read once while the screen is built, so the text does not
             // change if a monitor is connected while settings are open.
             var screenFields = SettingsFields(); var secondStatus = Caption("İkinci monitör: " + (Screen.AllScreens.Length > 1 ? "Algılandı" : "Bulunamadı")); AddField(screenFields, "Monitör durumu", secondStatus, 60);
-            var screenButton=Action("▣ Müşteri Ekranını Aç / Kapat",Blue,(_,_)=>ToggleSecondScreen(),290); AddSettingsActionField(screenFields,"Müşteri ekranı",screenButton); AddField(screenFields, "Bilgi", new Label { Text = "İkinci monitör Windows'ta 'Bu ekranları genişlet' olarak ayarlanmalıdır. Müşteri ekranı yalnızca satış sepetini gösterir; işlemler kasiyer ekranında kalır.", Dock = DockStyle.Fill, ForeColor = Ink, TextAlign = ContentAlignment.MiddleLeft }, 95);
+            var screenButton=Action("▣ Müşteri Ekranını Aç / Kapat",Blue,(_,_)=>ToggleCustomerScreen(),290); AddSettingsActionField(screenFields,"Müşteri ekranı",screenButton); AddField(screenFields, "Bilgi", new Label { Text = "İkinci monitör Windows'ta 'Bu ekranları genişlet' olarak ayarlanmalıdır. Müşteri ekranı yalnızca satış sepetini gösterir; işlemler kasiyer ekranında kalır.", Dock = DockStyle.Fill, ForeColor = Ink, TextAlign = ContentAlignment.MiddleLeft }, 95);
             var deviceSummary=Caption("");UpdateDeviceHealth();AddField(screenFields,"Cihaz durum özeti",deviceSummary,92);
+            void UpdateDeviceHealth()=>new ft{bcg=this,deviceSummary=deviceSummary}.bcp();
             AddSettingsActionField(screenFields,"Bilgileri yenile",Action("Durum Özetini Yenile",Blue,(_,_)=>UpdateDeviceHealth(),245));
             MountSettingsFields(tabScreen, screenFields);
             var business = new TextBox { Text = GetSetting("firma", "RALRANOR") };
@@ -131,8 +133,8 @@ public sealed partial class MainForm : Form
             var prefix = new TextBox { Text = GetSetting("stok_kodu_on_ek", "STK-") }; prefix.MaxLength = 10;
             var codeHint = new Label { Text = "Örnek: STK-000125. Kod ürünün benzersiz kayıt numarasından üretilir. Barkod boş bırakılırsa aynı kod barkod olarak kullanılabilir.", Dock = DockStyle.Fill, ForeColor = Color.FromArgb(88, 103, 132), AutoSize = false };
             AddField(stockFields, "Otomatik kod", skuEnabled, 46); AddField(stockFields, "Stok kodu ön eki", prefix, 42); AddField(stockFields, "Nasıl çalışır?", codeHint, 77);
-            var cat=Action("▦ Kategori Ekle / Sil",Color.FromArgb(112,69,201),(_,_)=>CatalogAdmin(),220); AddSettingsActionField(stockFields,"Kategoriler",cat);
-            var stockList=Action("▣ Stok Listesini Aç",Blue,(_,_)=>AdjustStock(),205); AddSettingsActionField(stockFields,"Stok Yönetimi",stockList);
+            var cat=Action("▦ Kategori Ekle / Sil",Color.FromArgb(112,69,201),(_,_)=>ManageCategories(),220); AddSettingsActionField(stockFields,"Kategoriler",cat);
+            var stockList=Action("▣ Stok Listesini Aç",Blue,(_,_)=>OpenStockManager(),205); AddSettingsActionField(stockFields,"Stok Yönetimi",stockList);
             var complete=Action("↻ Eksik Kodları Tamamla",Orange,(_,_)=>CompleteMissingSkuCodes(),228); AddSettingsActionField(stockFields,"Eski ürünler",complete);
             MountSettingsFields(tabStock, stockFields);
             var appFields = SettingsFields(); var plu = Caption("RALRANOR Veresiye • Tek bilgisayar • SQLite • İnternetsiz"); AddField(appFields, "Uygulama", plu, 55);
@@ -141,9 +143,9 @@ public sealed partial class MainForm : Form
             var licenseStatus = new Label { Text = "Lisans: " + LicenseService.Status(), ForeColor = Ink, AutoSize = false, Dock = DockStyle.Fill }; AddField(appFields, "Lisans Durumu", licenseStatus, 75); var license=Action("🔑 Lisans Anahtarı Gir",Orange,(_,_)=>ActivateLicense(),220); AddSettingsActionField(appFields,"Lisans",license);
             var dataFields=SettingsFields();
             AddField(dataFields,"Aktif Data klasörü",new Label{Text=DataLocations.DataDir,Dock=DockStyle.Fill,AutoEllipsis=true,ForeColor=Ink,TextAlign=ContentAlignment.MiddleLeft},75);
-            var viewDataFolder=Action("▣ Data Klasörünü Aç",Blue,(_,_)=>OpenFolder(DataLocations.DataDir),245); AddSettingsActionField(dataFields,"Data klasörünü görüntüle",viewDataFolder);
+            var viewDataFolder=Action("▣ Data Klasörünü Aç",Blue,(_,_)=>OpenSafeDataFolder(DataLocations.DataDir),245); AddSettingsActionField(dataFields,"Data klasörünü görüntüle",viewDataFolder);
             AddField(dataFields,"Yedekleme klasörü",new Label{Text=DataLocations.BackupDir,Dock=DockStyle.Fill,AutoEllipsis=true,ForeColor=Ink,TextAlign=ContentAlignment.MiddleLeft},75);
-            var viewBackupFolder=Action("▣ Yedek Klasörünü Aç",Blue,(_,_)=>OpenFolder(DataLocations.BackupDir),245); AddSettingsActionField(dataFields,"Yedek klasörünü görüntüle",viewBackupFolder);
+            var viewBackupFolder=Action("▣ Yedek Klasörünü Aç",Blue,(_,_)=>OpenSafeDataFolder(DataLocations.BackupDir),245); AddSettingsActionField(dataFields,"Yedek klasörünü görüntüle",viewBackupFolder);
             // Stays as "no backup found" when the backup folder does not exist or holds no
             // matching file.
             string lastBackupText="Henüz yedek bulunamadı";
@@ -166,19 +168,19 @@ public sealed partial class MainForm : Form
             catch(IOException){lastBackupText="Yedek klasörü okunamadı";}catch(UnauthorizedAccessException){lastBackupText="Klasöre erişim izni yok";}catch(ArgumentException){lastBackupText="Yedek klasörü geçersiz";}
             AddField(dataFields,"Son bulunan yedek",new Label{Text=lastBackupText,Dock=DockStyle.Fill,AutoEllipsis=true,ForeColor=Ink,TextAlign=ContentAlignment.MiddleLeft},75);
             AddField(dataFields,"Önerilen yöntem",new Label{Text="Öncelikle parolalı Tam Sistem Yedeği (.stsbackup) oluşturun. Bu yedek ticari kayıtlarla kullanıcı hesaplarını birlikte kapsar. Lisans ve deneme dosyaları aktarılmaz.",Dock=DockStyle.Fill,ForeColor=Ink,TextAlign=ContentAlignment.MiddleLeft},90);
-            var full=Action("🔒 Tam Sistem Yedeği (.stsbackup)",Green,(_,_)=>CreateSealedSystemBackup(),310);AddSettingsActionField(dataFields,"Tam Sistem Yedeği",full);
-            var restorePackage=Action("↻ Tam Sistem Geri Yükle",Blue,(_,_)=>RestoreSealedSystemBackup(),310);AddSettingsActionField(dataFields,"Tam Kurtarma",restorePackage);
+            var full=Action("🔒 Tam Sistem Yedeği (.stsbackup)",Green,(_,_)=>ShowFullBackupDialog(),310);AddSettingsActionField(dataFields,"Tam Sistem Yedeği",full);
+            var restorePackage=Action("↻ Tam Sistem Geri Yükle",Blue,(_,_)=>ShowFullRestoreDialog(),310);AddSettingsActionField(dataFields,"Tam Kurtarma",restorePackage);
             // The plain .db backup and restore buttons are enabled only for admins. The
             // full-system backup, full-system restore and verify buttons are not restricted here.
-            var backup=Action("↓ Sadece Ticari .db Yedeği",Green,(_,_)=>CreateBackup(),265);backup.Enabled=AuthService.IsAdmin;AddSettingsActionField(dataFields,"Ticari Veri Yedeği",backup);
-            var restore = Action("↻ Sadece Ticari .db Geri Yükle", Color.FromArgb(86,109,145), (_,_)=>RestoreBackup(), 300);restore.Enabled=AuthService.IsAdmin;AddSettingsActionField(dataFields,"Ticari Veri Kurtarma",restore);
-            var verify=Action("✓ Yedek Dosyasını Doğrula",Blue,(_,_)=>VerifyBackupFile(),310);AddSettingsActionField(dataFields,"Yedek Kontrolü",verify);
+            var backup=Action("↓ Sadece Ticari .db Yedeği",Green,(_,_)=>Backup(),265);backup.Enabled=AuthService.IsAdmin;AddSettingsActionField(dataFields,"Ticari Veri Yedeği",backup);
+            var restore = Action("↻ Sadece Ticari .db Geri Yükle", Color.FromArgb(86,109,145), (_,_)=>Restore(), 300);restore.Enabled=AuthService.IsAdmin;AddSettingsActionField(dataFields,"Ticari Veri Kurtarma",restore);
+            var verify=Action("✓ Yedek Dosyasını Doğrula",Blue,(_,_)=>OpenBackupIntegrityCheck(),310);AddSettingsActionField(dataFields,"Yedek Kontrolü",verify);
             AddField(dataFields, "Güvenlik uyarısı", new Label { Text = "Geri yükleme mevcut verilerin yerini alabilir. İşlemden önce çalışan veritabanlarının yeni yedeğini alın ve geri yüklemeyi önce ayrı TEST kopyasında deneyin. Yedeklerin bir kopyasını farklı diskte saklayın.", Dock = DockStyle.Fill, ForeColor = Color.FromArgb(130,75,33), TextAlign = ContentAlignment.MiddleLeft }, 105);
             ModernBackupLayout(tabBackup, full, verify, restorePackage, backup, restore, lastBackupText);
             var readinessFields=SettingsFields();
             AddField(readinessFields,"Satış öncesi kontrol",new Label{Text="Salt-okunur sistem denetimi: ticari veritabanı, cari/satış/stok bütünlüğü, otomatik yedekler, kullanıcı kayıtları, lisans ve finansal kayıt tutarlılığı. Uyarılar çözülmeden satışa hazır kabul etmeyin.",Dock=DockStyle.Fill,ForeColor=Ink,TextAlign=ContentAlignment.MiddleLeft},105);
-            var healthButton=Action("✓ Sistem Kontrolü / Satışa Hazırlık",Color.FromArgb(88,79,162),(_,_)=>RunSalesReadinessCheck(),310);AddSettingsActionField(readinessFields,"Sistem Sağlığı",healthButton);
-            var maintenance=Action("▣ Veri Bakımı / Yedek Doğrulama",Blue,(_,_)=>DataMaintenance(),310);AddSettingsActionField(readinessFields,"Veri Bakımı",maintenance);
+            var healthButton=Action("✓ Sistem Kontrolü / Satışa Hazırlık",Color.FromArgb(88,79,162),(_,_)=>ShowCommercialHealth(),310);AddSettingsActionField(readinessFields,"Sistem Sağlığı",healthButton);
+            var maintenance=Action("▣ Veri Bakımı / Yedek Doğrulama",Blue,(_,_)=>DataMaintenance.Show(this),310);AddSettingsActionField(readinessFields,"Veri Bakımı",maintenance);
             AddField(readinessFields,"Windows kabulü",new Label{Text="Bu rapor fiziksel Windows testinin yerine geçmez. Test kurulumunda satış/iskonto, iade, cari limit, ikinci ekran, yazıcı, yedekten kurtarma ve güncelleme senaryolarını doğrulayın. POS ve terazi simülasyon sonuçları gerçek cihaz onayı değildir.",Dock=DockStyle.Fill,ForeColor=Ink,TextAlign=ContentAlignment.MiddleLeft},110);
             MountSettingsFields(tabReadiness,readinessFields);
             // The About button is added to appFields only now, so it sits below the licence
@@ -211,6 +213,12 @@ public sealed partial class MainForm : Form
             // it matches the values as loaded. The two delegates let the rest of the main form ask
             // about unsaved changes and save them while this form is open. They are cleared again
             // on close.
+            // The settings state (ft) holds the fields that the snapshot, the save and the logo and licence buttons read.
+            state.business=business;state.heading=heading;state.footer=footer;state.businessPhone=businessPhone;state.businessOwner=businessOwner;state.prefix=prefix;state.printer=printer;state.format=format;state.skuEnabled=skuEnabled;state.warnSound=warnSound;state.warnSpeech=warnSpeech;state.logoText=logoText;state.logoLabel=logoLabel;state.licenseStatus=licenseStatus;
+            Color TabColor(int index)=>tabColors[index%tabColors.Length];
+            void SelectCompanyLogo()=>Safe(state.ChooseLogo);void CompleteMissingSkuCodes()=>Safe(state.FillMissingStockCodes);void ActivateLicense()=>state.LicenseClicked(form,EventArgs.Empty);
+            // An approved leave (HideEmbeddedSettings after the unsaved-changes question) counts as no change, so "Hayır" discards.
+            Dictionary<string,string> CaptureSettingsSnapshot()=>state.savedValues=state.CurrentValues();bool SettingsHaveChanges()=>!settingsLeaveApproved&&state.HasChanges();bool SaveSettingsSilently()=>state.SaveSettings();void SaveSettings()=>state.SaveSettings();
             var savedValues=CaptureSettingsSnapshot();settingsHaveChanges=SettingsHaveChanges;savePendingSettings=SaveSettingsSilently;
             // Closing this form with unsaved changes saves them silently. If that save fails, the
             // close is cancelled and the screen stays open. This only happens while this form is

@@ -455,6 +455,8 @@ public sealed partial class MainForm : Form
             }
             tx.Commit(); dlg.DialogResult=DialogResult.OK;
         }
+        // Reprints the receipt of the selected row's sale document.
+        void PrintReceiptLine() { if (grid.CurrentRow?.Tag is string[] tag && long.TryParse(tag[1], out long saleId)) PrintReceipt(saleId, dlg); }
         head.Controls.Add(Action("↻ Listele", Blue, (_, _) => load(), 105));
         head.Controls.Add(Action("⎙ Fişi Yeniden Yazdır", Ink, (_, _) => PrintReceiptLine(), 196));
         head.Controls.Add(Action(refundMode ? "↶ İadeyi Uygula" : "↶ Ürün / Tam İade", Color.FromArgb(200,58,68), (_, _) => {

@@ -1,7 +1,4 @@
 using RALRANOR.Veresiye.Services;
-using RALRANOR.Veresiye.Models;
-using RALRANOR.Veresiye.Data;
-using RALRANOR.Veresiye.Objects;
 
 namespace RALRANOR.Veresiye;
 

@@ -44,7 +44,7 @@ public sealed partial class MainForm
         // Once dismissed, the list stays hidden for the rest of the day. b503NextPopup spaces out
         // later attempts.
         if (DateTime.Today == b503DismissedDay || DateTime.Now < b503NextPopup) return;
-        try { ShowB503ReminderList(showIfNone: true); }
+        try { ShowB503ReminderList(automatic: true); }
         catch
         {
             // Liste açılamazsa çalışma durmaz; rozet uyarı gösterir ve

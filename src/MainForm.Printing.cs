@@ -55,6 +55,26 @@ public sealed partial class MainForm
             root.Controls.Add(footer, 0, 5);
             // Rows are filled later by the shared report functions.
             activeTable = null; this.totals = null;
+            // Fills the tiles, the grid and both info lines for the pickers' range.
+            void LoadReport() => Safe(() =>
+            {
+                DateTime from = start.Value.Date, to = end.Value.Date; if (from > to) throw new InvalidOperationException("Başlangıç tarihi bitiş tarihinden sonra olamaz.");
+                var t = ReportsService.Summary(from, to); this.totals = t;
+                string[] values = cashPage ? [ReportsService.Money(t.OpeningCash), ReportsService.Money(t.Cash), ReportsService.Money(t.CashIn), ReportsService.Money(t.CashOut), ReportsService.Money(t.ClosingCash)] : [t.Count.ToString("N0", RetailTurkish), ReportsService.Money(t.Sales), ReportsService.Money(t.Cash), ReportsService.Money(t.Card), ReportsService.Money(t.Credit)];
+                for (int i = 0; i < figures.Length; i++) figures[i].Text = values[i];
+                activeTable = kind switch { 0 => ReportsService.Periods(from, to, false), 1 => ReportsService.Periods(from, to, true), 2 => ReportsService.CashLedger(from, to), 3 => ReportsService.SalesDetail(from, to), 4 => ReportsService.ProductSales(from, to), _ => ReportsService.DailyProfit(from, to) };
+                BindReportGrid(grid, activeTable, cashPage);
+                boxInfo.Text = cashPage ? "Kayıtlı nakit hareketleri; kasa satışları silinemez." : kind == 0 ? "Gün gün satış ve ödeme dağılımı" : kind == 1 ? "Aylara göre satış ve ödeme dağılımı" : kind == 3 ? "Kaydedilmiş satış fişleri" : kind == 5 ? "KDV hariç satış ve satış anında kaydedilmiş maliyet; eski satışlarda güncel alış fiyatıyla tahmini maliyet" : "Ürüne göre adet ve satış tutarı";
+                footerInfo.Text = $"{from:dd.MM.yyyy} – {to:dd.MM.yyyy}   •   {activeTable.Rows.Count} satır";
+            });
+            // Reverses the selected manual cash row with a reason; cash sale rows carry no record id.
+            void ReverseFromReport() => Safe(() =>
+            {
+                if (!RequirePermission("COLLECTION", "Kasa ters işlem") || grid.CurrentRow is not { } row) return;
+                if (!int.TryParse(row.Cells["Kasa Kayıt ID"].Value?.ToString(), out var id) || id <= 0) { RalranorDialogs.Show("Nakit satış kaydı bu ekrandan silinemez.", "RALRANOR Kasa", MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1); return; }
+                if (RequestReversalReason(dialog, "Seçili kasa hareketi ve varsa bağlı cari işlemi ters hareketle düzeltilecek.") is not { } reason) return;
+                ReportsService.DeleteCash(id, reason); LoadReport(); MarkDataChanged();
+            });
 
             // Each preset sets both pickers and then reloads immediately, so the grid never shows
             // a range other than the pickers'.
@@ -104,7 +124,7 @@ public sealed partial class MainForm
     /// Records a manual cash movement. Indexes 0–1 write only a cash row. Indexes 2–3 also write a
     /// customer ledger row and a receipt row. Returns true only when the form closes with OK.
     /// </summary>
-    private static bool CashEntryDialog(Form owner)
+    private bool CashEntryDialog(Form owner)
     {
         using var form = Modal("Nakit Kasa Hareketi", 610, 480);
         var root = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 2, Padding = new Padding(15), BackColor = Color.White };

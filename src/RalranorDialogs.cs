@@ -13,6 +13,9 @@ internal static class RalranorDialogs
     internal static DialogResult Show(IWin32Window owner, string text, string caption = "RALRANOR | Bilgi", MessageBoxButtons buttons = MessageBoxButtons.OK, MessageBoxIcon icon = MessageBoxIcon.None, MessageBoxDefaultButton defaultButton = MessageBoxDefaultButton.Button1)
         => ShowCore(owner, text, caption, buttons, icon, defaultButton);
 
+    internal static void Info(IWin32Window? owner, string text, string caption = "RALRANOR | Bilgi")
+        => ShowCore(owner, text, caption, MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
+
     private static DialogResult ShowCore(IWin32Window? owner, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton requestedDefault)
     {
         // Button sets not listed here fall back to a single OK.

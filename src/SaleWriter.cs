@@ -87,6 +87,7 @@ VALUES(@u,-@q,'SATIS','Hızlı satış',@s);",
         // other mode.
         if (customer is not null)
         {
+            MainForm.VerifyCariRiskInsideSale(db, tx, customer.Value, total);
             using var debt = db.CreateCommand();
             debt.Transaction = tx;
             debt.CommandText = @"INSERT INTO hareketler(cari_id,tarih,tur,tutar_kurus,aciklama)
@@ -96,7 +97,7 @@ VALUES(@c,@d,'BORC',@t,@a); SELECT last_insert_rowid();";
             debt.Parameters.AddWithValue("@t", total);
             debt.Parameters.AddWithValue("@a", $"Stok satışı #{saleId}");
             long debtId = Convert.ToInt64(debt.ExecuteScalar());
-            CommercialLedger.Link(db, tx, debtId, saleId);
+            CommercialLedger.Link(db, tx, debtId, saleId, null, null);
         }
 
         tx.Commit();

@@ -68,7 +68,11 @@ CREATE VIEW IF NOT EXISTS ralranor_iade_kalem_raporu AS
     }
 
     internal sealed record Info(int Id,long Total,long Cash,long Card,long Credit,
-        string Payment,string Customer,bool Refunded,long Returned);
+        string Payment,string Customer,bool Refunded,long Returned)
+    {
+        // What may still be refunded on this sale, in kuruş.
+        internal long Remaining=>Total-Returned;
+    }
     internal sealed record Line(long Id,long ProductId,string Name,string Unit,long Sold,long Remaining,
         long Gross,long? Net,long? Vat,long? Cost,long ReturnedGross,long ReturnedNet,long ReturnedCost)
     {

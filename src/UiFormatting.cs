@@ -137,7 +137,7 @@ internal static class RalranorWarningDialog
         form.ShowDialog(owner);
     }
 }
-internal static class UiFonts
+internal static partial class UiFonts
 {
     /// <summary>
     /// This runs once through the static field. Any lookup failure falls back to Segoe UI.

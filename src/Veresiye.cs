@@ -24,7 +24,54 @@ static class DataLocations
     static string? configuredTestRoot;
     static readonly string DefaultRoot = InstalledRoot;
     internal static bool IsTestMode => configuredTestRoot is not null;
-    internal static string Root => configuredTestRoot ?? DefaultRoot;
+    internal static string Root => ChosenRoot() is { Length: > 0 } chosen ? chosen : ConfigRoot;
+    /// <summary>
+    /// The installed (or test) folder. It keeps the marker file that names a data root chosen in the
+    /// settings; without the marker it is the data root itself.
+    /// </summary>
+    internal static string ConfigRoot => configuredTestRoot ?? DefaultRoot;
+    internal static string RootMarkerPath => Path.Combine(ConfigRoot, "veri-konumu.txt");
+    internal static string Database => Db.DbPath;
+    static string? chosenRoot;
+    static string ChosenRoot() => chosenRoot ??= File.Exists(RootMarkerPath) ? File.ReadAllText(RootMarkerPath).Trim() : "";
+    /// <summary>
+    /// The data goes into the brand folders under the chosen folder. With copy on, the current data
+    /// is copied there first (files already there are kept) and the copied database is verified;
+    /// only then is the marker written.
+    /// </summary>
+    internal static void SetRootAndCopyIfRequested(string folder, bool copy = true)
+    {
+        var target = Path.Combine(Path.GetFullPath(folder), "RALRANOR", "Veresiye");
+        if (copy) CopyRoot(Root, target);
+        Directory.CreateDirectory(ConfigRoot);
+        File.WriteAllText(RootMarkerPath, target);
+        chosenRoot = null;
+    }
+    internal static void ResetRootAndCopyIfRequested(bool copy)
+    {
+        var old = Root;
+        File.Delete(RootMarkerPath);
+        chosenRoot = null;
+        if (copy) CopyRoot(old, Root);
+    }
+    static void CopyRoot(string from, string to)
+    {
+        from = Path.TrimEndingDirectorySeparator(Path.GetFullPath(from));
+        if (from.Equals(to, StringComparison.OrdinalIgnoreCase) || !Directory.Exists(from)) return;
+        foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+        {
+            var dest = Path.Combine(to, file.Substring(from.Length + 1));
+            // Journal files are left behind: each .db file is copied with SQLite's online backup.
+            if (File.Exists(dest) || file.EndsWith("-wal") || file.EndsWith("-shm") || file.EndsWith("-journal")) continue;
+            Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+            if (!file.EndsWith(".db", StringComparison.OrdinalIgnoreCase)) { File.Copy(file, dest); continue; }
+            using var source = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString());
+            using var copy = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = dest, Mode = SqliteOpenMode.ReadWriteCreate, Pooling = false }.ToString());
+            source.Open(); copy.Open(); source.BackupDatabase(copy);
+        }
+        var database = Path.Combine(to, "Data", Path.GetFileName(Db.DbPath));
+        if (File.Exists(database)) Db.VerifyBackup(database);
+    }
     internal static string DataDir => Path.Combine(Root, "Data");
     internal static string BackupDir => Path.Combine(Root, "Yedekler");
     internal static string LogDir => Path.Combine(Root, "Loglar");
@@ -71,6 +118,7 @@ static class DataLocations
         if (index < 0) return;
         if (index + 1 >= args.Length) throw new InvalidOperationException("--test-data için bir klasör yolu belirtin.");
         configuredTestRoot = ValidateTestRoot(args[index + 1]);
+        chosenRoot = null;
     }
 }
 

@@ -45,11 +45,11 @@ internal static class XlsxReportWriter
             XDocument.Parse("<styleSheet xmlns=\"" + X + "\"><fonts count=\"3\"><font><sz val=\"11\"/><name val=\"Calibri\"/></font><font><b/><sz val=\"14\"/><color rgb=\"FF102F5A\"/><name val=\"Calibri\"/></font><font><b/><sz val=\"11\"/><color rgb=\"FFFFFFFF\"/><name val=\"Calibri\"/></font></fonts>"
                 + "<fills count=\"3\"><fill><patternFill patternType=\"none\"/></fill><fill><patternFill patternType=\"gray125\"/></fill><fill><patternFill patternType=\"solid\"><fgColor rgb=\"FF1266E8\"/></patternFill></fill></fills><borders count=\"1\"><border/></borders><cellStyleXfs count=\"1\"><xf/></cellStyleXfs>"
                 + "<cellXfs count=\"3\"><xf/><xf fontId=\"1\" applyFont=\"1\"/><xf fontId=\"2\" fillId=\"2\" applyFont=\"1\" applyFill=\"1\"/></cellXfs></styleSheet>"),
-            new(new XElement(X + "worksheet", new XElement(X + "cols", table.Columns.Cast<DataColumn>().Select((c, i) => new XElement(X + "col", new XAttribute("min", i + 1), new XAttribute("max", i + 1), new XAttribute("width", 20), new XAttribute("customWidth", 1)))).Where(_ => table.Columns.Count > 0), new XElement(X + "sheetData", rows)))
+            new(new XElement(X + "worksheet", table.Columns.Count == 0 ? null : new XElement(X + "cols", new XElement(X + "col", new XAttribute("min", 1), new XAttribute("max", table.Columns.Count), new XAttribute("width", 20), new XAttribute("customWidth", 1))), new XElement(X + "sheetData", rows)))
         };
         using var file = new FileStream(path, FileMode.Create, FileAccess.Write);
         using var zip = new ZipArchive(file, ZipArchiveMode.Create);
-        for (int i = 0; i < Parts.Length; i++) { using var s = zip.CreateEntry(Parts[i]).Open(); docs[i].Save(s); }
+        for (int i = 0; i < Parts.Length; i++) { using var s = zip.CreateEntry(Parts[i]).Open(); docs[i].Save(s, SaveOptions.DisableFormatting); }
     }
 
     /// <summary>Dosyayı yeniden açar; gerekli parçalardan biri yoksa veya XML okunamıyorsa hata verir.</summary>
@@ -59,5 +59,15 @@ internal static class XlsxReportWriter
         foreach (var part in Parts) { var e = zip.GetEntry(part) ?? throw new InvalidDataException("Excel dosyası eksik: " + part); using var s = e.Open(); XDocument.Load(s); }
         using var sheet = zip.GetEntry("xl/worksheets/sheet1.xml")!.Open();
         if (XDocument.Load(sheet).Root?.Element(X + "sheetData") == null) throw new InvalidDataException("Excel çalışma sayfası okunamadı.");
+    }
+}
+
+/// <summary>Cari borç raporunu firma adı başlığıyla renkli .xlsx olarak yazar ve doğrular.</summary>
+internal static class CariDebtXlsx
+{
+    internal static void Write(string path, DataTable records, string company, DateTime start, DateTime end)
+    {
+        XlsxReportWriter.Write(path, records, company + " - CARİ BORÇ / EKSTRE RAPORU", start, end);
+        XlsxReportWriter.ValidateWorkbook(path);
     }
 }

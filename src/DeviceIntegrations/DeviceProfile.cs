@@ -4,6 +4,21 @@ using System.Collections.Generic;
 
 internal sealed class DeviceProfile
 {
+    public DeviceProfile() { }
+
+    /// <summary>The one profile of its kind: ProfileId is "scale-local" or "pos-local".</summary>
+    public DeviceProfile(DeviceKind kind, string vendor, string model, DeviceConnection connection, string serialPort,
+        int baudRate, string host, int tcpPort, string driverId, bool enabled)
+    {
+        ProfileId = kind == DeviceKind.Scale ? "scale-local" : "pos-local";
+        (Kind, Vendor, Model, Connection, SerialPort, Host, TcpPort, DriverId, Enabled) =
+            (kind, vendor, model.Trim(), connection, serialPort.Trim(), host.Trim(), tcpPort, driverId, enabled);
+        if (baudRate > 0) BaudRate = baudRate; // a TCP profile passes 0 and keeps the default the store accepts
+    }
+
+    [System.Text.Json.Serialization.JsonIgnore] public string DisplayName => $"{Vendor} {Model}".Trim();
+    /// <summary>Real payment needs an enabled profile, which no stage-1 store keeps.</summary>
+    [System.Text.Json.Serialization.JsonIgnore] public bool RealPaymentEnabled => Enabled;
     public string ProfileId { get; set; } = "";
     public DeviceKind Kind { get; set; }
     public string Vendor { get; set; } = "";

@@ -88,6 +88,15 @@ internal static class DeviceProfileStore
         }
     }
 
+    /// <summary>Replaces the stored profile of the same kind; SaveDisabled's rules apply.</summary>
+    internal static void Save(DeviceProfile profile)
+    {
+        var settings = ReadSafe();
+        settings.Profiles.RemoveAll(x => x.Kind == profile.Kind);
+        settings.Profiles.Add(profile);
+        SaveDisabled(settings);
+    }
+
     internal static DeviceIntegrationSettings NewDisabled() => new();
 
     /// <summary>

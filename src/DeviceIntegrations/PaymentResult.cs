@@ -8,4 +8,11 @@ internal sealed record PaymentResult(
     PaymentResultState Status,
     string MerchantTransactionId,
     string? TerminalReference,
-    string SafeMessage);
+    string SafeMessage)
+{
+    public PaymentSimulationOutcome Outcome => (PaymentSimulationOutcome)Status;
+    public string Message => SafeMessage;
+    public string TransactionId => MerchantTransactionId;
+    /// <summary>No result here moves real money.</summary>
+    public decimal AmountCollected => 0m;
+}

@@ -60,6 +60,17 @@ internal sealed class PaymentSimulation
     }
 
     /// <summary>
+    /// Request for an amount in lira, written to the device activity log as a POS test.
+    /// </summary>
+    internal PaymentResult Start(string transactionId, decimal amount, PaymentSimulationScenario scenario)
+    {
+        var request = new PaymentRequest(transactionId, decimal.ToInt64(amount * 100), "TRY");
+        var result = Request(request, (SimulatedPaymentScenario)scenario);
+        try { DeviceActivityLog.Record("POS_TEST", result.Status.ToString(), request.MerchantTransactionId, amountKurus: request.AmountKurus, description: "Sanal ödeme senaryosu • gerçek tahsilat yok"); } catch { }
+        return result;
+    }
+
+    /// <summary>
     /// Unknown IDs, including null, return an Unknown result rather than throwing.
     /// </summary>
     internal PaymentResult Query(string transactionId) =>

@@ -1,0 +1,128 @@
+using System.Data;
+using Microsoft.Data.Sqlite;
+
+namespace RALRANOR.Veresiye;
+
+public sealed partial class MainForm
+{
+    private static readonly Color DarkBlue = Color.FromArgb(16, 47, 90);
+
+    /// <summary>Colours of the staff, product and search dialogs.</summary>
+    private static class Palette
+    {
+        internal static readonly Color App = Color.FromArgb(242, 247, 253), Dark = Color.FromArgb(20, 36, 64), Muted = Color.FromArgb(96, 112, 134),
+            Primary = Color.FromArgb(12, 93, 230), Success = Color.FromArgb(25, 135, 84), Warning = Color.FromArgb(235, 120, 0), Danger = Color.FromArgb(205, 33, 55);
+    }
+
+    private static class Theme
+    {
+        internal static void Grid(DataGridView grid)
+        {
+            grid.BackgroundColor = Color.White; grid.EnableHeadersVisualStyles = false; grid.RowHeadersVisible = false;
+            grid.ColumnHeadersDefaultCellStyle.BackColor = Palette.Dark; grid.ColumnHeadersDefaultCellStyle.ForeColor = Color.White;
+            grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(208, 229, 255); grid.DefaultCellStyle.SelectionForeColor = Palette.Dark;
+        }
+    }
+
+    private static void StyleOperationalDialogLayout(Form form, params Button[] buttons)
+    {
+        form.AutoScroll = true;
+        foreach (var button in buttons) { button.FlatAppearance.BorderSize = 0; button.Cursor = Cursors.Hand; }
+    }
+
+    /// <summary>In-store barcode of a year: 2, two year digits and a nine-digit serial (see Db.NextBarcodeNumber).</summary>
+    internal static string BarcodeText(int year, int number) => "2" + (year % 100).ToString("D2") + number.ToString("D9");
+
+    private static IEnumerable<string> InventoryCategories() => Db.Query("SELECT ad FROM stok_kategorileri ORDER BY ad").Rows.Cast<DataRow>().Select(r => r["ad"].ToString()!);
+
+    private static long ToMilli(decimal value) => (long)decimal.Round(value * 1000M, 0, MidpointRounding.AwayFromZero);
+
+    /// <summary>Adds a PERSONEL account without rights; the rights are ticked afterwards in the list.</summary>
+    private static void ShowAddStaff(Form owner)
+    {
+        using var dialog = new Form { Text = "RALRANOR | Personel Ekle", StartPosition = FormStartPosition.CenterParent, ClientSize = new Size(440, 320), FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, BackColor = Palette.App, Font = new Font("Segoe UI", 11f) };
+        var layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(20), ColumnCount = 1, RowCount = 5 };
+        for (var i = 0; i < 5; i++) layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 55));
+        TextBox Field(string hint, bool secret) { var box = new TextBox { Dock = DockStyle.Fill, PlaceholderText = hint, UseSystemPasswordChar = secret }; layout.Controls.Add(box); return box; }
+        var name = Field("Ad soyad", false); var user = Field("Kullanıcı adı", false); var password = Field("Şifre (1–256 karakter)", true); var repeat = Field("Şifre tekrar", true);
+        var save = new Button { Text = "PERSONELİ EKLE", Dock = DockStyle.Fill, BackColor = Palette.Success, ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
+        layout.Controls.Add(save); dialog.Controls.Add(layout); dialog.AcceptButton = save;
+        save.Click += (_, _) =>
+        {
+            if (password.Text != repeat.Text) { RalranorDialogs.Show("Şifreler eşleşmiyor.", "RALRANOR"); return; }
+            try { AuthService.AddStaff(user.Text, name.Text, password.Text, []); dialog.DialogResult = DialogResult.OK; }
+            catch (Exception ex) { RalranorDialogs.Show(ex.Message, "RALRANOR"); }
+        };
+        dialog.ShowDialog(owner);
+    }
+
+    /// <summary>Shows CommercialHealth's read-only checks, one row per check.</summary>
+    private void ShowCommercialHealth()
+    {
+        using var dialog = Modal("Sistem Kontrolü / Satışa Hazırlık", 980, 620);
+        var grid = Grid(); grid.Dock = DockStyle.Fill;
+        dialog.Controls.Add(grid);
+        dialog.Shown += (_, _) => Safe(() => grid.DataSource = CommercialHealth.Run().Select(c => new { Kontrol = c.Item, Durum = c.Passed ? "✓ Tamam" : "⚠ Uyarı", Ayrıntı = c.Detail }).ToList());
+        dialog.ShowDialog(this);
+    }
+
+    /// <summary>A page list on the left that selects the pages of the settings tab control on the right.</summary>
+    private Control BuildModernSettingsNavigation(TabControl tabs)
+    {
+        var shell = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1 };
+        shell.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 240)); shell.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        var pages = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, BackColor = Color.White };
+        void Mark() { foreach (Button b in pages.Controls) { bool on = b.Tag == tabs.SelectedTab; b.BackColor = on ? Blue : Color.White; b.ForeColor = on ? Color.White : Ink; } }
+        foreach (TabPage page in tabs.TabPages)
+        {
+            var button = new Button { Text = page.Text, Tag = page, Width = 220, Height = 40, FlatStyle = FlatStyle.Flat, TextAlign = ContentAlignment.MiddleLeft, Font = new Font(UiFonts.Family, 10, FontStyle.Bold) };
+            button.FlatAppearance.BorderSize = 0; button.Click += (_, _) => tabs.SelectedTab = page; pages.Controls.Add(button);
+        }
+        tabs.SelectedIndexChanged += (_, _) => Mark(); Mark();
+        shell.Controls.Add(pages, 0, 0); shell.Controls.Add(tabs, 1, 0);
+        return shell;
+    }
+
+    /// <summary>Asks for one value; null when cancelled. The hint line is shown under the field.</summary>
+    private string? InputDialog(string title, string label, string value, string hint = "", string accept = "Tamam")
+    {
+        using var dialog = Modal(title, 520, 260); dialog.MinimumSize = Size.Empty; dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
+        var fields = Fields(); var box = new TextBox { Text = value, Dock = DockStyle.Fill };
+        AddField(fields, label, box); AddField(fields, "", Caption(hint));
+        var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 52, FlowDirection = FlowDirection.RightToLeft };
+        var ok = Action(accept, Green, (_, _) => dialog.DialogResult = DialogResult.OK, 150); var cancel = Action("Vazgeç", Ink, (_, _) => dialog.DialogResult = DialogResult.Cancel);
+        buttons.Controls.AddRange([ok, cancel]); dialog.Controls.Add(fields); dialog.Controls.Add(buttons);
+        dialog.AcceptButton = ok; dialog.CancelButton = cancel;
+        return dialog.ShowDialog(this) == DialogResult.OK ? box.Text.Trim() : null;
+    }
+
+    // The sales history's refund path works on the ralranor_* stock tables and shares one
+    // connection, so its commands can join the same transaction.
+    SqliteConnection? salesHistoryConnection;
+    SqliteConnection db => salesHistoryConnection ??= Db.Open();
+    static string Miktar(long milli) => (milli / 1000M).ToString("N2", Turkish);
+    /// <summary>A Turkish amount text ("1.234,56") as kuruş.</summary>
+    static long[] Tutar(string? text) => [(long)decimal.Round(decimal.Parse(string.IsNullOrWhiteSpace(text) ? "0" : text, System.Globalization.NumberStyles.Number, Turkish) * 100M)];
+    static object? Value(SqliteConnection db, SqliteTransaction? tx, string sql, params (string, object)[] args)
+    {
+        using var command = new SqliteCommand(sql, db, tx);
+        foreach (var (k, v) in args) command.Parameters.AddWithValue(k, v);
+        return command.ExecuteScalar();
+    }
+    static long Number(SqliteConnection db, SqliteTransaction? tx, string sql, params (string, object)[] args) => Convert.ToInt64(Value(db, tx, sql, args) ?? 0L);
+    static int StockMilli(SqliteConnection db, string code, SqliteTransaction tx) =>
+        (int)Number(db, tx, "SELECT COALESCE(SUM(CASE WHEN movement_type='Çıkış' THEN -ABS(quantity_milli) ELSE quantity_milli END),0) FROM ralranor_stock_movements WHERE stock_code=@c", ("@c", code));
+    static string MissionCode(SqliteConnection db) => "IADE-" + Number(db, null, "SELECT COALESCE(MAX(id),0)+1 FROM ralranor_stock_invoices").ToString("D6");
+    static int SaleMissionId(SqliteConnection db, SqliteTransaction tx, string code, string warehouse) =>
+        (int)Number(db, tx, "INSERT INTO ralranor_stock_invoices(invoice_no,direction,reference,warehouse_code) VALUES(@n,'Giriş',@n,@w); SELECT last_insert_rowid();", ("@n", code), ("@w", warehouse));
+    /// <summary>The customer code that the ralranor_* tables use for a customer id.</summary>
+    string sadik(int customerId) => Value(db, null, "SELECT code FROM ralranor_customers WHERE id=@id", ("@id", customerId))?.ToString() ?? "";
+    /// <summary>Writes one stock movement on the given (or a new) stock invoice and returns its id.</summary>
+    static int Movement(SqliteConnection db, string mission, string date, string type, string code, int quantity, string description, long price, long salesPrice, int vat, ref int invoice, bool _, string warehouse, string? invoiceNo = null, string? customerCode = null, string? customerOrderNo = null, SqliteTransaction? tx = null)
+    {
+        if (invoice == 0) invoice = SaleMissionId(db, tx!, invoiceNo ?? mission, warehouse);
+        return (int)Number(db, tx, @"INSERT INTO ralranor_stock_movements(invoice_id,date,movement_type,stock_code,quantity_milli,description,price_kurus,sales_price_kurus,sales_vat_rate,warehouse_code,customer_id,customer_order_no)
+VALUES(@i,@d,@t,@c,@q,@desc,@p,@sp,@v,@w,(SELECT id FROM ralranor_customers WHERE code=@cc),@o); SELECT last_insert_rowid();",
+            ("@i", invoice), ("@d", date), ("@t", type), ("@c", code), ("@q", quantity), ("@desc", description), ("@p", price), ("@sp", salesPrice), ("@v", vat), ("@w", warehouse), ("@cc", (object?)customerCode ?? DBNull.Value), ("@o", (object?)customerOrderNo ?? DBNull.Value));
+    }
+}
