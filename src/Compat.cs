@@ -118,6 +118,17 @@ namespace RALRANOR.Veresiye
                 rsa.ImportParameters(DotNetUtilities.ToRSAParameters(rsaKey));
                 bytesRead = source.Length;
             }
+
+            /// <summary>VerifyData with SHA-256 and RSASignaturePadding.Pss (salt as long as the hash), which Mono's RSA lacks; a signature out of range is false, as there.</summary>
+            public bool VerifyDataPss(byte[] data, byte[] signature)
+            {
+                var key = rsa.ExportParameters(false);
+                if (signature.Length != key.Modulus!.Length) return false;
+                var signer = new Org.BouncyCastle.Crypto.Signers.PssSigner(new RsaEngine(), new Sha256Digest(), 32);
+                signer.Init(false, new RsaKeyParameters(false, new Org.BouncyCastle.Math.BigInteger(1, key.Modulus), new Org.BouncyCastle.Math.BigInteger(1, key.Exponent)));
+                signer.BlockUpdate(data, 0, data.Length);
+                try { return signer.VerifySignature(signature); } catch (DataLengthException) { return false; }
+            }
         }
     }
 

@@ -17,7 +17,7 @@ static class Db{
     /// so the CASCADE and RESTRICT rules in the schema only hold on connections opened by this
     /// method. busy_timeout makes a locked database wait up to 5000 ms before failing.
     /// </summary>
-    internal static SqliteConnection Open(){var c=new SqliteConnection(ConnString);c.Open();CommercialAudit.Register(c);using var cmd=c.CreateCommand();cmd.CommandText="PRAGMA foreign_keys = ON; PRAGMA busy_timeout = 5000;";cmd.ExecuteNonQuery();return c;}
+    internal static SqliteConnection Open(){var c=new SqliteConnection(ConnString);c.Open();CommercialAudit.Register(c);c.CreateFunction("FORMAT_MONEY",(long kurus)=>(kurus/100m).ToString("N2",System.Globalization.CultureInfo.GetCultureInfo("tr-TR"))+" ₺");using var cmd=c.CreateCommand();cmd.CommandText="PRAGMA foreign_keys = ON; PRAGMA busy_timeout = 5000;";cmd.ExecuteNonQuery();return c;}
     /// <summary>
     /// Every statement is IF NOT EXISTS or guarded by a column check. This method runs at each
     /// start and again after a restore without changing existing data. The reminder triggers reject

@@ -184,7 +184,7 @@ public sealed partial class MainForm : Form
             RalranorWarningDialog.Show(detailDialog != null && detailDialog.Visible ? detailDialog : this, "Cari Seçilmedi", "Önce listeden bir cari hesap seçin.", false);
             return;
         }
-        ShowSalesHistory(refundMode, selectedId.Value);
+        ShowSalesList(refundMode, selectedId.Value);
     }
     private static bool TryGetSaleFromMovementRow(DataGridViewRow row, int customerId, out int saleId)
     {

@@ -105,7 +105,7 @@ public sealed partial class MainForm:Form
    else if(e.KeyCode==Keys.F4){e.Handled=e.SuppressKeyPress=true;productSearch.Focus();productSearch.SelectAll();}
    else if(e.KeyCode==Keys.F6){e.Handled=e.SuppressKeyPress=true;if(e.Shift)OpenParkedSales();else ParkCurrentBasket();}
    else if(e.KeyCode==Keys.F7){e.Handled=e.SuppressKeyPress=true;ShowPriceLookup();}
-   else if(e.KeyCode==Keys.F8){e.Handled=e.SuppressKeyPress=true;ShowSalesHistory(false,null);}};
+   else if(e.KeyCode==Keys.F8){e.Handled=e.SuppressKeyPress=true;ShowSalesList(false,null);}};
   // Products and the basket are loaded only once the form loads, after every control has been
   // built.
   Load+=(_,__)=>{LoadProducts();RefreshBasket();};return root;

@@ -759,7 +759,7 @@ public sealed partial class MainForm : Form
     private static int? GridId(DataGridView grid) => grid.CurrentRow?.Cells["ID"].Value is null ? null : Convert.ToInt32(grid.CurrentRow.Cells["ID"].Value);
 
     private static bool TurkishContains(string? text, string term)
-        => string.IsNullOrWhiteSpace(term) || Turkish.CompareInfo.IndexOf(text ?? "", term.Trim(), CompareOptions.IgnoreCase) >= 0;
+        => string.IsNullOrWhiteSpace(term) || (text ?? "").ToUpper(Turkish).Contains(term.Trim().ToUpper(Turkish));
     private static bool UsesFractionalStock(string unit)
     {
         // Upper-casing with Turkish rules turns "kilo" into "KİLO" and "litre" into "LİTRE".

@@ -358,7 +358,7 @@ public sealed partial class MainForm : Form
         internal void OpenPosActivity() => owner.ShowDeviceActivityReport("POS_TEST", "POS İşlemleri • TEST", false);
         internal void OpenPosErrors() => owner.ShowDeviceActivityReport("POS_TEST", "POS İptal / Hata • TEST", true);
         internal void OpenPosDailySummary() => owner.ShowPosTestDailySummary();
-        internal void OpenSalesHistory() => owner.ShowSalesHistory(false);
+        internal void OpenSalesHistory() => owner.ShowSalesList(false);
         internal void OpenFinanceAudit() => owner.ShowFinanceAudit();
         /// <summary>
         /// The tooltip is released when the owner is disposed.

@@ -176,8 +176,8 @@ public sealed partial class MainForm : Form
         var grid=NewList();
         Col(grid,"ID","ID",1);Col(grid,"Ürün","Ürün",38);Col(grid,"Barkod","Barkod",25);Col(grid,"Stok","Stok",15);Col(grid,"Satış Fiyatı","Fiyat",18);Col(grid,"KDV","KDV",10);
         grid.Columns["ID"].Visible=false;
-        // The chosen id travels in the sales input's Tag, alongside the product name as text.
-        Action Choose=()=>{if(grid.CurrentRow==null)return;int id=Convert.ToInt32(grid.CurrentRow.Cells["ID"].Value);productSearch.Text=grid.CurrentRow.Cells["Ürün"].Value?.ToString()??"";var addInput=FindSalesAddInput(this);if(addInput!=null){addInput.Tag=id;addInput.Text=productSearch.Text;}dlg.DialogResult=DialogResult.OK;dlg.Close();};
+        // The chosen product goes into the basket through the sale's own add.
+        Action Choose=()=>{if(grid.CurrentRow==null)return;int id=Convert.ToInt32(grid.CurrentRow.Cells["ID"].Value);var chosen=Db.Query("SELECT ad,satis_kurus FROM urunler WHERE id=@id",("@id",id));if(chosen.Rows.Count>0)AddToBasket(id,chosen.Rows[0]["ad"].ToString()!,Convert.ToInt64(chosen.Rows[0]["satis_kurus"]));dlg.DialogResult=DialogResult.OK;dlg.Close();};
         var add=Action("＋ Sepete Ekle",Green,(_,_)=>Choose(),160);add.Dock=DockStyle.Right;
         root.Controls.Add(search,0,0);root.Controls.Add(grid,0,1);var buttons=new Panel{Dock=DockStyle.Fill};buttons.Controls.Add(add);root.Controls.Add(buttons,0,2);dlg.Controls.Add(root);
         // The search text is wrapped in %, so an empty box lists every active product.

@@ -121,8 +121,8 @@ public sealed partial class MainForm
     }
 
     /// <summary>
-    /// Records a manual cash movement. Indexes 0–1 write only a cash row. Indexes 2–3 also write a
-    /// customer ledger row and a receipt row. Returns true only when the form closes with OK.
+    /// Records a manual cash movement. Indexes 0–1 write only a cash row. Indexes 2–3 with a customer
+    /// also write a customer ledger row. Returns true only when the form closes with OK.
     /// </summary>
     private bool CashEntryDialog(Form owner)
     {
@@ -152,31 +152,9 @@ public sealed partial class MainForm
             // A cash receipt/payment should normally be linked to the customer it affects. A kasa-only cash movement requires
             // an explicit confirmation so the operator does not accidentally create an uninvolved "manual" cash receipt.
             if ((selected == 2 || selected == 3) && customerId is null && RalranorDialogs.Show("Cari seçilmedi; yalnız kasa kaydı oluşturulacak. Bu işleme bir cari karşılık gelmiyorsa devam edin.", "RALRANOR Nakit Kasa", MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.OK) return;
-            // Two decimal places make amount × 100 a whole number, e.g. 12.34 → 1234 cents. Only
-            // the date comes from the picker; the time is SQLite's local clock at insert.
-            long cents = decimal.ToInt64(amount.Value * 100); string happenedAt = date.Value.ToString("yyyy-MM-dd");
-            if (selected < 2)
-            {
-                // Cash cannot be attributed to any merchant card/POS total.
-                Db.Execute("INSERT INTO kasa_kayitlari(tarih,saat,tur,odeme_turu,kaynak,aciklama,tutar) VALUES(@d,strftime('%H:%M:%S','now','localtime'),@t,'Nakit','Manuel',@a,@m)", ("@d", happenedAt), ("@t", selected == 0 ? "CASH_IN" : "CASH_OUT"), ("@a", string.IsNullOrWhiteSpace(description2) ? (selected == 0 ? "Kasaya nakit giriş" : "Kasadan nakit çıkış") : description2), ("@m", cents));
-                return;
-            }
-            // A cash row is positive for a collection and negative for a payment.
-            object cashAmount = selected == 2 ? cents : -cents;
-            // Atomic: one failed cash SELECT/INSERT must not leave an unpaired hareket/cari tahsilat movement behind.
-            UseConnection(connection =>
-            {
-                // The customer must match exactly one row; otherwise this throws and nothing from
-                // this block is kept.
-                using var select = connection.CreateCommand(); select.CommandText = "SELECT COUNT(*) FROM cariler WHERE id=@c"; select.Parameters.AddWithValue("@c", customerId!.Value); if (Convert.ToInt64(select.ExecuteScalar()) != 1) throw new InvalidOperationException("Seçili cari bulunamadı; nakit kasa ve cari hareketi birlikte kaydedilmedi.");
-                using var cash = connection.CreateCommand(); cash.CommandText = "INSERT INTO kasa_kayitlari(tarih,saat,tur,odeme_turu,kaynak,musteri_id,aciklama,tutar) VALUES(@d,strftime('%H:%M:%S','now','localtime'),@t,'Nakit','Manuel',@m,@a,@u)"; cash.Parameters.AddWithValue("@d", happenedAt); cash.Parameters.AddWithValue("@t", selected == 2 ? "CASH_IN" : "CASH_OUT"); cash.Parameters.AddWithValue("@m", customerId.Value); cash.Parameters.AddWithValue("@a", description2.Length > 0 ? description2 : selected == 2 ? "Nakit tahsilat" : "Nakit ödeme"); cash.Parameters.AddWithValue("@u", cashAmount); cash.ExecuteNonQuery();
-                // The ledger sign is the opposite of the cash sign. Collecting 50.00 writes +5000
-                // to the cash table and -5000 to hareketler, lowering the customer's balance; a
-                // payment reverses both.
-                using var debt = connection.CreateCommand(); debt.CommandText = "INSERT INTO hareketler(tarih,tur,musteri_id,aciklama,tutar) VALUES(@d,'Tahsilat',@m,@a,@u)"; debt.Parameters.AddWithValue("@d", happenedAt); debt.Parameters.AddWithValue("@m", customerId.Value); debt.Parameters.AddWithValue("@a", description2.Length > 0 ? description2 : selected == 2 ? "Nakit tahsilat" : "Nakit ödeme"); debt.Parameters.AddWithValue("@u", selected == 2 ? -cents : cents); debt.ExecuteNonQuery();
-                // The receipt row uses the same sign as the cash row.
-                using var receipt = connection.CreateCommand(); receipt.CommandText = "INSERT INTO tahsilatlar(tarih,musteri_id,odeme_turu,tutar,aciklama) VALUES(@d,@m,'SadeceKasa',@u,@a)"; receipt.Parameters.AddWithValue("@d", happenedAt); receipt.Parameters.AddWithValue("@m", customerId.Value); receipt.Parameters.AddWithValue("@u", cashAmount); receipt.Parameters.AddWithValue("@a", description2.Length > 0 ? description2 : selected == 2 ? "Cari nakit tahsilatı" : "Cariye nakit ödeme"); receipt.ExecuteNonQuery();
-            });
+            // With no description the kind's own text is saved as the explanation.
+            ReportsService.AddCash(date.Value.Date, selected is 0 or 2, amount.Value, description2.Length > 0 ? description2 : kind.Text, customerId, customerId is not null);
+            form.DialogResult = DialogResult.OK;
         }, 126)); buttons.Controls.Add(Action("× İptal", Ink, (_, _) => form.DialogResult = DialogResult.Cancel, 110));
         root.Controls.Add(buttons, 0, 1);
         return form.ShowDialog(owner) == DialogResult.OK;

@@ -1,6 +1,5 @@
 using System.Data;
 using System.Globalization;
-using Microsoft.Data.Sqlite;
 using RALRANOR.Veresiye.Reports;
 
 namespace RALRANOR.Veresiye;
@@ -16,7 +15,7 @@ public sealed partial class MainForm
     void ShowProfitCost() => ShowReportWindow(5, this);
     void ShowCariBalance() => OpenCariReport();
     void ShowStockReport() => ShowStockScreen();
-    void ShowStockMovements() => OpenStockMovementCenter();
+    void ShowStockMovements() => new MovementForm().Show(this);
     void ShowStockAudit() => OpenStockCountComparison();
     void ShowCriticalStockReport() => OpenRestockSuggestions();
     void ShowChangedPriceTagsReport() => OpenChangedShelfLabels();
@@ -29,7 +28,7 @@ public sealed partial class MainForm
     void ShowPosTransactionReport() => ShowDeviceActivityReport("POS_TEST", "POS İşlemleri • TEST", false);
     void ShowPosIssueReport() => ShowDeviceActivityReport("POS_TEST", "POS İptal / Hata • TEST", true);
     void ShowPosEndOfDayReport() => ShowPosTestDailySummary();
-    void ShowSalesReturnHistory() => ShowSalesHistory(false);
+    void ShowSalesReturnHistory() => ShowSalesList(false);
     void ShowSalesAudit() => ShowFinanceAudit();
 
     // The table and summary of the report window last loaded.
@@ -44,13 +43,6 @@ public sealed partial class MainForm
 
     /// <summary>Runs a UI change on the control's own thread.</summary>
     static void Ux(Action change, Control control) { if (control.InvokeRequired) control.Invoke(change); else change(); }
-
-    /// <summary>Runs the work in one transaction: all of it is kept, or none of it when it throws.</summary>
-    static void UseConnection(Action<SqliteConnection> work)
-    {
-        using var connection = Db.Open(); using var transaction = connection.BeginTransaction();
-        work(connection); transaction.Commit();
-    }
 
     void PrintTable(string title, DataTable rows) => PrintReport(rows, title, DateTime.Today, DateTime.Today);
 

@@ -96,6 +96,20 @@ public sealed partial class MainForm
         return dialog.ShowDialog(this) == DialogResult.OK ? box.Text.Trim() : null;
     }
 
+    /// <summary>The sales list on satislar (SalesHistoryState): date filter, reprint and refund of the selected sale.</summary>
+    void ShowSalesList(bool refundMode = false, int? customerId = null)
+    {
+        using var dlg = Modal(customerId.HasValue ? refundMode ? "Seçili Cari | Satış İadesi" : "Seçili Cari | Satış Geçmişi" : refundMode ? "Tam Satış İadesi" : "Satış Geçmişi", 1040, 700);
+        var state = new SalesHistoryState { owner = this, dlg = dlg, customerId = customerId, grid = Grid(), since = new DateTimePicker { Value = DateTime.Today.AddMonths(-1), Format = DateTimePickerFormat.Short, Width = 140 }, until = new DateTimePicker { Value = DateTime.Today, Format = DateTimePickerFormat.Short, Width = 140 } };
+        GridTheme(state.grid); state.grid.Dock = DockStyle.Fill;
+        var head = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 54 };
+        head.Controls.AddRange([Caption("Başlangıç"), state.since, Caption("Bitiş"), state.until, Action("⎙ Fişi Yeniden Yazdır", Ink, state.ReprintClicked, 196), Action(refundMode ? "↶ İadeyi Uygula" : "↶ Tam İade", Color.FromArgb(200, 58, 68), state.RefundClicked, 180)]);
+        state.since.ValueChanged += state.FilterChanged; state.until.ValueChanged += state.FilterChanged;
+        dlg.Controls.Add(state.grid); dlg.Controls.Add(head);
+        state.LoadSales();
+        dlg.ShowDialog(detailDialog != null && detailDialog.Visible ? detailDialog : this);
+    }
+
     // The sales history's refund path works on the ralranor_* stock tables and shares one
     // connection, so its commands can join the same transaction.
     SqliteConnection? salesHistoryConnection;

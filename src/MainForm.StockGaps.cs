@@ -25,8 +25,6 @@ public sealed partial class MainForm
         if(top>=0&&top<grid.Rows.Count)grid.FirstDisplayedScrollingRowIndex=top;
         if(row>=0&&row<grid.Rows.Count&&grid.Rows[row].Cells.Cast<DataGridViewCell>().FirstOrDefault(c=>c.Visible) is{}cell)grid.CurrentCell=cell;
     }
-    /// <summary>The sales screen's product input, which takes the chosen product's id in its Tag.</summary>
-    static TextBox? FindSalesAddInput(MainForm owner)=>owner.productSearch.IsDisposed?null:owner.productSearch;
     static void Err(Exception ex)=>RalranorDialogs.Show(ex.Message,"RALRANOR | Uyarı",MessageBoxButtons.OK,MessageBoxIcon.Warning);
 
     /// <summary>

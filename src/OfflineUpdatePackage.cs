@@ -148,7 +148,7 @@ internal static class OfflineUpdatePackage
             rsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKeySpkiBase64), out _);
             // The signature is checked before any JSON parsing, so unsigned content never reaches
             // the deserializer. Signing must use SHA-256 with PSS padding.
-            if (!rsa.VerifyData(manifestBytes, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pss))
+            if (!rsa.VerifyDataPss(manifestBytes, signature))
                 throw new CryptographicException("Güncelleme paketinin yayıncı imzası geçersiz.");
         }
 

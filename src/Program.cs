@@ -51,6 +51,8 @@ public sealed partial class MainForm : Form
         AddDeviceStatusRow(statusRows,1,"▣","2. Ekran",dashboardSecondScreenStatus);
         AddDeviceStatusRow(statusRows,2,"◇","Terazi",dashboardScaleStatus);
         AddDeviceStatusRow(statusRows,3,"▤","POS Cihazı",dashboardPosStatus);root.Controls.Add(DashCard("▣  CİHAZ DURUMU",statusRows),2,1);RefreshDashboardDeviceStatus();
+        // The figures are read each time the dashboard comes into view, the opening screen included.
+        root.VisibleChanged+=(_,_)=>{if(root.Visible)RefreshModernDashboard();};
         return root;
     }
     static void AddDeviceStatusRow(TableLayoutPanel host,int rowIndex,string symbol,string title,Label status)

@@ -52,7 +52,7 @@ internal static class RecoveryService
         // Skips the 8-character "STSRSP1." prefix.
         byte[] sig;try{sig=FromB64(response[8..].Trim());}catch{throw new InvalidOperationException("Yanıt kodu okunamadı.");}
         using var rsa=RSA.Create();rsa.ImportFromPem(PublicPem);
-        if(!rsa.VerifyData(Encoding.UTF8.GetBytes(request),sig,HashAlgorithmName.SHA256,RSASignaturePadding.Pss))throw new InvalidOperationException("Kurtarma yanıtı doğrulanamadı.");
+        if(!rsa.VerifyDataPss(Encoding.UTF8.GetBytes(request),sig))throw new InvalidOperationException("Kurtarma yanıtı doğrulanamadı.");
         Payload? p;try{p=JsonSerializer.Deserialize<Payload>(FromB64(request[8..]));}catch{throw new InvalidOperationException("İstek kodu geçersiz.");}
         if(p==null||!request.StartsWith("STSREQ1.",StringComparison.Ordinal)||p.Expires<DateTimeOffset.UtcNow.ToUnixTimeSeconds())throw new InvalidOperationException("Kurtarma isteği süresi dolmuş veya geçersiz.");
         // Only the most recent request matches the stored one, and the request must come from this

@@ -16,6 +16,7 @@ public static class TestRoot
     {
         var dir = Path.Combine(Path.GetTempPath(), "ralranor-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
+        Ui.CloseAll();
         SqliteConnection.ClearAllPools();
         AuthService.Logout();
         DataLocations.ConfigureTestRoot(new[] { "--test-data", dir });

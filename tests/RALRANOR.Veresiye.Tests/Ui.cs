@@ -18,6 +18,8 @@ public sealed class Dialogs : IDisposable
         this.answer = answer;
         timer.Tick += (_, _) =>
         {
+            // Mono has no printer here: a visible preview would warn on every repaint.
+            foreach (var preview in Application.OpenForms.OfType<PrintPreviewDialog>()) preview.PrintPreviewControl.Visible = false;
             foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && f.Tag as string != "answered").ToList())
             {
                 var result = answer(form);
@@ -58,10 +60,26 @@ public static class Ui
     public static IEnumerable<Control> Descendants(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
     public static Button Button(Control root, string text) => Descendants(root).OfType<Button>().First(b => b.Text.Contains(text));
 
+    /// <summary>
+    /// Closes what a test left open the way the program's exit does, so no timer of an old main
+    /// window outlives its test.
+    /// </summary>
+    public static void CloseAll()
+    {
+        foreach (var form in Application.OpenForms.Cast<Form>().Reverse().ToList())
+        {
+            if (form is MainForm) form.GetType().GetField("confirmedExit", All)!.SetValue(form, true);
+            form.Close(); form.Dispose();
+        }
+        Pump(50);
+    }
+
     /// <summary>The main window as Program.Main opens it after the login.</summary>
     public static MainForm OpenMain()
     {
         var main = new MainForm();
+        // A test that disposes the window skips FormClosed, where the program stops its timers.
+        main.Disposed += (_, _) => { foreach (var field in typeof(MainForm).GetFields(All).Where(f => f.FieldType == typeof(System.Windows.Forms.Timer))) (field.GetValue(main) as System.Windows.Forms.Timer)?.Stop(); };
         main.Show();
         Pump(200);
         return main;
