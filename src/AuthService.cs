@@ -282,22 +282,6 @@ CREATE TABLE IF NOT EXISTS auth_events(id INTEGER PRIMARY KEY AUTOINCREMENT, cre
         catch (Exception) { return false; }
     }
 
-    /// <summary>
-    /// Writes an entry to the commercial history inside the caller's transaction, so the entry and
-    /// the change commit together. With <paramref name="logOperation"/> the operation also goes to
-    /// the user's operations log.
-    /// </summary>
-    internal static void RecordAuditedOperation(SqliteConnection connection, SqliteTransaction transaction, string table, string operation, long recordId, string? data, bool logOperation = true)
-    {
-        using var cmd = connection.CreateCommand(); cmd.Transaction = transaction;
-        cmd.CommandText = "INSERT INTO ralranor_islem_gecmisi(kullanici,neden,tablo,kayit,islem,sonraki) VALUES(@u,@n,@t,@k,@i,@s)";
-        cmd.Parameters.AddWithValue("@u", current?.Name ?? "Sistem"); cmd.Parameters.AddWithValue("@n", "Program işlemi");
-        cmd.Parameters.AddWithValue("@t", table); cmd.Parameters.AddWithValue("@k", recordId.ToString()); cmd.Parameters.AddWithValue("@i", operation);
-        cmd.Parameters.AddWithValue("@s", (object?)data ?? DBNull.Value);
-        cmd.ExecuteNonQuery();
-        if (logOperation) TryRecordOperation(table + "_" + operation, "Kayıt #" + recordId);
-    }
-
     internal static List<SecurityEvent> RecentSecurityEvents()
     {
         using var c = Open(); using var cmd = Command(c, "SELECT created_at,actor,action,detail,sale_no FROM auth_events ORDER BY id DESC LIMIT 1000");
