@@ -366,7 +366,7 @@ public class StockTests
     }
 
     [Fact]
-    public void Code128IsDrawnAndTheLabelSheetNeedsAPrinter()
+    public void Code128IsDrawnAndTheLabelSheetPrints()
     {
         // Start B, 7 symbols and the checksum take 11 modules each, the stop 13, and the quiet zones 2×10: 132 modules of 4 px.
         using (var image = new Bitmap(528, 60))
@@ -385,8 +385,16 @@ public class StockTests
         using var main = Ui.OpenMain();
         var screen = StockScreen(main);
         Select(StockGrid(screen), "Defter");
+        int pages = 0;
         using var dialogs = new Dialogs(f =>
         {
+            if (f is PrintPreviewDialog preview)
+            {
+                // The sheet goes to the virtual PDF printer that .ci/run sets up.
+                preview.Document.PrintPage += (_, _) => pages++;
+                preview.Document.Print();
+                return DialogResult.Cancel;
+            }
             if (!f.Text.Contains("Barkod Etiketi Tasarımcısı")) return DialogResult.OK;
             if (f.Tag as string == "busy") return null;
             f.Tag = "busy";
@@ -394,7 +402,8 @@ public class StockTests
             return null;
         });
         Extra(screen, "Barkod Etiketi Yazdır").PerformClick();
-        Assert.Contains(dialogs.Seen, s => s.Contains("Baskı başlatılamadı: Geçerli bir yazıcı seçilmedi."));
+        Assert.DoesNotContain(dialogs.Seen, s => s.Contains("Baskı başlatılamadı"));
+        Assert.True(pages >= 1);
     }
 
     [Fact]
