@@ -294,7 +294,7 @@ public class PurchaseTests
                 apply.PerformClick();
             },
         });
-        Assert.Equal(new[] { $"{water}|Su Pet 0.5 L|12|4.50|10", $"{flour}|Un|2.5|20|1", "|Tuz|3|2|20" }, preview);
+        Assert.Equal(new[] { $"{water}|Su Pet 0.5 L|12|4,50|10", $"{flour}|Un|2,5|20|1", "|Tuz|3|2|20" }, preview);
         Assert.Contains(seen, s => s.Contains("Satırlar aktarılmadı: Eşleşmeyen stok ürünü var: Tuz"));
         Assert.Contains(seen, s => s.Contains("Satırlar aktarılmadı: Miktar veya fiyat geçersiz."));
         Assert.Equal(3, entryLines);

@@ -151,7 +151,7 @@ public class ReportTests
         var history = tables["İşlem Geçmişi"].Rows.Cast<DataRow>().Select(r => string.Join(" | ", r.ItemArray)).ToList();
         Assert.Contains(history, h => h.Contains("| yonetici | Satış | Eklendi | 1 | Satış tamamlandı: NAKIT |"));
         Assert.Contains(history, h => h.Contains("| yonetici | Kasa | Eklendi |") && h.Contains("Açıklama: Açılış kasası"));
-        Assert.Contains(history, h => h.Contains("| Ürün / Stok | Değiştirildi | 1 |") && h.EndsWith("Satış fiyatı: 12,50 ₺ | Stok: 8.000 | Aktif: 1"));
+        Assert.Contains(history, h => h.Contains("| Ürün / Stok | Değiştirildi | 1 |") && h.EndsWith("Satış fiyatı: 12,50 ₺ | Stok: 8,000 | Aktif: 1"));
     }
 
     [Fact]

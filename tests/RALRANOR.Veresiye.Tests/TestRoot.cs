@@ -17,6 +17,8 @@ public static class TestRoot
         var dir = Path.Combine(Path.GetTempPath(), "ralranor-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         Ui.CloseAll();
+        // The culture Program.Main sets before anything else.
+        Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
         SqliteConnection.ClearAllPools();
         AuthService.Logout();
         DataLocations.ConfigureTestRoot(new[] { "--test-data", dir });
