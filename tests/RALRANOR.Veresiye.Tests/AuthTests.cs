@@ -47,21 +47,22 @@ public class AuthTests
         Assert.True(AuthService.TryRecordOperation("SATIS_TAMAMLANDI", "Fis #42"));
         Assert.Equal(42, AuthService.RecentSecurityEvents().First().SaleNo);
 
-        // The admin changes the rights: the open staff session ends.
+        // The admin changes the rights (on another machine: one process holds one session): the open staff session ends.
+        void Become(AuthService.UserSession? session) => typeof(AuthService).GetField("current", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, session);
         AuthService.Logout();
         Assert.True(AuthService.Login("yonetici", "Parola123!"));
         var admin = AuthService.CurrentUser;
         AuthService.Logout();
         Assert.True(AuthService.Login("kasiyer", "Kasa123!"));
         var staffSession = AuthService.CurrentUser;
-        typeof(AuthService).GetField("current", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, admin);
+        Become(admin);
         AuthService.SetPermissions(staff.Id, new[] { "SALES" });
-        typeof(AuthService).GetField("current", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, staffSession);
+        Become(staffSession);
         Assert.False(AuthService.SessionIsActive());
         Assert.False(AuthService.Can("SALES"));
 
         // A disabled account can't sign in; the administrator can't be deleted from the staff tools.
-        typeof(AuthService).GetField("current", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, admin);
+        Become(admin);
         AuthService.SetActive(staff.Id, false);
         Assert.Throws<InvalidOperationException>(() => AuthService.DeleteStaff(admin!.Id));
         AuthService.Logout();
