@@ -14,8 +14,7 @@ public class BackupTests
     {
         if (f.GetType().Name == "DialogForm")
         {
-            Ui.Descendants(f).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle != ComboBoxStyle.DropDownList).Text = file();
-            Ui.Descendants(f).OfType<Button>().First(b => b.Text is "Save" or "Open").PerformClick();
+            Ui.AnswerFileDialog(f, file());
             return null;
         }
         if (f.Text.EndsWith("Yedek Parolası"))

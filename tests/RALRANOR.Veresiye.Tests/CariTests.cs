@@ -305,13 +305,7 @@ public class CariTests
         Done(main);
     }
 
-    /// <summary>Answers the file dialog with <paramref name="path"/>.</summary>
-    static Action<Form> SaveAs(string path) => f =>
-    {
-        var name = Ui.Descendants(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown);
-        name.Text = path;
-        Ui.Descendants(f).OfType<Button>().First(b => b.Text.Contains("Save") || b.Text.Contains("Kaydet")).PerformClick();
-    };
+    static Action<Form> SaveAs(string path) => f => Ui.AnswerFileDialog(f, path);
 
     [Fact]
     public void DebtRemindersShowACustomerWhoseReminderDateHasCome()

@@ -96,7 +96,7 @@ public class ReportTests
                 if (!started) { started = true; f.BeginInvoke(new Action(() => { Ui.Button(f, "Excel").PerformClick(); Ui.Button(f, "Yazdır").PerformClick(); f.Close(); })); }
                 return null;
             }
-            if (f.GetType().Name == "DialogForm") { Ui.Descendants(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path; f.Tag = "answered"; Ui.Descendants(f).OfType<Button>().First(b => b.Text is "Save" or "Kaydet").PerformClick(); return null; }
+            if (f.GetType().Name == "DialogForm") { f.Tag = "answered"; Ui.AnswerFileDialog(f, path); return null; }
             if (f is PrintPreviewDialog preview)
             {
                 // Mono has no printer here: the preview's own document draws its pages on a bitmap.

@@ -58,6 +58,12 @@ public static class Ui
     }
 
     public static IEnumerable<Control> Descendants(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+    /// <summary>Mono shows a file dialog as a form of its own: its name box gets the path, then Save/Open.</summary>
+    public static void AnswerFileDialog(Form dialog, string path)
+    {
+        Descendants(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+        Descendants(dialog).OfType<Button>().First(b => b.Text is "Save" or "Open" or "Kaydet").PerformClick();
+    }
     public static Button Button(Control root, string text) => Descendants(root).OfType<Button>().First(b => b.Text.Contains(text));
 
     /// <summary>
