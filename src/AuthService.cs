@@ -146,7 +146,6 @@ CREATE TABLE IF NOT EXISTS auth_events(id INTEGER PRIMARY KEY AUTOINCREMENT, cre
     }
 
     internal static UserSession? CurrentUser => current;
-    internal static UserSession? Current => current;
     internal static bool IsAdmin => current?.Role == "ADMIN" && SessionIsActive();
 
     /// <summary>The account must still be active with the session_version it signed in with.</summary>

@@ -313,11 +313,9 @@ CommercialAudit.EnsureSchema();}
         using var source=new SqliteConnection(new SqliteConnectionStringBuilder{DataSource=backupFile,Mode=SqliteOpenMode.ReadOnly}.ToString());source.Open();
         using var destination=Open();source.BackupDatabase(destination);
     }
-    internal static string DatabasePath=>DbPath;
     /// <summary>Like Execute, but a null value goes in as NULL and the changed row count is returned.</summary>
     internal static int Exec(string sql,params (string,object?)[] args){using var c=Open();using var cmd=c.CreateCommand();cmd.CommandText=sql;foreach(var(k,v)in args)cmd.Parameters.AddWithValue(k,v??DBNull.Value);return cmd.ExecuteNonQuery();}
     internal static object? Scalar(string sql,params (string,object?)[] args){using var c=Open();using var cmd=c.CreateCommand();cmd.CommandText=sql;foreach(var(k,v)in args)cmd.Parameters.AddWithValue(k,v??DBNull.Value);var r=cmd.ExecuteScalar();return r is DBNull?null:r;}
-    internal static DataTable Rows(string sql,params (string,object?)[] args)=>Query(sql,args);
     /// <summary>The stock code the next product gets: the prefix setting and the next row id, as ProductService writes it.</summary>
     internal static string NextSku(int year)=>(Scalar("SELECT deger FROM ayarlar WHERE anahtar=@k",("@k","stok_kodu_on_ek"))?.ToString()??"STK-")+Convert.ToInt64(Scalar("SELECT COALESCE((SELECT seq FROM sqlite_sequence WHERE name='urunler'),0)+1")).ToString("D6",System.Globalization.CultureInfo.InvariantCulture);
     /// <summary>Next serial of the year's in-store barcodes (MainForm.BarcodeText: 2, two year digits, nine serial digits).</summary>

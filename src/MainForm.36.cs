@@ -233,7 +233,7 @@ public sealed partial class MainForm : Form
         form.AcceptButton = save;
         form.CancelButton = close;
         // Preselects the signed-in user when that user is in the list.
-        Reload(AuthService.Current?.Id);
+        Reload(AuthService.CurrentUser?.Id);
         form.ShowDialog(this);
     }
 
