@@ -21,6 +21,8 @@ internal static class AuthService
         public string DisplayName { get; init; } = "";
         public string Role { get; init; } = "";
         public bool Active { get; init; }
+        public string ActiveText => Active ? "AKTİF" : "PASİF";
+        public string LastLogin { get; init; } = "";
     }
     internal sealed record SecurityEvent(DateTime CreatedAt, string ActorName, string Action, string Detail, long? SaleNo)
     {
@@ -171,9 +173,10 @@ CREATE TABLE IF NOT EXISTS auth_events(id INTEGER PRIMARY KEY AUTOINCREMENT, cre
 
     internal static List<UserEntry> ListUsers()
     {
-        using var c = Open(); using var cmd = Command(c, "SELECT id,username,display_name,role,active FROM auth_users ORDER BY role, username");
+        using var c = Open(); using var cmd = Command(c, "SELECT id,username,display_name,role,active,(SELECT MAX(created_at) FROM auth_events WHERE action='GIRIS' AND detail=auth_users.username) FROM auth_users ORDER BY role, username");
         using var r = cmd.ExecuteReader(); var list = new List<UserEntry>();
-        while (r.Read()) list.Add(new UserEntry { Id = r.GetInt32(0), Username = r.GetString(1), DisplayName = r.GetString(2), Role = r.GetString(3), Active = r.GetInt64(4) == 1 });
+        while (r.Read()) list.Add(new UserEntry { Id = r.GetInt32(0), Username = r.GetString(1), DisplayName = r.GetString(2), Role = r.GetString(3), Active = r.GetInt64(4) == 1,
+            LastLogin = r.IsDBNull(5) ? "" : DateTime.Parse(r.GetString(5), null, System.Globalization.DateTimeStyles.RoundtripKind).ToLocalTime().ToString("dd.MM.yyyy HH:mm") });
         return list;
     }
 

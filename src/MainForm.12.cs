@@ -313,6 +313,8 @@ public sealed partial class MainForm : Form
             // control first, so the picture takes the left 93 px and the label fills the rest. In
             // the other order the label would cover the whole panel.
             panel.Controls.Add(label); panel.Controls.Add(picture);
+            // The label and the picture cover the panel: a click on them is the tile's click.
+            label.Click += (_, e) => InvokeOnClick(panel, e); picture.Click += (_, e) => InvokeOnClick(panel, e);
             return panel;
         }
     }

@@ -225,18 +225,23 @@ public class MainWindowTests
         Assert.False(main.Visible); Assert.False(main.SwitchUserRequested); Assert.Null(AuthService.CurrentUser);
     }
 
-    [Fact]
-    public void SwitchUserClosesAndAsksForLogin()
+    [Theory]
+    [InlineData("Kullanıcı", true)]
+    [InlineData("Programı", false)]
+    public void ASessionTileAnswersAClickOnItsLabel(string tile, bool switchUser)
     {
         TestRoot.WithAdmin();
         using var main = Ui.OpenMain();
+        var clicked = false;
         using var dialogs = new Dialogs(f =>
         {
-            var panel = Ui.Descendants(f).OfType<Label>().FirstOrDefault(l => l.Text.StartsWith("Kullanıcı"))?.Parent;
-            if (panel != null) Ui.Call(panel, "OnClick", EventArgs.Empty);
-            return panel == null ? DialogResult.OK : null;
+            var label = Ui.Descendants(f).OfType<Label>().FirstOrDefault(l => l.Text.StartsWith(tile));
+            // A click that does nothing leaves the dialog open: the next tick cancels it.
+            if (label == null || clicked) return DialogResult.Cancel;
+            clicked = true; Ui.Call(label, "OnClick", EventArgs.Empty);
+            return null;
         });
         main.Close(); Ui.Pump();
-        Assert.True(main.SwitchUserRequested); Assert.False(main.Visible); Assert.Null(AuthService.CurrentUser);
+        Assert.Equal(switchUser, main.SwitchUserRequested); Assert.False(main.Visible); Assert.Null(AuthService.CurrentUser);
     }
 }

@@ -212,6 +212,7 @@ public class SettingsTests
                 Ui.Button(f, "YETKİLERİ KAYDET").PerformClick();
                 Ui.Button(f, "AKTİF / PASİF").PerformClick();
                 seenStates.Add(Selected());
+                seenStates.Add(string.Join(",", users.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[3].FormattedValue + "/" + (r.Cells[4].FormattedValue as string == "" ? "-" : "giriş"))));
                 Ui.Button(f, "ŞİFRE YENİLE").PerformClick();
                 Ui.Button(f, "PERSONELİ SİL").PerformClick();
                 seenStates.Add(users.Rows.Count.ToString());
@@ -224,7 +225,7 @@ public class SettingsTests
         OpenSecurityPage(settings);
         Ui.Button(settings, "Kullanıcıları Yönet").PerformClick();
         Assert.Empty(errors);
-        Assert.Equal(new[] { "Ayşe Kasa  (ayse)  •  AKTİF", "Ayşe Kasa  (ayse)  •  PASİF", "1" }, seenStates);
+        Assert.Equal(new[] { "Ayşe Kasa  (ayse)  •  AKTİF", "Ayşe Kasa  (ayse)  •  PASİF", "AKTİF/giriş,PASİF/-", "1" }, seenStates);
         Assert.Contains(dialogs.Seen, s => s.Contains("Yetkiler kaydedildi."));
         var actions = AuthService.RecentSecurityEvents().Select(e => e.Action).Reverse().ToList();
         Assert.Equal(new[] { "PERSONEL_EKLENDI", "YETKI_DEGISTI", "PERSONEL_PASIF", "SIFRE_SIFIRLANDI", "PERSONEL_SILINDI" }, actions.SkipWhile(a => a != "PERSONEL_EKLENDI").Where(a => a.StartsWith("PERSONEL") || a.StartsWith("YETKI") || a.StartsWith("SIFRE")));
