@@ -25,7 +25,7 @@ public sealed partial class MainForm
     sealed class StockCountForm():StockWindow(m=>m.OpenStockCountComparison());
     sealed class StockCountComparisonForm():StockWindow(m=>m.OpenStockCountComparison());
     sealed class ArchivedProductsForm():StockWindow(m=>m.ShowArchivedInventory());
-    sealed class LabelTemplateStudioForm():StockWindow(m=>m.OpenLabelDesignCenter(null));
+    sealed class LabelTemplateStudioForm(int? id):StockWindow(m=>m.OpenLabelDesignCenter(id));
     sealed class BatchImageManagerForm():StockWindow(m=>m.OpenBulkProductImages());
     sealed class ReplenishmentForm():StockWindow(m=>m.OpenRestockSuggestions());
     sealed class BulkPriceForm(string query):StockWindow(m=>m.ShowBulkPriceAdjustment());

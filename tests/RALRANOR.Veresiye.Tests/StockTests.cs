@@ -327,6 +327,7 @@ public class StockTests
         Assert.Equal(0L, Value("SELECT satis_kurus FROM urunler WHERE id=@id", ("@id", free)));
         Assert.Equal(500L, Value("SELECT satis_kurus FROM urunler WHERE id=@id", ("@id", other)));
         Assert.Contains(dialogs.Seen, s => s.Contains("2 ürünün satış fiyatı güncellendi."));
+        Assert.StartsWith("11,00", StockGrid(screen).Rows.Cast<DataGridViewRow>().First(r => r.Cells["Ürün"].Value?.ToString() == "Kalem").Cells["Satış Fiyatı"].Value?.ToString());
     }
 
     [Fact]
@@ -407,6 +408,24 @@ public class StockTests
     }
 
     [Fact]
+    public void LabelStudioTakesTheSelectedProductAndAnaSayfaGoesHome()
+    {
+        TestRoot.WithAdmin();
+        Product("Defter", 2500);
+        using var main = Ui.OpenMain();
+        var screen = StockScreen(main);
+        Select(StockGrid(screen), "Defter");
+        string? shown = null;
+        using var dialogs = new Dialogs(f => { if (f is DragDropLabelDesigner) shown = Ui.Field<string>(f, "productName") + "|" + Ui.Field<string>(f, "price"); return DialogResult.Cancel; });
+        Extra(screen, "Etiket Tasarım Merkezi").PerformClick();
+        Assert.Equal("Defter|25,00 ₺", shown);
+        Extra(screen, "Ana Sayfa").PerformClick();
+        Ui.Pump();
+        Assert.False(main.IsDisposed);
+        Assert.True(Ui.Field<Control>(main, "dashboardScreen").Visible && !screen.Visible);
+    }
+
+    [Fact]
     public void LabelDesignersSaveAndReloadTheirTemplates()
     {
         TestRoot.WithAdmin();
@@ -454,7 +473,11 @@ public class StockTests
 
         table.Rows.RemoveAt(1);
         XlsxReportWriter.Write(path, table, "Ürünler", DateTime.Today, DateTime.Today);
+        using var main = Ui.OpenMain();
+        var screen = StockScreen(main);
         Assert.Equal(1, SafeExcelImport.Commit(SafeExcelImport.Preview(path, ExcelImportType.Products)).Count);
+        StockScreen(main);
+        Assert.Contains(StockGrid(screen).Rows.Cast<DataGridViewRow>(), r => r.Cells["Ürün"].Value?.ToString() == "PEYNİR");
         var row = Db.Query("SELECT * FROM urunler").Rows[0];
         Assert.Equal(("PEYNİR", 12050L, 3500L, 10L), (row["ad"], row["satis_kurus"], row["stok_milli"], row["kdv_yuzde"]));
     }
@@ -464,14 +487,20 @@ public class StockTests
     {
         var dir = TestRoot.WithAdmin();
         Product("Kalem", 1000, "Kırtasiye", stock: 4000);
+        Product("Peynir", 1000, stock: 1000, critical: 2000); Product("Beyaz Peynir", 1000, stock: 9000, critical: 2000);
         using var main = Ui.OpenMain();
         var screen = StockScreen(main);
+        Ui.Descendants(screen).OfType<TextBox>().First(t => t.PlaceholderText.StartsWith("Ürün adı")).Text = "peynir";
+        Ui.Descendants(screen).OfType<CheckBox>().First(c => c.Text == "Yalnız kritik stok").Checked = true;
         using var dialogs = new Dialogs(f => f.Text == "Stok" ? DialogResult.Yes : NoPreview(f));
         Ui.Button(screen, "Excel / Yazdır").PerformClick();
         var files = Directory.GetFiles(Path.Combine(dir, "exports"), "*.xlsx").Select(Path.GetFileName).ToList();
         Assert.Contains(files, f => f!.StartsWith("Stok_Listesi_"));
         Assert.Contains(files, f => f!.StartsWith("Finans_Stok_Maliyet_"));
-        Assert.Contains("Kalem", XlsxText(Directory.GetFiles(Path.Combine(dir, "exports"), "Stok_Listesi_*.xlsx")[0]));
+        var list = XlsxText(Directory.GetFiles(Path.Combine(dir, "exports"), "Stok_Listesi_*.xlsx")[0]);
+        Assert.Contains("Peynir", list);
+        Assert.DoesNotContain("Kalem", list);
+        Assert.DoesNotContain("Beyaz", list);
     }
 
     [Fact]
