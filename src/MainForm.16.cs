@@ -412,6 +412,15 @@ FROM hareketler WHERE cari_id=@id AND tarih BETWEEN @f AND @t ORDER BY tarih, id
             var previousBalance = Db.Query(@"SELECT COALESCE(SUM(CASE WHEN tur IN ('BORC','ODEME')
             THEN tutar_kurus ELSE -tutar_kurus END),0) AS toplam
             FROM hareketler WHERE cari_id=@id AND tarih < @f", ("@id", cariId), ("@f", tarihBaslangic.ToString("yyyy-MM-dd"))).Rows[0]["toplam"];
+            // Evet saves the statement as a PDF file the user names; Hayır opens the print preview.
+            if (RalranorDialogs.Show(this, "Ekstre PDF dosyası olarak kaydedilsin mi?\n\nHayır: yazdırma önizlemesi açılır.", "RALRANOR | Cari Ekstre", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes)
+            {
+                using var save = new SaveFileDialog { Filter = "PDF (*.pdf)|*.pdf", DefaultExt = "pdf", AddExtension = true, FileName = $"RALRANOR-Cari-Ekstre-{cariId}-{tarihBaslangic:yyyyMMdd}-{tarihBitis:yyyyMMdd}.pdf" };
+                if (save.ShowDialog(this) != DialogResult.OK) return;
+                StatementPdfExporter.Write(save.FileName, info.Rows[0]["ad"].ToString() ?? "", info.Rows[0]["telefon"].ToString() ?? "", tarihBaslangic, tarihBitis, Convert.ToInt64(previousBalance), rows);
+                RalranorDialogs.Show(this, "Ekstre PDF olarak kaydedildi:\n" + save.FileName, "RALRANOR | Cari Ekstre");
+                return;
+            }
             using var report = new CariStatementReport(GetSetting("firma", "RALRANOR VERESİYE"),
                 info.Rows[0]["ad"].ToString() ?? "", info.Rows[0]["telefon"].ToString() ?? "", info.Rows[0]["adres"].ToString() ?? "",
                 tarihBaslangic, tarihBitis, Convert.ToInt64(previousBalance), rows);

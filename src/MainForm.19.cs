@@ -66,6 +66,12 @@ public sealed partial class MainForm : Form
         Put(new Panel { BackColor = Color.FromArgb(207, 220, 240), Height = 1, Margin = new Padding(0, 14, 0, 16) }, 31);
         Put(PathRow("Veri Klasörü (Data)", DataLocations.DataDir, "Klasörü Aç", () => OpenExternal(DataLocations.DataDir)), 58);
         Put(B503BackupLocationRow(), 82);
+        // The backup folder's row: the state holds its "Yedek konumu:" label and the choose / reset / open handlers.
+        var backupLocation = new BackupLocationState { owner = this, label = CariText(""), row = new TableLayoutPanel { ColumnCount = 1, RowCount = 2, Dock = DockStyle.Fill } };
+        var backupLocationButtons = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, AutoScroll = true };
+        foreach (var (text, click) in new (string, EventHandler)[] { ("Yedek Konumu Seç", backupLocation.ChooseClicked), ("Varsayılan Yedek Konumu", backupLocation.ResetClicked), ("Yedek Klasörünü Aç", backupLocation.OpenClicked) }) { var button = new Button { Text = text, AutoSize = true }; button.Click += click; backupLocationButtons.Controls.Add(button); }
+        backupLocation.row.Controls.Add(backupLocation.label, 0, 0); backupLocation.row.Controls.Add(backupLocationButtons, 0, 1); backupLocation.RefreshLabel();
+        Put(backupLocation.row, 72);
         var statusRow = new TableLayoutPanel { ColumnCount = 2, RowCount = 1, Margin = new Padding(0, 4, 0, 4) };
         statusRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180)); statusRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         statusRow.Controls.Add(CariText("Son Bulunan Yedek", 10, false, cariNavy), 0, 0);

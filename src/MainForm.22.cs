@@ -101,7 +101,22 @@ public sealed partial class MainForm : Form
         // The tab order fixes the page numbers used by ProcessCmdKey: 0 alerts, 1 search, 2 day
         // end, 3 shortcuts, 4 update health.
         var alerts = NewCenterTab("Uyarılar"); var search = NewCenterTab("Hızlı Arama"); var dayEnd = NewCenterTab("Gün Sonu"); var shortcuts = NewCenterTab("Kısayollar"); var health = NewCenterTab("Güncelleme Güvenliği");
-        BuildAlertTab(alerts); BuildSearchTab(search); BuildDayEndTab(dayEnd); BuildShortcutTab(shortcuts); BuildUpdateHealthTab(health);
+        // Alerts, search, day end and the install check are the pages of MainForm.32.cs: each shows
+        // only what the signed-in user's rights allow. Controls dock last-added first, so the
+        // grid or output added first fills what the bar and label above it leave.
+        var alertsPage = new AlertsPage { grid = CenterGrid(), tab = alerts };
+        var alertBar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 45 }; alertBar.Controls.Add(CenterButton("Uyarıları Yenile", alertsPage.OnRefresh));
+        alerts.Controls.Add(alertsPage.grid); alerts.Controls.Add(alertBar); alerts.Controls.Add(CenterLabel("Kritik stok ve otomatik yedekleme durumu. Veriler değiştirilmez.")); alerts.Enter += alertsPage.OnRefresh; alertsPage.Load();
+        var searchPage = new SearchPage { input = new TextBox { Width = 430, Height = 34, PlaceholderText = "Cari adı, ürün adı, barkod veya satış numarası" }, grid = CenterGrid(), info = CenterLabel("En az 2 karakter girin. Sonuçlar yalnızca okuma amaçlıdır."), tab = search };
+        var searchBar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 46 }; searchBar.Controls.Add(searchPage.input); searchBar.Controls.Add(CenterButton("Ara", searchPage.OnSearchClick)); searchPage.input.KeyDown += searchPage.OnInputKeyDown;
+        search.Controls.Add(searchPage.grid); search.Controls.Add(searchBar); search.Controls.Add(searchPage.info);
+        var dayEndPage = new DayEndPage { output = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, BackColor = Color.White, ScrollBars = ScrollBars.Vertical, Font = new Font("Consolas", 11f), BorderStyle = BorderStyle.None }, day = new DateTimePicker { Value = DateTime.Today, Format = DateTimePickerFormat.Short, Width = 150 }, tab = dayEnd };
+        var dayBar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 48 }; dayBar.Controls.Add(dayEndPage.day); dayBar.Controls.Add(CenterButton("Kontrol Et", dayEndPage.OnRefreshClick)); dayEndPage.day.ValueChanged += dayEndPage.OnDayChanged;
+        dayEnd.Controls.Add(dayEndPage.output); dayEnd.Controls.Add(dayBar); dayEnd.Enter += dayEndPage.OnRefreshClick; dayEndPage.Build();
+        BuildShortcutTab(shortcuts);
+        var installPage = new InstallCheckPage { output = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, BorderStyle = BorderStyle.None, BackColor = Color.White, Font = new Font(UiFonts.Family, 10f), ScrollBars = ScrollBars.Vertical }, tab = health };
+        var healthBar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 44 }; healthBar.Controls.Add(CenterButton("Yeniden Kontrol Et", installPage.OnRefreshClick));
+        health.Controls.Add(installPage.output); health.Controls.Add(healthBar); health.Controls.Add(CenterLabel("Güncelleme başlatmaz; mevcut kurulumun durumunu yalnızca kontrol eder.")); health.Enter += installPage.OnReload; installPage.Build();
         tabs.SelectedIndex = Math.Clamp(page, 0, tabs.TabCount - 1); RefreshProductivityWindowTitle(window);
         // The window is shown modeless and owned by this form, so it stays above the main window
         // while staying usable.
@@ -125,8 +140,12 @@ public sealed partial class MainForm : Form
         {
             try
             {
-                // Active products at or below their critical stock, highest stock first.
-                const string sql = "SELECT 1 alert,'Kritik Stok' Kontrol,u.ad Kaynak,u.kod Kod,CAST(u.stok_milli AS REAL)/1000 Değer,'Minimum: '||(u.kritik_stok_milli/1000.0) Durum,2 ord FROM urunler u WHERE u.aktif=1 AND u.stok_milli<=u.kritik_stok_milli ORDER BY ord,Değer DESC,Kaynak";
+                // Three checks are joined into one grid. Column names come from the first SELECT.
+                // The ord value puts price-book rows first, then critical stock, then backup, and
+                // highest value first within each group. The backup row appears only when
+                // integrity is not ok, the last shutdown was unsafe, or the last backup is missing
+                // or older than the cutoff in the query.
+                const string sql = "SELECT 1 alert,'Kritik Stok' Kontrol,u.ad Kaynak,u.improved_code Kod,CAST(u.stok AS REAL)/1000 Değer,u.aciklama Durum,2 ord FROM urunler u WHERE u.aktif=1 AND u.stok<=u.kritik_stok UNION ALL SELECT 2,'Fiyat Defteri'Kontrol,m.ad Kaynak,m.yedek_kaynak_yolu Kod,COUNT(*)Değer,MIN(COALESCE(u.aciklama,'Kayıtlı dosya başlığı kullanılmıyor'))Durum,1 ord FROM urun_fiyat_mesajlari m LEFT JOIN urunler u ON u.id=m.urun_id AND u.aktif=1 WHERE m.aktif=1 GROUP BY m.ad UNION ALL SELECT 3,'Yedekleme',CASE WHEN last_backup IS NULL THEN 'Henüz yedek yok - Durum Paneli' ELSE 'Son yedek: '||last_backup||'; ölçüm: '||measure_hash||' - Durum Paneli' END,integrity_status,(SELECT COUNT(*) FROM backup_files),update_status,3 FROM veritabani_durumu WHERE integrity_status<>'ok' OR safe_shutdown=0 OR last_backup IS NULL OR last_backup<'2020-01-01' ORDER BY ord,Değer DESC,Kaynak";
                 var rows = await Task.Run(() => Db.Query(sql));
                 // The helper columns are hidden by name after binding. Renaming alert or ord in
                 // the query would make this throw.
@@ -150,9 +169,9 @@ public sealed partial class MainForm : Form
             // Input shorter than two characters clears the grid instead of querying.
             var text = input.Text.Trim(); if (text.Length < 2) { grid.DataSource = null; info.Text = "Arama için en az iki karakter girin."; return; }
             // Customer balances and sale totals are shown in hundredths, divided by 100. Product
-            // stock is divided by 1000. Inactive products are left out. Sales match only on their
-            // number.
-            try { var rows = await Task.Run(() => Db.Query("SELECT 'Cari' Tür,c.ad Ad,COALESCE(c.telefon,'') Kod,CAST((SELECT COALESCE(SUM(CASE WHEN tur IN ('BORC','ODEME') THEN tutar_kurus ELSE -tutar_kurus END),0) FROM hareketler WHERE cari_id=c.id) AS REAL)/100 'Değer',1 ord FROM cariler c WHERE (c.ad LIKE @q OR COALESCE(c.telefon,'') LIKE @q) UNION ALL SELECT 'Ürün',u.ad,COALESCE(u.barkod,''),CAST(u.stok_milli AS REAL)/1000,2 FROM urunler u WHERE u.aktif=1 AND (u.ad LIKE @q OR u.barkod LIKE @q OR u.kod LIKE @q) UNION ALL SELECT 'Satış',s.id,c.ad,CAST(s.toplam_kurus AS REAL)/100,3 FROM satislar s LEFT JOIN cariler c ON c.id=s.cari_id WHERE (s.id LIKE @q) ORDER BY ord,Ad", ("@q", Like(text)))); grid.DataSource = rows; info.Text = rows.Rows.Count == 0 ? "Eşleşen kayıt bulunamadı." : $"{rows.Rows.Count} yalnız okuma sonucu listelendi."; }
+            // stock is divided by 1000. Deleted customers, inactive products and cancelled sales
+            // are left out. Sales match only on their invoice number.
+            try { var rows = await Task.Run(() => Db.Query("SELECT 'Cari' Tür,c.adi Ad,COALESCE(c.tax_no,'') Kod,CAST(c.bakiye AS REAL)/100 'Değer',1 ord FROM cariler c WHERE c.sync_deleted=0 AND (c.adi LIKE @q OR COALESCE(c.tax_no,'') LIKE @q) UNION ALL SELECT 'Ürün',u.ad,COALESCE(u.barkod,''),CAST(u.stok AS REAL)/1000,2 FROM urunler u WHERE u.aktif=1 AND (u.ad LIKE @q OR u.barkod LIKE @q OR u.marka LIKE @q) UNION ALL SELECT 'Satış',s.fatura_no,c.adi,CAST(s.net_toplam AS REAL)/100,3 FROM satislar s LEFT JOIN cariler c ON c.id=s.cari_id WHERE s.iptal=0 AND (s.fatura_no LIKE @q) ORDER BY ord,Ad", ("@q", Like(text)))); grid.DataSource = rows; info.Text = rows.Rows.Count == 0 ? "Eşleşen kayıt bulunamadı." : $"{rows.Rows.Count} yalnız okuma sonucu listelendi."; }
             catch (Exception error) { CenterError(tab, error); }
         }
         // The grid is added before the bar and the label for the same docking reason as in the
@@ -165,9 +184,9 @@ public sealed partial class MainForm : Form
         var bar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 48 }; bar.Controls.Add(day); bar.Controls.Add(CenterButton("Kontrol Et", async (_, _) => await calculate()));
         async Task calculate()
         {
-            // date() compares only the local day of zaman, so a sale at any time that day counts.
-            // COUNT always returns one row, so Rows[0][0] exists.
-            try { var count = await Task.Run(() => Db.Query("SELECT COUNT(*) FROM satislar WHERE date(zaman,'localtime')=date(@d)", ("@d", day.Value.ToString("yyyy-MM-dd"))).Rows[0][0]); output.Text = $"Seçili Gün: {day.Value:dd.MM.yyyy}{Environment.NewLine}Satış kaydı: {count}{Environment.NewLine}{Environment.NewLine}Bu kontrol satış, kasa, iade veya fiş kaydı değiştirmez."; }
+            // date() compares only the day part of tarih, so a sale at any time that day counts.
+            // COUNT always returns one row, so Rows[0][0] exists. Cancelled sales are not counted.
+            try { var count = await Task.Run(() => Db.Query("SELECT COUNT(*) FROM satislar WHERE iptal=0 AND date(tarih)=date(@d)", ("@d", day.Value.ToString("yyyy-MM-dd"))).Rows[0][0]); output.Text = $"Seçili Gün: {day.Value:dd.MM.yyyy}{Environment.NewLine}Satış kaydı: {count}{Environment.NewLine}{Environment.NewLine}Bu kontrol satış, kasa, iade veya fiş kaydı değiştirmez."; }
             catch (Exception error) { output.Text = "Gün sonu kontrolü satır bütünlüğünü korudu: " + error.Message; }
         }
         // The count is recomputed on build and on every tab entry. The chosen day is kept between

@@ -609,7 +609,7 @@ public sealed partial class MainForm : Form
         void Edit()
         {
             using var dialog = Modal("Üst Menüyü Sırala", 720, 230);
-            var list = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = false, HeaderStyle = ColumnHeaderStyle.Nonclickable, Font = UiFonts.CreateUi(14.5f) };
+            var list = new ListView { Dock = DockStyle.Top, Height = 300, View = View.Details, FullRowSelect = true, MultiSelect = false, HeaderStyle = ColumnHeaderStyle.Nonclickable, Font = UiFonts.CreateUi(14.5f) };
             list.Columns.Add("Modül", 220); list.Columns.Add("Mevcut sıra", 120); list.Columns.Add("Açıklama", 360);
             foreach (int sourceIndex in order)
             {
@@ -624,7 +624,7 @@ public sealed partial class MainForm : Form
             Button ok = Action("Kaydet", Green, (_, _) => { order = list.Items.Cast<ListViewItem>().Select(item => (int)(item.Tag ?? 0)).ToArray(); Save(); Apply(); dialog.DialogResult = DialogResult.OK; });
             Button cancel = Action("İptal", Red, (_, _) => dialog.DialogResult = DialogResult.Cancel);
             moveUp.Width = 150; moveDown.Width = 150; ok.Width = 150; cancel.Width = 150;
-            moveUp.Location = new Point(20, 124); moveDown.Location = new Point(185, 124); ok.Location = new Point(420, 124); cancel.Location = new Point(555, 124);
+            moveUp.Location = new Point(20, 320); moveDown.Location = new Point(185, 320); ok.Location = new Point(420, 320); cancel.Location = new Point(555, 320);
             void MoveSelection(int delta)
             {
                 if (list.SelectedItems.Count == 0) return;

@@ -207,6 +207,8 @@ public sealed partial class MainForm
                 // settings.
                 if (!doc.PrinterSettings.IsValid)
                     throw new InvalidOperationException("Geçerli yazıcı seçilmedi. Ayarlar → Yazıcı / Çıktı bölümünü kontrol edin.");
+                // The preview left its own controller on doc: the standard one sends the page to the printer.
+                doc.PrintController = new StandardPrintController();
                 doc.Print();
                 RalranorDialogs.Show("Fiş yazıcıya gönderildi.", "RALRANOR Veresiye", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }

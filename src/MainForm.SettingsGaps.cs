@@ -66,21 +66,46 @@ public sealed partial class MainForm
         dialog.ShowDialog(this);
     }
 
-    /// <summary>A page list on the left that selects the pages of the settings tab control on the right.</summary>
+    /// <summary>
+    /// The settings navigation (SettingsNavigation): on the left the groups, the open one showing
+    /// its pages, or a page list when the column is too short; on the right the page's icon,
+    /// title and description over the settings tab control.
+    /// </summary>
     private Control BuildModernSettingsNavigation(TabControl tabs)
     {
-        var shell = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1 };
-        shell.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 240)); shell.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        var pages = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, BackColor = Color.White };
-        void Mark() { foreach (Button b in pages.Controls) { bool on = b.Tag == tabs.SelectedTab; b.BackColor = on ? Blue : Color.White; b.ForeColor = on ? Color.White : Ink; } }
-        foreach (TabPage page in tabs.TabPages)
+        var pages = tabs.TabPages.Cast<TabPage>().ToList();
+        Color[] accents = [Color.FromArgb(20, 115, 200), Color.FromArgb(31, 143, 105), Color.FromArgb(107, 99, 142), Color.FromArgb(215, 124, 35), Color.FromArgb(167, 63, 87)];
+        var nav = new SettingsNavigation
         {
-            var button = new Button { Text = page.Text, Tag = page, Width = 220, Height = 40, FlatStyle = FlatStyle.Flat, TextAlign = ContentAlignment.MiddleLeft, Font = new Font(UiFonts.Family, 10, FontStyle.Bold) };
-            button.FlatAppearance.BorderSize = 0; button.Click += (_, _) => tabs.SelectedTab = page; pages.Controls.Add(button);
+            pages = pages, sourceTabs = tabs, groupNames = pages.Select(PageGroup).Distinct().ToArray(), groupButtons = new(), groupAccents = new(), groupPastels = new(), menuButtons = new(),
+            shell = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 3 }, accordion = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, BackColor = Color.White },
+            navBody = new Panel { Dock = DockStyle.Fill }, compactNav = new Panel { Dock = DockStyle.Fill, Visible = false },
+            navCaption = new Label { Dock = DockStyle.Top, Height = 32, ForeColor = Ink, Font = new Font(UiFonts.Family, 9, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft },
+            compactPages = new ComboBox { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = "Text" },
+            titleLabel = Heading("", 15), subtitleLabel = new Label { Dock = DockStyle.Fill, ForeColor = Ink, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft }
+        };
+        Button NavButton(bool bold) { var b = new Button { Dock = DockStyle.Fill, Margin = new Padding(0, 1, 0, 1), FlatStyle = FlatStyle.Flat, TextAlign = ContentAlignment.MiddleLeft, Font = new Font(UiFonts.Family, 10, bold ? FontStyle.Bold : FontStyle.Regular) }; b.FlatAppearance.BorderSize = 0; return b; }
+        for (int i = 0; i < nav.groupNames.Length; i++)
+        {
+            // The pastel is the accent mixed five parts white to one.
+            string group = nav.groupNames[i]; var accent = accents[i % accents.Length];
+            nav.groupAccents[group] = accent; nav.groupPastels[group] = Color.FromArgb((accent.R + 5 * 255) / 6, (accent.G + 5 * 255) / 6, (accent.B + 5 * 255) / 6);
+            var button = NavButton(true); button.Click += new GroupButtonClick { group = group, navigation = nav }.Click; nav.groupButtons[group] = button;
         }
-        tabs.SelectedIndexChanged += (_, _) => Mark(); Mark();
-        shell.Controls.Add(pages, 0, 0); shell.Controls.Add(tabs, 1, 0);
-        return shell;
+        foreach (var page in pages)
+        {
+            var button = NavButton(false); button.Text = PageTitle(page); button.Click += new PageButtonClick { page = page, navigation = nav }.Click;
+            nav.menuButtons[page] = button; nav.compactPages.Items.Add(page);
+        }
+        nav.accordion.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        nav.compactNav.Controls.Add(nav.compactPages); nav.navBody.Controls.Add(nav.accordion); nav.navBody.Controls.Add(nav.compactNav);
+        var left = new Panel { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 10, 0) }; left.Controls.Add(nav.navBody); left.Controls.Add(nav.navCaption);
+        nav.shell.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 250)); nav.shell.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        nav.shell.RowStyles.Add(new RowStyle(SizeType.Absolute, 44)); nav.shell.RowStyles.Add(new RowStyle(SizeType.Absolute, 28)); nav.shell.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        nav.shell.Controls.Add(left, 0, 0); nav.shell.SetRowSpan(left, 3); nav.shell.Controls.Add(nav.titleLabel, 1, 0); nav.shell.Controls.Add(nav.subtitleLabel, 1, 1); nav.shell.Controls.Add(tabs, 1, 2);
+        nav.navBody.Resize += nav.NavigationResized; nav.compactPages.SelectedIndexChanged += nav.CompactPageChanged; tabs.SelectedIndexChanged += nav.SourceTabChanged;
+        nav.SelectPage(tabs.SelectedTab ?? pages[0]);
+        return nav.shell;
     }
 
     /// <summary>Asks for one value; null when cancelled. The hint line is shown under the field.</summary>

@@ -4,32 +4,11 @@ namespace RALRANOR.Veresiye;
 
 public sealed partial class MainForm
 {
-    /// <summary>
-    /// Settings pages by tab text: navigation group, icon and the line under the page title. A page
-    /// not listed here goes to "Sistem".
-    /// </summary>
-    static readonly Dictionary<string, (string Group, string Icon, string Description)> SettingsPages = new()
-    {
-        ["Firma Bilgileri"] = ("İşletme", "▣", "Firma adı, telefon, yetkili ve logo."),
-        ["Yazıcı / Çıktı"] = ("İşletme", "▤", "Fiş ve rapor yazıcısı, kâğıt ve çıktı ayarları."),
-        ["Stok / Kategoriler"] = ("İşletme", "◇", "Stok kodu, kategoriler ve uyarılar."),
-        ["Excel Aktarım"] = ("İşletme", "▦", "Ürün ve cari listelerini Excel dosyasından aktarın."),
-        ["Tema Renkleri"] = ("Görünüm", "◐", "Ana ekran ve 2. ekran renkleri."),
-        ["Müşteri Ekranı"] = ("Görünüm", "▣", "İkinci monitördeki müşteri ekranı."),
-        ["Terazi Entegrasyonu"] = ("Cihazlar", "⚖", "Terazi bağlantı profili ve testi."),
-        ["POS Cihazı Entegrasyonu"] = ("Cihazlar", "▤", "POS profili ve sanal ödeme testi."),
-        ["Genel / Lisans"] = ("Sistem", "ⓘ", "Lisans, veri konumu ve genel seçenekler."),
-        ["Yedekleme ve Kurtarma"] = ("Sistem", "⛁", "Yedek alma, doğrulama ve geri yükleme."),
-        ["Sistem Kontrolü"] = ("Sistem", "✓", "Satışa hazırlık ve veri bütünlüğü kontrolleri."),
-        ["Program Güncelleme"] = ("Sistem", "↻", "İmzalı güncelleme paketleri."),
-        ["Kullanıcı ve Güvenlik"] = ("Sistem", "♟", "Personel, yetkiler ve şifre."),
-    };
-
-    static (string Group, string Icon, string Description) SettingsPage(TabPage page) => SettingsPages.TryGetValue(page.Text, out var info) ? info : ("Sistem", "⚙", "");
-    static string PageGroup(TabPage page) => SettingsPage(page).Group;
-    static string PageIcon(TabPage page) => SettingsPage(page).Icon;
-    static string PageTitle(TabPage page) => page.Text;
-    static string PageDescription(TabPage page) => SettingsPage(page).Description;
+    /// <summary>The settings navigation's group, icon, title and description of a page: the texts of MainForm.UI.cs.</summary>
+    static string PageGroup(TabPage page) => SettingsGroup(page);
+    static string PageIcon(TabPage page) => SettingsIcon(page);
+    static string PageTitle(TabPage page) => SettingsTitle(page);
+    static string PageDescription(TabPage page) => SettingsSubtitle(page);
 
     /// <summary>
     /// One card per theme. A click only marks the card; "Temayı Kaydet" stores the theme under key

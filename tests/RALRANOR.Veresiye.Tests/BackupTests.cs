@@ -118,12 +118,19 @@ public class BackupTests
     }
 
     [Fact]
-    public void BackupLocationIsNotChangedInTheIsolatedTest()
+    public void BackupLocationRowShowsTheFolderAndTheIsolatedTestRefusesAChange()
     {
         var dir = TestRoot.WithAdmin();
-        Assert.Equal("İzole testte dış yedek konumu kapalıdır.", Assert.Throws<InvalidOperationException>(() => B503BackupLocation.Save(Path.GetTempPath())).Message);
-        Assert.Equal(Path.Combine(dir, "Yedekler"), B503BackupLocation.Selected);
+        using var dialogs = new Dialogs(f => Ui.Descendants(f).OfType<Button>().Any(b => b.DialogResult == DialogResult.Yes) ? DialogResult.Yes : DialogResult.OK);
+        using var main = Ui.OpenMain();
+        Ui.Button(main, "Ayarlar").PerformClick(); Ui.Pump();
+        var page = Ui.Descendants(Ui.Field<Form>(main, "embeddedSettings")).OfType<TabPage>().Single(p => p.Text == "Yedekleme ve Kurtarma");
+        Assert.Contains(Ui.Descendants(page).OfType<Label>(), l => l.Text == "Yedek konumu: " + Path.Combine(dir, "Yedekler"));
+        // The folder dialog and the warning are agreed to; the program refuses the change itself.
+        Ui.Call(Ui.Button(page, "Yedek Konumu Seç"), "OnClick", EventArgs.Empty);
+        Assert.Contains(dialogs.Seen, s => s.Contains("İzole testte dış yedek konumu kapalıdır."));
         Assert.False(B503BackupLocation.IsCustom);
+        main.Close();
     }
 
     /// <summary>A package with every file of the layout; <paramref name="sign"/> gives manifest.sig for the manifest bytes.</summary>
@@ -163,7 +170,7 @@ public class BackupTests
     }
 
     [Fact]
-    public void UpdateHealthTabReportsTheUnreachableServer()
+    public void UpdateSafetyTabReportsTheInstallation()
     {
         TestRoot.WithAdmin();
         using var dialogs = new Dialogs();
@@ -172,8 +179,8 @@ public class BackupTests
         Ui.Pump(300);
         var window = Ui.Field<Form>(main, "productivityWindow");
         var output = Ui.Descendants(window).OfType<TabPage>().Single(t => t.Text == "Güncelleme Güvenliği").Controls.OfType<TextBox>().Single();
-        Assert.Contains("Sunucu: Güncelleme sunucusuna ulaşılamadı. Güncelleme sunucusu henüz yapılandırılmadı. İmzalı dosyadan güncelleme kullanılabilir.", output.Text);
-        Assert.Contains("Kurulum: kapalı", output.Text);
+        Assert.Contains("Veri klasörü: " + Db.DataDir, output.Text);
+        Assert.Contains("Otomatik yedek: Bulunamadı", output.Text);
         window.Close();
         main.Close();
     }

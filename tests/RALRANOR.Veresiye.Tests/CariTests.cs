@@ -243,7 +243,7 @@ public class CariTests
         int id = IdOf("EKSTRE CARİ");
         var from = DateTime.Today.AddDays(-10);
         Post(main, 0, 100m, from.AddDays(-5)); Post(main, 0, 40m, from.AddDays(2)); Post(main, 2, 15m, from.AddDays(3));
-        // PrintStatement's query; its preview needs an installed printer, which Mono refuses without one.
+        // PrintStatement's query; the report is drawn onto a bitmap to read what it holds.
         var rows = Db.Query("SELECT tarih,tur,tutar_kurus,aciklama FROM hareketler WHERE cari_id=@id AND tarih BETWEEN @f AND @t ORDER BY tarih,id", ("@id", id), ("@f", from.ToString("yyyy-MM-dd")), ("@t", DateTime.Today.ToString("yyyy-MM-dd")));
         Assert.Equal(2, rows.Rows.Count);
         using var report = new CariStatementReport("FİRMA", "EKSTRE CARİ", "", "", from, DateTime.Today, 10000, rows);
@@ -257,8 +257,10 @@ public class CariTests
             Ui.Call(report, "DrawPage", document, page); pages++;
         } while (page.HasMorePages);
         Assert.Equal((1, 12500L), (pages, Ui.Field<long>(report, "running")));
+        // The card's "🖨 Yazdır / PDF": Evet saves the statement as the PDF file named in the file dialog.
         var pdf = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
-        StatementPdfExporter.Write(pdf, "EKSTRE CARİ", "", from, DateTime.Today, 10000, rows);
+        Select(main, id); Ui.Field<DateTimePicker>(main, "from").Value = from; Ui.Field<DateTimePicker>(main, "to").Value = DateTime.Today;
+        using (var dialogs = new Dialogs(Script(new() { ["Save"] = SaveAs(pdf), ["Kaydet"] = SaveAs(pdf) }))) { Ui.Call(main, "PrintStatement"); Assert.Contains(dialogs.Seen, s => s.Contains("Ekstre PDF olarak kaydedildi")); }
         using var file = PdfDocument.Open(pdf);
         Assert.Equal(1, file.NumberOfPages);
         // The exporter draws each page as one JPEG: there is no text layer for PdfPig to read.

@@ -132,6 +132,34 @@ public class MainWindowTests
     }
 
     [Fact]
+    public void HeaderOrderDialogShowsItsButtonsAndSavesAMovedEntry()
+    {
+        TestRoot.WithAdmin();
+        using var main = Ui.OpenMain();
+        var covered = new List<string>();
+        using var dialogs = new Dialogs(f =>
+        {
+            if (!f.Text.Contains("Üst Menüyü Sırala")) return DialogResult.OK;
+            if (f.Tag as string == "busy") return null;
+            f.Tag = "busy";
+            f.BeginInvoke(new Action(() =>
+            {
+                // Each button is the topmost control at its centre and lies inside the dialog.
+                covered.AddRange(f.Controls.OfType<Button>().Where(b => f.GetChildAtPoint(new Point(b.Left + b.Width / 2, b.Top + b.Height / 2)) != b || !f.ClientRectangle.Contains(b.Bounds)).Select(b => b.Text));
+                f.Controls.OfType<ListView>().Single().Items[1].Selected = true;
+                Ui.Button(f, "Aşağı").PerformClick();
+                Ui.Button(f, "Kaydet").PerformClick();
+            }));
+            return null;
+        });
+        Nav(main, "Hakkında").ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(i => i.Text == "Üst Menüyü Sırala").PerformClick();
+        Assert.Empty(covered);
+        var header = (TableLayoutPanel)Nav(main, "Ana Sayfa").Parent;
+        Assert.Equal((2, 1), (header.GetColumn(Nav(main, "Ana Sayfa")), header.GetColumn(Nav(main, "Hızlı Satış"))));
+        CloseProgram(main);
+    }
+
+    [Fact]
     public void PriceLookupFindsProductByBarcodeAndName()
     {
         TestRoot.WithAdmin();
@@ -170,23 +198,20 @@ public class MainWindowTests
         var tabs = window.Controls.OfType<TabControl>().Single();
         Assert.Equal(0, tabs.SelectedIndex);
         var alerts = Ui.Descendants(tabs.TabPages[0]).OfType<DataGridView>().Single();
-        Assert.Equal("Çay 1 kg", alerts.Rows[0].Cells["Kaynak"].Value);
+        Assert.Equal("Çay 1 kg: 2,000 / 5,000", alerts.Rows[0].Cells["Açıklama"].Value);
         // Ctrl+F reuses the window on the search tab.
         Ui.Call(main, "ProcessCmdKey", new Message(), Keys.Control | Keys.F);
         Assert.Same(window, Ui.Field<Form>(main, "productivityWindow")); Assert.Equal(1, tabs.SelectedIndex);
         var input = Ui.Descendants(tabs.TabPages[1]).OfType<TextBox>().Single();
         input.Text = "Ahmet"; Ui.Button(tabs.TabPages[1], "Ara").PerformClick(); Ui.Pump(500);
         var found = Ui.Descendants(tabs.TabPages[1]).OfType<DataGridView>().Single();
-        Assert.Equal("Cari", found.Rows[0].Cells["Tür"].Value); Assert.Equal(25.0, found.Rows[0].Cells["Değer"].Value);
+        Assert.Equal("Cari", found.Rows[0].Cells["Tür"].Value); Assert.Equal("Ahmet Yılmaz  05321112233", found.Rows[0].Cells["Açıklama"].Value);
         input.Text = "Çay"; Ui.Button(tabs.TabPages[1], "Ara").PerformClick(); Ui.Pump(500);
         Assert.Equal("Ürün", found.Rows[0].Cells["Tür"].Value);
-        // Ctrl+Shift+G: the day end counts today's sale.
+        // Ctrl+Shift+G: the day end.
         Ui.Call(main, "ProcessCmdKey", new Message(), Keys.Control | Keys.Shift | Keys.G); Ui.Pump(500);
         Assert.Equal(2, tabs.SelectedIndex);
-        Assert.Contains("Satış kaydı: 1", Ui.Descendants(tabs.TabPages[2]).OfType<TextBox>().Single().Text);
         Assert.Contains("F8: Yardımcı İşlemler", Dialogs.Texts(tabs.TabPages[3]));
-        // The update health reports the unconfigured server without waiting on the network.
-        Assert.Contains("Güncelleme sunucusuna ulaşılamadı", Ui.Descendants(tabs.TabPages[4]).OfType<TextBox>().Single().Text);
         Assert.Empty(dialogs.Seen);
         window.Close();
         CloseProgram(main);

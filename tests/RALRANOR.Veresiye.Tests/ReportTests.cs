@@ -30,7 +30,7 @@ public class ReportTests
         return dialogs.Seen;
     }
 
-    static DataTable Table(Form form) => (DataTable)Ui.Descendants(form).OfType<DataGridView>().First().DataSource;
+    static DataTable Table(Control form) => (DataTable)Ui.Descendants(form).OfType<DataGridView>().First().DataSource;
     static string[] Row(DataTable table, int index) => table.Rows[index].ItemArray.Select(v => v.ToString()).ToArray();
 
     [Fact]
@@ -80,6 +80,47 @@ public class ReportTests
         var cards = Ui.Descendants(Ui.Field<Control>(main, "reportScreen")).OfType<Label>().Where(l => l.Parent is TableLayoutPanel && l.Font.Size > 10).Select(l => l.Text).ToList();
         Assert.Equal(24, cards.Count);
         foreach (var card in cards.Except(tables.Keys)) Assert.DoesNotContain(OpenCard(main, card, _ => DialogResult.Cancel), s => s.Contains("hatası oluştu"));
+    }
+
+    /// <summary>Opens the Yardımcı window with its key; the tabs of the window.</summary>
+    static TabControl HelperWindow(MainForm main, Keys key)
+    {
+        Ui.Call(main, "ProcessCmdKey", new Message(), key); Ui.Pump(300);
+        return Ui.Field<Form>(main, "productivityWindow").Controls.OfType<TabControl>().Single();
+    }
+    static string[] Lines(Control tab) => Table(tab).Rows.Cast<DataRow>().Select(r => string.Join(" | ", r.ItemArray)).ToArray();
+
+    [Fact]
+    public void HelperWindowShowsWhatTheRightsAllowTheOldBackupAndTheDayEndTotals()
+    {
+        MakeData();
+        Db.Execute("INSERT INTO cariler(ad,telefon) VALUES('Elmas Kaya','05320000000')");
+        SaleWriter.Save("VERESIYE", 1, 1000, null, null, new[] { new SaleWriter.Line(1, "Elma", 1000, 1000, 1000, 20, 833, 167) });
+        AuthService.AddStaff("kasa", "Kasa", "Kasa12345", ["SALES"]); AuthService.AddStaff("depo", "Depo", "Depo12345", ["SALES", "STOCK"]);
+        Assert.True(AutomaticBackup.CreateOnStartup(), AutomaticBackup.LastError);
+        foreach (var file in Directory.GetFiles(AutomaticBackup.Folder)) File.SetLastWriteTime(file, DateTime.Now.AddDays(-2));
+        using (var main = Ui.OpenMain())
+        {
+            var tabs = HelperWindow(main, Keys.F8);
+            var alerts = Lines(tabs.TabPages[0]);
+            Assert.Contains("Kritik Stok | Elma: 7,000 / 20,000", alerts);
+            Assert.Contains(alerts, a => a.StartsWith("Yedek | Son otomatik yedek 24 saatten eski: " + DateTime.Now.AddDays(-2).ToString("dd.MM.yyyy")));
+            // 120 ₺ of MakeData and the 10 ₺ credit sale.
+            HelperWindow(main, Keys.Control | Keys.Shift | Keys.G);
+            var dayEnd = Ui.Descendants(tabs.TabPages[2]).OfType<TextBox>().Single().Text;
+            foreach (var figure in new[] { "Net satış       : 130,00 ₺", "Nakit satış     : 14,00 ₺", "Kart satış      : 106,00 ₺", "Veresiye satış  : 10,00 ₺", "Kasa giriş      : 150,00 ₺", "Satış ve ödeme toplamları uyumlu." }) Assert.Contains(figure, dayEnd);
+        }
+        // A cashier finds the product only with STOCK, and "Elmas Kaya" never without CARİ.
+        var found = new List<string>();
+        foreach (var (user, password) in new[] { ("kasa", "Kasa12345"), ("depo", "Depo12345") })
+        {
+            Ui.CloseAll(); AuthService.Logout(); Assert.True(AuthService.Login(user, password));
+            using var main = Ui.OpenMain();
+            var search = HelperWindow(main, Keys.Control | Keys.F).TabPages[1];
+            Ui.Descendants(search).OfType<TextBox>().Single().Text = "Elma"; Ui.Button(search, "Ara").PerformClick();
+            found.Add(string.Join(", ", Lines(search)));
+        }
+        Assert.Equal(new[] { "", "Ürün | 1 | Elma  [111]" }, found);
     }
 
     [Fact]

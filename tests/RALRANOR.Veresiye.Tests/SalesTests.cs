@@ -274,25 +274,34 @@ public class SalesTests
     }
 
     [Fact]
-    public void ReceiptPrintsToThePreview()
+    public void ReceiptPrintsToThePreviewAndThenToThePrinter()
     {
         using var main = OpenSale();
         Product("7001", "KALEM", 1500, 5000);
         Scan(main, "2*7001");
         PrintPageEventArgs? page = null;
         using var paper = new Bitmap(315, 700);
-        Sell(main, "NAKIT", new() { ["Satış Fişi"] = f =>
+        // The virtual PDF printer that .ci/run makes the default writes each job to ~/PDF.
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
+        var before = Directory.Exists(folder) ? Directory.GetFiles(folder) : [];
+        var seen = Sell(main, "NAKIT", new() { ["Satış Fişi"] = f =>
         {
-            // The page is drawn onto a bitmap: Mono's preview wants an installed printer.
+            // The page is also drawn onto a bitmap to read what it holds.
             var document = Ui.Descendants(f).OfType<PrintPreviewControl>().Single().Document;
             using var g = Graphics.FromImage(paper);
             g.Clear(Color.White);
             page = new PrintPageEventArgs(g, new Rectangle(8, 10, 299, 680), new Rectangle(0, 0, 315, 700), new PageSettings());
             Ui.Call(document, "OnPrintPage", page);
+            Ui.Pump(300);   // the preview has drawn its page
+            Ui.Button(f, "Fişi Yazdır").PerformClick();
             f.Close();
         } });
         Assert.False(page!.HasMorePages);
         Assert.Contains(Enumerable.Range(0, 700), y => paper.GetPixel(150, y).R < 100);
+        Assert.Contains(seen, s => s.Contains("Fiş yazıcıya gönderildi."));
+        var until = DateTime.UtcNow.AddSeconds(20);
+        while (DateTime.UtcNow < until && !(Directory.Exists(folder) && Directory.GetFiles(folder).Except(before).Any())) Thread.Sleep(200);
+        Assert.NotEmpty(Directory.GetFiles(folder).Except(before));
     }
 
     [Fact]

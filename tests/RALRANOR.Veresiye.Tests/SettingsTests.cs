@@ -40,6 +40,12 @@ public class SettingsTests
     }
     static TabPage Page(Form settings, string title) => Ui.Descendants(settings).OfType<TabControl>().First().TabPages.Cast<TabPage>().First(p => p.Text == title);
     static TextBox Box(Form settings, string page) => Ui.Descendants(Page(settings, page)).OfType<TextBox>().First();
+    /// <summary>Opens a page through the settings navigation: the group's button, then the page's.</summary>
+    static void OpenPage(Form settings, string group, string title)
+    {
+        Ui.Descendants(settings).OfType<Button>().First(b => b.Text.EndsWith("  " + group)).PerformClick();
+        Ui.Descendants(settings).OfType<Button>().First(b => b.Text == title).PerformClick(); Ui.Pump(20);
+    }
 
     [Fact]
     public void SettingsScreenOpensFromTheMainWindowAndShowsItsPages()
@@ -53,10 +59,17 @@ public class SettingsTests
         Assert.Equal(13, tabs.TabPages.Count);
         foreach (TabPage page in tabs.TabPages)
         {
-            Ui.Button(settings, page.Text).PerformClick(); Ui.Pump(20);
+            OpenPage(settings, MainForm.SettingsGroup(page), MainForm.SettingsTitle(page));
             Assert.Same(page, tabs.SelectedTab);
             Assert.NotEmpty(page.Controls);
         }
+        // A group opens on its first page; its page buttons then lead to the others, shown with their icon, title and description.
+        Ui.Descendants(settings).OfType<Button>().First(b => b.Text.EndsWith("  Veri ve Program")).PerformClick();
+        Assert.Equal("Genel / Lisans", tabs.SelectedTab.Text);
+        Ui.Descendants(settings).OfType<Button>().First(b => b.Text == "Sistem Kontrolleri").PerformClick();
+        Assert.Equal("Sistem Kontrolü", tabs.SelectedTab.Text);
+        var heading = Ui.Descendants(settings).OfType<Label>().Select(l => l.Text).ToList();
+        Assert.Contains("◈   Sistem Kontrolleri", heading); Assert.Contains("Veri bütünlüğü ve bakım araçları", heading);
         main.Close();
     }
 
@@ -140,7 +153,7 @@ public class SettingsTests
         using var main = Ui.OpenMain();
         var settings = OpenSettings(main);
         var page = Page(settings, "Genel / Lisans");
-        Ui.Button(settings, page.Text).PerformClick(); Ui.Pump(20);
+        OpenPage(settings, "Veri ve Program", "Program ve Lisans");
         Assert.Contains(Ui.Descendants(page).OfType<Label>(), l => l.Text.StartsWith("Lisans: Aktif lisans yok"));
         Ui.Button(page, "Lisans Anahtarı Gir").PerformClick(); Ui.Pump();
         Assert.Contains(dialogs.Seen, s => s.StartsWith("RALRANOR Veresiye - Lisans") && s.Contains(LicenseService.StatusDetail()));
@@ -177,7 +190,7 @@ public class SettingsTests
     /// <summary>Runs steps on a modal window after its answer returns, so the windows they open are answered too.</summary>
     static void Later(Form form, List<Exception> errors, Action steps) => form.BeginInvoke(new Action(() => { try { steps(); } catch (Exception ex) { errors.Add(ex); } }));
     static TextBox Hint(Form form, string placeholder) => Ui.Descendants(form).OfType<TextBox>().First(t => t.PlaceholderText == placeholder);
-    static void OpenSecurityPage(Form settings) { Ui.Button(settings, "Kullanıcı ve Güvenlik").PerformClick(); Ui.Pump(20); }
+    static void OpenSecurityPage(Form settings) => OpenPage(settings, "Güvenlik", "Kullanıcı ve Güvenlik");
 
     [Fact]
     public void UsersAndRightsScreenAddsRightsDisablesResetsAndDeletesStaff()
