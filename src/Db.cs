@@ -326,12 +326,11 @@ CommercialAudit.EnsureSchema();}
     internal static void RemoveFromPluSet(int pluNo,int id)=>Exec("UPDATE urunler SET plu=0 WHERE id=@id AND plu=@n",("@n",pluNo),("@id",id));
     internal static void SetProductInactive(int id,bool inactive)=>Exec("UPDATE urunler SET aktif=@a WHERE id=@id",("@a",inactive?0:1),("@id",id));
     internal static void ArchiveProduct(int id)=>SetProductInactive(id,true);
-    /// <summary>Active products, optionally only those at or below their critical stock, filtered by name, barcode, code or category.</summary>
+    /// <summary>The rows that the stock screen's search and "Yalnız kritik stok" pick (InventoryRows), under the list's column names.</summary>
     internal static DataTable InventoryItems(bool onlyLow,string query="")=>Query("""
 SELECT kod 'Stok Kodu',barkod 'Barkod',ad 'Ürün',kategori 'Kategori',printf('%.3f',stok_milli/1000.0) 'Stok',birim 'Birim',printf('%.2f',satis_kurus/100.0) 'Satış Fiyatı'
-FROM urunler WHERE aktif=1 AND (@low=0 OR (kritik_stok_milli>0 AND stok_milli<=kritik_stok_milli))
- AND (@q='' OR ad LIKE @like OR barkod LIKE @like OR kod LIKE @like OR kategori LIKE @like) ORDER BY ad
-""",("@low",onlyLow?1:0),("@q",query.Trim()),("@like","%"+query.Trim()+"%"));
+FROM urunler WHERE id IN (SELECT value FROM json_each(@ids)) ORDER BY ad
+""",("@ids","["+string.Join(",",MainForm.InventoryRows(query,onlyLow).Rows.Cast<DataRow>().Select(r=>r["id"]))+"]"));
     /// <summary>The code printed on a label: the barcode, or the stock code when the barcode is blank.</summary>
     internal static string LabeledBarcode(int id)=>Scalar("SELECT COALESCE(NULLIF(TRIM(barkod),''),kod) FROM urunler WHERE id=@id",("@id",id))?.ToString()??"";
     internal static DataRow? ProductLabelInfo(int id){var t=Query("SELECT id,ad,barkod,kod,kategori,birim,satis_kurus FROM urunler WHERE id=@id",("@id",id));return t.Rows.Count>0?t.Rows[0]:null;}

@@ -791,7 +791,7 @@ public sealed partial class MainForm : Form
         return value.ToString("0.000", Turkish);
     }
 
-    private static DataTable InventoryRows(string search = "", bool criticalOnly = false)
+    internal static DataTable InventoryRows(string search = "", bool criticalOnly = false)
     {
         var sql = """
             SELECT id, kod, barkod, ad, kategori, birim, stok_milli, satis_kurus,

@@ -83,8 +83,9 @@ namespace RALRANOR.Veresiye
                     // share the space, but is never below the font minimum. At 144 DPI the cap is
                     // ceil(55.5) = 56. This overwrites the 37 and 36 px heights that ShowGroup
                     // set.
-                    // The DPI is read from the shell's graphics: Mono has no Control.DeviceDpi.
-                    using var graphics = shell.CreateGraphics();
+                    // The DPI is read from the screen's graphics: Mono has no Control.DeviceDpi,
+                    // and the shell's own would create its handle while it is still being built.
+                    using var graphics = Graphics.FromHwnd(IntPtr.Zero);
                     int rowHeight = Math.Max(minimumRow, Math.Min((int)Math.Ceiling(37 * graphics.DpiX / 96d), available / rows));
                     for (int i = 0; i < accordion.RowStyles.Count - 1; i++) accordion.RowStyles[i].Height = rowHeight;
                     accordion.BringToFront();

@@ -187,6 +187,27 @@ public class SettingsTests
         main.Close();
     }
 
+    [Fact]
+    public void AStaffUsersSettingsShowTheSecurityPageWithoutAScreenError()
+    {
+        TestRoot.WithAdmin();
+        AuthService.AddStaff("kasiyer", "Kasiyer", "Kasiyer123!", new[] { "SALES" });
+        AuthService.Logout(); Assert.True(AuthService.Login("kasiyer", "Kasiyer123!"));
+        var errors = new List<Exception>();
+        ThreadExceptionEventHandler seen = (_, e) => errors.Add(e.Exception);
+        Application.ThreadException += seen;
+        try
+        {
+            using var dialogs = Answer(_ => DialogResult.OK);
+            using var main = Ui.OpenMain();
+            var settings = OpenSettings(main);
+            Assert.Empty(errors);
+            Assert.True(Ui.Button(settings, "Şifremi Değiştir").Width >= 240);
+            main.Close();
+        }
+        finally { Application.ThreadException -= seen; }
+    }
+
     /// <summary>Runs steps on a modal window after its answer returns, so the windows they open are answered too.</summary>
     static void Later(Form form, List<Exception> errors, Action steps) => form.BeginInvoke(new Action(() => { try { steps(); } catch (Exception ex) { errors.Add(ex); } }));
     static TextBox Hint(Form form, string placeholder) => Ui.Descendants(form).OfType<TextBox>().First(t => t.PlaceholderText == placeholder);

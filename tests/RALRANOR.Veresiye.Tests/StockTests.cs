@@ -483,24 +483,29 @@ public class StockTests
     }
 
     [Fact]
-    public void InventoryExportsToXlsx()
+    public void InventoryExportsToXlsxTheRowsTheGridShows()
     {
         var dir = TestRoot.WithAdmin();
-        Product("Kalem", 1000, "Kırtasiye", stock: 4000);
-        Product("Peynir", 1000, stock: 1000, critical: 2000); Product("Beyaz Peynir", 1000, stock: 9000, critical: 2000);
+        Product("KALEM", 1000, "Kırtasiye", stock: 4000);
+        Product("TULUM PEYNİRİ", 1000, stock: 1000, critical: 2000); Product("BEYAZ PEYNİR", 1000, stock: 9000, critical: 2000);
         using var main = Ui.OpenMain();
         var screen = StockScreen(main);
         Ui.Descendants(screen).OfType<TextBox>().First(t => t.PlaceholderText.StartsWith("Ürün adı")).Text = "peynir";
-        Ui.Descendants(screen).OfType<CheckBox>().First(c => c.Text == "Yalnız kritik stok").Checked = true;
+        var critical = Ui.Descendants(screen).OfType<CheckBox>().First(c => c.Text == "Yalnız kritik stok");
         using var dialogs = new Dialogs(f => f.Text == "Stok" ? DialogResult.Yes : NoPreview(f));
-        Ui.Button(screen, "Excel / Yazdır").PerformClick();
-        var files = Directory.GetFiles(Path.Combine(dir, "exports"), "*.xlsx").Select(Path.GetFileName).ToList();
-        Assert.Contains(files, f => f!.StartsWith("Stok_Listesi_"));
-        Assert.Contains(files, f => f!.StartsWith("Finans_Stok_Maliyet_"));
-        var list = XlsxText(Directory.GetFiles(Path.Combine(dir, "exports"), "Stok_Listesi_*.xlsx")[0]);
-        Assert.Contains("Peynir", list);
-        Assert.DoesNotContain("Kalem", list);
-        Assert.DoesNotContain("Beyaz", list);
+        var exports = Path.Combine(dir, "exports");
+        // The filtered list holds what the grid shows: Turkish upper-case names match the lower-case search.
+        foreach (var (tick, shown) in new[] { (false, new[] { "BEYAZ PEYNİR", "TULUM PEYNİRİ" }), (true, new[] { "TULUM PEYNİRİ" }) })
+        {
+            critical.Checked = tick; Ui.Pump();
+            if (Directory.Exists(exports)) foreach (var old in Directory.GetFiles(exports, "Stok_Listesi_*.xlsx")) File.Delete(old);
+            Ui.Button(screen, "Excel / Yazdır").PerformClick();
+            Assert.Equal(shown, StockGrid(screen).Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Ürün"].Value?.ToString()));
+            var list = XlsxText(Directory.GetFiles(exports, "Stok_Listesi_*.xlsx").Single());
+            Assert.All(shown, p => Assert.Contains(p, list));
+            Assert.DoesNotContain("KALEM", list); Assert.Equal(!tick, list.Contains("BEYAZ"));
+        }
+        Assert.Contains(Directory.GetFiles(exports, "*.xlsx"), f => Path.GetFileName(f).StartsWith("Finans_Stok_Maliyet_"));
     }
 
     [Fact]
