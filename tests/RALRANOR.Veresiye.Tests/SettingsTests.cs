@@ -202,7 +202,7 @@ public class SettingsTests
             using var main = Ui.OpenMain();
             var settings = OpenSettings(main);
             Assert.Empty(errors);
-            Assert.True(Ui.Button(settings, "Şifremi Değiştir").Width >= 240);
+            Assert.Equal(300, Ui.Button(settings, "Şifremi Değiştir").Width);
             main.Close();
         }
         finally { Application.ThreadException -= seen; }
