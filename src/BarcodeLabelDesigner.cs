@@ -189,7 +189,7 @@ sealed class BarcodeLabelDesigner:Form
         // v294.9: Önizleme güvenli, baskı için yazıcı seçili olsa da ticarî baskı işlemi yapılmaz.
         decimal width=list.SelectedIndex==0?30:(list.SelectedIndex==2?60:40);
         // Defaults are restored first so that gaps, margins and fonts start from their defaults.
-        // Only positions and sizes are then rescaled.
+        // Positions, sizes and font sizes are then rescaled.
         decimal height=list.SelectedIndex==0?20:(list.SelectedIndex==2?40:25);RestoreDefaults();
         var d=new LabelGeometry();initializing=true;
         // Scale factors are taken relative to the 40 × 25 default. For example, Small gives sx =
@@ -200,7 +200,7 @@ sealed class BarcodeLabelDesigner:Form
         foreach(var key in new[]{"LabelW","BarcodeX","BarcodeW","NameX","NameW","CodeX","CodeW","PriceX","PriceW"}){
             if(!numeric.TryGetValue(key,out var box))continue;decimal original=(decimal)typeof(LabelGeometry).GetProperty(key)!.GetValue(d)!;
             box.Value=Math.Clamp(Math.Round(original*sx,2),box.Minimum,box.Maximum);}
-        foreach(var key in new[]{"LabelH","BarcodeY","BarcodeH","NameY","CodeY","PriceY"}){
+        foreach(var key in new[]{"LabelH","BarcodeY","BarcodeH","NameY","CodeY","PriceY","NameFontPt","CodeFontPt","PriceFontPt"}){
             if(!numeric.TryGetValue(key,out var box))continue;decimal original=(decimal)typeof(LabelGeometry).GetProperty(key)!.GetValue(d)!;
             box.Value=Math.Clamp(Math.Round(original*sy,2),box.Minimum,box.Maximum);}
         initializing=false;Changed();

@@ -431,10 +431,13 @@ public class StockTests
         TestRoot.WithAdmin();
         using (var designer = new BarcodeLabelDesigner("Defter", "ABC-123", "25,00 ₺", "Windows varsayılan yazıcı", Draw, Patterns))
         {
-            Ui.Field<Dictionary<string, NumericUpDown>>(designer, "numeric")["LabelW"].Value = 50;
-            using var dialogs = new Dialogs();
+            using var dialogs = new Dialogs(f => { if (f.Text.EndsWith("Hazır Etiket Ölçüleri")) Ui.Descendants(f).OfType<ListBox>().First().SelectedIndex = 0; return DialogResult.OK; });
+            // Küçük - 30 × 20 mm: the quick size gives a layout that saves.
+            Ui.Call(designer, "ShowQuickSizes");
             Ui.Call(designer, "SaveTemplate");
-            Assert.Contains(dialogs.Seen, s => s.Contains("Etiket şablonu kaydedildi."));
+            Ui.Field<Dictionary<string, NumericUpDown>>(designer, "numeric")["LabelW"].Value = 50;
+            Ui.Call(designer, "SaveTemplate");
+            Assert.Equal(2, dialogs.Seen.Count(s => s.Contains("Etiket şablonu kaydedildi.")));
         }
         using (var designer = new BarcodeLabelDesigner("Defter", "ABC-123", "25,00 ₺", "Windows varsayılan yazıcı", Draw, Patterns))
             Assert.Equal(50, Ui.Field<Dictionary<string, NumericUpDown>>(designer, "numeric")["LabelW"].Value);
