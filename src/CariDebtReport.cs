@@ -272,12 +272,19 @@ internal sealed class CariDebtReport : Form
     {
         using SaveFileDialog dialog = new() { Filter = "Excel uyumlu CSV (*.csv)|*.csv", FileName = "RALRANOR_Cari_Borc_Raporu.csv" };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        using StreamWriter writer = new(dialog.FileName, false, new System.Text.UTF8Encoding(true));
-        writer.WriteLine("Cari Adı;Telefon;Toplam Borç;Toplam Alacak;Güncel Bakiye;Son İşlem;Durum;Açıklama");
-        // Every field is quoted with inner quotes doubled. The semicolon separator keeps the comma
-        // decimals in money texts from splitting cells.
-        foreach (DataRow row in records.Rows) writer.WriteLine(string.Join(";", row.ItemArray.Select(v => "\"" + (v?.ToString() ?? "").Replace("\"", "\"\"") + "\"")));
-        RalranorDialogs.Show(this, "Rapor Excel uyumlu CSV olarak kaydedildi.", "RALRANOR | Bilgi", MessageBoxButtons.OK, MessageBoxIcon.None);
+        try
+        {
+            using StreamWriter writer = new(dialog.FileName, false, new System.Text.UTF8Encoding(true));
+            writer.WriteLine("Cari Adı;Telefon;Toplam Borç;Toplam Alacak;Güncel Bakiye;Son İşlem;Durum;Açıklama");
+            // Every field is quoted with inner quotes doubled. The semicolon separator keeps the comma
+            // decimals in money texts from splitting cells.
+            foreach (DataRow row in records.Rows) writer.WriteLine(string.Join(";", row.ItemArray.Select(v => "\"" + (v?.ToString() ?? "").Replace("\"", "\"\"") + "\"")));
+            RalranorDialogs.Show(this, "Rapor Excel uyumlu CSV olarak kaydedildi.", "RALRANOR | Bilgi", MessageBoxButtons.OK, MessageBoxIcon.None);
+        }
+        catch (Exception ex)
+        {
+            RalranorDialogs.Show(this, ex.Message, "CSV dışa aktarma hatası", MessageBoxButtons.OK, MessageBoxIcon.None);
+        }
     }
 
     private void OpenPreview()
@@ -348,10 +355,16 @@ internal sealed class CariDebtReport : Form
                 }
                 // With PrintToFile and PrintFileName set, the output goes to the chosen path
                 // instead of a dialog.
+                string previousPrinter = print.PrinterSettings.PrinterName;
                 print.PrinterSettings.PrinterName = pdfPrinter;
                 print.PrinterSettings.PrintToFile = true;
                 print.PrinterSettings.PrintFileName = dialog.FileName;
-                print.Print();
+                try { print.Print(); }
+                finally
+                {
+                    print.PrinterSettings.PrinterName = previousPrinter;
+                    print.PrinterSettings.PrintToFile = false;
+                }
             }
             else
             {
