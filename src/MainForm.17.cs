@@ -154,10 +154,12 @@ public sealed partial class MainForm : Form
         sepetPanel.Controls.Add(kapatma, 0, 1);
         layout.Controls.Add(sepetPanel, 0, 3);
 
-        root.KeyDown += (_, e) =>
+        KeyEventHandler saveShortcuts = (_, e) =>
         {
             if (e.KeyCode == Keys.F5 || e.KeyCode == Keys.F9) { e.Handled = true; SaveDedicatedCariSaleAndReturn(); RefreshDedicatedCariSale(); }
         };
+        root.KeyDown += saveShortcuts;
+        cariSaleBarcode.KeyDown += saveShortcuts;
         return root;
     }
 
