@@ -131,8 +131,8 @@ public sealed partial class MainForm : Form
     {
         // Nothing is done before the workspace has been built, or once its controls are disposed.
         if (modernCariTitle is null || modernCariTitle.IsDisposed) return;
-        // Any exception from the queries ends the refresh silently. Labels already set above keep
-        // their new text and the rest keep their old text.
+        // Any exception from the queries ends the refresh. The metrics reset to "—" and the error
+        // is shown to the user.
         try
         {
             if (modernCariCount is not null) modernCariCount.Text = $"♟  CARİ LİSTESİ ({cariler.Rows.Count})";
@@ -186,7 +186,11 @@ public sealed partial class MainForm : Form
                 modernCariLastSale.Font = new Font(UiFonts.Family,11f,FontStyle.Bold);
             }
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            foreach (var l in new[] { modernCariDebt, modernCariCredit, modernCariLimit, modernCariRemaining, modernCariAverage, modernCariLastSale }) if (l is not null) l.Text = "—";
+            RalranorDialogs.Show(this, ex.Message, "Hata", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
     }
 
     /// <summary>
