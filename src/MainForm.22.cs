@@ -39,7 +39,8 @@ public sealed partial class MainForm : Form
             // The query runs off the UI thread. SQLite returns integers as long, so they are cast
             // through long first. COALESCE keeps the price, stock and multiplier casts from
             // meeting null.
-            var rows = await Task.Run(() => Db.Query(sql, ("@q", Like(search.Text.Trim())), ("@exact", search.Text.Trim()))); candidates = rows.Rows.Cast<System.Data.DataRow>().Select(Row => ((int)(long)Row[0]!, Row[1]?.ToString() ?? "", Row[2]?.ToString() ?? "", (long)Row[3]!, (long)Row[4]!, (int)(long)Row[5]!)).ToList();
+            try { var rows = await Task.Run(() => Db.Query(sql, ("@q", Like(search.Text.Trim())), ("@exact", search.Text.Trim()))); candidates = rows.Rows.Cast<System.Data.DataRow>().Select(Row => ((int)(long)Row[0]!, Row[1]?.ToString() ?? "", Row[2]?.ToString() ?? "", (long)Row[3]!, (long)Row[4]!, (int)(long)Row[5]!)).ToList(); }
+            catch (Exception error) { CenterError(dialog, error); return; }
             // Stock is kept in thousandths, so 2500 shows as 2.500.
             matches.BeginUpdate(); matches.Items.Clear(); foreach (var item in candidates) matches.Items.Add($"{item.Code} · {item.Name} · {item.StockMilli/1000d:N3}"); matches.EndUpdate();
             // A single match is selected and priced at once, so no choice is needed.
