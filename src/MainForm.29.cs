@@ -77,7 +77,7 @@ public sealed partial class MainForm : Form
         {
             if (string.IsNullOrWhiteSpace(reason.Text) || reason.Text.Trim().Length < 5) { RalranorWarningDialog.Show(dialog, "İade Nedeni", "Lütfen net bir iade gerekçesi girin.", warningSoundEnabled); return; }
             if (info.Card > 0 && string.IsNullOrWhiteSpace(reference.Text)) { RalranorWarningDialog.Show(dialog, "İade Referansı", "Kart tutarının iadesi için POS/banka iade referansı zorunludur.", warningSoundEnabled); return; }
-            var selected = grid.Rows.Cast<DataGridViewRow>().Where(r => r.Tag is SalesRefund.Line && Convert.ToDecimal(r.Cells[5].Value ?? 0m) > 0).ToList();
+            var selected = grid.Rows.Cast<DataGridViewRow>().Where(r => r.Tag is SalesRefund.Line && decimal.TryParse(Convert.ToString(r.Cells[5].Value), out var entered) && entered > 0).ToList();
             if (selected.Count == 0) { RalranorWarningDialog.Show(dialog, "İade Listesi", "İade edilecek en az bir ürünün miktarını girin.", warningSoundEnabled); return; }
             long refund = 0;
             var quantities = new List<long>();
@@ -119,7 +119,7 @@ public sealed partial class MainForm : Form
             foreach (DataGridViewRow r in grid.Rows)
             {
                 if (r.Tag is not SalesRefund.Line l) continue;
-                decimal q = Convert.ToDecimal(r.Cells[5].Value ?? 0m);
+                decimal q = decimal.TryParse(Convert.ToString(r.Cells[5].Value), out var parsed) ? parsed : 0m;
                 // Same rounding and per-line truncation as the confirm handler, so the displayed
                 // total equals the amount that will be checked and applied.
                 if (q>0) { refund += checked((long)Math.Round(q*1000m, 0, MidpointRounding.AwayFromZero) * l.Gross / l.Sold); count++; }

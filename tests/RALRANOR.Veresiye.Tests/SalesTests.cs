@@ -260,7 +260,9 @@ public class SalesTests
         Scan(main, "3*6001");
         Sell(main, "NAKIT");
         int saleId = Convert.ToInt32(LastSale()["id"]);
-        Refund(main, saleId, g => g.Rows[0].Cells[5].Value = 1m);
+        // A typed quantity that is no number counts as none until a number replaces it.
+        void Type(DataGridView g, object text) { g.Rows[0].Cells[5].Value = text; Ui.Call(g, "OnCellEndEdit", new DataGridViewCellEventArgs(5, 0)); }
+        Refund(main, saleId, g => { Type(g, "bir"); Type(g, "1"); });
         Assert.Equal(3000, Stock(id));
         Assert.Equal(1000L, Convert.ToInt64(Db.Scalar("SELECT tutar_kurus FROM kasa_hareketleri WHERE tur='CIKIS' AND kaynak_tur='URUN_IADE'")));
         var seen = Refund(main, saleId, g => g.Rows[0].Cells[5].Value = 3m);
