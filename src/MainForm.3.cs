@@ -181,7 +181,7 @@ public sealed partial class MainForm : Form
                 (decimal)item.UnitCents * item.QuantityMilli / 1000m,
                 0,
                 MidpointRounding.AwayFromZero);
-            rows.Rows.Add(item.Name, (item.QuantityMilli / 1000m).ToString("N0", Turkish), Money(lineCents));
+            rows.Rows.Add(item.Name, (item.QuantityMilli / 1000m).ToString("0.###", Turkish), Money(lineCents));
         }
         customerScreenGrid.DataSource = rows;
         // The row to show is the last touched product. If that product is no longer in the basket
