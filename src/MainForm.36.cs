@@ -592,12 +592,14 @@ public sealed partial class MainForm : Form
             foreach (var item in InventoryCategories()) category.Items.Add(item);
             // satis_fiyati is stored in kuruş. For example, 1250 becomes 12.50 ₺ in the price box.
             sale.Value = row["satis_fiyati"].ToString()!.ToDecimal() / 100;
+            buy.Value = row["alis_fiyati"].ToString()!.ToDecimal() / 100;
             // Looks first for the stored custom VAT name. When kdv_adi is empty, it falls back to
             // matching by the stored rate.
             var matchingVat = vat.Items.Cast<KeyValuePair<string, string>>().ToList().FindIndex(x => x.Value.EndsWith("|" + row["kdv_adi"], StringComparison.OrdinalIgnoreCase) 
                 || (x.Value.EndsWith("|Ürün") && System.Convert.ToInt32(row["kdv"]) == 0 && string.IsNullOrEmpty(row["kdv_adi"].ToString()))
                 || (x.Value.EndsWith("|Market") && System.Convert.ToInt32(row["kdv"]) == 10 && string.IsNullOrEmpty(row["kdv_adi"].ToString()))
-                || (x.Value.EndsWith("|Alkol") && System.Convert.ToInt32(row["kdv"]) == 20 && string.IsNullOrEmpty(row["kdv_adi"].ToString())));
+                || (x.Value.EndsWith("|Alkol") && System.Convert.ToInt32(row["kdv"]) == 20 && string.IsNullOrEmpty(row["kdv_adi"].ToString()))
+                || (string.IsNullOrEmpty(row["kdv_adi"].ToString()) && x.Key == System.Convert.ToInt32(row["kdv"]).ToString()));
             vat.SelectedIndex = matchingVat >= 0 ? matchingVat : 0;
             // Overwrites the seeded barcode. In edit mode the field therefore shows the stored
             // value, even when that value is empty.
@@ -637,7 +639,8 @@ public sealed partial class MainForm : Form
         {
             try
             {
-                int v = Math.Max(0, Convert.ToInt32(vat.SelectedItem is KeyValuePair<string, string> selectedVat ? selectedVat.Key : "0"));
+                int v = Math.Max(0, vat.SelectedItem is KeyValuePair<string, string> selectedVat ? (selectedVat.Value.StartsWith("C") && selectedVat.Value.Contains('|') ? (int)Convert.ToDecimal(Db.Query("SELECT oran FROM kdv_kodlari WHERE id=@id", ("@id", Convert.ToInt32(selectedVat.Value[1..selectedVat.Value.IndexOf('|')]))).Rows[0]["oran"]) : Convert.ToInt32(selectedVat.Key)) : 0);
+                object kdvName = vat.SelectedItem is KeyValuePair<string, string> kv && kv.Value.Contains('|') ? kv.Value[(kv.Value.IndexOf('|') + 1)..] : DBNull.Value;
                 // Prices are converted to kuruş and critical stock to thousandths, with negatives
                 // clamped to 0.
                 long c = Math.Max(0, ToKurus(sale.Value)), veri = Math.Max(0, ToKurus(buy.Value)), k = Math.Max(0, ToMilli(critical.Value));
@@ -663,8 +666,8 @@ public sealed partial class MainForm : Form
                 // "aktif=1" means a product deleted while this dialog was open is not updated. No
                 // error is raised in that case.
                 if (edit) Db.Exec("UPDATE urunler SET ad=@ad,kategori=@k,barkod=@b,kod=@kod,birim=@b2,alis_fiyati=@ap,satis_fiyati=@sp,kritik_stok_milli=@ks,kdv=@v,kdv_adi=@kdv,plu_kodu=@pluCode,plu_aktif=@pluOn,gorsel=@img,tarti_okutma=@auto WHERE id=@id AND aktif=1",
-                    ("@ad", name.Text.Trim()), ("@k", category.Text.Trim()), ("@b", barkod), ("@kod", sku.Text.Trim()), ("@b2", unit.Text.Trim()), ("@ap", veri), ("@sp", c), ("@ks", k), ("@v", v), ("@kdv", v == 0 ? DBNull.Value : ((KeyValuePair<string, string>)vat.SelectedItem!).Value[6..]), ("@pluCode", System.Convert.ToInt32(plu.Value)), ("@pluOn", pluActive.Checked ? 1 : 0), ("@img", photo ?? (object)DBNull.Value), ("@auto", autoScale.Checked ? 1 : 0), ("@id", existingId));
-                else Db.Exec("INSERT INTO urunler(ad,kategori,barkod,kod,birim,alis_fiyati,satis_fiyati,stok_milli,kritik_stok_milli,kdv,kdv_adi,plu_kodu,plu_aktif,gorsel,tarti_okutma) VALUES(@ad,@k,@b,@kod,@b2,@ap,@sp,0,@ks,@kdv,@kdvAd,@pluCode,@pluOn,@img,@auto)", ("@ad", name.Text.Trim()), ("@k", category.Text.Trim()), ("@b", barkod), ("@kod", sku.Text.Trim()), ("@b2", unit.Text.Trim()), ("@ap", veri), ("@sp", c), ("@ks", k), ("@kdv", v), ("@kdvAd", v == 0 ? DBNull.Value : ((KeyValuePair<string, string>)vat.SelectedItem!).Value[6..]), ("@pluCode", System.Convert.ToInt32(plu.Value)), ("@pluOn", pluActive.Checked ? 1 : 0), ("@img", photo ?? (object)DBNull.Value), ("@auto", autoScale.Checked ? 1 : 0));
+                    ("@ad", name.Text.Trim()), ("@k", category.Text.Trim()), ("@b", barkod), ("@kod", sku.Text.Trim()), ("@b2", unit.Text.Trim()), ("@ap", veri), ("@sp", c), ("@ks", k), ("@v", v), ("@kdv", v == 0 ? DBNull.Value : kdvName), ("@pluCode", System.Convert.ToInt32(plu.Value)), ("@pluOn", pluActive.Checked ? 1 : 0), ("@img", photo ?? (object)DBNull.Value), ("@auto", autoScale.Checked ? 1 : 0), ("@id", existingId));
+                else Db.Exec("INSERT INTO urunler(ad,kategori,barkod,kod,birim,alis_fiyati,satis_fiyati,stok_milli,kritik_stok_milli,kdv,kdv_adi,plu_kodu,plu_aktif,gorsel,tarti_okutma) VALUES(@ad,@k,@b,@kod,@b2,@ap,@sp,0,@ks,@kdv,@kdvAd,@pluCode,@pluOn,@img,@auto)", ("@ad", name.Text.Trim()), ("@k", category.Text.Trim()), ("@b", barkod), ("@kod", sku.Text.Trim()), ("@b2", unit.Text.Trim()), ("@ap", veri), ("@sp", c), ("@ks", k), ("@kdv", v), ("@kdvAd", v == 0 ? DBNull.Value : kdvName), ("@pluCode", System.Convert.ToInt32(plu.Value)), ("@pluOn", pluActive.Checked ? 1 : 0), ("@img", photo ?? (object)DBNull.Value), ("@auto", autoScale.Checked ? 1 : 0));
                 form.DialogResult = DialogResult.OK; form.Close();
             }
             catch (Exception ex) { RalranorDialogs.Show(ex.Message, "RALRANOR"); }
