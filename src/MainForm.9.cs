@@ -211,7 +211,7 @@ public sealed partial class MainForm : Form
                  c.vat_rate vat, 0 original_quantity_milli, COALESCE(m.refunded_quantity_milli,0) refunded_quantity_milli
                  FROM ralranor_stock_movement_entries m LEFT JOIN ralranor_stock_invoices i ON i.id=m.invoice_id LEFT JOIN ralranor_cards c ON c.id=m.card_id LEFT JOIN ralranor_warehouses w ON w.id=m.warehouse_id LEFT JOIN ralranor_customers p ON p.id=m.customer_id JOIN ralranor_units s ON s.code=COALESCE(c.unit,'Adet')
                  WHERE (@since IS NULL OR date(m.date) >= @since) AND (@until IS NULL OR date(m.date) <= @until) AND (@cid2 IS NULL OR m.customer_id=@cid2) AND COALESCE(m.refunded_quantity_milli,0) > 0
-                 " + postedRefundOrigins
+                 "
                 : @"SELECT s.id document_id, l.id sales_line_id, 'EKSILI-SATIS' event_type, s.created_at event_date, s.invoice_no, p.name customer_name, w.code warehouse_code, '' origin_invoice_no,
                  c.code code, c.name product_name, c.category, COALESCE(u.code,l.unit) unit, 0 quantity_milli, 0 price_kurus, 0 total_kurus, 0 vat, 0 original_quantity_milli, 0 refunded_quantity_milli
                  FROM ralranor_sales_lines l LEFT JOIN ralranor_sales s ON s.id=l.sales_id LEFT JOIN ralranor_customers p ON p.id=s.customer_id LEFT JOIN ralranor_warehouses w ON w.id=s.warehouse_id
@@ -348,7 +348,7 @@ public sealed partial class MainForm : Form
                 if (currentStock < 0) throw new Exception("Satış iadesi alınamıyor çünkü bu stokta zaten eksili bakiye var.");
                 string missionCode = MissionCode(db); int missionId=SaleMissionId(db,refundTx,missionCode,tag[8]);
                 Movement(db, missionCode, DateTime.Now.ToString("s"),
-                    "Satış İadesi", tag[4], currentStock + q10, "Satıştan İade " + row.Cells["document"].Value,
+                    "Satış İadesi", tag[4], q10, "Satıştan İade " + row.Cells["document"].Value,
                     price, price, vat, ref missionId, false, tag[8], customerCode: row.Cells["customer"].Value?.ToString()!="Standart Cari"?row.Cells["customer"].Value?.ToString():null, tx: refundTx);
                 refundTx.Commit();
                 dlg.DialogResult = DialogResult.OK; return;
@@ -424,9 +424,10 @@ public sealed partial class MainForm : Form
             try
             {
                 using var postStockCost = new SqliteCommand(@"UPDATE ralranor_stock_movements SET unit_cost_kurus=(SELECT server_unit_cost_kurus FROM ralranor_stock_movements WHERE id=@reversal),
-                    total_cost_kurus=ROUND(ABS(CAST(@reversal AS REAL)*(SELECT server_unit_cost_kurus FROM ralranor_stock_movements WHERE id=@reversal))/1000.0) WHERE id=@id", db, tx);
+                    total_cost_kurus=ROUND(ABS(CAST(@qty AS REAL)*(SELECT server_unit_cost_kurus FROM ralranor_stock_movements WHERE id=@reversal))/1000.0) WHERE id=@id", db, tx);
                 postStockCost.Parameters.AddWithValue("@reversal", movementRow);
                 postStockCost.Parameters.AddWithValue("@id", movementRow);
+                postStockCost.Parameters.AddWithValue("@qty", requested);
                 postStockCost.ExecuteNonQuery();
                 if (customerId != null && !string.IsNullOrWhiteSpace(code))
                 {
