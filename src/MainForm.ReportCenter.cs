@@ -146,7 +146,7 @@ public sealed partial class MainForm
             // wide gives pad 12 + 22 = 34 and availableWidth 766, so two columns of (766 - 22) / 2
             // = 372. At 500 wide, 466 < 510 gives one column of min(360, 466) = 360. Below 264
             // wide the width stays at the 230 floor.
-            void FitTiles() { int pad = tiles.Padding.Horizontal + 22, availableWidth = Math.Max(230, tiles.ClientSize.Width - pad); bool two = availableWidth >= 510; int width = two ? (availableWidth - 22) / 2 : Math.Min(360, availableWidth); foreach (Control c in tiles.Controls) c.Width = width; }
+            void FitTiles() { int pad = tiles.Padding.Horizontal + 22, availableWidth = Math.Max(230, tiles.ClientSize.Width - pad); bool two = availableWidth >= 510; int width = two ? (availableWidth - 22) / 2 : Math.Min(360, availableWidth); foreach (Control c in tiles.Controls) c.Width = width; int cols = two ? 2 : 1, lines = (tiles.Controls.Count + cols - 1) / cols; group.Height = title.Height + group.Padding.Vertical + tiles.Padding.Vertical + lines * (105 + 10); }
             // Each section adds its own handler, and each captures only that iteration's tiles
             // panel.
             reportScroll.SizeChanged += (_, _) => FitTiles();

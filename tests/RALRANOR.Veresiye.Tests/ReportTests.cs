@@ -77,7 +77,10 @@ public class ReportTests
         Assert.Contains(stock.Rows.Cast<DataRow>(), r => r["İşlem"].ToString() == "IADE" && r["Ürün"].ToString() == "Elma" && Convert.ToDecimal(r["Miktar"]) == 1);
 
         // Every other card opens its window on the same data without an error.
-        var cards = Ui.Descendants(Ui.Field<Control>(main, "reportScreen")).OfType<Label>().Where(l => l.Parent is TableLayoutPanel && l.Font.Size > 10).Select(l => l.Text).ToList();
+        var names = Ui.Descendants(Ui.Field<Control>(main, "reportScreen")).OfType<Label>().Where(l => l.Parent is TableLayoutPanel && l.Font.Size > 10).ToList();
+        // Each card lies inside its section, however many rows the section's cards take.
+        Assert.All(names, l => Assert.InRange(l.Parent!.Parent!.Bottom, 0, l.Parent.Parent.Parent!.ClientSize.Height));
+        var cards = names.Select(l => l.Text).ToList();
         Assert.Equal(24, cards.Count);
         foreach (var card in cards.Except(tables.Keys)) Assert.DoesNotContain(OpenCard(main, card, _ => DialogResult.Cancel), s => s.Contains("hatası oluştu"));
     }
