@@ -126,10 +126,11 @@ internal static class PurchaseDocumentImporter
         // Conservative fallback: only unambiguous barcode + quantity + unit price + VAT rows.
         // Supplier and invoice number must be supplied by staff.
         var lines = new List<DraftLine>();
-        // The last three tokens must be quantity, price and VAT. Thousands separators never match,
-        // so such rows are skipped. For example, "Su 12 4,50 10 %" after the barcode gives qty 12,
-        // price 4.50 and VAT 10.
-        var row = new Regex(@"^\s*(?<barcode>\d{8,14})\s+(?<name>.+?)\s+(?<qty>\d+(?:[.,]\d{1,3})?)\s+(?<price>\d+(?:[.,]\d{1,2})?)\s+(?<vat>0|1|10|20)\s*%?\s*$", RegexOptions.CultureInvariant);
+        // The last three tokens must be quantity, price and VAT. A quantity takes up to three
+        // decimals after a comma ("1,250" kg) but only two after a dot, so a thousands separator
+        // ("1.000") never matches and such rows are skipped. For example, "Su 12 4,50 10 %" after
+        // the barcode gives qty 12, price 4.50 and VAT 10.
+        var row = new Regex(@"^\s*(?<barcode>\d{8,14})\s+(?<name>.+?)\s+(?<qty>\d+(?:,\d{1,3}|\.\d{1,2})?)\s+(?<price>\d+(?:[.,]\d{1,2})?)\s+(?<vat>0|1|10|20)\s*%?\s*$", RegexOptions.CultureInvariant);
         foreach (var raw in content.Split('\n'))
         {
             // Trim also strips the '\r' left by splitting on '\n'.

@@ -271,7 +271,9 @@ public class PurchaseTests
         using var main = Open();
         Cari("Anadolu Gıda", "TEDARIKCI");
         long water = Product("8690000000011", "Su"), flour = Product("8690000000028", "Un"), salt = Product("8690000000035", "Kaya Tuzu");
-        var file = Pdf("ANADOLU GIDA - SATIS FATURASI", "8690000000011 Su Pet 0.5 L 12 4,50 10 %", "8690000000028 Un 2,5 20 1", "8690000009999 Tuz 3 2 20", "Genel Toplam 138,99");
+        var file = Pdf("ANADOLU GIDA - SATIS FATURASI", "8690000000011 Su Pet 0.5 L 12 4,50 10 %", "8690000000028 Un 2,5 20 1", "8690000009999 Tuz 3 2 20", "8690000000042 Bulgur 1.000 3 10", "Genel Toplam 138,99");
+        // Bulgur's "1.000" has a thousands separator, so its row is left out.
+        Assert.DoesNotContain(PurchaseDocumentImporter.Load(file).Lines, l => l.Description == "Bulgur");
         var preview = new List<string>(); var entryLines = 0;
         var seen = Entry(main, f =>
         {
