@@ -140,9 +140,9 @@ internal static class RalranorDialogs
             {
                 defaultButton = button;
             }
-            // The last match in the reversed pass wins. For YesNoCancel that is No, so Escape
-            // returns No.
-            if (result is DialogResult.Cancel or DialogResult.No or DialogResult.Abort)
+            // The first match in the reversed pass wins. For YesNoCancel that is Cancel, so Escape
+            // returns Cancel.
+            if (form.CancelButton is null && result is DialogResult.Cancel or DialogResult.No or DialogResult.Abort)
             {
                 form.CancelButton = button;
             }
@@ -156,6 +156,7 @@ internal static class RalranorDialogs
         if (defaultButton is not null)
         {
             form.AcceptButton = defaultButton;
+            form.ActiveControl = defaultButton;
         }
 
         // Without an owner the form centres on screen instead of on its parent.

@@ -114,14 +114,21 @@ public class SettingsTests
     public void LeavingWithUnsavedChangesAsksFirst()
     {
         TestRoot.WithAdmin();
-        var answer = DialogResult.Cancel;
-        using var dialogs = Answer(_ => answer);
+        var answer = DialogResult.Cancel; bool escape = false;
+        // Escape presses the question's cancel button, as the key does.
+        using var dialogs = Answer(f => { if (!escape) return answer; Ui.Call(f, "ProcessDialogKey", Keys.Escape); return null; });
         using var main = Ui.OpenMain();
         var settings = OpenSettings(main);
         Box(settings, "Firma Bilgileri").Text = "Kaydedilmemiş Ad";
         Ui.Button(settings, "Ana Sayfa").PerformClick(); Ui.Pump();
         Assert.Contains(dialogs.Seen, s => s.StartsWith("RALRANOR | Kaydedilmemiş Ayarlar"));
         Assert.False(settings.IsDisposed);
+        // Escape is İptal too: the unsaved change stays on the page.
+        escape = true;
+        Ui.Button(settings, "Ana Sayfa").PerformClick(); Ui.Pump();
+        Assert.False(settings.IsDisposed);
+        Assert.Equal("Kaydedilmemiş Ad", Box(settings, "Firma Bilgileri").Text);
+        escape = false;
         answer = DialogResult.No;
         Ui.Button(settings, "Ana Sayfa").PerformClick(); Ui.Pump();
         Assert.True(settings.IsDisposed);
