@@ -71,6 +71,7 @@ internal static class RalranorSaleNotice
         form.AcceptButton = noButton;
         form.CancelButton = noButton;
         form.Controls.Add(layout);
+        form.ActiveControl = noButton;
         return form.ShowDialog(owner);
     }
 
