@@ -103,6 +103,7 @@ static class ReportsService
             if (key.Length == 0) continue;
             var b = Get(key); b.Count = Value(r, "adet"); b.Cash = Value(r, "nakit"); b.Card = Value(r, "kart"); b.Credit = Value(r, "veresiye");
         }
+        var refundCash = new Dictionary<string, long>(StringComparer.Ordinal);
         foreach (System.Data.DataRow refund in Db.Query(@"SELECT strftime('" + format + @"',zaman,'localtime') donem,
             COALESCE(SUM(tam_iade),0) adet, COALESCE(SUM(nakit_kurus),0) nakit,
             COALESCE(SUM(kart_kurus),0) kart,
@@ -113,21 +114,22 @@ static class ReportsService
             var key = refund["donem"].ToString() ?? "";
             if (key.Length == 0) continue;
             var b = Get(key); b.Count -= Value(refund, "adet"); b.Cash -= Value(refund, "nakit"); b.Card -= Value(refund, "kart"); b.Credit -= Value(refund, "veresiye");
+            refundCash[key] = Value(refund, "nakit");
         }
         // Sale lines add VAT and refund lines subtract it. unknown counts lines with no stored
         // kdv_kurus; they contribute 0 and mark the period as incomplete.
         var vat = Db.Query($@"SELECT donem,SUM(kdv) kdv,SUM(unknown) unknown FROM (
-            SELECT strftime('{format}',s.zaman,'localtime') donem,
+            SELECT strftime('{format}',s.zaman,'localtime') donem, date(s.zaman,'localtime') gun,
                 COALESCE(k.kdv_kurus,0) kdv,
                 CASE WHEN k.kdv_kurus IS NULL THEN 1 ELSE 0 END unknown
             FROM satislar s JOIN satis_kalemleri k ON k.satis_id=s.id
             UNION ALL
-            SELECT strftime('{format}',r.zaman,'localtime') donem,
+            SELECT strftime('{format}',r.zaman,'localtime') donem, date(r.zaman,'localtime') gun,
                 -COALESCE(k.kdv_kurus,0) kdv,
                 CASE WHEN k.kdv_kurus IS NULL THEN 1 ELSE 0 END unknown
             FROM ralranor_iade_raporu r JOIN ralranor_iade_kalem_raporu k ON k.iade_islem_id=r.id
-        ) WHERE substr(donem,1,{(monthly ? 7 : 10)}) BETWEEN @a AND @b
-        GROUP BY donem", ("@a", monthly ? start[..7] : start), ("@b", monthly ? end[..7] : end));
+        ) WHERE gun BETWEEN @a AND @b
+        GROUP BY donem", ("@a", start), ("@b", end));
         foreach (System.Data.DataRow r in vat.Rows)
         {
             var key = r["donem"].ToString() ?? "";
@@ -142,17 +144,8 @@ static class ReportsService
         }
         var result = TextTable("Dönem", "Satış Adedi", "Toplam Satış", "Nakit Satış", "Kart Satış", "Veresiye", "Net KDV", "Kasa Giriş", "Kasa Çıkış", "Kasa Net");
         foreach (var (key, b) in buckets)
-            result.Rows.Add(key, b.Count.ToString("N0", Tr), Money(checked(b.Cash + b.Card + b.Credit)), Money(b.Cash), Money(b.Card), Money(b.Credit), b.VatUnknown > 0 ? Money(b.Vat) + " (eksik geçmiş KDV)" : Money(b.Vat), Money(b.CashIn), Money(b.CashOut), Money(checked(b.Cash + b.CashIn - b.CashOut + RefundCashForPeriod(key, monthly))));
+            result.Rows.Add(key, b.Count.ToString("N0", Tr), Money(checked(b.Cash + b.Card + b.Credit)), Money(b.Cash), Money(b.Card), Money(b.Credit), b.VatUnknown > 0 ? Money(b.Vat) + " (eksik geçmiş KDV)" : Money(b.Vat), Money(b.CashIn), Money(b.CashOut), Money(checked(b.Cash + b.CashIn - b.CashOut + refundCash.GetValueOrDefault(key))));
         return result;
-    }
-    /// <summary>
-    /// Sums refund cash for every refund whose local-time key equals key, whatever the report
-    /// range.
-    /// </summary>
-    static long RefundCashForPeriod(string key, bool monthly)
-    {
-        var pattern = monthly ? "%Y-%m" : "%Y-%m-%d";
-        return Scalar("SELECT COALESCE(SUM(nakit_kurus),0) FROM ralranor_iade_raporu WHERE strftime('" + pattern + "',zaman,'localtime')=@p", ("@p", key));
     }
     internal static System.Data.DataTable CashLedger(DateTime from, DateTime to)
     {

@@ -85,6 +85,19 @@ public class ReportTests
         foreach (var card in cards.Except(tables.Keys)) Assert.DoesNotContain(OpenCard(main, card, _ => DialogResult.Cancel), s => s.Contains("hatası oluştu"));
     }
 
+    [Fact]
+    public void MonthlyReportOverPartOfAMonthCountsOnlyItsDays()
+    {
+        MakeData();
+        // The sales and the drawer move to another day of this month; the refund and its cash out
+        // stay on today, outside the report's one day.
+        var day = new DateTime(DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day == 1 ? 2 : 1);
+        Db.Execute("UPDATE satislar SET zaman=@z; UPDATE kasa_hareketleri SET tarih=@d WHERE kaynak_tur IS NOT 'URUN_IADE'", ("@z", day.ToString("yyyy-MM-dd 12:00:00")), ("@d", day.ToString("yyyy-MM-dd")));
+        var row = Row(ReportsService.Periods(day, day, monthly: true), 0);
+        Assert.Equal(new[] { day.ToString("yyyy-MM"), "3", "130,00 ₺" }, row.Take(3));
+        Assert.Equal(("14,09 ₺", "134,00 ₺"), (row[6], row[9]));
+    }
+
     /// <summary>Opens the Yardımcı window with its key; the tabs of the window.</summary>
     static TabControl HelperWindow(MainForm main, Keys key)
     {
