@@ -300,13 +300,16 @@ VALUES(@u,@q,'IADE',@a,@s);
             acc.CommandText="""
 INSERT INTO hareketler(cari_id,tarih,tur,tutar_kurus,aciklama)
 SELECT cari_id,@d,'ALACAK',@t,@a FROM satislar WHERE id=@s AND cari_id IS NOT NULL;
-SELECT last_insert_rowid();
+SELECT CASE WHEN changes()=1 THEN last_insert_rowid() END;
 """;
             acc.Parameters.AddWithValue("@d",DateTime.Today.ToString("yyyy-MM-dd"));
             acc.Parameters.AddWithValue("@t",q.Credit);
             acc.Parameters.AddWithValue("@a",$"Satış #{saleId} ürün iadesi #{number}: {reason}");
             acc.Parameters.AddWithValue("@s",saleId);
-            long credit=Convert.ToInt64(acc.ExecuteScalar());
+            var creditId=acc.ExecuteScalar();
+            if(creditId is null||creditId is DBNull)throw new InvalidOperationException(
+                "Veresiye iadesi için satışın cari hesabı bulunamadı. İade kaydedilmedi.");
+            long credit=Convert.ToInt64(creditId);
             CommercialLedger.Link(c,tx,credit,saleId,null,number);
         }
         // Cash going back to the customer is recorded as a till outflow tied to this return
