@@ -4,7 +4,7 @@ internal static class AutomaticBackup
 {
     private static readonly object Sync = new();
     internal static string? LastError { get; private set; }
-    internal static string Folder => Path.Combine(B503BackupLocation.Selected, "OtomatikYedekler");
+    internal static string Folder => Path.Combine(BackupLocation.Selected, "OtomatikYedekler");
 
     internal static bool CreateOnStartup() => CreateSnapshot("ACILIS", true);
 
@@ -24,13 +24,13 @@ internal static class AutomaticBackup
             {
                 if (!File.Exists(Db.DbPath)) return true;
 
-                var folder = Path.Combine(B503BackupLocation.RequireAvailable(), "OtomatikYedekler");
+                var folder = Path.Combine(BackupLocation.RequireAvailable(), "OtomatikYedekler");
                 Directory.CreateDirectory(folder);
 
             var dayPath = Path.Combine(folder, $"RALRANOR-Veresiye-{DateTime.Now:yyyy-MM-dd}-{kind}.db");
                 // With a custom location the existing day file is never reused and old copies are
                 // never cleaned, so every call writes a new copy there.
-                if (!B503BackupLocation.IsCustom && oncePerDay && File.Exists(dayPath) && IsValidBackup(dayPath)) return true;
+                if (!BackupLocation.IsCustom && oncePerDay && File.Exists(dayPath) && IsValidBackup(dayPath)) return true;
 
                 for (var attempt = 0; attempt < 3; attempt++)
                 {
@@ -43,7 +43,7 @@ internal static class AutomaticBackup
                     try
                     {
                         Db.Backup(target);
-                        if (!B503BackupLocation.IsCustom) CleanOldBackups(folder);
+                        if (!BackupLocation.IsCustom) CleanOldBackups(folder);
                         return true;
                     }
                     catch (IOException) when (attempt < 2)

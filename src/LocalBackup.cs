@@ -10,7 +10,7 @@ internal static class LocalBackup
     /// </summary>
     internal static string Create(string reason, bool notify)
     {
-        var folder = Path.Combine(B503BackupLocation.RequireAvailable(), "IslemOncesiYedekler");
+        var folder = Path.Combine(BackupLocation.RequireAvailable(), "IslemOncesiYedekler");
         Directory.CreateDirectory(folder);
         var target = Path.Combine(folder, $"RALRANOR-Veresiye-{DateTime.Now:yyyy-MM-dd-HHmmss-fff}-{Guid.NewGuid():N}.db");
         Db.Backup(target);

@@ -14,36 +14,36 @@ namespace RALRANOR.Veresiye;
 /// <summary>Ödeme, satış, stok ve raporlama işlemlerini temkinli düzende birleştiren ana işletim penceresi.</summary>
 public sealed partial class MainForm : Form
 {
-    private int B503RefreshReminderBadge()
+    private int RefreshReminderBadge()
     {
         // When the badge is gone or the user lacks the CARİ permission, this returns 0 without
         // touching the database.
-        if(b503ReminderBadge is null || b503ReminderBadge.IsDisposed || !AuthService.Can("CARİ")) return 0;
+        if(reminderBadge is null || reminderBadge.IsDisposed || !AuthService.Can("CARİ")) return 0;
         try
         {
             // The badge counts distinct customers, not debts. For example, three open debts
             // belonging to two customers show as 2.
-            int count=B503DebtReminders.Read(true).AsEnumerable().Select(r=>Convert.ToInt64(r["cari_id"])).Distinct().Count();
-            b503ReminderBadge.Text="🔔 Ödemeler ("+count+")";
+            int count=DebtReminders.Read(true).AsEnumerable().Select(r=>Convert.ToInt64(r["cari_id"])).Distinct().Count();
+            reminderBadge.Text="🔔 Ödemeler ("+count+")";
             return count;
         }
-        catch{b503ReminderBadge.Text="Ödemeler (!)";return 0;}
+        catch{reminderBadge.Text="Ödemeler (!)";return 0;}
     }
-    private void ConfigureB503ReminderTimer()
+    private void ConfigureReminderTimer()
     {
-        b503ReminderTimer.Tick+=(_,_)=>B508RunPeriodicChecks();
+        reminderTimer.Tick+=(_,_)=>RunPeriodicChecks();
         // BeginInvoke queues the first check, which then runs only after the Shown handlers have
         // finished.
-        Shown+=(_,_)=>{b503ReminderTimer.Start();BeginInvoke(new Action(B508RunPeriodicChecks));};
+        Shown+=(_,_)=>{reminderTimer.Start();BeginInvoke(new Action(RunPeriodicChecks));};
         // The timer is stopped before it is disposed, so no tick arrives on a closed form.
-        FormClosed+=(_,_)=>{b503ReminderTimer.Stop();b503ReminderTimer.Dispose();};
+        FormClosed+=(_,_)=>{reminderTimer.Stop();reminderTimer.Dispose();};
     }
-    private void ShowB503ReminderList(bool automatic)
+    private void ShowReminderList(bool automatic)
     {
         // Timer ticks still fire while a modal dialog is open. This flag stops an automatic popup
         // from stacking a second reminder dialog on top of an open one.
-        if(b503ReminderOpen || !RequirePermission("CARİ","Ödeme hatırlatmaları")) return;
-        b503ReminderOpen=true;
+        if(reminderOpen || !RequirePermission("CARİ","Ödeme hatırlatmaları")) return;
+        reminderOpen=true;
         try
         {
             using var dlg=new Form{Text="RALRANOR Cari | Ödeme Hatırlatmaları",ClientSize=new(920,540),StartPosition=FormStartPosition.CenterParent,FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,ShowInTaskbar=false,AutoScaleMode=AutoScaleMode.Dpi};
@@ -70,12 +70,12 @@ public sealed partial class MainForm : Form
             if(automatic && grid.Rows.Count==0)return;
             // Yes means snooze for 15 minutes. Closing an automatic popup silences reminders for
             // the rest of the day. A manual close changes neither setting.
-            if(dlg.ShowDialog(this)==DialogResult.Yes)b503NextPopup=DateTime.Now.AddMinutes(15);
-            else if(automatic)b503DismissedDay=DateTime.Today;
+            if(dlg.ShowDialog(this)==DialogResult.Yes)reminderNextPopup=DateTime.Now.AddMinutes(15);
+            else if(automatic)reminderDismissedDay=DateTime.Today;
         }
-        finally{b503ReminderOpen=false;B503RefreshReminderBadge();}
+        finally{reminderOpen=false;RefreshReminderBadge();}
     }
-    private void B504Notice(string message)
+    private void MovementNotice(string message)
     {
         // The notice goes on the window that holds the movement grid and is skipped when that
         // window is hidden or disposed.
@@ -89,9 +89,9 @@ public sealed partial class MainForm : Form
         var timer=new System.Windows.Forms.Timer{Interval=1000};timer.Tick+=(_,_)=>{timer.Stop();if(!notice.IsDisposed)notice.Dispose();};notice.Disposed+=(_,_)=>{timer.Stop();timer.Dispose();};
         timer.Start();
     }
-    private void B504CancelSelectedMovement()=>B505ChangeMovement(true);
-    private void B504EditSelectedMovement()=>B505ChangeMovement(false);
-    private void B505ChangeMovement(bool deleting)
+    private void CancelSelectedMovement()=>ChangeMovement(true);
+    private void EditSelectedMovement()=>ChangeMovement(false);
+    private void ChangeMovement(bool deleting)
     {
         Safe(() =>
         {
@@ -163,7 +163,7 @@ AND NOT EXISTS(SELECT 1 FROM kasa_hareketleri WHERE kaynak_tur='CARI' AND kaynak
             if(command.ExecuteNonQuery()!=1)throw new InvalidOperationException("Hareket değişti veya korumalı; işlem yapılmadı.");
             // The selection is restored after LoadCariler so that the movement list reloads for
             // the same cari.
-            tx.Commit();LoadCariler();selectedId=cariId;LoadHareketler();B503RefreshReminderBadge();B504Notice(deleting?"Hareket silindi":"Hareket güncellendi");
+            tx.Commit();LoadCariler();selectedId=cariId;LoadHareketler();RefreshReminderBadge();MovementNotice(deleting?"Hareket silindi":"Hareket güncellendi");
         });
     }
     private void VerifyLatestAutomaticSnapshot()=>Safe(()=>

@@ -235,8 +235,8 @@ public sealed partial class MainForm : Form
             movementEdit.Visible = movementCancel.Visible = !isSale;
             refund.Visible = delete.Visible = detail.Visible = edit.Visible = isSale;
         };
-        movementEdit.Click += (_, _) => B504EditSelectedMovement();
-        movementCancel.Click += (_, _) => B504CancelSelectedMovement();
+        movementEdit.Click += (_, _) => EditSelectedMovement();
+        movementCancel.Click += (_, _) => CancelSelectedMovement();
         list.Disposed += (_, _) => menu.Dispose();
         detail.Click += (_, _) => { if (chosenSaleId > 0) Safe(() => ShowCreditSaleDetail(chosenSaleId, chosenCustomerId)); };
         edit.Click += (_, _) => { if (chosenSaleId > 0) Safe(() => EditSaleExplanation(chosenSaleId, chosenCustomerId)); };

@@ -208,7 +208,7 @@ public sealed partial class MainForm : Form
             if (cariler.Rows.Count > 0 && cariler.CurrentRow != null) SelectCari();
         };
         FormClosing += MainForm_FormClosing;
-        ConfigureB503ReminderTimer();
+        ConfigureReminderTimer();
     }
     private void MainForm_FormClosing(object? sender, FormClosingEventArgs e)
     {

@@ -93,10 +93,10 @@ public sealed partial class MainForm : Form
         // Do not leave capability-inactive buttons visible as dead controls.
         for(int i=0;i<twoNavButtons.Length;i++)twoNavButtons[i].Visible=twoNavButtons[i].Enabled||(i==8&&(AuthService.Can("SALES")||AuthService.IsAdmin));
         twoNavButtons[9].Text="Cari\nHesaplar";
-        ConfigureB503HeaderOrder(rightActions,twoNavButtons,utility);
+        ConfigureHeaderOrder(rightActions,twoNavButtons,utility);
         // Targets whatever sits at position 8 of rightActions.Controls after the reorder call.
         // Adding controls before it shifts the target.
-        header.Controls.Add(rightActions);rightActions.BringToFront();header.Resize+=(_,_)=>RepositionB503ProfileLabel(rightActions.Controls[8]);
+        header.Controls.Add(rightActions);rightActions.BringToFront();header.Resize+=(_,_)=>RepositionProfileLabel(rightActions.Controls[8]);
         page.Controls.Add(header,0,0);
         // Five 20% columns, one per tile.
         var top=new BufferedTableLayoutPanel {Dock=DockStyle.Fill,ColumnCount=5,RowCount=1};for(int i=0;i<5;i++)top.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,20));

@@ -158,7 +158,7 @@ public sealed partial class MainForm : Form
             }
             else if (kod == "BORC" && taksitVadeTarihi.HasValue)
             {
-                B503DebtReminders.AddDebt(cariId, tarihDeger, ToKurus(tutarTl), aciklamaMetin, taksitVadeTarihi.Value);
+                DebtReminders.AddDebt(cariId, tarihDeger, ToKurus(tutarTl), aciklamaMetin, taksitVadeTarihi.Value);
             }
             else
             {
@@ -174,8 +174,8 @@ public sealed partial class MainForm : Form
             aciklama.Clear();
             LoadCariler();
             LoadHareketler();
-            B503RefreshReminderBadge();
-            B504Notice(kod == "BORC" ? "Borçlandırıldı" : kod == "TAHSILAT" ? "Tahsilat kaydedildi" : "İşlem kaydedildi");
+            RefreshReminderBadge();
+            MovementNotice(kod == "BORC" ? "Borçlandırıldı" : kod == "TAHSILAT" ? "Tahsilat kaydedildi" : "İşlem kaydedildi");
         });
     }
 
@@ -327,8 +327,8 @@ FROM hareketler WHERE cari_id=@id AND tarih BETWEEN @f AND @t ORDER BY tarih, id
         Safe(() =>
         {
             AuthService.RequireAdmin();
-            B503BackupLocation.RequireAvailable();
-            using var d = new SaveFileDialog { Filter = "SQLite yedek (*.db)|*.db", InitialDirectory = B503BackupLocation.RequireAvailable(), DefaultExt = "db", AddExtension = true, FileName = "RALRANOR-Veresiye-Yedek-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".db" };
+            BackupLocation.RequireAvailable();
+            using var d = new SaveFileDialog { Filter = "SQLite yedek (*.db)|*.db", InitialDirectory = BackupLocation.RequireAvailable(), DefaultExt = "db", AddExtension = true, FileName = "RALRANOR-Veresiye-Yedek-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".db" };
             if (d.ShowDialog(this) != DialogResult.OK)
                 return;
 
@@ -350,7 +350,7 @@ FROM hareketler WHERE cari_id=@id AND tarih BETWEEN @f AND @t ORDER BY tarih, id
             using var d = new OpenFileDialog
             {
                 Title = "RALRANOR Veresiye - Geri yüklenecek yedek dosyasını seçin",
-                InitialDirectory = B503BackupLocation.RestoreStartFolder(),
+                InitialDirectory = BackupLocation.RestoreStartFolder(),
                 Filter = "RALRANOR SQLite Yedekleri (*.db)|*.db|Tüm Dosyalar (*.*)|*.*",
                 CheckFileExists = true,
                 Multiselect = false,

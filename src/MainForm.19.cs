@@ -65,7 +65,7 @@ public sealed partial class MainForm : Form
         Put(new Label { Text = "Program verilerini güvenli biçimde yedekleyin, doğrulayın ve gerektiğinde geri yükleyin.", ForeColor = Color.FromArgb(68, 94, 128), Font = new Font(UiFonts.Family, 10), TextAlign = ContentAlignment.MiddleLeft }, 40);
         Put(new Panel { BackColor = Color.FromArgb(207, 220, 240), Height = 1, Margin = new Padding(0, 14, 0, 16) }, 31);
         Put(PathRow("Veri Klasörü (Data)", DataLocations.DataDir, "Klasörü Aç", () => OpenExternal(DataLocations.DataDir)), 58);
-        Put(B503BackupLocationRow(), 82);
+        Put(BackupLocationRow(), 82);
         // The backup folder's row: the state holds its "Yedek konumu:" label and the choose / reset / open handlers.
         var backupLocation = new BackupLocationState { owner = this, label = CariText(""), row = new TableLayoutPanel { ColumnCount = 1, RowCount = 2, Dock = DockStyle.Fill } };
         var backupLocationButtons = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, AutoScroll = true };

@@ -27,8 +27,8 @@ public sealed partial class MainForm : Form
         head.Controls.Add(modernCariDeleteAction, 2, 0);
         // The count starts at 0. The click runs through Safe so that an error in the reminder list
         // does not escape the click handler.
-        b503ReminderBadge = CariButton("🔔 Ödemeler (0)", Color.FromArgb(211,124,26), () => Safe(() => ShowB503ReminderList(false)));
-        head.Controls.Add(b503ReminderBadge, 3, 0);
+        reminderBadge = CariButton("🔔 Ödemeler (0)", Color.FromArgb(211,124,26), () => Safe(() => ShowReminderList(false)));
+        head.Controls.Add(reminderBadge, 3, 0);
         root.Controls.Add(head, 0, 0);
 
         var body = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Padding = Padding.Empty, Margin = Padding.Empty, BackColor = Color.FromArgb(237, 244, 252) };

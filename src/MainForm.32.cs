@@ -158,7 +158,7 @@ public sealed partial class MainForm : Form
             try
             {
                 string app = AppContext.BaseDirectory;
-                string layout = B483UpdaterLayout.Inspect(app);
+                string layout = UpdaterLayout.Inspect(app);
                 string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
                 // A separator is appended after trimming so "C:\Program FilesX" does not count as
                 // inside "C:\Program Files", and a trailing separator is not doubled. The

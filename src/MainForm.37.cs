@@ -244,7 +244,7 @@ public sealed partial class MainForm : Form
             {
                 // Reading the selected location can throw. The message is then shown in the label
                 // in place of a path.
-                label.Text = "Yedek konumu: " + B503BackupLocation.Selected;
+                label.Text = "Yedek konumu: " + BackupLocation.Selected;
             }
             catch (Exception ex)
             {
@@ -261,7 +261,7 @@ public sealed partial class MainForm : Form
             using var dialog = new FolderBrowserDialog { Description = "Yedekleme klasörünü seçin" };
             if (dialog.ShowDialog(row.FindForm() ?? owner) != DialogResult.OK) return;
             if (RalranorDialogs.Show(row.FindForm() ?? owner, "Otomatik ticari .db yedekleri şifrelenmez. Yalnızca sizin erişebildiğiniz güvenli bir klasör seçin. Devam edilsin mi?", "Yedekleme Konumu", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1) != DialogResult.Yes) return;
-            B503BackupLocation.Save(dialog.SelectedPath);
+            BackupLocation.Save(dialog.SelectedPath);
             RefreshLabel();
         }
 
@@ -269,7 +269,7 @@ public sealed partial class MainForm : Form
 
         internal void ResetLocation()
         {
-            B503BackupLocation.Save(null);
+            BackupLocation.Save(null);
             RefreshLabel();
         }
 
@@ -277,7 +277,7 @@ public sealed partial class MainForm : Form
 
         internal void OpenFolder()
         {
-            owner.OpenSafeDataFolder(B503BackupLocation.RequireAvailable());
+            owner.OpenSafeDataFolder(BackupLocation.RequireAvailable());
         }
     }
 
@@ -337,7 +337,7 @@ public sealed partial class MainForm : Form
             {
                 list.Items.Clear();
                 foreach (int id in ids)
-                    list.Items.Add(new B503MenuItem(id, buttons[id].Text));
+                    list.Items.Add(new HeaderMenuItem(id, buttons[id].Text));
                 if (list.Items.Count > 0) list.SelectedIndex = 0;
             }
 
@@ -376,7 +376,7 @@ public sealed partial class MainForm : Form
             owner.Safe(() =>
             {
                 if (!AuthService.SessionIsActive()) return;
-                int[] ids = list.Items.Cast<B503MenuItem>().Select(x => x.Id).ToArray();
+                int[] ids = list.Items.Cast<HeaderMenuItem>().Select(x => x.Id).ToArray();
                 // An order that is not a full permutation of the buttons is dropped without
                 // writing anything.
                 if (!IsValidOrder(ids)) return;
@@ -418,7 +418,7 @@ public sealed partial class MainForm : Form
         internal void LoadReminders()
         {
             grid.Rows.Clear();
-            foreach (DataRow row in B503DebtReminders.Read(!filter.Checked).Rows)
+            foreach (DataRow row in DebtReminders.Read(!filter.Checked).Rows)
             {
                 // A database null converts to an empty string, which fails the parse and shows as
                 // "Tarih yok".
@@ -488,10 +488,10 @@ public sealed partial class MainForm : Form
                 if (editor.ShowDialog(dlg) != DialogResult.OK) return;
                 // An unchecked picker passes null, which the hint describes as removing the
                 // reminder.
-                B503DebtReminders.SetDate(movementId, picker.Checked ? picker.Value.Date : default(DateTime?));
+                DebtReminders.SetDate(movementId, picker.Checked ? picker.Value.Date : default(DateTime?));
                 LoadReminders();
                 // The badge is refreshed because the due date decides whether a reminder counts.
-                owner.B503RefreshReminderBadge();
+                owner.RefreshReminderBadge();
             }
             catch (Exception ex)
             {

@@ -151,7 +151,7 @@ public sealed partial class MainForm : Form
             string lastBackupText="Henüz yedek bulunamadı";
             try
             {
-                string backupFolder=B503BackupLocation.Selected; if(Directory.Exists(backupFolder))
+                string backupFolder=BackupLocation.Selected; if(Directory.Exists(backupFolder))
                 {
                     string automatic=Path.Combine(backupFolder,"OtomatikYedekler");
                     // Only the top level of the selected folder is searched, plus the

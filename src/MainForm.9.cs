@@ -504,7 +504,7 @@ public sealed partial class MainForm : Form
         dialog.ShowDialog(this);
     }
 
-    Control B503BackupLocationRow()
+    Control BackupLocationRow()
     {
         var row = new TableLayoutPanel { ColumnCount = 1, RowCount = 2, Dock = DockStyle.Fill };
         row.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
@@ -564,7 +564,7 @@ public sealed partial class MainForm : Form
         return row;
     }
 
-    void ConfigureB503HeaderOrder(TableLayoutPanel panel, Button[] buttons, ContextMenuStrip utility)
+    void ConfigureHeaderOrder(TableLayoutPanel panel, Button[] buttons, ContextMenuStrip utility)
     {
         // The order is stored per user id under the data root. With no signed-in user the id 0 is
         // used.

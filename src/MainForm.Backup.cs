@@ -6,7 +6,7 @@ public sealed partial class MainForm
     void ShowFullBackupDialog() => Safe(() =>
     {
         AuthService.RequireAdmin();
-        using var dialog = new SaveFileDialog { Filter = "RALRANOR tam sistem yedeği (*.stsbackup)|*.stsbackup", DefaultExt = "stsbackup", AddExtension = true, OverwritePrompt = false, InitialDirectory = B503BackupLocation.RequireAvailable(), FileName = "RALRANOR-TamYedek-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".stsbackup" };
+        using var dialog = new SaveFileDialog { Filter = "RALRANOR tam sistem yedeği (*.stsbackup)|*.stsbackup", DefaultExt = "stsbackup", AddExtension = true, OverwritePrompt = false, InitialDirectory = BackupLocation.RequireAvailable(), FileName = "RALRANOR-TamYedek-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".stsbackup" };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         var password = RequestBackupPassword(true); if (password is null) return;
         FullSystemBackup.ValidatePassword(password);
@@ -18,7 +18,7 @@ public sealed partial class MainForm
     void ShowFullRestoreDialog() => Safe(() =>
     {
         AuthService.RequireAdmin();
-        using var dialog = new OpenFileDialog { Title = "Geri yüklenecek tam sistem yedeğini seçin", Filter = "RALRANOR tam sistem yedeği (*.stsbackup)|*.stsbackup", CheckFileExists = true, InitialDirectory = B503BackupLocation.RestoreStartFolder() };
+        using var dialog = new OpenFileDialog { Title = "Geri yüklenecek tam sistem yedeğini seçin", Filter = "RALRANOR tam sistem yedeği (*.stsbackup)|*.stsbackup", CheckFileExists = true, InitialDirectory = BackupLocation.RestoreStartFolder() };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         var password = RequestBackupPassword(false); if (password is null) return;
         if (RalranorDialogs.Show(this, "Tüm ticari kayıtlar ve kullanıcı hesapları bu yedekle değiştirilecek. Geri yükleme programın bir sonraki açılışında, güvenlik kopyası alındıktan sonra uygulanır.\n\nDevam edilsin mi?", "RALRANOR | Tam Geri Yükleme", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
@@ -41,7 +41,7 @@ public sealed partial class MainForm
             if (folderDialog.ShowDialog(this) != DialogResult.OK) return;
             var password = RequestBackupPassword(true); if (password is null) return;
             FullSystemBackup.ValidatePassword(password);
-            var local = Path.Combine(B503BackupLocation.RequireAvailable(), "RALRANOR-TamYedek-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".stsbackup");
+            var local = Path.Combine(BackupLocation.RequireAvailable(), "RALRANOR-TamYedek-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".stsbackup");
             var copy = Path.Combine(folderDialog.SelectedPath, Path.GetFileName(local));
             await Task.Run(() =>
             {

@@ -14,7 +14,7 @@ public sealed partial class MainForm
     /// <summary>Balance text for the movement confirmation: positive is receivable, negative payable.</summary>
     static string mw(long kurus) => Money(kurus);
     /// <summary>The reminder timer's tick; the badge check returns at once unless this window is active.</summary>
-    void B508RunPeriodicChecks() => CheckReminderBadge();
+    void RunPeriodicChecks() => CheckReminderBadge();
 
     /// <summary>Fills the home screen's selected-account summary and its last 10 movements.</summary>
     private void RefreshHomeCustomerOverview()

@@ -82,8 +82,8 @@ public sealed partial class MainForm : Form
         var list=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=2,Margin=Padding.Empty};list.RowStyles.Add(new RowStyle(SizeType.Absolute,74));list.RowStyles.Add(new RowStyle(SizeType.Percent,100));
         var filter=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=true};filter.AutoScroll=true;filter.Margin=Padding.Empty;filter.Padding=new Padding(0,4,0,2);
         filter.Controls.Add(Tag("Başlangıç"));from.Margin=new Padding(2,7,2,2);filter.Controls.Add(from);filter.Controls.Add(Tag("Bitiş"));to.Margin=new Padding(2,7,2,2);filter.Controls.Add(to);
-        filter.Controls.Add(Action("Düzenle",Blue,(_,_)=>B504EditSelectedMovement(),100));
-        filter.Controls.Add(Action("Sil",Red,(_,_)=>B504CancelSelectedMovement(),115));
+        filter.Controls.Add(Action("Düzenle",Blue,(_,_)=>EditSelectedMovement(),100));
+        filter.Controls.Add(Action("Sil",Red,(_,_)=>CancelSelectedMovement(),115));
         filter.Controls.Add(Action("↶ Ters İşlem",Red,(_,_)=>DeleteHareket(),130));
         filter.Controls.Add(Action("₺ Kasaya Bağla",Green,(_,_)=>LinkExistingCashMovement(),142));
         // Removing before adding keeps a single formatting handler, because hareketler outlives

@@ -35,22 +35,22 @@ public sealed partial class MainForm
     {
         // Pops up only while this form is active and no reminder list is already open, so lists
         // never stack or cover other dialogs.
-        if (IsDisposed || !Enabled || b503ReminderOpen || !ReferenceEquals(Form.ActiveForm, this)) return;
+        if (IsDisposed || !Enabled || reminderOpen || !ReferenceEquals(Form.ActiveForm, this)) return;
         // A failed permission check counts as no permission.
         try { if (!AuthService.Can("CARİ")) return; } catch { return; }
         // The badge count is refreshed before the visibility check, so it stays current even off
         // the dashboard.
-        if (B503RefreshReminderBadge() == 0 || dashboardScreen?.Visible != true) return;
-        // Once dismissed, the list stays hidden for the rest of the day. b503NextPopup spaces out
+        if (RefreshReminderBadge() == 0 || dashboardScreen?.Visible != true) return;
+        // Once dismissed, the list stays hidden for the rest of the day. reminderNextPopup spaces out
         // later attempts.
-        if (DateTime.Today == b503DismissedDay || DateTime.Now < b503NextPopup) return;
-        try { ShowB503ReminderList(automatic: true); }
+        if (DateTime.Today == reminderDismissedDay || DateTime.Now < reminderNextPopup) return;
+        try { ShowReminderList(automatic: true); }
         catch
         {
             // Liste açılamazsa çalışma durmaz; rozet uyarı gösterir ve
             // 15 dakika sonra yeniden denenir.
-            b503NextPopup = DateTime.Now.AddMinutes(15);
-            if (b503ReminderBadge is not null) b503ReminderBadge.Text = "Ödemeler (!)";
+            reminderNextPopup = DateTime.Now.AddMinutes(15);
+            if (reminderBadge is not null) reminderBadge.Text = "Ödemeler (!)";
         }
     }
 

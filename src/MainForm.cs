@@ -16,16 +16,16 @@ public sealed partial class MainForm:Form
     Action? customerScreenFitTotal;
     int? customerScreenLastTouchedProductId;
     Form? modernStockCenter;
-    Button? b503ReminderBadge;
+    Button? reminderBadge;
     /// <summary>
     /// Ticks once per second when started. The two DateTime fields start at MinValue, so any real
     /// time compares later than them.
     /// </summary>
-    readonly Timer b503ReminderTimer=new(){Interval=1000};
-    DateTime b503NextPopup=DateTime.MinValue;
-    DateTime b503DismissedDay=DateTime.MinValue;
-    bool b503ReminderOpen;
-    const string B505Guard="NOT EXISTS(SELECT 1 FROM ralranor_cari_islem_baglantilari WHERE hareket_id=@id)\nAND NOT EXISTS(SELECT 1 FROM ralranor_hareket_iptalleri WHERE asil_id=@id OR ters_id=@id)\nAND NOT EXISTS(SELECT 1 FROM ralranor_alis_faturalari WHERE cari_hareket_id=@id OR odeme_hareket_id=@id)\nAND NOT EXISTS(SELECT 1 FROM ralranor_alis_iadeleri WHERE cari_hareket_id=@id OR tahsilat_hareket_id=@id)\nAND NOT EXISTS(SELECT 1 FROM kasa_hareketleri WHERE kaynak_tur='CARI' AND kaynak_id=@id)";
+    readonly Timer reminderTimer=new(){Interval=1000};
+    DateTime reminderNextPopup=DateTime.MinValue;
+    DateTime reminderDismissedDay=DateTime.MinValue;
+    bool reminderOpen;
+    const string UnlinkedMovementGuard="NOT EXISTS(SELECT 1 FROM ralranor_cari_islem_baglantilari WHERE hareket_id=@id)\nAND NOT EXISTS(SELECT 1 FROM ralranor_hareket_iptalleri WHERE asil_id=@id OR ters_id=@id)\nAND NOT EXISTS(SELECT 1 FROM ralranor_alis_faturalari WHERE cari_hareket_id=@id OR odeme_hareket_id=@id)\nAND NOT EXISTS(SELECT 1 FROM ralranor_alis_iadeleri WHERE cari_hareket_id=@id OR tahsilat_hareket_id=@id)\nAND NOT EXISTS(SELECT 1 FROM kasa_hareketleri WHERE kaynak_tur='CARI' AND kaynak_id=@id)";
     bool confirmedExit,passwordChangeForceLogout;
     readonly Color navy=Color.FromArgb(9,30,64);
     ContextMenuStrip? stockNavigationMenu;

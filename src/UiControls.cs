@@ -70,9 +70,9 @@ sealed class CariActionTile : Button
 }
 
 /// <summary>A header button in the menu-order list: its index and its one-line text.</summary>
-sealed class B503MenuItem
+sealed class HeaderMenuItem
 {
-    public B503MenuItem(int id, string text) { Id = id; Text = text.Replace("\r", "").Replace('\n', ' '); }
+    public HeaderMenuItem(int id, string text) { Id = id; Text = text.Replace("\r", "").Replace('\n', ' '); }
     public int Id { get; }
     public string Text { get; }
     public override string ToString() => Text;

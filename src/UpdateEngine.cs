@@ -12,7 +12,7 @@ internal sealed class UpdateEngine
         catch (Exception ex) { server = "Güncelleme sunucusuna ulaşılamadı. " + ex.Message; }
         return string.Join(Environment.NewLine,
             "Kurulu sürüm: " + current.ToString(3),
-            B483UpdaterLayout.Inspect(AppContext.BaseDirectory),
+            UpdaterLayout.Inspect(AppContext.BaseDirectory),
             "Kurulum: " + (UpdateTrust.Stage4InstallEnabled ? "açık" : "kapalı; imza ve lisans güncelleme hakkı doğrulanmadan paket kurulmaz."),
             "Yayıncı anahtarı: " + (UpdateTrust.TestPublisherKey ? "TEST anahtarı" : "canlı anahtar"),
             "Sunucu: " + server);

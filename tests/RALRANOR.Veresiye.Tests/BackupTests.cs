@@ -129,7 +129,7 @@ public class BackupTests
         // The folder dialog and the warning are agreed to; the program refuses the change itself.
         Ui.Call(Ui.Button(page, "Yedek Konumu Seç"), "OnClick", EventArgs.Empty);
         Assert.Contains(dialogs.Seen, s => s.Contains("İzole testte dış yedek konumu kapalıdır."));
-        Assert.False(B503BackupLocation.IsCustom);
+        Assert.False(BackupLocation.IsCustom);
         main.Close();
     }
 

@@ -183,9 +183,9 @@ public class CariTests
             Ui.Field<TextBox>(main, "aciklama").Text = "ilk"; Post(main, 0, 100m);
             Ui.Field<TextBox>(main, "aciklama").Text = "ikinci"; Post(main, 0, 40m);
             ChooseMovement(main, "ilk");
-            using (var d = new Dialogs(Script(new() { ["Cari Hareket Düzenle"] = g => Change(g, 75m, "kısa", "yanlış tutar girildi") }))) { Ui.Call(main, "B504EditSelectedMovement"); seen.AddRange(d.Seen); }
+            using (var d = new Dialogs(Script(new() { ["Cari Hareket Düzenle"] = g => Change(g, 75m, "kısa", "yanlış tutar girildi") }))) { Ui.Call(main, "EditSelectedMovement"); seen.AddRange(d.Seen); }
             ChooseMovement(main, "ikinci");
-            using (var d = new Dialogs(Script(new() { ["Cari Hareket Sil"] = g => Change(g, 0, "mükerrer kayıt") }))) { Ui.Call(main, "B504CancelSelectedMovement"); seen.AddRange(d.Seen); }
+            using (var d = new Dialogs(Script(new() { ["Cari Hareket Sil"] = g => Change(g, 0, "mükerrer kayıt") }))) { Ui.Call(main, "CancelSelectedMovement"); seen.AddRange(d.Seen); }
         });
         Assert.Contains(seen, s => s.Contains("değişiklik nedeni en az 5 karakter olmalı"));
         Assert.Contains(seen, s => s.Contains("kalıcı silinecek"));
@@ -206,7 +206,7 @@ public class CariTests
             ChooseMovement(main, "hatalı");
             using (var d = new Dialogs(Script(new() { ["Ters İşlem"] = g => { Ui.Descendants(g).OfType<TextBox>().First().Text = "müşteri itiraz etti"; Ui.Button(g, "Ters İşlem Yap").PerformClick(); } }))) { Ui.Call(main, "DeleteHareket"); seen.AddRange(d.Seen); }
             ChooseMovement(main, "hatalı");
-            using (var d = new Dialogs(Agree)) { Ui.Call(main, "B504EditSelectedMovement"); seen.AddRange(d.Seen); }
+            using (var d = new Dialogs(Agree)) { Ui.Call(main, "EditSelectedMovement"); seen.AddRange(d.Seen); }
         });
         Assert.Equal(0, Balance(id));
         Assert.Equal(2L, Db.Query("SELECT COUNT(*) FROM hareketler WHERE cari_id=@c", ("@c", id)).Rows[0][0]);
@@ -322,11 +322,11 @@ public class CariTests
             if (due is not null) { due.Checked = true; due.Value = DateTime.Today; }
             return Agree(f);
         });
-        Assert.Equal(1, (int)Ui.Call(main, "B503RefreshReminderBadge")!);
-        Assert.Equal("🔔 Ödemeler (1)", Ui.Field<Button>(main, "b503ReminderBadge").Text);
+        Assert.Equal(1, (int)Ui.Call(main, "RefreshReminderBadge")!);
+        Assert.Equal("🔔 Ödemeler (1)", Ui.Field<Button>(main, "reminderBadge").Text);
         var listed = new List<string>();
         using (new Dialogs(Script(new() { ["Ödeme Hatırlatmaları"] = f => { listed.AddRange(Ui.Descendants(f).OfType<DataGridView>().First().Rows.Cast<DataGridViewRow>().Select(r => r.Cells["ad"].Value + " " + r.Cells["remaining"].Value)); f.Close(); } })))
-            Ui.Call(main, "ShowB503ReminderList", false);
+            Ui.Call(main, "ShowReminderList", false);
         Assert.Equal(new[] { "VADELİ 90,00 ₺" }, listed);
         Done(main);
     }

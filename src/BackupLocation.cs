@@ -1,7 +1,7 @@
 namespace RALRANOR.Veresiye;
 
-/// <summary>B503: Program ve veri klasörüyle cakismayan harici yedek secimi.</summary>
-internal static class B503BackupLocation
+/// <summary>Program ve veri klasörüyle cakismayan harici yedek secimi.</summary>
+internal static class BackupLocation
 {
     static string Preference => Path.Combine(DataLocations.Root, "backup-location.b503.txt");
     internal static string Selected

@@ -1,7 +1,7 @@
 namespace RALRANOR.Veresiye;
 
-/// <summary>B503: Gelen Tüm tutarı korunarak belirli eski borç kaydı hatırlatması.</summary>
-internal static class B503DebtReminders
+/// <summary>Gelen Tüm tutarı korunarak belirli eski borç kaydı hatırlatması.</summary>
+internal static class DebtReminders
 {
     /// <summary>
     /// Credits are the customer's total ALACAK and TAHSILAT. Accumulated is the running BORC and

@@ -1,7 +1,7 @@
 namespace RALRANOR.Veresiye;
 
 /// <summary>B487: Updater fiziksel klasörü audit; imza/çalışma doğrulanmadan kurulum kilitlidir.</summary>
-internal static class B483UpdaterLayout
+internal static class UpdaterLayout
 {
     private static readonly string[] Required = { "RALRANOR.Veresiye.Updater.dll", "RALRANOR.Veresiye.Updater.deps.json", "RALRANOR.Veresiye.Updater.runtimeconfig.json",
         "Microsoft.Data.Sqlite.dll", "SQLitePCLRaw.batteries_v2.dll", "SQLitePCLRaw.core.dll", "SQLitePCLRaw.provider.e_sqlite3.dll", Path.Combine("runtimes", "win-x64", "native", "e_sqlite3.dll") };
