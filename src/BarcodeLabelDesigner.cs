@@ -158,7 +158,7 @@ sealed class BarcodeLabelDesigner:Form
     }
     private void RestoreDefaults()
     {
-        // v294.9: Sıfırlama işlemi ayarlar ve varsayılan değerleri okumayı da kapsar; olay dönüşlerini
+        // Sıfırlama işlemi ayarlar ve varsayılan değerleri okumayı da kapsar; olay dönüşlerini
         // ve ölçü doğrulamasını tüm parçalar hazır olana kadar geciktirir.
         var defaults=new LabelGeometry();var properties=typeof(LabelGeometry).GetProperties();initializing=true;
         foreach(var pair in numeric){
@@ -186,7 +186,7 @@ sealed class BarcodeLabelDesigner:Form
         // Only the apply button sets OK. Closing the window in any other way leaves the layout
         // unchanged.
         if(selector.ShowDialog(this)!=DialogResult.OK)return;
-        // v294.9: Önizleme güvenli, baskı için yazıcı seçili olsa da ticarî baskı işlemi yapılmaz.
+        // Önizleme güvenli, baskı için yazıcı seçili olsa da ticarî baskı işlemi yapılmaz.
         decimal width=list.SelectedIndex==0?30:(list.SelectedIndex==2?60:40);
         // Defaults are restored first so that gaps, margins and fonts start from their defaults.
         // Positions, sizes and font sizes are then rescaled.
