@@ -6,8 +6,8 @@ namespace RALRANOR.Veresiye;
 
 public sealed partial class MainForm
 {
-    /// <summary>EditProduct's controls and values, read by the save in baz.</summary>
-    sealed partial class fj
+    /// <summary>EditProduct's controls and values, read by Save.</summary>
+    sealed partial class ProductEditorState
     {
         public TextBox name=null!,sku=null!,barcode=null!,changeReason=null!;public ComboBox unit=null!,vat=null!,category=null!;
         public NumericUpDown sale=null!,plu=null!,buy=null!,critical=null!;public PictureBox photoPreview=null!;public CheckBox autoScale=null!;

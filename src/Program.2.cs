@@ -11,9 +11,9 @@ using UglyToad.PdfPig.Content;
 namespace RALRANOR.Veresiye;
 public sealed partial class MainForm : Form
 {
- sealed partial class fj
+ sealed partial class ProductEditorState
  {
-  internal void baz()
+  internal void Save()
         {
             if(!AuthService.Can("PRODUCT_EDIT"))throw new UnauthorizedAccessException("Ürün ekleme/düzenleme yetkiniz yok veya oturumunuz sona erdi.");
             if(string.IsNullOrWhiteSpace(name.Text))throw new Exception("Ürün adı zorunludur.");
@@ -94,7 +94,7 @@ public sealed partial class MainForm : Form
             AuthService.TryRecordOperation(edit?"URUN_DUZENLE":"URUN_EKLE","Ürün #"+id);
             form.DialogResult=DialogResult.OK;form.Close();bag.LoadProducts();
         }
-        internal void bba(object a, EventArgs b)=>form.Close();
-        internal void bbb(object a, FormClosedEventArgs b)=>photoPreview.Image?.Dispose();
+        internal void CloseDialog(object a, EventArgs b)=>form.Close();
+        internal void DisposePreviewOnClose(object a, FormClosedEventArgs b)=>photoPreview.Image?.Dispose();
     }
 }
