@@ -9,7 +9,7 @@ namespace RALRANOR.Veresiye;
 
 public sealed partial class MainForm
 {
-    sealed class fl{public HashSet<int> occupied=[];internal bool bbd(int n)=>!occupied.Contains(n);}
+    sealed class PluOccupancy{public HashSet<int> occupied=[];internal bool IsFree(int n)=>!occupied.Contains(n);}
 
     sealed class fm
     {
