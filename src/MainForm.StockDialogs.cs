@@ -11,18 +11,18 @@ public sealed partial class MainForm
 {
     sealed class PluOccupancy{public HashSet<int> occupied=[];internal bool IsFree(int n)=>!occupied.Contains(n);}
 
-    sealed class fm
+    sealed class StockMovementCenterState
     {
-        public DataGridView grid;public TextBox search;public Form dlg;public MainForm bbe;
-        internal void bbf()=>grid.DataSource=InventoryDisplay(InventoryRows(search.Text,false));
-        internal void bbg(){if(GridId(grid) is not int id){RalranorDialogs.Show(dlg,"Önce işlem yapılacak ürünü seçin.","RALRANOR Veresiye",MessageBoxButtons.OK,MessageBoxIcon.Information);return;}bbe.StockMovement(id);bbf();}
-        internal void bbh(object a, EventArgs b)=>dlg.Close();
-        internal void bbi(object a, EventArgs b)
+        public DataGridView grid;public TextBox search;public Form dlg;public MainForm owner;
+        internal void LoadStockProducts()=>grid.DataSource=InventoryDisplay(InventoryRows(search.Text,false));
+        internal void OpenSelectedStockMovement(){if(GridId(grid) is not int id){RalranorDialogs.Show(dlg,"Önce işlem yapılacak ürünü seçin.","RALRANOR Veresiye",MessageBoxButtons.OK,MessageBoxIcon.Information);return;}owner.StockMovement(id);LoadStockProducts();}
+        internal void CloseDialog(object a, EventArgs b)=>dlg.Close();
+        internal void OnStockMovementClick(object a, EventArgs b)
         {
-            bbg();
+            OpenSelectedStockMovement();
         }
-        internal void bbj(object a, EventArgs b)=>bbf();
-        internal void bbk(object a, DataGridViewCellEventArgs e){if(e.RowIndex>=0)bbg();}
+        internal void OnSearchChanged(object a, EventArgs b)=>LoadStockProducts();
+        internal void OnGridCellDoubleClick(object a, DataGridViewCellEventArgs e){if(e.RowIndex>=0)OpenSelectedStockMovement();}
     }
 
     sealed class fo
