@@ -152,16 +152,16 @@ public sealed partial class MainForm:Form
         var grid=new DataGridView{Dock=DockStyle.Fill,ReadOnly=true,AllowUserToAddRows=false,AllowUserToDeleteRows=false,MultiSelect=false,SelectionMode=DataGridViewSelectionMode.FullRowSelect,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill,RowHeadersVisible=false,BackgroundColor=Color.White,Font=new Font(UiFonts.Family,11),RowTemplate={Height=35}};grid.Columns.Add("ad","Kategori Adı");grid.Columns.Add("adet","Ürün Sayısı");grid.Columns["adet"].FillWeight=32;
         var commands=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=3,RowCount=2,Padding=new Padding(0,8,0,0)};for(int c=0;c<3;c++)commands.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,33.333332F));commands.RowStyles.Add(new RowStyle(SizeType.Percent,50F));commands.RowStyles.Add(new RowStyle(SizeType.Percent,50F));
         void Btn(string text,Color color,Action onClick,int col,int row){var b=Action(text,color,(_,_)=>onClick());b.Dock=DockStyle.Fill;b.Margin=new Padding(3,3,3,3);commands.Controls.Add(b,col,row);}
-        var s=new fo{grid=grid,dlg=d,bbp=this,commands=commands};
-        Btn("＋ Kategori Ekle",Green,()=>Safe(s.bbu),0,0);
-        Btn("✎ Adını Düzenle",Blue,()=>Safe(s.bbv),1,0);
-        Btn("⇄ Ürünleri Taşı",Color.FromArgb(215,119,36),()=>Safe(s.bbw),2,0);
-        Btn("🎨 Pastel Renk",Color.FromArgb(112,69,201),()=>Safe(s.bbx),0,1);
-        Btn("× Kategori Sil",Red,()=>Safe(s.bby),1,1);
+        var s=new CategoryManagerState{grid=grid,dlg=d,owner=this,commands=commands};
+        Btn("＋ Kategori Ekle",Green,()=>Safe(s.AddCategory),0,0);
+        Btn("✎ Adını Düzenle",Blue,()=>Safe(s.RenameCategory),1,0);
+        Btn("⇄ Ürünleri Taşı",Color.FromArgb(215,119,36),()=>Safe(s.MoveProductsToCategory),2,0);
+        Btn("🎨 Pastel Renk",Color.FromArgb(112,69,201),()=>Safe(s.ChooseCategoryColor),0,1);
+        Btn("× Kategori Sil",Red,()=>Safe(s.DeleteCategory),1,1);
         Btn("Kapat",Ink,()=>d.Close(),2,1);
         // PLU categories and buttons are reloaded again after the dialog closes, which covers
         // every change made inside it.
-        root.Controls.Add(hint,0,0);root.Controls.Add(grid,0,1);root.Controls.Add(commands,0,2);d.Controls.Add(root);s.bbr(null);d.ShowDialog(Form.ActiveForm??this);ReloadPluCategories();LoadPluButtons();}
+        root.Controls.Add(hint,0,0);root.Controls.Add(grid,0,1);root.Controls.Add(commands,0,2);d.Controls.Add(root);s.LoadCategories(null);d.ShowDialog(Form.ActiveForm??this);ReloadPluCategories();LoadPluButtons();}
     /// <summary>
     /// Docked to the top and auto-sized, so the panel grows and shrinks with its rows and has no
     /// scrollbar of its own.
