@@ -58,9 +58,9 @@ public sealed partial class MainForm
         {
             var oldName=SelectedCategory()??throw new Exception("Kategori seçin.");var name=AskCategoryName("",oldName);if(name is null||name==oldName)return;
             if(RalranorDialogs.Show(dlg,$"'{oldName}' kategorisi ve bağlı ürünler '{name}' olarak güncellensin mi?","Onay",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes)return;
-            kt((conn,tx)=>{ku(conn,tx,"UPDATE stok_kategorileri SET ad=@new WHERE ad=@old",("@new",name),("@old",oldName));
-                ku(conn,tx,"UPDATE urunler SET kategori=@new WHERE kategori=@old",("@new",name),("@old",oldName));
-                ku(conn,tx,"UPDATE ayarlar SET anahtar=@new WHERE anahtar=@old AND NOT EXISTS(SELECT 1 FROM ayarlar WHERE anahtar=@new)",("@new","kategori_renk_"+name),("@old","kategori_renk_"+oldName));});
+            RunInTransaction((conn,tx)=>{ExecuteInTransaction(conn,tx,"UPDATE stok_kategorileri SET ad=@new WHERE ad=@old",("@new",name),("@old",oldName));
+                ExecuteInTransaction(conn,tx,"UPDATE urunler SET kategori=@new WHERE kategori=@old",("@new",name),("@old",oldName));
+                ExecuteInTransaction(conn,tx,"UPDATE ayarlar SET anahtar=@new WHERE anahtar=@old AND NOT EXISTS(SELECT 1 FROM ayarlar WHERE anahtar=@new)",("@new","kategori_renk_"+name),("@old","kategori_renk_"+oldName));});
             LoadCategories(name);
         }
         internal void MoveProductsToCategory()
@@ -77,7 +77,7 @@ public sealed partial class MainForm
             int count=Convert.ToInt32(Db.Query("SELECT COUNT(*) FROM urunler WHERE kategori=@c",("@c",oldName)).Rows[0][0]);
             if(RalranorDialogs.Show(dlg,$"{count} ürün '{oldName}' kategorisinden '{selectedTarget}' kategorisine taşınsın mı?","Toplu Taşıma Onayı",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;
             // Toplu taşıma tüm satırları tek transaction ve bağlanmış parametrelerle günceller.
-            kt((conn,tx)=>ku(conn,tx,"UPDATE urunler SET kategori=@new WHERE kategori=@old",("@new",selectedTarget),("@old",oldName)));
+            RunInTransaction((conn,tx)=>ExecuteInTransaction(conn,tx,"UPDATE urunler SET kategori=@new WHERE kategori=@old",("@new",selectedTarget),("@old",oldName)));
             LoadCategories(oldName);
         }
         internal void ChooseCategoryColor()

@@ -15,8 +15,8 @@ public sealed partial class MainForm
     }
 
     /// <summary>Runs work in one transaction; it is committed only when work returns.</summary>
-    static void kt(Action<SqliteConnection,SqliteTransaction> work){using var c=Db.Open();using var tx=c.BeginTransaction();work(c,tx);tx.Commit();}
-    static void ku(SqliteConnection c,SqliteTransaction tx,string sql,params (string,object?)[] args){using var cmd=c.CreateCommand();cmd.Transaction=tx;cmd.CommandText=sql;foreach(var(k,v)in args)cmd.Parameters.AddWithValue(k,v??DBNull.Value);cmd.ExecuteNonQuery();}
+    static void RunInTransaction(Action<SqliteConnection,SqliteTransaction> work){using var c=Db.Open();using var tx=c.BeginTransaction();work(c,tx);tx.Commit();}
+    static void ExecuteInTransaction(SqliteConnection c,SqliteTransaction tx,string sql,params (string,object?)[] args){using var cmd=c.CreateCommand();cmd.Transaction=tx;cmd.CommandText=sql;foreach(var(k,v)in args)cmd.Parameters.AddWithValue(k,v??DBNull.Value);cmd.ExecuteNonQuery();}
 
     /// <summary>Rebinds a list and puts the selection and scroll position back on the same row number.</summary>
     static void PreserveGrid(DataGridView grid,Action rebind)
