@@ -6,8 +6,8 @@ namespace RALRANOR.Veresiye;
 
 public sealed partial class MainForm
 {
-    /// <summary>EditProduct's controls and values, read by the save in baz.</summary>
-    sealed partial class fj
+    /// <summary>EditProduct's controls and values, read by Save.</summary>
+    sealed partial class ProductEditorState
     {
         public TextBox name=null!,sku=null!,barcode=null!,changeReason=null!;public ComboBox unit=null!,vat=null!,category=null!;
         public NumericUpDown sale=null!,plu=null!,buy=null!,critical=null!;public PictureBox photoPreview=null!;public CheckBox autoScale=null!;
@@ -15,8 +15,8 @@ public sealed partial class MainForm
     }
 
     /// <summary>Runs work in one transaction; it is committed only when work returns.</summary>
-    static void kt(Action<SqliteConnection,SqliteTransaction> work){using var c=Db.Open();using var tx=c.BeginTransaction();work(c,tx);tx.Commit();}
-    static void ku(SqliteConnection c,SqliteTransaction tx,string sql,params (string,object?)[] args){using var cmd=c.CreateCommand();cmd.Transaction=tx;cmd.CommandText=sql;foreach(var(k,v)in args)cmd.Parameters.AddWithValue(k,v??DBNull.Value);cmd.ExecuteNonQuery();}
+    static void RunInTransaction(Action<SqliteConnection,SqliteTransaction> work){using var c=Db.Open();using var tx=c.BeginTransaction();work(c,tx);tx.Commit();}
+    static void ExecuteInTransaction(SqliteConnection c,SqliteTransaction tx,string sql,params (string,object?)[] args){using var cmd=c.CreateCommand();cmd.Transaction=tx;cmd.CommandText=sql;foreach(var(k,v)in args)cmd.Parameters.AddWithValue(k,v??DBNull.Value);cmd.ExecuteNonQuery();}
 
     /// <summary>Rebinds a list and puts the selection and scroll position back on the same row number.</summary>
     static void PreserveGrid(DataGridView grid,Action rebind)
