@@ -99,7 +99,7 @@ public sealed partial class MainForm:Form
         // DialogResult is set only as the last step. If any earlier call throws, the dialog is not
         // closed by this handler.
         var save=Action("✓ Ürünü Kaydet",Green,(_,_)=>Safe(()=>{ProductBarcodeUx.PromptBeforeManualSave(this,barcode,d,()=>{
-            new ProductEditorState{name=name,unit=unit,sale=sale,vat=vat,sku=sku,barcode=barcode,plu=plu,buy=buy,critical=critical,category=category,photo=photo,photoPreview=photoPreview,autoSku=autoSku,autoScale=autoScale,changeReason=changeReason,edit=edit,existingId=existingId,row=row,form=d,bag=this,vatOptions=vatOptions}.Save();});}),170);
+            new ProductEditorState{name=name,unit=unit,sale=sale,vat=vat,sku=sku,barcode=barcode,plu=plu,buy=buy,critical=critical,category=category,photo=photo,photoPreview=photoPreview,autoSku=autoSku,autoScale=autoScale,changeReason=changeReason,edit=edit,existingId=existingId,row=row,form=d,owner=this,vatOptions=vatOptions}.Save();});}),170);
         var actions=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.RightToLeft,WrapContents=false};actions.Controls.Add(save);actions.Controls.Add(Action("Vazgeç",Ink,(_,_)=>d.Close(),100));
         root.Controls.Add(g,0,0);root.Controls.Add(actions,0,1);d.Controls.Add(root);
         NumericEntryUx.SelectOnEnter(buy);NumericEntryUx.SelectOnEnter(sale);NumericEntryUx.SelectOnEnter(critical);

@@ -11,7 +11,7 @@ public sealed partial class MainForm
     {
         public TextBox name=null!,sku=null!,barcode=null!,changeReason=null!;public ComboBox unit=null!,vat=null!,category=null!;
         public NumericUpDown sale=null!,plu=null!,buy=null!,critical=null!;public PictureBox photoPreview=null!;public CheckBox autoScale=null!;
-        public byte[]? photo;public bool autoSku,edit;public int existingId;public DataRow? row;public Form form=null!;public MainForm bag=null!;public int[] vatOptions=null!;
+        public byte[]? photo;public bool autoSku,edit;public int existingId;public DataRow? row;public Form form=null!;public MainForm owner=null!;public int[] vatOptions=null!;
     }
 
     /// <summary>Runs work in one transaction; it is committed only when work returns.</summary>

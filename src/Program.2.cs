@@ -43,7 +43,7 @@ public sealed partial class MainForm : Form
             if(edit)
             {
                 using var cmd=c.CreateCommand();cmd.Transaction=tx;
-                if(code.Length==0)code=bag.GetSetting("stok_kodu_on_ek","STK-")+id.ToString("D6",CultureInfo.InvariantCulture);
+                if(code.Length==0)code=owner.GetSetting("stok_kodu_on_ek","STK-")+id.ToString("D6",CultureInfo.InvariantCulture);
                 if(bc.Length==0)bc=code;cmd.CommandText=@"UPDATE urunler SET barkod=@b,kod=@k,ad=@a,kategori=@cat,birim=@unit,
                     alis_kurus=@buy,satis_kurus=@sell,plu=@plu,resim=@photo,kritik_stok_milli=@crit,
                     kdv_yuzde=@vat WHERE id=@id";cmd.Parameters.AddWithValue("@id",id);
@@ -62,7 +62,7 @@ public sealed partial class MainForm : Form
                     Cents(buy.Value),Cents(sale.Value),(int)plu.Value,photo,Quantity(critical.Value),vatRate);cmd.ExecuteNonQuery();
                 using var idCmd=c.CreateCommand();idCmd.Transaction=tx;
                 idCmd.CommandText="SELECT last_insert_rowid()";id=(long)idCmd.ExecuteScalar()!;
-                var prefix=bag.GetSetting("stok_kodu_on_ek","STK-");
+                var prefix=owner.GetSetting("stok_kodu_on_ek","STK-");
                 if(autoSku||code.Length==0)
                 {
                     code=prefix+id.ToString("D6",CultureInfo.InvariantCulture);
@@ -92,7 +92,7 @@ public sealed partial class MainForm : Form
             if(edit&&row is not null&&Convert.ToInt64(row["satis_kurus"])!=Cents(sale.Value))
                 AuthService.TryRecordOperation("FIYAT_DEGISIKLIGI","Ürün #"+id+", eski/yeni kuruş: "+Convert.ToInt64(row["satis_kurus"])+"/"+Cents(sale.Value));
             AuthService.TryRecordOperation(edit?"URUN_DUZENLE":"URUN_EKLE","Ürün #"+id);
-            form.DialogResult=DialogResult.OK;form.Close();bag.LoadProducts();
+            form.DialogResult=DialogResult.OK;form.Close();owner.LoadProducts();
         }
         internal void CloseDialog(object a, EventArgs b)=>form.Close();
         internal void DisposePreviewOnClose(object a, FormClosedEventArgs b)=>photoPreview.Image?.Dispose();
