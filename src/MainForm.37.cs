@@ -13,7 +13,7 @@ namespace RALRANOR.Veresiye;
 
 public sealed partial class MainForm : Form
 {
-    private sealed partial class ft
+    private sealed partial class SettingsState
     {
         internal void ChooseLogo()
         {
@@ -22,7 +22,7 @@ public sealed partial class MainForm : Form
                 Filter = "PNG veya JPEG|*.png;*.jpg;*.jpeg;*.jfif",
                 Title = "Firma logosunu seç"
             };
-            if (dialog.ShowDialog(bcg) != DialogResult.OK) return;
+            if (dialog.ShowDialog(owner) != DialogResult.OK) return;
             byte[] bytes = File.ReadAllBytes(dialog.FileName);
             // Files over 1 MB (1048576 bytes) are rejected before any decoding, which keeps
             // oversized images out of the base64 setting.
@@ -37,13 +37,13 @@ public sealed partial class MainForm : Form
             }
         }
 
-        internal void PrintTestClicked(object sender, EventArgs e) => bcg.PrintTestPage();
+        internal void PrintTestClicked(object sender, EventArgs e) => owner.PrintTestPage();
 
-        internal void CategoriesClicked(object sender, EventArgs e) => bcg.ManageCategories();
+        internal void CategoriesClicked(object sender, EventArgs e) => owner.ManageCategories();
 
-        internal void StockManagerClicked(object sender, EventArgs e) => bcg.OpenStockManager();
+        internal void StockManagerClicked(object sender, EventArgs e) => owner.OpenStockManager();
 
-        internal void FillStockCodesClicked(object sender, EventArgs e) => bcg.Safe(FillMissingStockCodes);
+        internal void FillStockCodesClicked(object sender, EventArgs e) => owner.Safe(FillMissingStockCodes);
 
         internal void FillMissingStockCodes()
         {
@@ -65,38 +65,38 @@ public sealed partial class MainForm : Form
             int updated = command.ExecuteNonQuery();
             transaction.Commit();
             RalranorDialogs.Show(updated + " ürünün stok kodu tamamlandı.", "RALRANOR | Bilgi", MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1);
-            bcg.LoadProducts();
+            owner.LoadProducts();
         }
 
         internal void LicenseClicked(object sender, EventArgs e)
         {
-            bcg.ShowLicenseDialog();
+            owner.ShowLicenseDialog();
             licenseStatus.Text = "Lisans: " + LicenseService.Status();
         }
 
-        internal void OpenDataFolderClicked(object sender, EventArgs e) => bcg.OpenSafeDataFolder(DataLocations.DataDir);
+        internal void OpenDataFolderClicked(object sender, EventArgs e) => owner.OpenSafeDataFolder(DataLocations.DataDir);
 
-        internal void OpenBackupFolderClicked(object sender, EventArgs e) => bcg.OpenSafeDataFolder(DataLocations.BackupDir);
+        internal void OpenBackupFolderClicked(object sender, EventArgs e) => owner.OpenSafeDataFolder(DataLocations.BackupDir);
 
-        internal void FullBackupClicked(object sender, EventArgs e) => bcg.ShowFullBackupDialog();
+        internal void FullBackupClicked(object sender, EventArgs e) => owner.ShowFullBackupDialog();
 
-        internal void FullRestoreClicked(object sender, EventArgs e) => bcg.ShowFullRestoreDialog();
+        internal void FullRestoreClicked(object sender, EventArgs e) => owner.ShowFullRestoreDialog();
 
-        internal void BackupClicked(object sender, EventArgs e) => bcg.Backup();
+        internal void BackupClicked(object sender, EventArgs e) => owner.Backup();
 
-        internal void RestoreClicked(object sender, EventArgs e) => bcg.Restore();
+        internal void RestoreClicked(object sender, EventArgs e) => owner.Restore();
 
-        internal void IntegrityCheckClicked(object sender, EventArgs e) => bcg.OpenBackupIntegrityCheck();
+        internal void IntegrityCheckClicked(object sender, EventArgs e) => owner.OpenBackupIntegrityCheck();
 
-        internal void CommercialHealthClicked(object sender, EventArgs e) => bcg.ShowCommercialHealth();
+        internal void CommercialHealthClicked(object sender, EventArgs e) => owner.ShowCommercialHealth();
 
-        internal void DataMaintenanceClicked(object sender, EventArgs e) => DataMaintenance.Show(bcg);
+        internal void DataMaintenanceClicked(object sender, EventArgs e) => DataMaintenance.Show(owner);
 
-        internal void AboutClicked(object sender, EventArgs e) => bcg.ShowAbout();
+        internal void AboutClicked(object sender, EventArgs e) => owner.ShowAbout();
 
         internal async void CheckUpdateClicked(object sender, EventArgs e)
         {
-            await bcg.CheckOnlineUpdateAsync(form);
+            await owner.CheckOnlineUpdateAsync(form);
         }
 
         internal Dictionary<string, string> CurrentValues()
@@ -128,10 +128,10 @@ public sealed partial class MainForm : Form
                 // false.
                 savedValues = CurrentValues();
                 AuthService.TryRecordOperation("AYAR_DEGISIKLIGI", "Genel ayarlar kaydedildi");
-                bcg.warningSoundEnabled = warnSound.Checked;
-                bcg.warningSpeechEnabled = warnSpeech.Checked;
-                bcg.UpdateCompanyHeader();
-                MainForm.ShowSettingsSavedToast(bcg);
+                owner.warningSoundEnabled = warnSound.Checked;
+                owner.warningSpeechEnabled = warnSpeech.Checked;
+                owner.UpdateCompanyHeader();
+                MainForm.ShowSettingsSavedToast(owner);
                 return true;
             }
             catch (Exception ex)
@@ -152,20 +152,20 @@ public sealed partial class MainForm : Form
         {
             // Cancelling here keeps the settings form open when the user does not agree to leave
             // it.
-            if (!bcg.TryLeaveSettings()) e.Cancel = true;
+            if (!owner.TryLeaveSettings()) e.Cancel = true;
         }
 
         internal void SettingsClosed(object sender, FormClosedEventArgs e)
         {
             // Both callbacks are cleared so the main form no longer consults a closed settings
             // screen.
-            bcg.settingsHaveChanges = null;
-            bcg.savePendingSettings = null;
+            owner.settingsHaveChanges = null;
+            owner.savePendingSettings = null;
         }
 
         internal void SaveClicked(object sender, EventArgs e) => SaveSettings();
 
-        internal void BackClicked(object sender, EventArgs e) => bcg.ShowMainScreen(false);
+        internal void BackClicked(object sender, EventArgs e) => owner.ShowMainScreen(false);
     }
 
     private sealed class SalesHistoryState

@@ -42,7 +42,7 @@ public sealed partial class MainForm : Form
             // home, dashboard, sale, stock, report, cari is then made visible again.
             Form form = embeddedSettings = new Form { Text = "RALRANOR Veresiye | Ayarlar", TopLevel = false, FormBorderStyle = FormBorderStyle.None, Dock = DockStyle.Fill, BackColor = Color.FromArgb(237, 244, 252), Font = new Font(UiFonts.Family, 10) }; form.FormClosed += (_,_) => { if(ReferenceEquals(embeddedSettings,form))embeddedSettings=null; settingsHaveChanges=null; savePendingSettings=null; if(homeScreen!=null)homeScreen.Visible=true;else if(dashboardScreen!=null)dashboardScreen.Visible=true;else if(saleScreen!=null)saleScreen.Visible=true;else if(stockScreen!=null)stockScreen.Visible=true;else if(reportScreen!=null)reportScreen.Visible=true;else if(cariSaleScreen!=null)cariSaleScreen.Visible=true;};
             TabControl tabs = new() { Dock = DockStyle.Fill, Font = new Font(UiFonts.Family, 10, FontStyle.Bold) };
-            var state=new ft{bcg=this,form=form,tabs=tabs};
+            var state=new SettingsState{owner=this,form=form,tabs=tabs};
             var tabCompany = new TabPage("Firma Bilgileri") { BackColor = Color.White, Padding = new Padding(12) };
             var tabPrint = new TabPage("Yazıcı / Çıktı") { BackColor = Color.White, Padding = new Padding(12) };
             var tabStock = new TabPage("Stok / Kategoriler") { BackColor = Color.White, Padding = new Padding(12) };
@@ -93,7 +93,7 @@ public sealed partial class MainForm : Form
             var screenFields = SettingsFields(); var secondStatus = Caption("İkinci monitör: " + (Screen.AllScreens.Length > 1 ? "Algılandı" : "Bulunamadı")); AddField(screenFields, "Monitör durumu", secondStatus, 60);
             var screenButton=Action("▣ Müşteri Ekranını Aç / Kapat",Blue,(_,_)=>ToggleCustomerScreen(),290); AddSettingsActionField(screenFields,"Müşteri ekranı",screenButton); AddField(screenFields, "Bilgi", new Label { Text = "İkinci monitör Windows'ta 'Bu ekranları genişlet' olarak ayarlanmalıdır. Müşteri ekranı yalnızca satış sepetini gösterir; işlemler kasiyer ekranında kalır.", Dock = DockStyle.Fill, ForeColor = Ink, TextAlign = ContentAlignment.MiddleLeft }, 95);
             var deviceSummary=Caption("");UpdateDeviceHealth();AddField(screenFields,"Cihaz durum özeti",deviceSummary,92);
-            void UpdateDeviceHealth()=>new ft{bcg=this,deviceSummary=deviceSummary}.bcp();
+            void UpdateDeviceHealth()=>new SettingsState{owner=this,deviceSummary=deviceSummary}.bcp();
             AddSettingsActionField(screenFields,"Bilgileri yenile",Action("Durum Özetini Yenile",Blue,(_,_)=>UpdateDeviceHealth(),245));
             MountSettingsFields(tabScreen, screenFields);
             var business = new TextBox { Text = GetSetting("firma", "RALRANOR") };
@@ -213,7 +213,7 @@ public sealed partial class MainForm : Form
             // it matches the values as loaded. The two delegates let the rest of the main form ask
             // about unsaved changes and save them while this form is open. They are cleared again
             // on close.
-            // The settings state (ft) holds the fields that the snapshot, the save and the logo and licence buttons read.
+            // SettingsState holds the fields that the snapshot, the save and the logo and licence buttons read.
             state.business=business;state.heading=heading;state.footer=footer;state.businessPhone=businessPhone;state.businessOwner=businessOwner;state.prefix=prefix;state.printer=printer;state.format=format;state.skuEnabled=skuEnabled;state.warnSound=warnSound;state.warnSpeech=warnSpeech;state.logoText=logoText;state.logoLabel=logoLabel;state.licenseStatus=licenseStatus;
             Color TabColor(int index)=>tabColors[index%tabColors.Length];
             void SelectCompanyLogo()=>Safe(state.ChooseLogo);void CompleteMissingSkuCodes()=>Safe(state.FillMissingStockCodes);void ActivateLicense()=>state.LicenseClicked(form,EventArgs.Empty);
