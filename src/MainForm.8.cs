@@ -93,7 +93,7 @@ public sealed partial class MainForm : Form
             var screenFields = SettingsFields(); var secondStatus = Caption("İkinci monitör: " + (Screen.AllScreens.Length > 1 ? "Algılandı" : "Bulunamadı")); AddField(screenFields, "Monitör durumu", secondStatus, 60);
             var screenButton=Action("▣ Müşteri Ekranını Aç / Kapat",Blue,(_,_)=>ToggleCustomerScreen(),290); AddSettingsActionField(screenFields,"Müşteri ekranı",screenButton); AddField(screenFields, "Bilgi", new Label { Text = "İkinci monitör Windows'ta 'Bu ekranları genişlet' olarak ayarlanmalıdır. Müşteri ekranı yalnızca satış sepetini gösterir; işlemler kasiyer ekranında kalır.", Dock = DockStyle.Fill, ForeColor = Ink, TextAlign = ContentAlignment.MiddleLeft }, 95);
             var deviceSummary=Caption("");UpdateDeviceHealth();AddField(screenFields,"Cihaz durum özeti",deviceSummary,92);
-            void UpdateDeviceHealth()=>new SettingsState{owner=this,deviceSummary=deviceSummary}.bcp();
+            void UpdateDeviceHealth()=>new SettingsState{owner=this,deviceSummary=deviceSummary}.UpdateDeviceSummary();
             AddSettingsActionField(screenFields,"Bilgileri yenile",Action("Durum Özetini Yenile",Blue,(_,_)=>UpdateDeviceHealth(),245));
             MountSettingsFields(tabScreen, screenFields);
             var business = new TextBox { Text = GetSetting("firma", "RALRANOR") };
