@@ -535,7 +535,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed partial class gh
+    private sealed partial class BulkPriceChangeState
     {
         public Form form;
         public List<PriceAdjustment> pending;

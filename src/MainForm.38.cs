@@ -10,7 +10,7 @@ namespace RALRANOR.Veresiye;
 internal sealed record RalranorUser(long Id,string Name,string Role,long SessionVersion=0);
 public sealed partial class MainForm:Form{
 
-private sealed partial class gh{
+private sealed partial class BulkPriceChangeState{
 internal void PreviewPrices(object? sender,EventArgs e){
 	try{
 	    ClearPreview();
