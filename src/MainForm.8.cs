@@ -137,7 +137,7 @@ public sealed partial class MainForm : Form
             var stockList=Action("▣ Stok Listesini Aç",Blue,(_,_)=>OpenStockManager(),205); AddSettingsActionField(stockFields,"Stok Yönetimi",stockList);
             var complete=Action("↻ Eksik Kodları Tamamla",Orange,(_,_)=>CompleteMissingSkuCodes(),228); AddSettingsActionField(stockFields,"Eski ürünler",complete);
             MountSettingsFields(tabStock, stockFields);
-            var appFields = SettingsFields(); var plu = Caption("RALRANOR Veresiye • Tek bilgisayar • SQLite • İnternetsiz"); AddField(appFields, "Uygulama", plu, 55);
+            var appFields = SettingsFields(); var appInfo = Caption("RALRANOR Veresiye • Tek bilgisayar • SQLite • İnternetsiz"); AddField(appFields, "Uygulama", appInfo, 55);
             var warnSound = new CheckBox { Text = "Uyarılarda ses çal (Windows ses seviyesine bağlı)", Checked = warningSoundEnabled, AutoSize = true, ForeColor = Ink }; AddField(appFields, "Sesli uyarı", warnSound, 53);
             var warnSpeech = new CheckBox { Text = "Stok yetersiz olduğunda Türkçe sesle konuş (uygun Windows sesi varsa)", Checked = warningSpeechEnabled, AutoSize = true, ForeColor = Ink }; AddField(appFields, "Konuşmalı stok uyarısı", warnSpeech, 53);
             var licenseStatus = new Label { Text = "Lisans: " + LicenseService.Status(), ForeColor = Ink, AutoSize = false, Dock = DockStyle.Fill }; AddField(appFields, "Lisans Durumu", licenseStatus, 75); var license=Action("🔑 Lisans Anahtarı Gir",Orange,(_,_)=>ActivateLicense(),220); AddSettingsActionField(appFields,"Lisans",license);
