@@ -319,7 +319,7 @@ public sealed partial class MainForm : Form
         internal void OnSearchChanged(object? a, EventArgs b) => ApplyFilter();
     }
 
-    partial class dn
+    partial class ReportCenterState
     {
         public List<(string Title, string Group, Color Accent, string Detail, Action Open)> reportCards;
         public MainForm owner;

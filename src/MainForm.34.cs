@@ -8,9 +8,9 @@ namespace RALRANOR.Veresiye;
 
 public sealed partial class MainForm : Form
 {
-    private sealed partial class dn
+    private sealed partial class ReportCenterState
     {
-        internal void ash(string selectedSection)
+        internal void ShowSection(string selectedSection)
         {
             // Layout is suspended while many panels change visibility. ResumeLayout is in finally
             // so the stack is never left suspended.
@@ -41,37 +41,37 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed class dp
+    private sealed class ReportSectionState
     {
         public (string Title, string[] Items, Color Line, Color Back) section;
 
-        public dn asi;
+        public ReportCenterState center;
 
-        public dp()
+        public ReportSectionState()
         {
         }
 
-        internal bool asj((string Title, string Item, Color Color, string Subtitle, Action? Action) c)
+        internal bool BelongsToSection((string Title, string Item, Color Color, string Subtitle, Action? Action) c)
         {
             return section.Items.Contains(c.Item);
         }
     }
 
-    private sealed class dq
+    private sealed class ReportSectionTilesState
     {
         public BufferedFlowLayoutPanel tiles;
 
         public Panel container;
 
-        public dp ask;
+        public ReportSectionState sectionState;
 
-        public dq()
+        public ReportSectionTilesState()
         {
         }
 
-        internal void asl()
+        internal void LayoutTiles()
         {
-            int num = Math.Max(230, ask.asi.scroll.ClientSize.Width - 32);
+            int num = Math.Max(230, sectionState.center.scroll.ClientSize.Width - 32);
             // Between 1 and 3 tile columns, one per 295 units of usable width. A 932-wide client
             // gives 900 usable, 3 columns, and tiles 900/3−13 = 287 wide.
             int num2 = Math.Max(1, Math.Min(3, num / 295));
@@ -87,65 +87,65 @@ public sealed partial class MainForm : Form
             container.Height = 48 + num3 * 117 + 14;
         }
 
-        internal void asm(object? a, EventArgs b)
+        internal void OnResized(object? a, EventArgs b)
         {
-            asl();
+            LayoutTiles();
         }
     }
 
-    private sealed class dr
+    private sealed class ReportTileState
     {
         public (string Title, string Item, Color Color, string Subtitle, Action? Action) item;
 
-        public dq asn;
+        public ReportSectionTilesState tilesState;
 
-        public dr()
+        public ReportTileState()
         {
         }
 
-        internal void aso(object? sender, EventArgs e)
+        internal void OnTileClick(object? sender, EventArgs e)
         {
             item.Action();
         }
     }
 
-    private sealed class ds
+    private sealed class ReportTileCardState
     {
         public Panel card;
 
-        public dr asp;
+        public ReportTileState tileState;
 
-        public ds()
+        public ReportTileCardState()
         {
         }
 
-        internal void asq(object a, PaintEventArgs e)
+        internal void OnCardPaint(object a, PaintEventArgs e)
         {
             // The gradient runs left to right from white to the section's line colour. The border
             // uses the tile colour at alpha 88.
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            using LinearGradientBrush linearGradientBrush = new LinearGradientBrush(card.ClientRectangle, Color.White, asp.asn.ask.section.Line, 0f);
+            using LinearGradientBrush linearGradientBrush = new LinearGradientBrush(card.ClientRectangle, Color.White, tileState.tilesState.sectionState.section.Line, 0f);
             e.Graphics.FillRectangle(linearGradientBrush, card.ClientRectangle);
-            using Pen pen = new Pen(Color.FromArgb(88, asp.item.Color), 1f);
+            using Pen pen = new Pen(Color.FromArgb(88, tileState.item.Color), 1f);
             // Width−1 and Height−1 keep the border inside the client area. Math.Max avoids
             // negative sizes when the card is collapsed.
             e.Graphics.DrawRectangle(pen, 0, 0, Math.Max(0, card.Width - 1), Math.Max(0, card.Height - 1));
         }
     }
 
-    private sealed class dt
+    private sealed class ReportSectionButtonState
     {
         public string sectionKey;
 
-        public dn asr;
+        public ReportCenterState center;
 
-        public dt()
+        public ReportSectionButtonState()
         {
         }
 
-        internal void ass(object? a, EventArgs b)
+        internal void OnSectionButtonClick(object? a, EventArgs b)
         {
-            asr.ash(sectionKey);
+            center.ShowSection(sectionKey);
         }
     }
 
