@@ -149,7 +149,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed class du
+    private sealed class ReportWindowState
     {
         public ToolTip figureTips;
 
@@ -173,7 +173,7 @@ public sealed partial class MainForm : Form
 
         public Label footerInfo;
 
-        public MainForm ast;
+        public MainForm owner;
 
         public DateTime now;
 
@@ -181,17 +181,17 @@ public sealed partial class MainForm : Form
 
         public string[] titles;
 
-        public Action? asu;
+        public Action? unusedAction;
 
-        public Action? asv;
+        public Action? exportAction;
 
-        public Action? asw;
+        public Action? printAction;
 
-        public du()
+        public ReportWindowState()
         {
         }
 
-        internal void asx()
+        internal void RefreshReport()
         {
             DateTime dateTime = start.Value;
             DateTime startDate = dateTime.Date;
@@ -256,63 +256,63 @@ public sealed partial class MainForm : Form
             footerInfo.Text = $"{dateTime2:dd.MM.yyyy} – {dateTime3:dd.MM.yyyy}   •   {activeTable.Rows.Count} satır";
         }
 
-        internal void asy(DateTime a, DateTime b)
+        internal void SetRange(DateTime a, DateTime b)
         {
             start.Value = a;
             end.Value = b;
-            ast.Safe(asx);
+            owner.Safe(RefreshReport);
         }
 
-        internal void asz(object? a, EventArgs b)
+        internal void OnTodayClick(object? a, EventArgs b)
         {
-            asy(now, now);
+            SetRange(now, now);
         }
 
-        internal void ata(object? a, EventArgs b)
+        internal void OnThisMonthClick(object? a, EventArgs b)
         {
-            asy(new DateTime(now.Year, now.Month, 1), now);
+            SetRange(new DateTime(now.Year, now.Month, 1), now);
         }
 
-        internal void atb(object? a, EventArgs b)
+        internal void OnPreviousMonthClick(object? a, EventArgs b)
         {
             // The first to last day of the previous month. AddMonths wraps January back to
             // December of the prior year.
             DateTime dateTime = new DateTime(now.Year, now.Month, 1).AddMonths(-1);
-            asy(dateTime, dateTime.AddMonths(1).AddDays(-1.0));
+            SetRange(dateTime, dateTime.AddMonths(1).AddDays(-1.0));
         }
 
-        internal void atc(object? a, EventArgs b)
+        internal void OnLastTwelveMonthsClick(object? a, EventArgs b)
         {
             // Twelve calendar months including the current one: the first day of the month 11
             // months back, through today.
-            asy(new DateTime(now.Year, now.Month, 1).AddMonths(-11), now);
+            SetRange(new DateTime(now.Year, now.Month, 1).AddMonths(-11), now);
         }
 
-        internal void atd(object? a, EventArgs b)
+        internal void OnRefreshClick(object? a, EventArgs b)
         {
-            ast.Safe(asx);
+            owner.Safe(RefreshReport);
         }
 
-        internal void ate(object? a, EventArgs b)
+        internal void OnCashEntryClick(object? a, EventArgs b)
         {
             // The permission is checked before the dialog opens. After a saved entry, both the
             // report and the customer list are reloaded because an entry can post to a customer
             // account.
-            if (ast.RequirePermission("COLLECTION", "Kasa giriş/çıkış") && ast.CashEntryDialog(dialog))
+            if (owner.RequirePermission("COLLECTION", "Kasa giriş/çıkış") && owner.CashEntryDialog(dialog))
             {
-                ast.Safe(asx);
-                ast.LoadCariler();
+                owner.Safe(RefreshReport);
+                owner.LoadCariler();
             }
         }
 
-        internal void atf(object? a, EventArgs b)
+        internal void OnReverseCashClick(object? a, EventArgs b)
         {
-            ast.Safe(atg);
+            owner.Safe(ReverseSelectedCash);
         }
 
-        internal void atg()
+        internal void ReverseSelectedCash()
         {
-            if (!ast.RequirePermission("COLLECTION", "Kasa ters işlem"))
+            if (!owner.RequirePermission("COLLECTION", "Kasa ters işlem"))
             {
                 return;
             }
@@ -332,18 +332,18 @@ public sealed partial class MainForm : Form
             }
 
             // A null reason means the user cancelled, and nothing is changed.
-            string text = ast.RequestReversalReason(dialog, "Seçili kasa hareketi ve varsa bağlı cari işlemi ters hareketle düzeltilecek.");
+            string text = owner.RequestReversalReason(dialog, "Seçili kasa hareketi ve varsa bağlı cari işlemi ters hareketle düzeltilecek.");
             if (text != null)
             {
                 ReportsService.DeleteCash(result, text);
-                asx();
-                ast.LoadCariler();
+                RefreshReport();
+                owner.LoadCariler();
             }
         }
 
-        internal void ath(object? a, EventArgs b)
+        internal void OnExportClick(object? a, EventArgs b)
         {
-            ast.Safe(asv ?? (asv = delegate
+            owner.Safe(exportAction ?? (exportAction = delegate
             {
                 if (activeTable != null)
                 {
@@ -352,7 +352,7 @@ public sealed partial class MainForm : Form
             }));
         }
 
-        internal void ati()
+        internal void ExportActiveTable()
         {
             if (activeTable != null)
             {
@@ -360,44 +360,44 @@ public sealed partial class MainForm : Form
             }
         }
 
-        internal void atj(object? a, EventArgs b)
+        internal void OnPrintClick(object? a, EventArgs b)
         {
-            ast.Safe(asw ?? (asw = delegate
+            owner.Safe(printAction ?? (printAction = delegate
             {
                 if (activeTable != null)
                 {
-                    ast.PrintReport(activeTable, titles[kind], start.Value, end.Value);
+                    owner.PrintReport(activeTable, titles[kind], start.Value, end.Value);
                 }
             }));
         }
 
-        internal void atk()
+        internal void PrintActiveTable()
         {
             if (activeTable != null)
             {
-                ast.PrintReport(activeTable, titles[kind], start.Value, end.Value);
+                owner.PrintReport(activeTable, titles[kind], start.Value, end.Value);
             }
         }
 
-        internal void atl(object? a, EventArgs b)
+        internal void OnCloseClick(object? a, EventArgs b)
         {
             dialog.Close();
         }
     }
 
-    private sealed class dv
+    private sealed class ReportFigureTipState
     {
         public Label label;
 
-        public du atm;
+        public ReportWindowState report;
 
-        public dv()
+        public ReportFigureTipState()
         {
         }
 
-        internal void atn(object? a, EventArgs b)
+        internal void UpdateFigureTip(object? a, EventArgs b)
         {
-            atm.figureTips.SetToolTip(label, label.Text);
+            report.figureTips.SetToolTip(label, label.Text);
         }
     }
 
