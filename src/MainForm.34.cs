@@ -401,7 +401,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed class dw
+    private sealed class CashEntryDialogState
     {
         public ComboBox customer;
 
@@ -415,22 +415,22 @@ public sealed partial class MainForm : Form
 
         public Form form;
 
-        public dw()
+        public CashEntryDialogState()
         {
         }
 
-        internal void ato()
+        internal void UpdateCustomerEnabled()
         {
             // A customer can be picked only for kind indices 2 and above.
             customer.Enabled = kind.SelectedIndex >= 2;
         }
 
-        internal void atp(object? a, EventArgs b)
+        internal void OnKindChanged(object? a, EventArgs b)
         {
-            ato();
+            UpdateCustomerEnabled();
         }
 
-        internal void atq(object? a, EventArgs b)
+        internal void OnSaveClick(object? a, EventArgs b)
         {
             try
             {
@@ -451,7 +451,7 @@ public sealed partial class MainForm : Form
             }
         }
 
-        internal void atr(object? a, EventArgs b)
+        internal void OnCloseClick(object? a, EventArgs b)
         {
             form.Close();
         }
