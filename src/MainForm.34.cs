@@ -457,13 +457,13 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed class dx
+    private sealed class ReportPrintJob
     {
         public int position;
 
         public int pageNumber;
 
-        public MainForm ats;
+        public MainForm owner;
 
         public string heading;
 
@@ -475,11 +475,11 @@ public sealed partial class MainForm : Form
 
         public DataColumn[] cols;
 
-        public dx()
+        public ReportPrintJob()
         {
         }
 
-        internal void att(object? a, PrintEventArgs b)
+        internal void OnBeginPrint(object? a, PrintEventArgs b)
         {
             // BeginPrint resets the cursor so a preview followed by a real print, or a second
             // print, starts again at row 0 and page 1.
@@ -487,22 +487,22 @@ public sealed partial class MainForm : Form
             pageNumber = 0;
         }
 
-        internal void atu(object? a, PrintPageEventArgs e)
+        internal void OnPrintPage(object? a, PrintPageEventArgs e)
         {
-            dy dy = new dy();
-            dy.atv = this;
+            ReportPrintPage page = new ReportPrintPage();
+            page.job = this;
             if (e.Graphics == null)
             {
                 return;
             }
 
-            dy.g = e.Graphics;
-            dy.g.SmoothingMode = SmoothingMode.AntiAlias;
+            page.g = e.Graphics;
+            page.g.SmoothingMode = SmoothingMode.AntiAlias;
             int num = pageNumber;
             pageNumber = num + 1;
-            dy.x = e.MarginBounds.Left;
-            dy.y = e.MarginBounds.Top;
-            dy.width = e.MarginBounds.Width;
+            page.x = e.MarginBounds.Left;
+            page.y = e.MarginBounds.Top;
+            page.width = e.MarginBounds.Width;
             using Font font = new Font(UiFonts.Family, 17f, FontStyle.Bold);
             using Font font2 = new Font(UiFonts.Family, 10f, FontStyle.Bold);
             using Font font3 = new Font(UiFonts.Family, 8f, FontStyle.Bold);
@@ -510,19 +510,19 @@ public sealed partial class MainForm : Form
             using SolidBrush solidBrush = new SolidBrush(Color.FromArgb(90, 108, 135));
             // Each GDI object is created inside the previous one's try, so whichever were created
             // are disposed in reverse order even if a later constructor throws.
-            dy.navyBrush = new SolidBrush(MainForm.Ink);
+            page.navyBrush = new SolidBrush(MainForm.Ink);
             try
             {
-                dy.paleBrush = new SolidBrush(Color.FromArgb(233, 241, 251));
+                page.paleBrush = new SolidBrush(Color.FromArgb(233, 241, 251));
                 try
                 {
-                    dy.altBrush = new SolidBrush(Color.FromArgb(247, 250, 254));
+                    page.altBrush = new SolidBrush(Color.FromArgb(247, 250, 254));
                     try
                     {
-                        dy.linePen = new Pen(Color.FromArgb(215, 225, 238));
+                        page.linePen = new Pen(Color.FromArgb(215, 225, 238));
                         try
                         {
-                            dy.sf = new StringFormat
+                            page.sf = new StringFormat
                             {
                                 Trimming = StringTrimming.EllipsisCharacter,
                                 FormatFlags = StringFormatFlags.NoWrap,
@@ -530,33 +530,33 @@ public sealed partial class MainForm : Form
                             };
                             try
                             {
-                                using Image image = ats.CompanyLogo();
+                                using Image image = owner.CompanyLogo();
                                 if (image != null)
                                 {
                                     // Scale the logo to fit a 145×50 box while keeping its aspect
                                     // ratio. A 290×50 image gets factor min(0.5, 1) = 0.5 and is
                                     // drawn 145×25.
                                     float num2 = Math.Min(145f / (float)image.Width, 50f / (float)image.Height);
-                                    dy.g.DrawImage(image, dy.x, dy.y, (float)image.Width * num2, (float)image.Height * num2);
-                                    dy.y += 55f;
+                                    page.g.DrawImage(image, page.x, page.y, (float)image.Width * num2, (float)image.Height * num2);
+                                    page.y += 55f;
                                 }
 
-                                dy.g.FillRectangle(dy.navyBrush, dy.x, dy.y, dy.width, 55f);
-                                dy.g.DrawString(ats.GetSetting("firma", "RALRANOR VERESİYE").ToUpper(CultureInfo.GetCultureInfo("tr-TR")), font, Brushes.White, new RectangleF(dy.x + 14f, dy.y + 6f, dy.width - 28f, 41f));
-                                dy.y += 65f;
-                                dy.g.DrawString(heading.ToUpper(CultureInfo.GetCultureInfo("tr-TR")) + "  •  RAPOR DÖKÜMÜ", font2, dy.navyBrush, dy.x, dy.y);
-                                dy.y += 25f;
-                                dy.g.DrawString($"Dönem: {from:dd.MM.yyyy} – {to:dd.MM.yyyy}    |    Düzenleme: {DateTime.Now:dd.MM.yyyy HH:mm}    |    Sayfa {pageNumber}", font4, solidBrush, dy.x, dy.y);
-                                dy.y += 19f;
-                                dy.g.DrawString("Bilgilendirme amaçlı rapordur; mali fatura yerine geçmez.", font4, solidBrush, dy.x, dy.y);
-                                dy.y += 27f;
-                                dy.g.DrawLine(dy.linePen, dy.x, dy.y, dy.x + dy.width, dy.y);
-                                dy.y += 9f;
+                                page.g.FillRectangle(page.navyBrush, page.x, page.y, page.width, 55f);
+                                page.g.DrawString(owner.GetSetting("firma", "RALRANOR VERESİYE").ToUpper(CultureInfo.GetCultureInfo("tr-TR")), font, Brushes.White, new RectangleF(page.x + 14f, page.y + 6f, page.width - 28f, 41f));
+                                page.y += 65f;
+                                page.g.DrawString(heading.ToUpper(CultureInfo.GetCultureInfo("tr-TR")) + "  •  RAPOR DÖKÜMÜ", font2, page.navyBrush, page.x, page.y);
+                                page.y += 25f;
+                                page.g.DrawString($"Dönem: {from:dd.MM.yyyy} – {to:dd.MM.yyyy}    |    Düzenleme: {DateTime.Now:dd.MM.yyyy HH:mm}    |    Sayfa {pageNumber}", font4, solidBrush, page.x, page.y);
+                                page.y += 19f;
+                                page.g.DrawString("Bilgilendirme amaçlı rapordur; mali fatura yerine geçmez.", font4, solidBrush, page.x, page.y);
+                                page.y += 27f;
+                                page.g.DrawLine(page.linePen, page.x, page.y, page.x + page.width, page.y);
+                                page.y += 9f;
                                 // The row count appears only under the first page's header.
                                 if (pageNumber == 1)
                                 {
-                                    dy.g.DrawString($"Satır sayısı: {source.Rows.Count:N0}", font2, dy.navyBrush, dy.x, dy.y);
-                                    dy.y += 32f;
+                                    page.g.DrawString($"Satır sayısı: {source.Rows.Count:N0}", font2, page.navyBrush, page.x, page.y);
+                                    page.y += 32f;
                                 }
 
                                 // Column widths are relative weights: text columns get 1.8, date
@@ -567,9 +567,9 @@ public sealed partial class MainForm : Form
                                 {
                                     return (c.ColumnName.Contains("Açıklama") || c.ColumnName.Contains("Ürün")) ? 1.8f : ((c.ColumnName.Contains("Dönem") || c.ColumnName.Contains("Tarih")) ? 0.9f : 1.1f);
                                 }).ToArray();
-                                dy.totalWeight = array.Sum();
-                                dy.widths = array.Select((float w) => dy.width * w / dy.totalWeight).ToArray();
-                                dy.atx(cols.Select((DataColumn c) => c.ColumnName).ToArray(), font3, 38f, header: true, alternate: false);
+                                page.totalWeight = array.Sum();
+                                page.widths = array.Select((float w) => page.width * w / page.totalWeight).ToArray();
+                                page.DrawRow(cols.Select((DataColumn c) => c.ColumnName).ToArray(), font3, 38f, header: true, alternate: false);
                                 // Remember where this page started so the loop below can tell
                                 // whether it printed any rows.
                                 int num3 = position;
@@ -577,12 +577,12 @@ public sealed partial class MainForm : Form
                                 // summary line and the footer. Rows that do not fit stay at
                                 // `position` for the next page, because `position` lives on this
                                 // object across PrintPage calls.
-                                while (position < source.Rows.Count && dy.y + 74f < (float)e.MarginBounds.Bottom)
+                                while (position < source.Rows.Count && page.y + 74f < (float)e.MarginBounds.Bottom)
                                 {
                                     DataRow row = source.Rows[position];
                                     // Striping follows the absolute row index, so the alternation
                                     // continues correctly across page breaks.
-                                    dy.atx(cols.Select((DataColumn c) => Convert.ToString(row[c], CultureInfo.GetCultureInfo("tr-TR")) ?? "").ToArray(), font4, 31f, header: false, position % 2 == 1);
+                                    page.DrawRow(cols.Select((DataColumn c) => Convert.ToString(row[c], CultureInfo.GetCultureInfo("tr-TR")) ?? "").ToArray(), font4, 31f, header: false, position % 2 == 1);
                                     num = position;
                                     position = num + 1;
                                 }
@@ -596,50 +596,50 @@ public sealed partial class MainForm : Form
                                     num = position;
                                     position = num + 1;
                                     DataRow row = rows[num];
-                                    dy.atx(cols.Select((DataColumn c) => Convert.ToString(row[c]) ?? "").ToArray(), font4, 31f, header: false, alternate: false);
+                                    page.DrawRow(cols.Select((DataColumn c) => Convert.ToString(row[c]) ?? "").ToArray(), font4, 31f, header: false, alternate: false);
                                 }
 
                                 bool flag = position >= source.Rows.Count;
                                 if (flag)
                                 {
-                                    dy.y += 21f;
-                                    dy.g.DrawString($"Dönem: {from:dd.MM.yyyy} - {to:dd.MM.yyyy}  •  Toplam {source.Rows.Count:N0} kayıt", font2, dy.navyBrush, dy.x, dy.y);
+                                    page.y += 21f;
+                                    page.g.DrawString($"Dönem: {from:dd.MM.yyyy} - {to:dd.MM.yyyy}  •  Toplam {source.Rows.Count:N0} kayıt", font2, page.navyBrush, page.x, page.y);
                                 }
 
-                                dy.g.DrawLine(dy.linePen, dy.x, e.MarginBounds.Bottom - 24, dy.x + dy.width, e.MarginBounds.Bottom - 24);
-                                dy.g.DrawString("RALRANOR VERESİYE  |  Cari • POS • Stok", font4, solidBrush, dy.x, e.MarginBounds.Bottom - 20);
+                                page.g.DrawLine(page.linePen, page.x, e.MarginBounds.Bottom - 24, page.x + page.width, e.MarginBounds.Bottom - 24);
+                                page.g.DrawString("RALRANOR VERESİYE  |  Cari • POS • Stok", font4, solidBrush, page.x, e.MarginBounds.Bottom - 20);
                                 // Another page is requested until every row has been drawn. The
                                 // summary line above is printed only on the last page.
                                 e.HasMorePages = !flag;
                             }
                             finally
                             {
-                                dy.sf?.Dispose();
+                                page.sf?.Dispose();
                             }
                         }
                         finally
                         {
-                            dy.linePen?.Dispose();
+                            page.linePen?.Dispose();
                         }
                     }
                     finally
                     {
-                        dy.altBrush?.Dispose();
+                        page.altBrush?.Dispose();
                     }
                 }
                 finally
                 {
-                    dy.paleBrush?.Dispose();
+                    page.paleBrush?.Dispose();
                 }
             }
             finally
             {
-                dy.navyBrush?.Dispose();
+                page.navyBrush?.Dispose();
             }
         }
     }
 
-    private sealed class dy
+    private sealed class ReportPrintPage
     {
         public float width;
 
@@ -663,26 +663,26 @@ public sealed partial class MainForm : Form
 
         public Pen linePen;
 
-        public dx atv;
+        public ReportPrintJob job;
 
-        public dy()
+        public ReportPrintPage()
         {
         }
 
-        internal float atw(float w)
+        internal float ColumnWidth(float w)
         {
             return width * w / totalWeight;
         }
 
-        internal void atx(string[] values, Font font, float height, bool header, bool alternate)
+        internal void DrawRow(string[] values, Font font, float height, bool header, bool alternate)
         {
             g.FillRectangle((!header) ? (alternate ? altBrush : Brushes.White) : paleBrush, x, y, width, height);
             float num = x;
-            for (int i = 0; i < atv.cols.Length; i++)
+            for (int i = 0; i < job.cols.Length; i++)
             {
                 // Columns chosen by name (amounts, balances, Veresiye) are right-aligned. Renaming
                 // a report column changes its alignment.
-                bool alignment = atv.cols[i].ColumnName.Contains("Satış") || atv.cols[i].ColumnName.Contains("Giriş") || atv.cols[i].ColumnName.Contains("Çıkış") || atv.cols[i].ColumnName.Contains("Tutar") || atv.cols[i].ColumnName.Contains("Bakiye") || atv.cols[i].ColumnName.Contains("Net") || atv.cols[i].ColumnName == "Veresiye";
+                bool alignment = job.cols[i].ColumnName.Contains("Satış") || job.cols[i].ColumnName.Contains("Giriş") || job.cols[i].ColumnName.Contains("Çıkış") || job.cols[i].ColumnName.Contains("Tutar") || job.cols[i].ColumnName.Contains("Bakiye") || job.cols[i].ColumnName.Contains("Net") || job.cols[i].ColumnName == "Veresiye";
                 sf.Alignment = (alignment ? StringAlignment.Far : StringAlignment.Near);
                 // 5 units of padding on each side and 2 above and below. The StringFormat trims
                 // with an ellipsis and never wraps, so every row keeps its fixed height.
@@ -695,29 +695,29 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed class dz
+    private sealed class ReportRowTurkishText
     {
         public DataRow row;
 
-        public dz()
+        public ReportRowTurkishText()
         {
         }
 
-        internal string aty(DataColumn c)
+        internal string CellText(DataColumn c)
         {
             return Convert.ToString(row[c], CultureInfo.GetCultureInfo("tr-TR")) ?? "";
         }
     }
 
-    private sealed class ea
+    private sealed class ReportRowPlainText
     {
         public DataRow row;
 
-        public ea()
+        public ReportRowPlainText()
         {
         }
 
-        internal string atz(DataColumn c)
+        internal string CellText(DataColumn c)
         {
             return Convert.ToString(row[c]) ?? "";
         }
