@@ -723,17 +723,17 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed class eb
+    private sealed class StockCenterDialogState
     {
         public Form dialog;
 
-        public MainForm aua;
+        public MainForm owner;
 
-        public eb()
+        public StockCenterDialogState()
         {
         }
 
-        internal void aub(ToolStripMenuItem action)
+        internal void RunMenuAction(ToolStripMenuItem action)
         {
             if (!action.Enabled || dialog.IsDisposed)
             {
@@ -783,41 +783,41 @@ public sealed partial class MainForm : Form
             }
         }
 
-        internal void auc(object? a, EventArgs b)
+        internal void OnCloseClick(object? a, EventArgs b)
         {
             dialog.Close();
         }
 
-        internal void aud(object? a, FormClosedEventArgs b)
+        internal void OnDialogClosed(object? a, FormClosedEventArgs b)
         {
             // Clear the shared reference only when it still points at this dialog, so a newer
             // stock centre instance is not dropped.
-            if (aua.modernStockCenter == dialog)
+            if (owner.modernStockCenter == dialog)
             {
-                aua.modernStockCenter = null;
+                owner.modernStockCenter = null;
             }
 
             dialog.Dispose();
         }
     }
 
-    private sealed class ee
+    private sealed class StockCenterActionState
     {
         public ToolStripMenuItem action;
 
-        public eb auj;
+        public StockCenterDialogState center;
 
-        public ee()
+        public StockCenterActionState()
         {
         }
 
-        internal void auk(object? sender, EventArgs args)
+        internal void OnButtonClick(object? sender, EventArgs args)
         {
             // Enabled is checked again at click time because menu items can be disabled after the
             // button is wired.
             if (action.Enabled)
             {
-                auj.aub(action);
+                center.RunMenuAction(action);
             }
         }
     }
