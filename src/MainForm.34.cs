@@ -822,7 +822,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed partial class ei
+    private sealed partial class StockListState
     {
         public FlowLayoutPanel menuButtons;
 
@@ -834,7 +834,7 @@ public sealed partial class MainForm : Form
 
         public DataGridView grid;
 
-        public MainForm auo;
+        public MainForm owner;
 
         public TextBox query;
 
@@ -858,15 +858,15 @@ public sealed partial class MainForm : Form
 
         public ContextMenuStrip stockRowMenu;
 
-        public EventHandler aup;
+        public EventHandler unusedHandler1;
 
-        public EventHandler auq;
+        public EventHandler unusedHandler2;
 
-        public ei()
+        public StockListState()
         {
         }
 
-        internal void aur()
+        internal void StretchMenuButtons()
         {
             if (menuButtons.FlowDirection != FlowDirection.TopDown)
             {
@@ -882,12 +882,12 @@ public sealed partial class MainForm : Form
             }
         }
 
-        internal void aus(object? a, EventArgs b)
+        internal void OnMenuResized(object? a, EventArgs b)
         {
-            aur();
+            StretchMenuButtons();
         }
 
-        internal void aut(string title, Color bg, EventHandler action)
+        internal void AddMenuButton(string title, Color bg, EventHandler action)
         {
             Button button = MainForm.Action(title, bg, action, 210);
             button.Font = new Font(UiFonts.Family, 9f, FontStyle.Bold);
@@ -907,10 +907,10 @@ public sealed partial class MainForm : Form
                 excelButton = button;
             }
 
-            aur();
+            StretchMenuButtons();
         }
 
-        internal void auu()
+        internal void FillCategoryPicker()
         {
             string text = categoryPicker.SelectedItem?.ToString() ?? "Tüm Kategoriler";
             categoryPicker.Items.Clear();

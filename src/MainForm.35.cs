@@ -11,7 +11,7 @@ namespace RALRANOR.Veresiye
 {
  public sealed partial class MainForm:Form
  {
-  private sealed partial class ei
+  private sealed partial class StockListState
   {
    internal void ShowCellToolTip(object? a,DataGridViewCellToolTipTextNeededEventArgs e){
     if(e.RowIndex>=0&&e.ColumnIndex>=0){
@@ -27,7 +27,7 @@ namespace RALRANOR.Veresiye
     // give a negative hash.
     foreach(char ch in category)hash=hash*31+ch;
     Color[] palette={Color.FromArgb(242,248,255),Color.FromArgb(240,251,245),Color.FromArgb(255,248,237),Color.FromArgb(248,243,255)};
-    string saved=auo.GetSetting("kategori_renk_"+category,"");
+    string saved=owner.GetSetting("kategori_renk_"+category,"");
     // A saved ARGB integer for the category wins over the palette. The uint cast keeps a negative
     // hash from producing a negative index. Example: category "A" hashes to 65, and 65 % 4 = 1
     // picks the second colour; an empty category hashes to 0 and picks the first.
@@ -47,77 +47,77 @@ namespace RALRANOR.Veresiye
     grid.DataSource=InventoryDisplay(rows);
     onReloaded?.Invoke();
    }
-   internal void AddProduct(object? a,EventArgs e){auo.EditProduct(false,0);Reload();}
+   internal void AddProduct(object? a,EventArgs e){owner.EditProduct(false,0);Reload();}
    internal void EditSelected(object? a,EventArgs e){
-    if(GridId(grid) is int id){auo.EditProduct(true,id);Reload();}
+    if(GridId(grid) is int id){owner.EditProduct(true,id);Reload();}
    }
    internal void MoveSelectedStock(object? a,EventArgs e){
-    if(GridId(grid) is int id){auo.StockMovement(id);Reload();}
+    if(GridId(grid) is int id){owner.StockMovement(id);Reload();}
    }
    internal void AddSelectedToBasket(object? a,EventArgs e){
     if(GridId(grid) is not int id)return;
     var r=Db.Query("SELECT ad,satis_kurus FROM urunler WHERE id=@id AND aktif=1",("@id",id));
     // Only active products are added, and the main screen opens only when AddToBasket returns
     // true.
-    if(r.Rows.Count>0&&auo.AddToBasket(id,r.Rows[0]["ad"].ToString()!,Convert.ToInt64(r.Rows[0]["satis_kurus"]))) auo.ShowMainScreen(true);
+    if(r.Rows.Count>0&&owner.AddToBasket(id,r.Rows[0]["ad"].ToString()!,Convert.ToInt64(r.Rows[0]["satis_kurus"]))) owner.ShowMainScreen(true);
    }
-   internal void EditCategories(object? a,EventArgs e){auo.ManageCategories();auu();Reload();}
+   internal void EditCategories(object? a,EventArgs e){owner.ManageCategories();FillCategoryPicker();Reload();}
    internal void ShowSelectedMovements(object? a,EventArgs e){
-    if(GridId(grid) is int productId)auo.ShowInventoryMovementHistory(productId);
+    if(GridId(grid) is int productId)owner.ShowInventoryMovementHistory(productId);
    }
    internal void PrintSelectedCategory(object? a,EventArgs e){
     string selectedCategory=categoryPicker.SelectedItem?.ToString()??"Tüm Kategoriler";
     // "Tüm Kategoriler" is the all-categories entry; this report needs one specific category.
-    if(selectedCategory=="Tüm Kategoriler"){RalranorDialogs.Show(auo,"Önce yukarıdaki kategori listesinden raporlamak istediğiniz kategoriyi seçin.","Kategori Raporu",MessageBoxButtons.OK,MessageBoxIcon.Information,MessageBoxDefaultButton.Button1);categoryPicker.Focus();return;}
+    if(selectedCategory=="Tüm Kategoriler"){RalranorDialogs.Show(owner,"Önce yukarıdaki kategori listesinden raporlamak istediğiniz kategoriyi seçin.","Kategori Raporu",MessageBoxButtons.OK,MessageBoxIcon.Information,MessageBoxDefaultButton.Button1);categoryPicker.Focus();return;}
     // The search text and low-stock filter are ignored, so the whole category is printed.
     var rows=FilterStockCategory(InventoryRows("",false),selectedCategory);
-    auo.PrintStockList(rows,selectedCategory);
+    owner.PrintStockList(rows,selectedCategory);
    }
-   internal void CompareStockCount(object? a,EventArgs e)=>auo.OpenStockCountComparison();
-   internal void CompareStockCountFromExtras(object? a,EventArgs e)=>auo.OpenStockCountComparison();
+   internal void CompareStockCount(object? a,EventArgs e)=>owner.OpenStockCountComparison();
+   internal void CompareStockCountFromExtras(object? a,EventArgs e)=>owner.OpenStockCountComparison();
    internal void ShowExcelMenu(object? a,EventArgs e){
     var menu=new ContextMenuStrip();
     menu.Items.Add("Excel (.xlsx)",null,ExportFiltered);
     menu.Items.Add("Liste Yazdır",null,PrintFiltered);
     if(excelButton!=null)menu.Show(excelButton,new Point(Math.Min(excelButton.Width-4,12),excelButton.Height));
    }
-   internal void ExportFiltered(object? a,EventArgs e)=>auo.ExportInventoryXlsx(FilterStockCategory(InventoryRows(query.Text,onlyLow.Checked),categoryPicker.SelectedItem?.ToString()),categoryPicker.SelectedItem?.ToString());
-   internal void PrintFiltered(object? a,EventArgs e)=>auo.PrintStockList(FilterStockCategory(InventoryRows(query.Text,onlyLow.Checked),categoryPicker.SelectedItem?.ToString()),null);
+   internal void ExportFiltered(object? a,EventArgs e)=>owner.ExportInventoryXlsx(FilterStockCategory(InventoryRows(query.Text,onlyLow.Checked),categoryPicker.SelectedItem?.ToString()),categoryPicker.SelectedItem?.ToString());
+   internal void PrintFiltered(object? a,EventArgs e)=>owner.PrintStockList(FilterStockCategory(InventoryRows(query.Text,onlyLow.Checked),categoryPicker.SelectedItem?.ToString()),null);
    internal void ArchiveSelected(object? a,EventArgs e){
-    if(GridId(grid) is int id){auo.ArchiveInventoryProduct(id);Reload();}
+    if(GridId(grid) is int id){owner.ArchiveInventoryProduct(id);Reload();}
    }
-   internal void ShowArchived(object? a,EventArgs e){auo.ShowArchivedInventory();Reload();}
-   internal void PrintFilteredList(object? a,EventArgs e)=>auo.PrintStockList(FilterStockCategory(InventoryRows(query.Text,onlyLow.Checked),categoryPicker.SelectedItem?.ToString()),null);
-   internal void ExportFilteredXlsx(object? a,EventArgs e)=>auo.ExportInventoryXlsx(FilterStockCategory(InventoryRows(query.Text,onlyLow.Checked),categoryPicker.SelectedItem?.ToString()),categoryPicker.SelectedItem?.ToString());
+   internal void ShowArchived(object? a,EventArgs e){owner.ShowArchivedInventory();Reload();}
+   internal void PrintFilteredList(object? a,EventArgs e)=>owner.PrintStockList(FilterStockCategory(InventoryRows(query.Text,onlyLow.Checked),categoryPicker.SelectedItem?.ToString()),null);
+   internal void ExportFilteredXlsx(object? a,EventArgs e)=>owner.ExportInventoryXlsx(FilterStockCategory(InventoryRows(query.Text,onlyLow.Checked),categoryPicker.SelectedItem?.ToString()),categoryPicker.SelectedItem?.ToString());
    internal void PrintBarcodeLabel(object? a,EventArgs e){
-    if(GridId(grid) is int selectedProductId){auo.ShowBarcodeLabelDialog(selectedProductId);return;}
+    if(GridId(grid) is int selectedProductId){owner.ShowBarcodeLabelDialog(selectedProductId);return;}
     RalranorDialogs.Show("Önce ürün seçiniz.","RALRANOR | Bilgi",MessageBoxButtons.OK,MessageBoxIcon.None,MessageBoxDefaultButton.Button1);
    }
-   internal void OpenLabelDesigner(object? a,EventArgs e)=>auo.OpenLabelDesignCenter(GridId(grid));
-   internal void OpenBulkImages(object? a,EventArgs e)=>auo.OpenBulkProductImages();
-   internal void OpenRestock(object? a,EventArgs e)=>auo.OpenRestockSuggestions();
-   internal void OpenUnpriced(object? a,EventArgs e)=>auo.OpenUnpricedInventory();
-   internal void AdjustPrices(object? a,EventArgs e)=>auo.ShowBulkPriceAdjustment();
-   internal void OpenShelfLabels(object? a,EventArgs e)=>auo.OpenChangedShelfLabels();
-   internal void BackToMainScreen(object? a,EventArgs e)=>auo.ShowMainScreen(false);
-   internal void ShowStockExtras(object? a,EventArgs e)=>auo.ShowModernStockExtras(extras);
+   internal void OpenLabelDesigner(object? a,EventArgs e)=>owner.OpenLabelDesignCenter(GridId(grid));
+   internal void OpenBulkImages(object? a,EventArgs e)=>owner.OpenBulkProductImages();
+   internal void OpenRestock(object? a,EventArgs e)=>owner.OpenRestockSuggestions();
+   internal void OpenUnpriced(object? a,EventArgs e)=>owner.OpenUnpricedInventory();
+   internal void AdjustPrices(object? a,EventArgs e)=>owner.ShowBulkPriceAdjustment();
+   internal void OpenShelfLabels(object? a,EventArgs e)=>owner.OpenChangedShelfLabels();
+   internal void BackToMainScreen(object? a,EventArgs e)=>owner.ShowMainScreen(false);
+   internal void ShowStockExtras(object? a,EventArgs e)=>owner.ShowModernStockExtras(extras);
    internal void EditFromMenu(object? a,EventArgs e){
-    if(GridId(grid) is int id){auo.EditProduct(true,id);Reload();}
+    if(GridId(grid) is int id){owner.EditProduct(true,id);Reload();}
    }
    internal void AddToPlu(object? a,EventArgs e){
-    if(GridId(grid) is int id){auo.AddStockProductToPlu(id);Reload();}
+    if(GridId(grid) is int id){owner.AddStockProductToPlu(id);Reload();}
    }
    internal void RemoveFromPlu(object? a,EventArgs e){
-    if(GridId(grid) is int id){auo.RemoveStockProductFromPlu(id);Reload();}
+    if(GridId(grid) is int id){owner.RemoveStockProductFromPlu(id);Reload();}
    }
    internal void Deactivate(object? a,EventArgs e){
-    if(GridId(grid) is int id){auo.ArchiveInventoryProduct(id);Reload();}
+    if(GridId(grid) is int id){owner.ArchiveInventoryProduct(id);Reload();}
    }
    internal void Activate(object? a,EventArgs e){
-    if(GridId(grid) is int id){auo.RestoreInventoryProduct(id);Reload();}
+    if(GridId(grid) is int id){owner.RestoreInventoryProduct(id);Reload();}
    }
    internal void DeleteSelected(object? a,EventArgs e){
-    if(GridId(grid) is int id){auo.ArchiveInventoryProduct(id);Reload();}
+    if(GridId(grid) is int id){owner.ArchiveInventoryProduct(id);Reload();}
    }
    internal void UpdateRowMenu(object? a,CancelEventArgs e){
     // The menu is cancelled when no row is selected or the product no longer exists.
@@ -148,7 +148,7 @@ namespace RALRANOR.Veresiye
    internal void OnCategoryChanged(object? a,EventArgs e)=>Reload();
    internal void EditOnDoubleClick(object? a,DataGridViewCellEventArgs e){
     if(e.RowIndex>=0&&GridId(grid) is int id){
-     auo.EditProduct(true,id);Reload();
+     owner.EditProduct(true,id);Reload();
     }
    }
   }
@@ -396,7 +396,7 @@ namespace RALRANOR.Veresiye
    }
   }
 
-  private sealed partial class ey
+  private sealed partial class UserRightsDialogState
   {
    public FlowLayoutPanel footer=null!;
    public Form form=null!;

@@ -31,12 +31,12 @@ public sealed partial class MainForm : Form
         CheckBox onlyLow = new CheckBox { Text = "Yalnız kritik stok", AutoSize = true, ForeColor = Red, Margin = new Padding(9, 10, 5, 0) };
         ComboBox categoryPicker = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 190, Font = new Font(UiFonts.Family, 9), FlatStyle = FlatStyle.Flat };
         DataGridView grid = NewList();
-        // The stock list's state and handlers live in ei; the helpers below use it.
-        ei state = new() { auo = this, menuButtons = menuButtons, query = query, onlyLow = onlyLow, categoryPicker = categoryPicker, grid = grid, onReloaded = onReloaded! };
-        void Menu(string text, Color color, EventHandler action) { state.aut(text, color, action); moreButton = state.moreButton; excelButton = state.excelButton; }
+        // The stock list's state and handlers live in StockListState; the helpers below use it.
+        StockListState state = new() { owner = this, menuButtons = menuButtons, query = query, onlyLow = onlyLow, categoryPicker = categoryPicker, grid = grid, onReloaded = onReloaded! };
+        void Menu(string text, Color color, EventHandler action) { state.AddMenuButton(text, color, action); moreButton = state.moreButton; excelButton = state.excelButton; }
         int? SelectedId() => GridId(grid);
         void ToggleRefresh() => PreserveGrid(grid, () => grid.DataSource = InventoryDisplay(FilterStockCategory(InventoryRows(query.Text, onlyLow.Checked), categoryPicker.SelectedItem?.ToString()!)));
-        void UpdateItemCategoryPicker() { selectingRow = true; try { state.auu(); } finally { selectingRow = false; } }
+        void UpdateItemCategoryPicker() { selectingRow = true; try { state.FillCategoryPicker(); } finally { selectingRow = false; } }
         void RefreshAll() { UpdateItemCategoryPicker(); ToggleRefresh(); onReloaded?.Invoke(); }
         // pluSetNo follows the selected product's PLU number; 0 means it has none.
         grid.SelectionChanged += (_, _) => pluSetNo = int.TryParse(grid.CurrentRow?.Cells["PLU"].Value?.ToString(), out int n) ? n : 0;
