@@ -8,9 +8,9 @@ namespace RALRANOR.Veresiye;
 
 public sealed partial class MainForm : Form
 {
-    private sealed partial class dn
+    private sealed partial class ReportCenterState
     {
-        internal void ash(string selectedSection)
+        internal void ShowSection(string selectedSection)
         {
             // Layout is suspended while many panels change visibility. ResumeLayout is in finally
             // so the stack is never left suspended.
@@ -41,37 +41,37 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed class dp
+    private sealed class ReportSectionState
     {
         public (string Title, string[] Items, Color Line, Color Back) section;
 
-        public dn asi;
+        public ReportCenterState center;
 
-        public dp()
+        public ReportSectionState()
         {
         }
 
-        internal bool asj((string Title, string Item, Color Color, string Subtitle, Action? Action) c)
+        internal bool BelongsToSection((string Title, string Item, Color Color, string Subtitle, Action? Action) c)
         {
             return section.Items.Contains(c.Item);
         }
     }
 
-    private sealed class dq
+    private sealed class ReportSectionTilesState
     {
         public BufferedFlowLayoutPanel tiles;
 
         public Panel container;
 
-        public dp ask;
+        public ReportSectionState sectionState;
 
-        public dq()
+        public ReportSectionTilesState()
         {
         }
 
-        internal void asl()
+        internal void LayoutTiles()
         {
-            int num = Math.Max(230, ask.asi.scroll.ClientSize.Width - 32);
+            int num = Math.Max(230, sectionState.center.scroll.ClientSize.Width - 32);
             // Between 1 and 3 tile columns, one per 295 units of usable width. A 932-wide client
             // gives 900 usable, 3 columns, and tiles 900/3−13 = 287 wide.
             int num2 = Math.Max(1, Math.Min(3, num / 295));
@@ -87,69 +87,69 @@ public sealed partial class MainForm : Form
             container.Height = 48 + num3 * 117 + 14;
         }
 
-        internal void asm(object? a, EventArgs b)
+        internal void OnResized(object? a, EventArgs b)
         {
-            asl();
+            LayoutTiles();
         }
     }
 
-    private sealed class dr
+    private sealed class ReportTileState
     {
         public (string Title, string Item, Color Color, string Subtitle, Action? Action) item;
 
-        public dq asn;
+        public ReportSectionTilesState tilesState;
 
-        public dr()
+        public ReportTileState()
         {
         }
 
-        internal void aso(object? sender, EventArgs e)
+        internal void OnTileClick(object? sender, EventArgs e)
         {
             item.Action();
         }
     }
 
-    private sealed class ds
+    private sealed class ReportTileCardState
     {
         public Panel card;
 
-        public dr asp;
+        public ReportTileState tileState;
 
-        public ds()
+        public ReportTileCardState()
         {
         }
 
-        internal void asq(object a, PaintEventArgs e)
+        internal void OnCardPaint(object a, PaintEventArgs e)
         {
             // The gradient runs left to right from white to the section's line colour. The border
             // uses the tile colour at alpha 88.
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            using LinearGradientBrush linearGradientBrush = new LinearGradientBrush(card.ClientRectangle, Color.White, asp.asn.ask.section.Line, 0f);
+            using LinearGradientBrush linearGradientBrush = new LinearGradientBrush(card.ClientRectangle, Color.White, tileState.tilesState.sectionState.section.Line, 0f);
             e.Graphics.FillRectangle(linearGradientBrush, card.ClientRectangle);
-            using Pen pen = new Pen(Color.FromArgb(88, asp.item.Color), 1f);
+            using Pen pen = new Pen(Color.FromArgb(88, tileState.item.Color), 1f);
             // Width−1 and Height−1 keep the border inside the client area. Math.Max avoids
             // negative sizes when the card is collapsed.
             e.Graphics.DrawRectangle(pen, 0, 0, Math.Max(0, card.Width - 1), Math.Max(0, card.Height - 1));
         }
     }
 
-    private sealed class dt
+    private sealed class ReportSectionButtonState
     {
         public string sectionKey;
 
-        public dn asr;
+        public ReportCenterState center;
 
-        public dt()
+        public ReportSectionButtonState()
         {
         }
 
-        internal void ass(object? a, EventArgs b)
+        internal void OnSectionButtonClick(object? a, EventArgs b)
         {
-            asr.ash(sectionKey);
+            center.ShowSection(sectionKey);
         }
     }
 
-    private sealed class du
+    private sealed class ReportWindowState
     {
         public ToolTip figureTips;
 
@@ -173,7 +173,7 @@ public sealed partial class MainForm : Form
 
         public Label footerInfo;
 
-        public MainForm ast;
+        public MainForm owner;
 
         public DateTime now;
 
@@ -181,17 +181,17 @@ public sealed partial class MainForm : Form
 
         public string[] titles;
 
-        public Action? asu;
+        public Action? unusedAction;
 
-        public Action? asv;
+        public Action? exportAction;
 
-        public Action? asw;
+        public Action? printAction;
 
-        public du()
+        public ReportWindowState()
         {
         }
 
-        internal void asx()
+        internal void RefreshReport()
         {
             DateTime dateTime = start.Value;
             DateTime startDate = dateTime.Date;
@@ -256,63 +256,63 @@ public sealed partial class MainForm : Form
             footerInfo.Text = $"{dateTime2:dd.MM.yyyy} – {dateTime3:dd.MM.yyyy}   •   {activeTable.Rows.Count} satır";
         }
 
-        internal void asy(DateTime a, DateTime b)
+        internal void SetRange(DateTime a, DateTime b)
         {
             start.Value = a;
             end.Value = b;
-            ast.Safe(asx);
+            owner.Safe(RefreshReport);
         }
 
-        internal void asz(object? a, EventArgs b)
+        internal void OnTodayClick(object? a, EventArgs b)
         {
-            asy(now, now);
+            SetRange(now, now);
         }
 
-        internal void ata(object? a, EventArgs b)
+        internal void OnThisMonthClick(object? a, EventArgs b)
         {
-            asy(new DateTime(now.Year, now.Month, 1), now);
+            SetRange(new DateTime(now.Year, now.Month, 1), now);
         }
 
-        internal void atb(object? a, EventArgs b)
+        internal void OnPreviousMonthClick(object? a, EventArgs b)
         {
             // The first to last day of the previous month. AddMonths wraps January back to
             // December of the prior year.
             DateTime dateTime = new DateTime(now.Year, now.Month, 1).AddMonths(-1);
-            asy(dateTime, dateTime.AddMonths(1).AddDays(-1.0));
+            SetRange(dateTime, dateTime.AddMonths(1).AddDays(-1.0));
         }
 
-        internal void atc(object? a, EventArgs b)
+        internal void OnLastTwelveMonthsClick(object? a, EventArgs b)
         {
             // Twelve calendar months including the current one: the first day of the month 11
             // months back, through today.
-            asy(new DateTime(now.Year, now.Month, 1).AddMonths(-11), now);
+            SetRange(new DateTime(now.Year, now.Month, 1).AddMonths(-11), now);
         }
 
-        internal void atd(object? a, EventArgs b)
+        internal void OnRefreshClick(object? a, EventArgs b)
         {
-            ast.Safe(asx);
+            owner.Safe(RefreshReport);
         }
 
-        internal void ate(object? a, EventArgs b)
+        internal void OnCashEntryClick(object? a, EventArgs b)
         {
             // The permission is checked before the dialog opens. After a saved entry, both the
             // report and the customer list are reloaded because an entry can post to a customer
             // account.
-            if (ast.RequirePermission("COLLECTION", "Kasa giriş/çıkış") && ast.CashEntryDialog(dialog))
+            if (owner.RequirePermission("COLLECTION", "Kasa giriş/çıkış") && owner.CashEntryDialog(dialog))
             {
-                ast.Safe(asx);
-                ast.LoadCariler();
+                owner.Safe(RefreshReport);
+                owner.LoadCariler();
             }
         }
 
-        internal void atf(object? a, EventArgs b)
+        internal void OnReverseCashClick(object? a, EventArgs b)
         {
-            ast.Safe(atg);
+            owner.Safe(ReverseSelectedCash);
         }
 
-        internal void atg()
+        internal void ReverseSelectedCash()
         {
-            if (!ast.RequirePermission("COLLECTION", "Kasa ters işlem"))
+            if (!owner.RequirePermission("COLLECTION", "Kasa ters işlem"))
             {
                 return;
             }
@@ -332,18 +332,18 @@ public sealed partial class MainForm : Form
             }
 
             // A null reason means the user cancelled, and nothing is changed.
-            string text = ast.RequestReversalReason(dialog, "Seçili kasa hareketi ve varsa bağlı cari işlemi ters hareketle düzeltilecek.");
+            string text = owner.RequestReversalReason(dialog, "Seçili kasa hareketi ve varsa bağlı cari işlemi ters hareketle düzeltilecek.");
             if (text != null)
             {
                 ReportsService.DeleteCash(result, text);
-                asx();
-                ast.LoadCariler();
+                RefreshReport();
+                owner.LoadCariler();
             }
         }
 
-        internal void ath(object? a, EventArgs b)
+        internal void OnExportClick(object? a, EventArgs b)
         {
-            ast.Safe(asv ?? (asv = delegate
+            owner.Safe(exportAction ?? (exportAction = delegate
             {
                 if (activeTable != null)
                 {
@@ -352,7 +352,7 @@ public sealed partial class MainForm : Form
             }));
         }
 
-        internal void ati()
+        internal void ExportActiveTable()
         {
             if (activeTable != null)
             {
@@ -360,48 +360,48 @@ public sealed partial class MainForm : Form
             }
         }
 
-        internal void atj(object? a, EventArgs b)
+        internal void OnPrintClick(object? a, EventArgs b)
         {
-            ast.Safe(asw ?? (asw = delegate
+            owner.Safe(printAction ?? (printAction = delegate
             {
                 if (activeTable != null)
                 {
-                    ast.PrintReport(activeTable, titles[kind], start.Value, end.Value);
+                    owner.PrintReport(activeTable, titles[kind], start.Value, end.Value);
                 }
             }));
         }
 
-        internal void atk()
+        internal void PrintActiveTable()
         {
             if (activeTable != null)
             {
-                ast.PrintReport(activeTable, titles[kind], start.Value, end.Value);
+                owner.PrintReport(activeTable, titles[kind], start.Value, end.Value);
             }
         }
 
-        internal void atl(object? a, EventArgs b)
+        internal void OnCloseClick(object? a, EventArgs b)
         {
             dialog.Close();
         }
     }
 
-    private sealed class dv
+    private sealed class ReportFigureTipState
     {
         public Label label;
 
-        public du atm;
+        public ReportWindowState report;
 
-        public dv()
+        public ReportFigureTipState()
         {
         }
 
-        internal void atn(object? a, EventArgs b)
+        internal void UpdateFigureTip(object? a, EventArgs b)
         {
-            atm.figureTips.SetToolTip(label, label.Text);
+            report.figureTips.SetToolTip(label, label.Text);
         }
     }
 
-    private sealed class dw
+    private sealed class CashEntryDialogState
     {
         public ComboBox customer;
 
@@ -415,22 +415,22 @@ public sealed partial class MainForm : Form
 
         public Form form;
 
-        public dw()
+        public CashEntryDialogState()
         {
         }
 
-        internal void ato()
+        internal void UpdateCustomerEnabled()
         {
             // A customer can be picked only for kind indices 2 and above.
             customer.Enabled = kind.SelectedIndex >= 2;
         }
 
-        internal void atp(object? a, EventArgs b)
+        internal void OnKindChanged(object? a, EventArgs b)
         {
-            ato();
+            UpdateCustomerEnabled();
         }
 
-        internal void atq(object? a, EventArgs b)
+        internal void OnSaveClick(object? a, EventArgs b)
         {
             try
             {
@@ -451,19 +451,19 @@ public sealed partial class MainForm : Form
             }
         }
 
-        internal void atr(object? a, EventArgs b)
+        internal void OnCloseClick(object? a, EventArgs b)
         {
             form.Close();
         }
     }
 
-    private sealed class dx
+    private sealed class ReportPrintJob
     {
         public int position;
 
         public int pageNumber;
 
-        public MainForm ats;
+        public MainForm owner;
 
         public string heading;
 
@@ -475,11 +475,11 @@ public sealed partial class MainForm : Form
 
         public DataColumn[] cols;
 
-        public dx()
+        public ReportPrintJob()
         {
         }
 
-        internal void att(object? a, PrintEventArgs b)
+        internal void OnBeginPrint(object? a, PrintEventArgs b)
         {
             // BeginPrint resets the cursor so a preview followed by a real print, or a second
             // print, starts again at row 0 and page 1.
@@ -487,22 +487,22 @@ public sealed partial class MainForm : Form
             pageNumber = 0;
         }
 
-        internal void atu(object? a, PrintPageEventArgs e)
+        internal void OnPrintPage(object? a, PrintPageEventArgs e)
         {
-            dy dy = new dy();
-            dy.atv = this;
+            ReportPrintPage page = new ReportPrintPage();
+            page.job = this;
             if (e.Graphics == null)
             {
                 return;
             }
 
-            dy.g = e.Graphics;
-            dy.g.SmoothingMode = SmoothingMode.AntiAlias;
+            page.g = e.Graphics;
+            page.g.SmoothingMode = SmoothingMode.AntiAlias;
             int num = pageNumber;
             pageNumber = num + 1;
-            dy.x = e.MarginBounds.Left;
-            dy.y = e.MarginBounds.Top;
-            dy.width = e.MarginBounds.Width;
+            page.x = e.MarginBounds.Left;
+            page.y = e.MarginBounds.Top;
+            page.width = e.MarginBounds.Width;
             using Font font = new Font(UiFonts.Family, 17f, FontStyle.Bold);
             using Font font2 = new Font(UiFonts.Family, 10f, FontStyle.Bold);
             using Font font3 = new Font(UiFonts.Family, 8f, FontStyle.Bold);
@@ -510,19 +510,19 @@ public sealed partial class MainForm : Form
             using SolidBrush solidBrush = new SolidBrush(Color.FromArgb(90, 108, 135));
             // Each GDI object is created inside the previous one's try, so whichever were created
             // are disposed in reverse order even if a later constructor throws.
-            dy.navyBrush = new SolidBrush(MainForm.Ink);
+            page.navyBrush = new SolidBrush(MainForm.Ink);
             try
             {
-                dy.paleBrush = new SolidBrush(Color.FromArgb(233, 241, 251));
+                page.paleBrush = new SolidBrush(Color.FromArgb(233, 241, 251));
                 try
                 {
-                    dy.altBrush = new SolidBrush(Color.FromArgb(247, 250, 254));
+                    page.altBrush = new SolidBrush(Color.FromArgb(247, 250, 254));
                     try
                     {
-                        dy.linePen = new Pen(Color.FromArgb(215, 225, 238));
+                        page.linePen = new Pen(Color.FromArgb(215, 225, 238));
                         try
                         {
-                            dy.sf = new StringFormat
+                            page.sf = new StringFormat
                             {
                                 Trimming = StringTrimming.EllipsisCharacter,
                                 FormatFlags = StringFormatFlags.NoWrap,
@@ -530,33 +530,33 @@ public sealed partial class MainForm : Form
                             };
                             try
                             {
-                                using Image image = ats.CompanyLogo();
+                                using Image image = owner.CompanyLogo();
                                 if (image != null)
                                 {
                                     // Scale the logo to fit a 145×50 box while keeping its aspect
                                     // ratio. A 290×50 image gets factor min(0.5, 1) = 0.5 and is
                                     // drawn 145×25.
                                     float num2 = Math.Min(145f / (float)image.Width, 50f / (float)image.Height);
-                                    dy.g.DrawImage(image, dy.x, dy.y, (float)image.Width * num2, (float)image.Height * num2);
-                                    dy.y += 55f;
+                                    page.g.DrawImage(image, page.x, page.y, (float)image.Width * num2, (float)image.Height * num2);
+                                    page.y += 55f;
                                 }
 
-                                dy.g.FillRectangle(dy.navyBrush, dy.x, dy.y, dy.width, 55f);
-                                dy.g.DrawString(ats.GetSetting("firma", "RALRANOR VERESİYE").ToUpper(CultureInfo.GetCultureInfo("tr-TR")), font, Brushes.White, new RectangleF(dy.x + 14f, dy.y + 6f, dy.width - 28f, 41f));
-                                dy.y += 65f;
-                                dy.g.DrawString(heading.ToUpper(CultureInfo.GetCultureInfo("tr-TR")) + "  •  RAPOR DÖKÜMÜ", font2, dy.navyBrush, dy.x, dy.y);
-                                dy.y += 25f;
-                                dy.g.DrawString($"Dönem: {from:dd.MM.yyyy} – {to:dd.MM.yyyy}    |    Düzenleme: {DateTime.Now:dd.MM.yyyy HH:mm}    |    Sayfa {pageNumber}", font4, solidBrush, dy.x, dy.y);
-                                dy.y += 19f;
-                                dy.g.DrawString("Bilgilendirme amaçlı rapordur; mali fatura yerine geçmez.", font4, solidBrush, dy.x, dy.y);
-                                dy.y += 27f;
-                                dy.g.DrawLine(dy.linePen, dy.x, dy.y, dy.x + dy.width, dy.y);
-                                dy.y += 9f;
+                                page.g.FillRectangle(page.navyBrush, page.x, page.y, page.width, 55f);
+                                page.g.DrawString(owner.GetSetting("firma", "RALRANOR VERESİYE").ToUpper(CultureInfo.GetCultureInfo("tr-TR")), font, Brushes.White, new RectangleF(page.x + 14f, page.y + 6f, page.width - 28f, 41f));
+                                page.y += 65f;
+                                page.g.DrawString(heading.ToUpper(CultureInfo.GetCultureInfo("tr-TR")) + "  •  RAPOR DÖKÜMÜ", font2, page.navyBrush, page.x, page.y);
+                                page.y += 25f;
+                                page.g.DrawString($"Dönem: {from:dd.MM.yyyy} – {to:dd.MM.yyyy}    |    Düzenleme: {DateTime.Now:dd.MM.yyyy HH:mm}    |    Sayfa {pageNumber}", font4, solidBrush, page.x, page.y);
+                                page.y += 19f;
+                                page.g.DrawString("Bilgilendirme amaçlı rapordur; mali fatura yerine geçmez.", font4, solidBrush, page.x, page.y);
+                                page.y += 27f;
+                                page.g.DrawLine(page.linePen, page.x, page.y, page.x + page.width, page.y);
+                                page.y += 9f;
                                 // The row count appears only under the first page's header.
                                 if (pageNumber == 1)
                                 {
-                                    dy.g.DrawString($"Satır sayısı: {source.Rows.Count:N0}", font2, dy.navyBrush, dy.x, dy.y);
-                                    dy.y += 32f;
+                                    page.g.DrawString($"Satır sayısı: {source.Rows.Count:N0}", font2, page.navyBrush, page.x, page.y);
+                                    page.y += 32f;
                                 }
 
                                 // Column widths are relative weights: text columns get 1.8, date
@@ -567,9 +567,9 @@ public sealed partial class MainForm : Form
                                 {
                                     return (c.ColumnName.Contains("Açıklama") || c.ColumnName.Contains("Ürün")) ? 1.8f : ((c.ColumnName.Contains("Dönem") || c.ColumnName.Contains("Tarih")) ? 0.9f : 1.1f);
                                 }).ToArray();
-                                dy.totalWeight = array.Sum();
-                                dy.widths = array.Select((float w) => dy.width * w / dy.totalWeight).ToArray();
-                                dy.atx(cols.Select((DataColumn c) => c.ColumnName).ToArray(), font3, 38f, header: true, alternate: false);
+                                page.totalWeight = array.Sum();
+                                page.widths = array.Select((float w) => page.width * w / page.totalWeight).ToArray();
+                                page.DrawRow(cols.Select((DataColumn c) => c.ColumnName).ToArray(), font3, 38f, header: true, alternate: false);
                                 // Remember where this page started so the loop below can tell
                                 // whether it printed any rows.
                                 int num3 = position;
@@ -577,12 +577,12 @@ public sealed partial class MainForm : Form
                                 // summary line and the footer. Rows that do not fit stay at
                                 // `position` for the next page, because `position` lives on this
                                 // object across PrintPage calls.
-                                while (position < source.Rows.Count && dy.y + 74f < (float)e.MarginBounds.Bottom)
+                                while (position < source.Rows.Count && page.y + 74f < (float)e.MarginBounds.Bottom)
                                 {
                                     DataRow row = source.Rows[position];
                                     // Striping follows the absolute row index, so the alternation
                                     // continues correctly across page breaks.
-                                    dy.atx(cols.Select((DataColumn c) => Convert.ToString(row[c], CultureInfo.GetCultureInfo("tr-TR")) ?? "").ToArray(), font4, 31f, header: false, position % 2 == 1);
+                                    page.DrawRow(cols.Select((DataColumn c) => Convert.ToString(row[c], CultureInfo.GetCultureInfo("tr-TR")) ?? "").ToArray(), font4, 31f, header: false, position % 2 == 1);
                                     num = position;
                                     position = num + 1;
                                 }
@@ -596,50 +596,50 @@ public sealed partial class MainForm : Form
                                     num = position;
                                     position = num + 1;
                                     DataRow row = rows[num];
-                                    dy.atx(cols.Select((DataColumn c) => Convert.ToString(row[c]) ?? "").ToArray(), font4, 31f, header: false, alternate: false);
+                                    page.DrawRow(cols.Select((DataColumn c) => Convert.ToString(row[c]) ?? "").ToArray(), font4, 31f, header: false, alternate: false);
                                 }
 
                                 bool flag = position >= source.Rows.Count;
                                 if (flag)
                                 {
-                                    dy.y += 21f;
-                                    dy.g.DrawString($"Dönem: {from:dd.MM.yyyy} - {to:dd.MM.yyyy}  •  Toplam {source.Rows.Count:N0} kayıt", font2, dy.navyBrush, dy.x, dy.y);
+                                    page.y += 21f;
+                                    page.g.DrawString($"Dönem: {from:dd.MM.yyyy} - {to:dd.MM.yyyy}  •  Toplam {source.Rows.Count:N0} kayıt", font2, page.navyBrush, page.x, page.y);
                                 }
 
-                                dy.g.DrawLine(dy.linePen, dy.x, e.MarginBounds.Bottom - 24, dy.x + dy.width, e.MarginBounds.Bottom - 24);
-                                dy.g.DrawString("RALRANOR VERESİYE  |  Cari • POS • Stok", font4, solidBrush, dy.x, e.MarginBounds.Bottom - 20);
+                                page.g.DrawLine(page.linePen, page.x, e.MarginBounds.Bottom - 24, page.x + page.width, e.MarginBounds.Bottom - 24);
+                                page.g.DrawString("RALRANOR VERESİYE  |  Cari • POS • Stok", font4, solidBrush, page.x, e.MarginBounds.Bottom - 20);
                                 // Another page is requested until every row has been drawn. The
                                 // summary line above is printed only on the last page.
                                 e.HasMorePages = !flag;
                             }
                             finally
                             {
-                                dy.sf?.Dispose();
+                                page.sf?.Dispose();
                             }
                         }
                         finally
                         {
-                            dy.linePen?.Dispose();
+                            page.linePen?.Dispose();
                         }
                     }
                     finally
                     {
-                        dy.altBrush?.Dispose();
+                        page.altBrush?.Dispose();
                     }
                 }
                 finally
                 {
-                    dy.paleBrush?.Dispose();
+                    page.paleBrush?.Dispose();
                 }
             }
             finally
             {
-                dy.navyBrush?.Dispose();
+                page.navyBrush?.Dispose();
             }
         }
     }
 
-    private sealed class dy
+    private sealed class ReportPrintPage
     {
         public float width;
 
@@ -663,26 +663,26 @@ public sealed partial class MainForm : Form
 
         public Pen linePen;
 
-        public dx atv;
+        public ReportPrintJob job;
 
-        public dy()
+        public ReportPrintPage()
         {
         }
 
-        internal float atw(float w)
+        internal float ColumnWidth(float w)
         {
             return width * w / totalWeight;
         }
 
-        internal void atx(string[] values, Font font, float height, bool header, bool alternate)
+        internal void DrawRow(string[] values, Font font, float height, bool header, bool alternate)
         {
             g.FillRectangle((!header) ? (alternate ? altBrush : Brushes.White) : paleBrush, x, y, width, height);
             float num = x;
-            for (int i = 0; i < atv.cols.Length; i++)
+            for (int i = 0; i < job.cols.Length; i++)
             {
                 // Columns chosen by name (amounts, balances, Veresiye) are right-aligned. Renaming
                 // a report column changes its alignment.
-                bool alignment = atv.cols[i].ColumnName.Contains("Satış") || atv.cols[i].ColumnName.Contains("Giriş") || atv.cols[i].ColumnName.Contains("Çıkış") || atv.cols[i].ColumnName.Contains("Tutar") || atv.cols[i].ColumnName.Contains("Bakiye") || atv.cols[i].ColumnName.Contains("Net") || atv.cols[i].ColumnName == "Veresiye";
+                bool alignment = job.cols[i].ColumnName.Contains("Satış") || job.cols[i].ColumnName.Contains("Giriş") || job.cols[i].ColumnName.Contains("Çıkış") || job.cols[i].ColumnName.Contains("Tutar") || job.cols[i].ColumnName.Contains("Bakiye") || job.cols[i].ColumnName.Contains("Net") || job.cols[i].ColumnName == "Veresiye";
                 sf.Alignment = (alignment ? StringAlignment.Far : StringAlignment.Near);
                 // 5 units of padding on each side and 2 above and below. The StringFormat trims
                 // with an ellipsis and never wraps, so every row keeps its fixed height.
@@ -695,45 +695,45 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed class dz
+    private sealed class ReportRowTurkishText
     {
         public DataRow row;
 
-        public dz()
+        public ReportRowTurkishText()
         {
         }
 
-        internal string aty(DataColumn c)
+        internal string CellText(DataColumn c)
         {
             return Convert.ToString(row[c], CultureInfo.GetCultureInfo("tr-TR")) ?? "";
         }
     }
 
-    private sealed class ea
+    private sealed class ReportRowPlainText
     {
         public DataRow row;
 
-        public ea()
+        public ReportRowPlainText()
         {
         }
 
-        internal string atz(DataColumn c)
+        internal string CellText(DataColumn c)
         {
             return Convert.ToString(row[c]) ?? "";
         }
     }
 
-    private sealed class eb
+    private sealed class StockCenterDialogState
     {
         public Form dialog;
 
-        public MainForm aua;
+        public MainForm owner;
 
-        public eb()
+        public StockCenterDialogState()
         {
         }
 
-        internal void aub(ToolStripMenuItem action)
+        internal void RunMenuAction(ToolStripMenuItem action)
         {
             if (!action.Enabled || dialog.IsDisposed)
             {
@@ -783,46 +783,46 @@ public sealed partial class MainForm : Form
             }
         }
 
-        internal void auc(object? a, EventArgs b)
+        internal void OnCloseClick(object? a, EventArgs b)
         {
             dialog.Close();
         }
 
-        internal void aud(object? a, FormClosedEventArgs b)
+        internal void OnDialogClosed(object? a, FormClosedEventArgs b)
         {
             // Clear the shared reference only when it still points at this dialog, so a newer
             // stock centre instance is not dropped.
-            if (aua.modernStockCenter == dialog)
+            if (owner.modernStockCenter == dialog)
             {
-                aua.modernStockCenter = null;
+                owner.modernStockCenter = null;
             }
 
             dialog.Dispose();
         }
     }
 
-    private sealed class ee
+    private sealed class StockCenterActionState
     {
         public ToolStripMenuItem action;
 
-        public eb auj;
+        public StockCenterDialogState center;
 
-        public ee()
+        public StockCenterActionState()
         {
         }
 
-        internal void auk(object? sender, EventArgs args)
+        internal void OnButtonClick(object? sender, EventArgs args)
         {
             // Enabled is checked again at click time because menu items can be disabled after the
             // button is wired.
             if (action.Enabled)
             {
-                auj.aub(action);
+                center.RunMenuAction(action);
             }
         }
     }
 
-    private sealed partial class ei
+    private sealed partial class StockListState
     {
         public FlowLayoutPanel menuButtons;
 
@@ -834,7 +834,7 @@ public sealed partial class MainForm : Form
 
         public DataGridView grid;
 
-        public MainForm auo;
+        public MainForm owner;
 
         public TextBox query;
 
@@ -858,15 +858,15 @@ public sealed partial class MainForm : Form
 
         public ContextMenuStrip stockRowMenu;
 
-        public EventHandler aup;
+        public EventHandler unusedHandler1;
 
-        public EventHandler auq;
+        public EventHandler unusedHandler2;
 
-        public ei()
+        public StockListState()
         {
         }
 
-        internal void aur()
+        internal void StretchMenuButtons()
         {
             if (menuButtons.FlowDirection != FlowDirection.TopDown)
             {
@@ -882,12 +882,12 @@ public sealed partial class MainForm : Form
             }
         }
 
-        internal void aus(object? a, EventArgs b)
+        internal void OnMenuResized(object? a, EventArgs b)
         {
-            aur();
+            StretchMenuButtons();
         }
 
-        internal void aut(string title, Color bg, EventHandler action)
+        internal void AddMenuButton(string title, Color bg, EventHandler action)
         {
             Button button = MainForm.Action(title, bg, action, 210);
             button.Font = new Font(UiFonts.Family, 9f, FontStyle.Bold);
@@ -907,10 +907,10 @@ public sealed partial class MainForm : Form
                 excelButton = button;
             }
 
-            aur();
+            StretchMenuButtons();
         }
 
-        internal void auu()
+        internal void FillCategoryPicker()
         {
             string text = categoryPicker.SelectedItem?.ToString() ?? "Tüm Kategoriler";
             categoryPicker.Items.Clear();
