@@ -27,7 +27,7 @@ public sealed partial class MainForm : Form
                 items.Add(line);
                 RefreshLines();
                 quantity.Value = 1m;
-                pe(product);
+                FocusAndSelect(product);
             }
             catch (Exception ex) { RalranorDialogs.Show(form, ex.Message, "Ürün satırı", icon: MessageBoxIcon.Warning); }
         }
@@ -62,7 +62,7 @@ public sealed partial class MainForm : Form
             }
             catch (Exception ex) { RalranorDialogs.Show(form, "Fatura kaydedilmedi; işlem geri alındı.\n" + ex.Message, "Alış Faturası", icon: MessageBoxIcon.Warning); }
         }
-        internal void FocusProduct(object? a, EventArgs b) => pe(product);
+        internal void FocusProduct(object? a, EventArgs b) => FocusAndSelect(product);
     }
 
     class PurchaseInvoiceListContext

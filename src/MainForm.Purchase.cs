@@ -7,7 +7,7 @@ public sealed partial class MainForm
 {
     private sealed record PurchasePick(long Id,string Name){public override string ToString()=>Name;}
     private sealed partial class AlertsPage{public DataGridView grid=null!;public TabPage tab=null!;}
-    static void pe(ComboBox box){box.Focus();box.SelectAll();}
+    static void FocusAndSelect(ComboBox box){box.Focus();box.SelectAll();}
     static void SelectNumericText(NumericUpDown numeric)=>numeric.Select(0,numeric.Text.Length);
 
     void ShowPurchaseHistory(Form owner)
