@@ -137,7 +137,7 @@ public sealed partial class MainForm : Form
             var confirmOwner = tutar.FindForm() ?? this;
             var kasaBaglansin = CariMovementConfirmation.Confirm(
                 confirmOwner, cariAdi, TypeName(kod), kod, tutarTl, tarihDeger, aciklamaMetin,
-                mw(eskiBakiye), mw(yeniBakiye), out var nakitKasayaBaglansin, out var taksitVadeTarihi);
+                BalanceText(eskiBakiye), BalanceText(yeniBakiye), out var nakitKasayaBaglansin, out var taksitVadeTarihi);
             if (!kasaBaglansin)
                 return;
 

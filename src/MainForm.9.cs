@@ -420,7 +420,7 @@ public sealed partial class MainForm : Form
             // The posted refund is always written as a 'Giriş' movement described 'Satıştan İade'.
             // The history query and the already-refunded sum above both select on exactly that
             // text.
-            int movementRow=Movement(db,refundMission,DateTime.Now.ToString("s"),"Giriş",code,requested,"Satıştan İade",originalUnit,originalUnit,originalVat,ref origin,false,warehouse,invoiceNo:reversalReference,customerCode:customerId==null?null:sadik(customerId.Value),customerOrderNo:(linkedPurchaseExists || originalInvoice==null)?origin.ToString():"SATIŞ-"+originalInvoice+"/"+origin,tx:tx);
+            int movementRow=Movement(db,refundMission,DateTime.Now.ToString("s"),"Giriş",code,requested,"Satıştan İade",originalUnit,originalUnit,originalVat,ref origin,false,warehouse,invoiceNo:reversalReference,customerCode:customerId==null?null:CustomerCode(customerId.Value),customerOrderNo:(linkedPurchaseExists || originalInvoice==null)?origin.ToString():"SATIŞ-"+originalInvoice+"/"+origin,tx:tx);
             try
             {
                 using var postStockCost = new SqliteCommand(@"UPDATE ralranor_stock_movements SET unit_cost_kurus=(SELECT server_unit_cost_kurus FROM ralranor_stock_movements WHERE id=@reversal),
@@ -438,7 +438,7 @@ public sealed partial class MainForm : Form
                     using var acc = new SqliteCommand(@"INSERT OR IGNORE INTO ralranor_transactions(happened_at,amount_kurus,kind,card_id,description,user,reference,reference_key,source,external_id,external_seen_at)
                         VALUES(date('now'),@am,1,(SELECT id FROM ralranor_cards WHERE code=@cd),'Satış İadesi • '||@kat||' • '||@fb||'/'||@sr,@user,@ref,@ref,'obs-refund',@oid,datetime('now'))",db,tx);
                     var pair=Tutar(row.Cells["net_total"].Value?.ToString());
-                    acc.Parameters.AddWithValue("@am",pair[0]);acc.Parameters.AddWithValue("@cd",sadik((int)customerId));
+                    acc.Parameters.AddWithValue("@am",pair[0]);acc.Parameters.AddWithValue("@cd",CustomerCode((int)customerId));
                     acc.Parameters.AddWithValue("@user",AuthService.CurrentUser!.Username);acc.Parameters.AddWithValue("@ref",customerReference);
                     acc.Parameters.AddWithValue("@kat",row.Cells["category"].Value?.ToString()??"");
                     acc.Parameters.AddWithValue("@fb",origin);

@@ -12,7 +12,7 @@ public sealed partial class MainForm
     void LoadMasterData() => LoadProducts();
     static string UserMessage(Exception ex) => ex.Message;
     /// <summary>Balance text for the movement confirmation: positive is receivable, negative payable.</summary>
-    static string mw(long kurus) => Money(kurus);
+    static string BalanceText(long kurus) => Money(kurus);
     /// <summary>The reminder timer's tick; the badge check returns at once unless this window is active.</summary>
     void RunPeriodicChecks() => CheckReminderBadge();
 

@@ -155,7 +155,7 @@ public sealed partial class MainForm
     static int SaleMissionId(SqliteConnection db, SqliteTransaction tx, string code, string warehouse) =>
         (int)Number(db, tx, "INSERT INTO ralranor_stock_invoices(invoice_no,direction,reference,warehouse_code) VALUES(@n,'Giriş',@n,@w); SELECT last_insert_rowid();", ("@n", code), ("@w", warehouse));
     /// <summary>The customer code that the ralranor_* tables use for a customer id.</summary>
-    string sadik(int customerId) => Value(db, null, "SELECT code FROM ralranor_customers WHERE id=@id", ("@id", customerId))?.ToString() ?? "";
+    string CustomerCode(int customerId) => Value(db, null, "SELECT code FROM ralranor_customers WHERE id=@id", ("@id", customerId))?.ToString() ?? "";
     /// <summary>Writes one stock movement on the given (or a new) stock invoice and returns its id.</summary>
     static int Movement(SqliteConnection db, string mission, string date, string type, string code, int quantity, string description, long price, long salesPrice, int vat, ref int invoice, bool _, string warehouse, string? invoiceNo = null, string? customerCode = null, string? customerOrderNo = null, SqliteTransaction? tx = null)
     {

@@ -21,7 +21,7 @@ internal sealed class PosConnectionPreparation
     /// <summary>
     /// Both values are fixed, and nothing in this class can turn hardware on.
     /// </summary>
-    internal PosPreparationState State => PosPreparationState.Disabled; // hardware remains impossible in A3-15-3A
+    internal PosPreparationState State => PosPreparationState.Disabled; // hardware remains impossible
     internal bool HardwareEnabled => false;
     internal int UniqueTransactionCount => _transactions.Count;
 
