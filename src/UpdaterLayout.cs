@@ -1,6 +1,6 @@
 namespace RALRANOR.Veresiye;
 
-/// <summary>B487: Updater fiziksel klasörü audit; imza/çalışma doğrulanmadan kurulum kilitlidir.</summary>
+/// <summary>Updater fiziksel klasörü audit; imza/çalışma doğrulanmadan kurulum kilitlidir.</summary>
 internal static class UpdaterLayout
 {
     private static readonly string[] Required = { "RALRANOR.Veresiye.Updater.dll", "RALRANOR.Veresiye.Updater.deps.json", "RALRANOR.Veresiye.Updater.runtimeconfig.json",

@@ -11,7 +11,7 @@ internal sealed record PosPreparedTransaction(
     DateTimeOffset CreatedAt);
 
 /// <summary>
-/// A3-15-3A: No-SDK, no-device, disabled-by-default POS preparation.
+/// No-SDK, no-device, disabled-by-default POS preparation.
 /// It only records local preparation state.
 /// </summary>
 internal sealed class PosConnectionPreparation

@@ -45,7 +45,7 @@ internal enum PaymentResultState
     Approved,
     Declined,
     Cancelled,
-    /// <summary>A3-3: result must be queried, never guessed.</summary>
+    /// <summary>The result must be queried, never guessed.</summary>
     Unknown
 }
 
