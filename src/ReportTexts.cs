@@ -7,6 +7,6 @@ namespace RALRANOR.Veresiye.Reports
         internal string T(string key) => Texts.GetString(key, System.Globalization.CultureInfo.InvariantCulture) ?? key;
     }
 }
-// MainForm.25.cs imports these namespaces; no type of them is written yet.
+// MainForm.RetailReports.cs imports these namespaces; no type of them is written yet.
 namespace RALRANOR.Veresiye.Doors { }
 namespace RALRANOR.Veresiye.Licensing { }

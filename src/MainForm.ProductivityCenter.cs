@@ -102,7 +102,7 @@ public sealed partial class MainForm : Form
         // The tab order fixes the page numbers used by ProcessCmdKey: 0 alerts, 1 search, 2 day
         // end, 3 shortcuts, 4 update health.
         var alerts = NewCenterTab("Uyarılar"); var search = NewCenterTab("Hızlı Arama"); var dayEnd = NewCenterTab("Gün Sonu"); var shortcuts = NewCenterTab("Kısayollar"); var health = NewCenterTab("Güncelleme Güvenliği");
-        // Alerts, search, day end and the install check are the pages of MainForm.32.cs: each shows
+        // Alerts, search, day end and the install check are AlertsPage, SearchPage, DayEndPage and InstallCheckPage: each shows
         // only what the signed-in user's rights allow. Controls dock last-added first, so the
         // grid or output added first fills what the bar and label above it leave.
         var alertsPage = new AlertsPage { grid = CenterGrid(), tab = alerts };
