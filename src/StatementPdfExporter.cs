@@ -37,7 +37,7 @@ internal static class StatementPdfExporter
         long debit = 0, credit = 0;
         try
         {
-        for (var p = 0; p < pageCount; p++)
+        for (var pageIndex = 0; pageIndex < pageCount; pageIndex++)
         {
             using var page = new System.Drawing.Bitmap(PaperWidth, PaperHeight, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
             page.SetResolution(150, 150);
@@ -55,13 +55,13 @@ internal static class StatementPdfExporter
             using var stripeBrush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(234, 241, 250));
             using var grayBrush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(93, 108, 128));
             using var zebraBrush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(247, 250, 254));
-            using var ruleBrush = new System.Drawing.Pen(System.Drawing.Color.FromArgb(224, 233, 245), 1);
+            using var rulePen = new System.Drawing.Pen(System.Drawing.Color.FromArgb(224, 233, 245), 1);
             using var orangeBrush = new System.Drawing.SolidBrush(Orange);
             graphics.FillRectangle(navyBrush, 0, 0, PaperWidth, 160);
             graphics.FillRectangle(orangeBrush, 0, 160, PaperWidth, 9);
             graphics.DrawString("RALRANOR VERESİYE", title, System.Drawing.Brushes.White, 62, 38);
             graphics.DrawString("CARİ HESAP EKSTRESİ", smallBold, System.Drawing.Brushes.White, 65, 102);
-            DrawRight(graphics, $"Sayfa {p + 1} / {pageCount}", small, System.Drawing.Brushes.White, 1175, 110, 240);
+            DrawRight(graphics, $"Sayfa {pageIndex + 1} / {pageCount}", small, System.Drawing.Brushes.White, 1175, 110, 240);
             graphics.FillRectangle(stripeBrush, 62, 205, 1115, 148);
             graphics.DrawString("CARİ ADI", footFont, grayBrush, 83, 220);
             graphics.DrawString(customer, smallBold, navyBrush, new System.Drawing.RectangleF(83, 245, 1050, 37));
@@ -70,12 +70,12 @@ internal static class StatementPdfExporter
             graphics.DrawString("Dönem başı devir bakiyesi:", small, grayBrush, 64, 381);
             DrawRight(graphics, Money(opening), smallBold, navyBrush, 1174, 374, 400);
             graphics.FillRectangle(navyBrush, 62, 435, 1115, 49);
-            int[] x = [74, 212, 375, 747, 889, 1021], w = [133, 155, 365, 137, 125, 145];
+            int[] columnX = [74, 212, 375, 747, 889, 1021], columnWidth = [133, 155, 365, 137, 125, 145];
             string[] heads = ["Tarih", "İşlem", "Açıklama", "Borç", "Alacak", "Bakiye"];
-            for (var i = 0; i < heads.Length; i++) DrawCell(graphics, heads[i], smallBold, System.Drawing.Brushes.White, x[i], 442, w[i], 37, i >= 3);
-            var start0 = p * RowsPerPage;
-            var end0 = Math.Min(movements.Rows.Count, start0 + RowsPerPage);
-            for (var i = start0; i < end0; i++)
+            for (var i = 0; i < heads.Length; i++) DrawCell(graphics, heads[i], smallBold, System.Drawing.Brushes.White, columnX[i], 442, columnWidth[i], 37, i >= 3);
+            var firstRow = pageIndex * RowsPerPage;
+            var endRow = Math.Min(movements.Rows.Count, firstRow + RowsPerPage);
+            for (var i = firstRow; i < endRow; i++)
             {
                 var row = movements.Rows[i];
                 var type = row["tur"]?.ToString() ?? "";
@@ -86,21 +86,21 @@ internal static class StatementPdfExporter
                 // Throws OverflowException instead of wrapping to a wrong balance.
                 balance = checked(balance + change);
                 if (change > 0) debit += amount; else credit += amount;
-                var y = 484 + (i - start0) * 43;
-                if ((i - start0) % 2 == 0) graphics.FillRectangle(zebraBrush, 62, y, 1115, 43);
-                graphics.DrawLine(ruleBrush, 62, y + 43, 1177, y + 43);
+                var y = 484 + (i - firstRow) * 43;
+                if ((i - firstRow) % 2 == 0) graphics.FillRectangle(zebraBrush, 62, y, 1115, 43);
+                graphics.DrawLine(rulePen, 62, y + 43, 1177, y + 43);
                 // If the date does not parse, the raw cell text is shown.
-                var date = DateTime.TryParse(row["tarih"]?.ToString(), out var d) ? d.ToString("dd.MM.yyyy", Tr) : row["tarih"]?.ToString() ?? "";
-                var text1 = type switch { "BORC" => "Borç", "ALACAK" => "Alacak", "TAHSILAT" => "Tahsilat", "ODEME" => "Ödeme", _ => type };
+                var date = DateTime.TryParse(row["tarih"]?.ToString(), out var parsed) ? parsed.ToString("dd.MM.yyyy", Tr) : row["tarih"]?.ToString() ?? "";
+                var typeText = type switch { "BORC" => "Borç", "ALACAK" => "Alacak", "TAHSILAT" => "Tahsilat", "ODEME" => "Ödeme", _ => type };
                 // The sign of the change picks the Borç or Alacak column. A zero amount shows in
                 // neither.
-                var values = new[] { date, text1, row["aciklama"]?.ToString() ?? "", change > 0 ? Money(amount) : "", change < 0 ? Money(amount) : "", Money(balance) };
-                for (var c = 0; c < values.Length; c++) DrawCell(graphics, values[c], cell, navyBrush, x[c], y + 8, w[c], 27, c >= 3);
+                var values = new[] { date, typeText, row["aciklama"]?.ToString() ?? "", change > 0 ? Money(amount) : "", change < 0 ? Money(amount) : "", Money(balance) };
+                for (var c = 0; c < values.Length; c++) DrawCell(graphics, values[c], cell, navyBrush, columnX[c], y + 8, columnWidth[c], 27, c >= 3);
             }
             var footY = 1585;
             using (var ending = new System.Drawing.Pen(Navy, 2)) graphics.DrawLine(ending, 62, footY, 1177, footY);
             // Totals and the closing balance appear only on the last page.
-            if (p == pageCount - 1)
+            if (pageIndex == pageCount - 1)
             {
                 graphics.DrawString("Toplam Borç: " + Money(debit) + "     Toplam Alacak: " + Money(credit), footFont, grayBrush, 64, footY + 14);
                 graphics.DrawString("DÖNEM SONU BAKİYE", small, navyBrush, 64, footY + 58);
@@ -108,13 +108,13 @@ internal static class StatementPdfExporter
             }
             else graphics.DrawString("Devamı sonraki sayfada...", footFont, grayBrush, 64, footY + 38);
             graphics.DrawString("RALRANOR VERESİYE  •  Bilgilendirme amaçlı cari hesap ekstresidir; mali belge değildir.", footFont, grayBrush, 64, 1715);
-            using var ms = new MemoryStream();
+            using var jpegStream = new MemoryStream();
             // First throws if no JPEG encoder is installed.
             var jpeg = System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders().First(e => e.FormatID == System.Drawing.Imaging.ImageFormat.Jpeg.Guid);
-            using var p0 = new System.Drawing.Imaging.EncoderParameters(1);
-            p0.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 90L);
-            page.Save(ms, jpeg, p0);
-            pages.Add(ms.ToArray());
+            using var qualityParams = new System.Drawing.Imaging.EncoderParameters(1);
+            qualityParams.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 90L);
+            page.Save(jpegStream, jpeg, qualityParams);
+            pages.Add(jpegStream.ToArray());
         }
         var bytes = BuildImagePdf(pages);
         // The .partial file is moved over the target with overwrite. An existing statement is
@@ -149,15 +149,15 @@ internal static class StatementPdfExporter
     /// </summary>
     private static byte[] BuildImagePdf(IReadOnlyList<byte[]> images)
     {
-        using var ms = new MemoryStream();
+        using var pdf = new MemoryStream();
         long[] offsets;
         // Text is written as ASCII, so markup here must stay ASCII-only.
-        void Put(string ascii) { var d = System.Text.Encoding.ASCII.GetBytes(ascii); ms.Write(d, 0, d.Length); }
+        void Put(string ascii) { var bytes = System.Text.Encoding.ASCII.GetBytes(ascii); pdf.Write(bytes, 0, bytes.Length); }
         // The offset is recorded before the object header because xref entries point at the "N 0
         // obj" line.
-        void Begin(int obj) { offsets[obj] = ms.Position; Put($"{obj} 0 obj\n"); }
+        void Begin(int number) { offsets[number] = pdf.Position; Put($"{number} 0 obj\n"); }
         void End() => Put("\nendobj\n");
-        var n = 2 + images.Count * 3; offsets = new long[n + 1];
+        var lastObject = 2 + images.Count * 3; offsets = new long[lastObject + 1];
         Put("%PDF-1.4\n% RALRANOR Veresiye\n");
         Begin(1); Put("<< /Type /Catalog /Pages 2 0 R >>"); End();
         Begin(2); Put($"<< /Type /Pages /Count {images.Count} /Kids [ "); for (var i = 0; i < images.Count; i++) Put($"{3 + i * 3} 0 R "); Put("] >>"); End();
@@ -169,16 +169,16 @@ internal static class StatementPdfExporter
             // Width and Height must match the bitmap size. DCTDecode embeds the JPEG bytes
             // unchanged, and DeviceRGB matches the 24bpp bitmap.
             Put($"<< /Type /XObject /Subtype /Image /Width {PaperWidth} /Height {PaperHeight} " + $"/ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length {data.Length} >>\nstream\n");
-            ms.Write(data, 0, data.Length); Put("\nendstream"); End();
+            pdf.Write(data, 0, data.Length); Put("\nendstream"); End();
             // Scales the image's unit square to the full page.
             Begin(contents); var content = System.Text.Encoding.ASCII.GetBytes("q\n595.28 0 0 841.89 0 0 cm\n/Im0 Do\nQ\n");
-            Put($"<< /Length {content.Length} >>\nstream\n"); ms.Write(content, 0, content.Length); Put("endstream"); End();
+            Put($"<< /Length {content.Length} >>\nstream\n"); pdf.Write(content, 0, content.Length); Put("endstream"); End();
         }
         // Entry 0 is the free-list head. Each xref entry must be exactly 20 bytes.
-        var xref = ms.Position; Put($"xref\n0 {n + 1}\n0000000000 65535 f \n");
+        var xref = pdf.Position; Put($"xref\n0 {lastObject + 1}\n0000000000 65535 f \n");
         // Invariant culture keeps the 10-digit offsets in plain ASCII digits.
-        for (var i = 1; i <= n; i++) Put(offsets[i].ToString("D10", System.Globalization.CultureInfo.InvariantCulture) + " 00000 n \n");
-        Put($"trailer\n<< /Size {n + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return ms.ToArray();
+        for (var i = 1; i <= lastObject; i++) Put(offsets[i].ToString("D10", System.Globalization.CultureInfo.InvariantCulture) + " 00000 n \n");
+        Put($"trailer\n<< /Size {lastObject + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        return pdf.ToArray();
     }
 }
