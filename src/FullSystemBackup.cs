@@ -64,18 +64,18 @@ internal static class FullSystemBackup
     private static void VerifyAuth(string file)
     {
         if (!File.Exists(file)) throw new FileNotFoundException("Kullanıcı yedeği yok.", file);
-        using var c = Connect(file, SqliteOpenMode.ReadOnly);
-        using (var intg = c.CreateCommand()) { intg.CommandText = "PRAGMA integrity_check"; if (Convert.ToString(intg.ExecuteScalar()) != "ok") throw new InvalidDataException("Kullanıcı veritabanı bütünlük testi başarısız."); }
+        using var connection = Connect(file, SqliteOpenMode.ReadOnly);
+        using (var integrityCheck = connection.CreateCommand()) { integrityCheck.CommandText = "PRAGMA integrity_check"; if (Convert.ToString(integrityCheck.ExecuteScalar()) != "ok") throw new InvalidDataException("Kullanıcı veritabanı bütünlük testi başarısız."); }
         foreach (var table in new[] { "auth_users", "auth_permissions" })
-        using (var q = c.CreateCommand()) { q.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name=$table"; q.Parameters.AddWithValue("$table", table); if (Convert.ToInt64(q.ExecuteScalar()) != 1) throw new InvalidDataException("Kullanıcı yedeğinde eksik tablo: " + table); }
-        using (var cmd = c.CreateCommand())
+        using (var tableCheck = connection.CreateCommand()) { tableCheck.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name=$table"; tableCheck.Parameters.AddWithValue("$table", table); if (Convert.ToInt64(tableCheck.ExecuteScalar()) != 1) throw new InvalidDataException("Kullanıcı yedeğinde eksik tablo: " + table); }
+        using (var adminCount = connection.CreateCommand())
         {
             // At least one active ADMIN is required so a restored user database can still be
             // administered.
-            cmd.CommandText = "SELECT COUNT(*) FROM auth_users WHERE role='ADMIN' AND active=1";
-            if (Convert.ToInt64(cmd.ExecuteScalar()) < 1) throw new InvalidDataException("Kullanıcı yedeğinde etkin yönetici hesabı yok.");
+            adminCount.CommandText = "SELECT COUNT(*) FROM auth_users WHERE role='ADMIN' AND active=1";
+            if (Convert.ToInt64(adminCount.ExecuteScalar()) < 1) throw new InvalidDataException("Kullanıcı yedeğinde etkin yönetici hesabı yok.");
         }
-        using var fk = c.CreateCommand(); fk.CommandText = "PRAGMA foreign_key_check"; using var reader = fk.ExecuteReader();
+        using var foreignKeyCheck = connection.CreateCommand(); foreignKeyCheck.CommandText = "PRAGMA foreign_key_check"; using var reader = foreignKeyCheck.ExecuteReader();
         // Any row returned means a foreign key violation.
         if (reader.Read()) throw new InvalidDataException("Kullanıcı yedeğinde yabancı anahtar hatası var.");
     }
@@ -137,29 +137,29 @@ internal static class FullSystemBackup
             // size.
             if (new FileInfo(tempDb).Length + new FileInfo(tempAuth).Length > WorkLimit)
                 throw new InvalidOperationException("Tam sistem yedeğinde toplam veritabanı boyutu 256 MB ile sınırlıdır.");
-            var mf = new Manifest(2, DateTimeOffset.UtcNow, Hash(tempDb), Hash(tempAuth), "Ticari ayarlar ana SQLite dosyasındadır. license.key ve trial.json güvenlik nedeniyle aktarılmaz.");
-            using (var rawMs = new MemoryStream())
+            var manifest = new Manifest(2, DateTimeOffset.UtcNow, Hash(tempDb), Hash(tempAuth), "Ticari ayarlar ana SQLite dosyasındadır. license.key ve trial.json güvenlik nedeniyle aktarılmaz.");
+            using (var zipBuffer = new MemoryStream())
             {
-                // leaveOpen is true so rawMs can still be measured and copied after the zip is
+                // leaveOpen is true so zipBuffer can still be measured and copied after the zip is
                 // closed.
-                using (var zip = new ZipArchive(rawMs, ZipArchiveMode.Create, true))
+                using (var zip = new ZipArchive(zipBuffer, ZipArchiveMode.Create, true))
                 {
                     foreach (var (entryName, fileName) in new[] { ("ralranor_veresiye.db", tempDb), ("users_auth.db", tempAuth) })
                     {
                         var entry = zip.CreateEntry(entryName, CompressionLevel.Optimal);
                         using var src = File.OpenRead(fileName); using var dst = entry.Open();
                         src.CopyTo(dst);
-                        if (rawMs.Length > WorkLimit)
+                        if (zipBuffer.Length > WorkLimit)
                             throw new InvalidOperationException("Bu sürüm en fazla 256 MB sıkıştırılmış tam yedeği destekliyor.");
                     }
-                    using var mw = new StreamWriter(zip.CreateEntry("manifest.json").Open(), Encoding.UTF8);
-                    mw.Write(JsonSerializer.Serialize(mf));
+                    using var manifestWriter = new StreamWriter(zip.CreateEntry("manifest.json").Open(), Encoding.UTF8);
+                    manifestWriter.Write(JsonSerializer.Serialize(manifest));
                 }
                 // Checked again after the zip is disposed, because the central directory and
                 // manifest are only written then.
-                if (rawMs.Length > WorkLimit)
+                if (zipBuffer.Length > WorkLimit)
                     throw new InvalidOperationException("Bu sürüm en fazla 256 MB sıkıştırılmış tam yedeği destekliyor.");
-                var plain = rawMs.ToArray();
+                var plain = zipBuffer.ToArray();
 
                 var salt = RandomNumberGenerator.GetBytes(16); var nonce = RandomNumberGenerator.GetBytes(12);
                 var key = Rfc2898DeriveBytes.Pbkdf2(password, salt, Iterations, HashAlgorithmName.SHA256, 32);
@@ -169,8 +169,8 @@ internal static class FullSystemBackup
 
                 // CreateNew refuses an existing file, and Flush(true) writes the bytes to disk
                 // before verification and the move.
-                using var fs = new FileStream(tempOutput, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-                fs.Write(Magic); fs.Write(salt); fs.Write(nonce); fs.Write(tag); fs.Write(cipher); fs.Flush(true);
+                using var archiveStream = new FileStream(tempOutput, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                archiveStream.Write(Magic); archiveStream.Write(salt); archiveStream.Write(nonce); archiveStream.Write(tag); archiveStream.Write(cipher); archiveStream.Flush(true);
             }
             // The temp file is decrypted and fully checked before it gets the real name; passing
             // false skips VerifyPair for this check.
@@ -227,11 +227,11 @@ internal static class FullSystemBackup
         // Verification is allowed while a restore is pending; staging a second one is not.
         if (!verificationOnly && Directory.Exists(PendingFolder)) throw new InvalidOperationException("Bir geri yükleme bekliyor. Programı yeniden başlatın.");
         if (!File.Exists(archiveFile)) throw new FileNotFoundException("Tam yedek bulunamadı.", archiveFile);
-        var fi = new FileInfo(archiveFile);
+        var archiveInfo = new FileInfo(archiveFile);
         const int maxCipherArchiveBytes = 256 * 1024 * 1024;
         // Files of 50 bytes or less have no ciphertext. The upper bound also caps the ReadAllBytes
         // below.
-        if (fi.Length <= 50 || fi.Length > maxCipherArchiveBytes + 50) throw new InvalidDataException("Dosya boyutu güvenli sınır dışında.");
+        if (archiveInfo.Length <= 50 || archiveInfo.Length > maxCipherArchiveBytes + 50) throw new InvalidDataException("Dosya boyutu güvenli sınır dışında.");
         var raw = File.ReadAllBytes(archiveFile);
         if (!raw.AsSpan(0, Magic.Length).SequenceEqual(Magic)) throw new InvalidDataException("Bu dosya RALRANOR tam yedek formatında değil.");
         // The header is 50 bytes: 6 magic, 16 salt at offset 6, 12 nonce at 22 and 16 tag at 34,
@@ -251,8 +251,8 @@ internal static class FullSystemBackup
         SecureFullBackupStaging.CreatePrivateDirectory(extractDir);
         try
         {
-            using var ms = new MemoryStream(plain, false);
-            using var zip = new ZipArchive(ms, ZipArchiveMode.Read);
+            using var plainStream = new MemoryStream(plain, false);
+            using var zip = new ZipArchive(plainStream, ZipArchiveMode.Read);
             var required = new[] { "manifest.json", "ralranor_veresiye.db", "users_auth.db" };
             const int maxManifestBytes = 16 * 1024;
             // Exactly three entries, each name once, so duplicate or extra entries are rejected
@@ -260,32 +260,32 @@ internal static class FullSystemBackup
             if (zip.Entries.Count != required.Length || zip.Entries.Any(e => !required.Contains(e.FullName)) ||
                 required.Any(name => zip.Entries.Count(e => e.FullName == name) != 1))
                 throw new InvalidDataException("Tam yedek arşiv içeriği beklenen yapıda değil.");
-            var mfEntry = zip.GetEntry("manifest.json")!;
-            if (mfEntry.Length < 1 || mfEntry.Length > maxManifestBytes)
+            var manifestEntry = zip.GetEntry("manifest.json")!;
+            if (manifestEntry.Length < 1 || manifestEntry.Length > maxManifestBytes)
                 throw new InvalidDataException("Yedek manifesti geçersiz.");
-            Manifest mf;
-            using (var reader = new StreamReader(mfEntry.Open(), Encoding.UTF8))
-                mf = JsonSerializer.Deserialize<Manifest>(reader.ReadToEnd()) ?? throw new InvalidDataException("Yedek manifesti okunamadı.");
-            if (mf.Format != 2) throw new InvalidDataException("Desteklenmeyen tam yedek sürümü.");
+            Manifest manifest;
+            using (var reader = new StreamReader(manifestEntry.Open(), Encoding.UTF8))
+                manifest = JsonSerializer.Deserialize<Manifest>(reader.ReadToEnd()) ?? throw new InvalidDataException("Yedek manifesti okunamadı.");
+            if (manifest.Format != 2) throw new InvalidDataException("Desteklenmeyen tam yedek sürümü.");
             var tempDb = Path.Combine(extractDir, "ralranor_veresiye.db"); var tempAuth = Path.Combine(extractDir, "users_auth.db");
             // The declared sizes of both databases plus 64 MB of working space.
             RequireFreeSpace(extractDir, checked(zip.GetEntry("ralranor_veresiye.db")!.Length +
                 zip.GetEntry("users_auth.db")!.Length + 64L * 1024 * 1024), "Yedek doğrulama / hazırlama");
             ExtractLimited(zip.GetEntry("ralranor_veresiye.db")!, tempDb); ExtractLimited(zip.GetEntry("users_auth.db")!, tempAuth);
             // ToHexString is uppercase; the comparison ignores case.
-            if (!string.Equals(Hash(tempDb), mf.CommercialSha256, StringComparison.OrdinalIgnoreCase) ||
-                !string.Equals(Hash(tempAuth), mf.AuthSha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Yedek dosyalarının SHA-256 özeti uyuşmuyor.");
+            if (!string.Equals(Hash(tempDb), manifest.CommercialSha256, StringComparison.OrdinalIgnoreCase) ||
+                !string.Equals(Hash(tempAuth), manifest.AuthSha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Yedek dosyalarının SHA-256 özeti uyuşmuyor.");
             Db.VerifyBackup(tempDb); VerifyAuth(tempAuth);
             if (verificationOnly)
             {
                 if (recordVerification) BackupVerification.VerifyPair(tempDb, tempAuth, archiveFile);
-                return mf.CreatedUtc;
+                return manifest.CreatedUtc;
             }
             // The flag is written last, so a folder without it is known to be incompletely staged;
             // the move also empties extractDir, and the finally then has nothing to delete.
             File.WriteAllText(Path.Combine(extractDir, "ready.flag"), "STSBK2");
             Directory.Move(extractDir, PendingFolder);
-            return mf.CreatedUtc;
+            return manifest.CreatedUtc;
         }
         finally
         {
