@@ -26,9 +26,9 @@ public sealed partial class MainForm : Form
 
                 foreach (KeyValuePair<string, Button> navigationButton in navigationButtons)
                 {
-                    bool flag = navigationButton.Key == selectedSection;
-                    navigationButton.Value.BackColor = flag ? MainForm.Blue : Color.FromArgb(247, 250, 255);
-                    navigationButton.Value.ForeColor = (flag ? Color.White : navy);
+                    bool isSelected = navigationButton.Key == selectedSection;
+                    navigationButton.Value.BackColor = isSelected ? MainForm.Blue : Color.FromArgb(247, 250, 255);
+                    navigationButton.Value.ForeColor = (isSelected ? Color.White : navy);
                 }
 
                 // Jump back to the top, since the visible content has changed.
@@ -51,9 +51,9 @@ public sealed partial class MainForm : Form
         {
         }
 
-        internal bool BelongsToSection((string Title, string Item, Color Color, string Subtitle, Action? Action) c)
+        internal bool BelongsToSection((string Title, string Item, Color Color, string Subtitle, Action? Action) tile)
         {
-            return section.Items.Contains(c.Item);
+            return section.Items.Contains(tile.Item);
         }
     }
 
@@ -71,20 +71,20 @@ public sealed partial class MainForm : Form
 
         internal void LayoutTiles()
         {
-            int num = Math.Max(230, sectionState.center.scroll.ClientSize.Width - 32);
+            int usableWidth = Math.Max(230, sectionState.center.scroll.ClientSize.Width - 32);
             // Between 1 and 3 tile columns, one per 295 units of usable width. A 932-wide client
             // gives 900 usable, 3 columns, and tiles 900/3−13 = 287 wide.
-            int num2 = Math.Max(1, Math.Min(3, num / 295));
-            int width = Math.Max(205, num / num2 - 13);
+            int columnCount = Math.Max(1, Math.Min(3, usableWidth / 295));
+            int width = Math.Max(205, usableWidth / columnCount - 13);
             foreach (Control control in tiles.Controls)
             {
                 control.Width = width;
             }
 
-            int num3 = (int)Math.Ceiling((double)tiles.Controls.Count / (double)num2);
+            int rowCount = (int)Math.Ceiling((double)tiles.Controls.Count / (double)columnCount);
             // The container height is a 48 header, plus 117 per tile row, plus a 14 bottom gap.
             // For 7 tiles in 3 columns that is 3 rows: 48+351+14 = 413.
-            container.Height = 48 + num3 * 117 + 14;
+            container.Height = 48 + rowCount * 117 + 14;
         }
 
         internal void OnResized(object? a, EventArgs b)
@@ -124,12 +124,12 @@ public sealed partial class MainForm : Form
             // The gradient runs left to right from white to the section's line colour. The border
             // uses the tile colour at alpha 88.
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            using LinearGradientBrush linearGradientBrush = new LinearGradientBrush(card.ClientRectangle, Color.White, tileState.tilesState.sectionState.section.Line, 0f);
-            e.Graphics.FillRectangle(linearGradientBrush, card.ClientRectangle);
-            using Pen pen = new Pen(Color.FromArgb(88, tileState.item.Color), 1f);
+            using LinearGradientBrush backgroundBrush = new LinearGradientBrush(card.ClientRectangle, Color.White, tileState.tilesState.sectionState.section.Line, 0f);
+            e.Graphics.FillRectangle(backgroundBrush, card.ClientRectangle);
+            using Pen borderPen = new Pen(Color.FromArgb(88, tileState.item.Color), 1f);
             // Width−1 and Height−1 keep the border inside the client area. Math.Max avoids
             // negative sizes when the card is collapsed.
-            e.Graphics.DrawRectangle(pen, 0, 0, Math.Max(0, card.Width - 1), Math.Max(0, card.Height - 1));
+            e.Graphics.DrawRectangle(borderPen, 0, 0, Math.Max(0, card.Width - 1), Math.Max(0, card.Height - 1));
         }
     }
 
@@ -193,36 +193,36 @@ public sealed partial class MainForm : Form
 
         internal void RefreshReport()
         {
-            DateTime dateTime = start.Value;
-            DateTime startDate = dateTime.Date;
-            dateTime = end.Value;
+            DateTime pickerValue = start.Value;
+            DateTime startDate = pickerValue.Date;
+            pickerValue = end.Value;
             // Only the date parts are compared, so equal days with different times are accepted.
-            if (startDate > dateTime.Date)
+            if (startDate > pickerValue.Date)
             {
                 throw new InvalidOperationException("Başlangıç tarihi bitiş tarihinden sonra olamaz.");
             }
 
-            dateTime = start.Value;
-            DateTime dateTime2 = dateTime.Date;
-            dateTime = end.Value;
-            DateTime dateTime3 = dateTime.Date;
-            totals = ReportsService.Summary(dateTime2, dateTime3);
-            string[] array;
+            pickerValue = start.Value;
+            DateTime fromDate = pickerValue.Date;
+            pickerValue = end.Value;
+            DateTime toDate = pickerValue.Date;
+            totals = ReportsService.Summary(fromDate, toDate);
+            string[] figureTexts;
             if (!cashPage)
             {
-                string[] obj = new string[5];
-                int num = 0;
-                long num2 = totals.Count;
-                obj[num] = num2.ToString("N0", CultureInfo.GetCultureInfo("tr-TR"));
-                obj[1] = ReportsService.Money(totals.Sales);
-                obj[2] = ReportsService.Money(totals.Cash);
-                obj[3] = ReportsService.Money(totals.Card);
-                obj[4] = ReportsService.Money(totals.Credit);
-                array = obj;
+                string[] salesFigures = new string[5];
+                int countIndex = 0;
+                long saleCount = totals.Count;
+                salesFigures[countIndex] = saleCount.ToString("N0", CultureInfo.GetCultureInfo("tr-TR"));
+                salesFigures[1] = ReportsService.Money(totals.Sales);
+                salesFigures[2] = ReportsService.Money(totals.Cash);
+                salesFigures[3] = ReportsService.Money(totals.Card);
+                salesFigures[4] = ReportsService.Money(totals.Credit);
+                figureTexts = salesFigures;
             }
             else
             {
-                array = new string[5]
+                figureTexts = new string[5]
                 {
                     ReportsService.Money(totals.OpeningCash),
                     ReportsService.Money(totals.Cash),
@@ -232,34 +232,34 @@ public sealed partial class MainForm : Form
                 };
             }
 
-            string[] array2 = array;
+            string[] shownTexts = figureTexts;
             // Both branches fill exactly five values, so `figures` must hold at least five labels.
-            for (int i = 0; i < array2.Length; i++)
+            for (int i = 0; i < shownTexts.Length; i++)
             {
-                figures[i].Text = array2[i];
+                figures[i].Text = shownTexts[i];
             }
 
             // Kinds 0 to 4 pick a specific report. Any other value falls through to daily profit.
-            DataTable dataTable = kind switch
+            DataTable reportTable = kind switch
             {
-                0 => ReportsService.Periods(dateTime2, dateTime3, monthly: false),
-                1 => ReportsService.Periods(dateTime2, dateTime3, monthly: true),
-                2 => ReportsService.CashLedger(dateTime2, dateTime3),
-                3 => ReportsService.SalesDetail(dateTime2, dateTime3),
-                4 => ReportsService.ProductSales(dateTime2, dateTime3),
-                _ => ReportsService.DailyProfit(dateTime2, dateTime3),
+                0 => ReportsService.Periods(fromDate, toDate, monthly: false),
+                1 => ReportsService.Periods(fromDate, toDate, monthly: true),
+                2 => ReportsService.CashLedger(fromDate, toDate),
+                3 => ReportsService.SalesDetail(fromDate, toDate),
+                4 => ReportsService.ProductSales(fromDate, toDate),
+                _ => ReportsService.DailyProfit(fromDate, toDate),
             };
-            activeTable = dataTable;
+            activeTable = reportTable;
             MainForm.BindReportGrid(grid, activeTable, cashPage);
             info.Text = cashPage ? "Kayıtlı nakit hareketleri; kasa satışları silinemez." : ((kind == 0) ? "Gün gün satış ve ödeme dağılımı" : ((kind == 1) ? "Aylara göre satış ve ödeme dağılımı" : ((kind == 3) ? "Kaydedilmiş satış fişleri" : ((kind == 5) ? "KDV hariç satış ve satış anında kaydedilmiş maliyet; eski satışlarda güncel alış fiyatıyla tahmini maliyet" : "Ürüne göre adet ve satış tutarı"))));
             // The footer shows the inclusive date range and the number of rows in the bound table.
-            footerInfo.Text = $"{dateTime2:dd.MM.yyyy} – {dateTime3:dd.MM.yyyy}   •   {activeTable.Rows.Count} satır";
+            footerInfo.Text = $"{fromDate:dd.MM.yyyy} – {toDate:dd.MM.yyyy}   •   {activeTable.Rows.Count} satır";
         }
 
-        internal void SetRange(DateTime a, DateTime b)
+        internal void SetRange(DateTime fromDate, DateTime toDate)
         {
-            start.Value = a;
-            end.Value = b;
+            start.Value = fromDate;
+            end.Value = toDate;
             owner.Safe(RefreshReport);
         }
 
@@ -277,8 +277,8 @@ public sealed partial class MainForm : Form
         {
             // The first to last day of the previous month. AddMonths wraps January back to
             // December of the prior year.
-            DateTime dateTime = new DateTime(now.Year, now.Month, 1).AddMonths(-1);
-            SetRange(dateTime, dateTime.AddMonths(1).AddDays(-1.0));
+            DateTime monthStart = new DateTime(now.Year, now.Month, 1).AddMonths(-1);
+            SetRange(monthStart, monthStart.AddMonths(1).AddDays(-1.0));
         }
 
         internal void OnLastTwelveMonthsClick(object? a, EventArgs b)
@@ -325,17 +325,17 @@ public sealed partial class MainForm : Form
 
             // Only rows with a positive cash-record id can be reversed. Cash sales rows carry no
             // such id and are refused with a message.
-            if (!int.TryParse(currentRow.Cells["Kasa Kayıt ID"].Value?.ToString(), out var result) || result <= 0)
+            if (!int.TryParse(currentRow.Cells["Kasa Kayıt ID"].Value?.ToString(), out var cashRecordId) || cashRecordId <= 0)
             {
                 RalranorDialogs.Show("Nakit satış kaydı bu ekrandan silinemez.", "RALRANOR Kasa", MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
                 return;
             }
 
             // A null reason means the user cancelled, and nothing is changed.
-            string text = owner.RequestReversalReason(dialog, "Seçili kasa hareketi ve varsa bağlı cari işlemi ters hareketle düzeltilecek.");
-            if (text != null)
+            string reason = owner.RequestReversalReason(dialog, "Seçili kasa hareketi ve varsa bağlı cari işlemi ters hareketle düzeltilecek.");
+            if (reason != null)
             {
-                ReportsService.DeleteCash(result, text);
+                ReportsService.DeleteCash(cashRecordId, reason);
                 RefreshReport();
                 owner.LoadCariler();
             }
@@ -435,13 +435,13 @@ public sealed partial class MainForm : Form
             try
             {
                 int selectedIndex = kind.SelectedIndex;
-                bool flag = selectedIndex >= 2;
+                bool linksCustomer = selectedIndex >= 2;
                 // The customer id is passed only for customer-linked kinds, and is null if no
                 // customer is selected.
-                int? customerId = ((!flag || customer.SelectedValue == null) ? ((int?)null) : Convert.ToInt32(customer.SelectedValue));
+                int? customerId = ((!linksCustomer || customer.SelectedValue == null) ? ((int?)null) : Convert.ToInt32(customer.SelectedValue));
                 // The second argument is true only for indices 0 and 2. The last argument is true
                 // from index 2 up, which is the same rule that enables the customer box.
-                ReportsService.AddCash(when.Value.Date, selectedIndex == 0 || selectedIndex == 2, amount.Value, description.Text, customerId, flag);
+                ReportsService.AddCash(when.Value.Date, selectedIndex == 0 || selectedIndex == 2, amount.Value, description.Text, customerId, linksCustomer);
                 form.DialogResult = DialogResult.OK;
                 form.Close();
             }
@@ -498,16 +498,16 @@ public sealed partial class MainForm : Form
 
             page.g = e.Graphics;
             page.g.SmoothingMode = SmoothingMode.AntiAlias;
-            int num = pageNumber;
-            pageNumber = num + 1;
+            int previous = pageNumber;
+            pageNumber = previous + 1;
             page.x = e.MarginBounds.Left;
             page.y = e.MarginBounds.Top;
             page.width = e.MarginBounds.Width;
-            using Font font = new Font(UiFonts.Family, 17f, FontStyle.Bold);
-            using Font font2 = new Font(UiFonts.Family, 10f, FontStyle.Bold);
-            using Font font3 = new Font(UiFonts.Family, 8f, FontStyle.Bold);
-            using Font font4 = new Font(UiFonts.Family, 8f);
-            using SolidBrush solidBrush = new SolidBrush(Color.FromArgb(90, 108, 135));
+            using Font titleFont = new Font(UiFonts.Family, 17f, FontStyle.Bold);
+            using Font headingFont = new Font(UiFonts.Family, 10f, FontStyle.Bold);
+            using Font columnHeaderFont = new Font(UiFonts.Family, 8f, FontStyle.Bold);
+            using Font smallFont = new Font(UiFonts.Family, 8f);
+            using SolidBrush mutedBrush = new SolidBrush(Color.FromArgb(90, 108, 135));
             // Each GDI object is created inside the previous one's try, so whichever were created
             // are disposed in reverse order even if a later constructor throws.
             page.navyBrush = new SolidBrush(MainForm.Ink);
@@ -530,32 +530,32 @@ public sealed partial class MainForm : Form
                             };
                             try
                             {
-                                using Image image = owner.CompanyLogo();
-                                if (image != null)
+                                using Image logo = owner.CompanyLogo();
+                                if (logo != null)
                                 {
                                     // Scale the logo to fit a 145×50 box while keeping its aspect
                                     // ratio. A 290×50 image gets factor min(0.5, 1) = 0.5 and is
                                     // drawn 145×25.
-                                    float num2 = Math.Min(145f / (float)image.Width, 50f / (float)image.Height);
-                                    page.g.DrawImage(image, page.x, page.y, (float)image.Width * num2, (float)image.Height * num2);
+                                    float scale = Math.Min(145f / (float)logo.Width, 50f / (float)logo.Height);
+                                    page.g.DrawImage(logo, page.x, page.y, (float)logo.Width * scale, (float)logo.Height * scale);
                                     page.y += 55f;
                                 }
 
                                 page.g.FillRectangle(page.navyBrush, page.x, page.y, page.width, 55f);
-                                page.g.DrawString(owner.GetSetting("firma", "RALRANOR VERESİYE").ToUpper(CultureInfo.GetCultureInfo("tr-TR")), font, Brushes.White, new RectangleF(page.x + 14f, page.y + 6f, page.width - 28f, 41f));
+                                page.g.DrawString(owner.GetSetting("firma", "RALRANOR VERESİYE").ToUpper(CultureInfo.GetCultureInfo("tr-TR")), titleFont, Brushes.White, new RectangleF(page.x + 14f, page.y + 6f, page.width - 28f, 41f));
                                 page.y += 65f;
-                                page.g.DrawString(heading.ToUpper(CultureInfo.GetCultureInfo("tr-TR")) + "  •  RAPOR DÖKÜMÜ", font2, page.navyBrush, page.x, page.y);
+                                page.g.DrawString(heading.ToUpper(CultureInfo.GetCultureInfo("tr-TR")) + "  •  RAPOR DÖKÜMÜ", headingFont, page.navyBrush, page.x, page.y);
                                 page.y += 25f;
-                                page.g.DrawString($"Dönem: {from:dd.MM.yyyy} – {to:dd.MM.yyyy}    |    Düzenleme: {DateTime.Now:dd.MM.yyyy HH:mm}    |    Sayfa {pageNumber}", font4, solidBrush, page.x, page.y);
+                                page.g.DrawString($"Dönem: {from:dd.MM.yyyy} – {to:dd.MM.yyyy}    |    Düzenleme: {DateTime.Now:dd.MM.yyyy HH:mm}    |    Sayfa {pageNumber}", smallFont, mutedBrush, page.x, page.y);
                                 page.y += 19f;
-                                page.g.DrawString("Bilgilendirme amaçlı rapordur; mali fatura yerine geçmez.", font4, solidBrush, page.x, page.y);
+                                page.g.DrawString("Bilgilendirme amaçlı rapordur; mali fatura yerine geçmez.", smallFont, mutedBrush, page.x, page.y);
                                 page.y += 27f;
                                 page.g.DrawLine(page.linePen, page.x, page.y, page.x + page.width, page.y);
                                 page.y += 9f;
                                 // The row count appears only under the first page's header.
                                 if (pageNumber == 1)
                                 {
-                                    page.g.DrawString($"Satır sayısı: {source.Rows.Count:N0}", font2, page.navyBrush, page.x, page.y);
+                                    page.g.DrawString($"Satır sayısı: {source.Rows.Count:N0}", headingFont, page.navyBrush, page.x, page.y);
                                     page.y += 32f;
                                 }
 
@@ -563,16 +563,16 @@ public sealed partial class MainForm : Form
                                 // and period columns get 0.9, and all others get 1.1. For Tarih,
                                 // Ürün and Tutar on a 760-wide margin, the total is 3.8, which
                                 // gives widths of 180, 360 and 220.
-                                float[] array = cols.Select(delegate (DataColumn c)
+                                float[] weights = cols.Select(delegate (DataColumn c)
                                 {
                                     return (c.ColumnName.Contains("Açıklama") || c.ColumnName.Contains("Ürün")) ? 1.8f : ((c.ColumnName.Contains("Dönem") || c.ColumnName.Contains("Tarih")) ? 0.9f : 1.1f);
                                 }).ToArray();
-                                page.totalWeight = array.Sum();
-                                page.widths = array.Select((float w) => page.width * w / page.totalWeight).ToArray();
-                                page.DrawRow(cols.Select((DataColumn c) => c.ColumnName).ToArray(), font3, 38f, header: true, alternate: false);
+                                page.totalWeight = weights.Sum();
+                                page.widths = weights.Select((float w) => page.width * w / page.totalWeight).ToArray();
+                                page.DrawRow(cols.Select((DataColumn c) => c.ColumnName).ToArray(), columnHeaderFont, 38f, header: true, alternate: false);
                                 // Remember where this page started so the loop below can tell
                                 // whether it printed any rows.
-                                int num3 = position;
+                                int pageStartPosition = position;
                                 // Keep 74 units clear above the bottom margin for the closing
                                 // summary line and the footer. Rows that do not fit stay at
                                 // `position` for the next page, because `position` lives on this
@@ -582,35 +582,35 @@ public sealed partial class MainForm : Form
                                     DataRow row = source.Rows[position];
                                     // Striping follows the absolute row index, so the alternation
                                     // continues correctly across page breaks.
-                                    page.DrawRow(cols.Select((DataColumn c) => Convert.ToString(row[c], CultureInfo.GetCultureInfo("tr-TR")) ?? "").ToArray(), font4, 31f, header: false, position % 2 == 1);
-                                    num = position;
-                                    position = num + 1;
+                                    page.DrawRow(cols.Select((DataColumn c) => Convert.ToString(row[c], CultureInfo.GetCultureInfo("tr-TR")) ?? "").ToArray(), smallFont, 31f, header: false, position % 2 == 1);
+                                    previous = position;
+                                    position = previous + 1;
                                 }
 
                                 // If not even one row fit under the header, one row is printed
                                 // anyway. Without this forced row, `position` would never advance,
                                 // HasMorePages would stay true, and printing would never end.
-                                if (num3 == position && position < source.Rows.Count)
+                                if (pageStartPosition == position && position < source.Rows.Count)
                                 {
                                     DataRowCollection rows = source.Rows;
-                                    num = position;
-                                    position = num + 1;
-                                    DataRow row = rows[num];
-                                    page.DrawRow(cols.Select((DataColumn c) => Convert.ToString(row[c]) ?? "").ToArray(), font4, 31f, header: false, alternate: false);
+                                    previous = position;
+                                    position = previous + 1;
+                                    DataRow row = rows[previous];
+                                    page.DrawRow(cols.Select((DataColumn c) => Convert.ToString(row[c]) ?? "").ToArray(), smallFont, 31f, header: false, alternate: false);
                                 }
 
-                                bool flag = position >= source.Rows.Count;
-                                if (flag)
+                                bool isLastPage = position >= source.Rows.Count;
+                                if (isLastPage)
                                 {
                                     page.y += 21f;
-                                    page.g.DrawString($"Dönem: {from:dd.MM.yyyy} - {to:dd.MM.yyyy}  •  Toplam {source.Rows.Count:N0} kayıt", font2, page.navyBrush, page.x, page.y);
+                                    page.g.DrawString($"Dönem: {from:dd.MM.yyyy} - {to:dd.MM.yyyy}  •  Toplam {source.Rows.Count:N0} kayıt", headingFont, page.navyBrush, page.x, page.y);
                                 }
 
                                 page.g.DrawLine(page.linePen, page.x, e.MarginBounds.Bottom - 24, page.x + page.width, e.MarginBounds.Bottom - 24);
-                                page.g.DrawString("RALRANOR VERESİYE  |  Cari • POS • Stok", font4, solidBrush, page.x, e.MarginBounds.Bottom - 20);
+                                page.g.DrawString("RALRANOR VERESİYE  |  Cari • POS • Stok", smallFont, mutedBrush, page.x, e.MarginBounds.Bottom - 20);
                                 // Another page is requested until every row has been drawn. The
                                 // summary line above is printed only on the last page.
-                                e.HasMorePages = !flag;
+                                e.HasMorePages = !isLastPage;
                             }
                             finally
                             {
@@ -669,25 +669,25 @@ public sealed partial class MainForm : Form
         {
         }
 
-        internal float ColumnWidth(float w)
+        internal float ColumnWidth(float weight)
         {
-            return width * w / totalWeight;
+            return width * weight / totalWeight;
         }
 
         internal void DrawRow(string[] values, Font font, float height, bool header, bool alternate)
         {
             g.FillRectangle((!header) ? (alternate ? altBrush : Brushes.White) : paleBrush, x, y, width, height);
-            float num = x;
+            float cellLeft = x;
             for (int i = 0; i < job.cols.Length; i++)
             {
                 // Columns chosen by name (amounts, balances, Veresiye) are right-aligned. Renaming
                 // a report column changes its alignment.
-                bool alignment = job.cols[i].ColumnName.Contains("Satış") || job.cols[i].ColumnName.Contains("Giriş") || job.cols[i].ColumnName.Contains("Çıkış") || job.cols[i].ColumnName.Contains("Tutar") || job.cols[i].ColumnName.Contains("Bakiye") || job.cols[i].ColumnName.Contains("Net") || job.cols[i].ColumnName == "Veresiye";
-                sf.Alignment = (alignment ? StringAlignment.Far : StringAlignment.Near);
+                bool rightAligned = job.cols[i].ColumnName.Contains("Satış") || job.cols[i].ColumnName.Contains("Giriş") || job.cols[i].ColumnName.Contains("Çıkış") || job.cols[i].ColumnName.Contains("Tutar") || job.cols[i].ColumnName.Contains("Bakiye") || job.cols[i].ColumnName.Contains("Net") || job.cols[i].ColumnName == "Veresiye";
+                sf.Alignment = (rightAligned ? StringAlignment.Far : StringAlignment.Near);
                 // 5 units of padding on each side and 2 above and below. The StringFormat trims
                 // with an ellipsis and never wraps, so every row keeps its fixed height.
-                g.DrawString(values[i], font, navyBrush, new RectangleF(num + 5f, y + 2f, widths[i] - 10f, height - 4f), sf);
-                num += widths[i];
+                g.DrawString(values[i], font, navyBrush, new RectangleF(cellLeft + 5f, y + 2f, widths[i] - 10f, height - 4f), sf);
+                cellLeft += widths[i];
             }
 
             g.DrawLine(linePen, x, y + height, x + width, y + height);
@@ -703,9 +703,9 @@ public sealed partial class MainForm : Form
         {
         }
 
-        internal string CellText(DataColumn c)
+        internal string CellText(DataColumn column)
         {
-            return Convert.ToString(row[c], CultureInfo.GetCultureInfo("tr-TR")) ?? "";
+            return Convert.ToString(row[column], CultureInfo.GetCultureInfo("tr-TR")) ?? "";
         }
     }
 
@@ -717,9 +717,9 @@ public sealed partial class MainForm : Form
         {
         }
 
-        internal string CellText(DataColumn c)
+        internal string CellText(DataColumn column)
         {
-            return Convert.ToString(row[c]) ?? "";
+            return Convert.ToString(row[column]) ?? "";
         }
     }
 
@@ -754,8 +754,8 @@ public sealed partial class MainForm : Form
                 {
                     // If the action opened no new window, the stock centre is reactivated at once.
                     // Otherwise that waits until every window the action opened has closed.
-                    Form[] array = Application.OpenForms.Cast<Form>().Where((Form f) => !existingForms.Contains(f) && f != dialog && f.Visible && !f.IsDisposed).ToArray();
-                    if (array.Length == 0)
+                    Form[] openedForms = Application.OpenForms.Cast<Form>().Where((Form f) => !existingForms.Contains(f) && f != dialog && f.Visible && !f.IsDisposed).ToArray();
+                    if (openedForms.Length == 0)
                     {
                         dialog.Activate();
                         dialog.BringToFront();
@@ -764,9 +764,9 @@ public sealed partial class MainForm : Form
                     {
                         // The closed-handlers below share this single counter, so only the last
                         // window to close reactivates the dialog.
-                        remaining = array.Length;
-                        Form[] array2 = array;
-                        foreach (Form form in array2)
+                        remaining = openedForms.Length;
+                        Form[] watchedForms = openedForms;
+                        foreach (Form form in watchedForms)
                         {
                             form.FormClosed += delegate
                             {
@@ -912,7 +912,7 @@ public sealed partial class MainForm : Form
 
         internal void FillCategoryPicker()
         {
-            string text = categoryPicker.SelectedItem?.ToString() ?? "Tüm Kategoriler";
+            string previousSelection = categoryPicker.SelectedItem?.ToString() ?? "Tüm Kategoriler";
             categoryPicker.Items.Clear();
             categoryPicker.Items.Add("Tüm Kategoriler");
             categoryPicker.Items.Add("(Kategorisiz)");
@@ -926,8 +926,8 @@ public sealed partial class MainForm : Form
             // Restore the previous selection by its text. If that category no longer exists, fall
             // back to "Tüm Kategoriler". Clear left the index at -1, so this assignment always
             // raises SelectedIndexChanged.
-            int num = categoryPicker.Items.IndexOf(text);
-            categoryPicker.SelectedIndex = ((num < 0) ? 0 : num);
+            int restoredIndex = categoryPicker.Items.IndexOf(previousSelection);
+            categoryPicker.SelectedIndex = ((restoredIndex < 0) ? 0 : restoredIndex);
         }
     }
 }
