@@ -87,7 +87,7 @@ public sealed partial class MainForm : Form
             container.Height = 48 + rowCount * 117 + 14;
         }
 
-        internal void OnResized(object? a, EventArgs b)
+        internal void OnResized(object? sender, EventArgs e)
         {
             LayoutTiles();
         }
@@ -119,7 +119,7 @@ public sealed partial class MainForm : Form
         {
         }
 
-        internal void OnCardPaint(object a, PaintEventArgs e)
+        internal void OnCardPaint(object sender, PaintEventArgs e)
         {
             // The gradient runs left to right from white to the section's line colour. The border
             // uses the tile colour at alpha 88.
@@ -143,7 +143,7 @@ public sealed partial class MainForm : Form
         {
         }
 
-        internal void OnSectionButtonClick(object? a, EventArgs b)
+        internal void OnSectionButtonClick(object? sender, EventArgs e)
         {
             center.ShowSection(sectionKey);
         }
@@ -263,17 +263,17 @@ public sealed partial class MainForm : Form
             owner.Safe(RefreshReport);
         }
 
-        internal void OnTodayClick(object? a, EventArgs b)
+        internal void OnTodayClick(object? sender, EventArgs e)
         {
             SetRange(now, now);
         }
 
-        internal void OnThisMonthClick(object? a, EventArgs b)
+        internal void OnThisMonthClick(object? sender, EventArgs e)
         {
             SetRange(new DateTime(now.Year, now.Month, 1), now);
         }
 
-        internal void OnPreviousMonthClick(object? a, EventArgs b)
+        internal void OnPreviousMonthClick(object? sender, EventArgs e)
         {
             // The first to last day of the previous month. AddMonths wraps January back to
             // December of the prior year.
@@ -281,19 +281,19 @@ public sealed partial class MainForm : Form
             SetRange(monthStart, monthStart.AddMonths(1).AddDays(-1.0));
         }
 
-        internal void OnLastTwelveMonthsClick(object? a, EventArgs b)
+        internal void OnLastTwelveMonthsClick(object? sender, EventArgs e)
         {
             // Twelve calendar months including the current one: the first day of the month 11
             // months back, through today.
             SetRange(new DateTime(now.Year, now.Month, 1).AddMonths(-11), now);
         }
 
-        internal void OnRefreshClick(object? a, EventArgs b)
+        internal void OnRefreshClick(object? sender, EventArgs e)
         {
             owner.Safe(RefreshReport);
         }
 
-        internal void OnCashEntryClick(object? a, EventArgs b)
+        internal void OnCashEntryClick(object? sender, EventArgs e)
         {
             // The permission is checked before the dialog opens. After a saved entry, both the
             // report and the customer list are reloaded because an entry can post to a customer
@@ -305,7 +305,7 @@ public sealed partial class MainForm : Form
             }
         }
 
-        internal void OnReverseCashClick(object? a, EventArgs b)
+        internal void OnReverseCashClick(object? sender, EventArgs e)
         {
             owner.Safe(ReverseSelectedCash);
         }
@@ -341,7 +341,7 @@ public sealed partial class MainForm : Form
             }
         }
 
-        internal void OnExportClick(object? a, EventArgs b)
+        internal void OnExportClick(object? sender, EventArgs e)
         {
             owner.Safe(exportAction ?? (exportAction = delegate
             {
@@ -360,7 +360,7 @@ public sealed partial class MainForm : Form
             }
         }
 
-        internal void OnPrintClick(object? a, EventArgs b)
+        internal void OnPrintClick(object? sender, EventArgs e)
         {
             owner.Safe(printAction ?? (printAction = delegate
             {
@@ -379,7 +379,7 @@ public sealed partial class MainForm : Form
             }
         }
 
-        internal void OnCloseClick(object? a, EventArgs b)
+        internal void OnCloseClick(object? sender, EventArgs e)
         {
             dialog.Close();
         }
@@ -395,7 +395,7 @@ public sealed partial class MainForm : Form
         {
         }
 
-        internal void UpdateFigureTip(object? a, EventArgs b)
+        internal void UpdateFigureTip(object? sender, EventArgs e)
         {
             report.figureTips.SetToolTip(label, label.Text);
         }
@@ -425,12 +425,12 @@ public sealed partial class MainForm : Form
             customer.Enabled = kind.SelectedIndex >= 2;
         }
 
-        internal void OnKindChanged(object? a, EventArgs b)
+        internal void OnKindChanged(object? sender, EventArgs e)
         {
             UpdateCustomerEnabled();
         }
 
-        internal void OnSaveClick(object? a, EventArgs b)
+        internal void OnSaveClick(object? sender, EventArgs e)
         {
             try
             {
@@ -451,7 +451,7 @@ public sealed partial class MainForm : Form
             }
         }
 
-        internal void OnCloseClick(object? a, EventArgs b)
+        internal void OnCloseClick(object? sender, EventArgs e)
         {
             form.Close();
         }
@@ -479,7 +479,7 @@ public sealed partial class MainForm : Form
         {
         }
 
-        internal void OnBeginPrint(object? a, PrintEventArgs b)
+        internal void OnBeginPrint(object? sender, PrintEventArgs e)
         {
             // BeginPrint resets the cursor so a preview followed by a real print, or a second
             // print, starts again at row 0 and page 1.
@@ -487,7 +487,7 @@ public sealed partial class MainForm : Form
             pageNumber = 0;
         }
 
-        internal void OnPrintPage(object? a, PrintPageEventArgs e)
+        internal void OnPrintPage(object? sender, PrintPageEventArgs e)
         {
             ReportPrintPage page = new ReportPrintPage();
             page.job = this;
@@ -783,12 +783,12 @@ public sealed partial class MainForm : Form
             }
         }
 
-        internal void OnCloseClick(object? a, EventArgs b)
+        internal void OnCloseClick(object? sender, EventArgs e)
         {
             dialog.Close();
         }
 
-        internal void OnDialogClosed(object? a, FormClosedEventArgs b)
+        internal void OnDialogClosed(object? sender, FormClosedEventArgs e)
         {
             // Clear the shared reference only when it still points at this dialog, so a newer
             // stock centre instance is not dropped.
@@ -882,7 +882,7 @@ public sealed partial class MainForm : Form
             }
         }
 
-        internal void OnMenuResized(object? a, EventArgs b)
+        internal void OnMenuResized(object? sender, EventArgs e)
         {
             StretchMenuButtons();
         }
