@@ -77,14 +77,14 @@ public sealed partial class MainForm : Form
         {
             if (string.IsNullOrWhiteSpace(reason.Text) || reason.Text.Trim().Length < 5) { RalranorWarningDialog.Show(dialog, "İade Nedeni", "Lütfen net bir iade gerekçesi girin.", warningSoundEnabled); return; }
             if (info.Card > 0 && string.IsNullOrWhiteSpace(reference.Text)) { RalranorWarningDialog.Show(dialog, "İade Referansı", "Kart tutarının iadesi için POS/banka iade referansı zorunludur.", warningSoundEnabled); return; }
-            var selected = grid.Rows.Cast<DataGridViewRow>().Where(r => r.Tag is SalesRefund.Line && decimal.TryParse(Convert.ToString(r.Cells[5].Value), out var entered) && entered > 0).ToList();
+            var selected = grid.Rows.Cast<DataGridViewRow>().Where(r => r.Tag is SalesRefund.Line && Entered(r) > 0).ToList();
             if (selected.Count == 0) { RalranorWarningDialog.Show(dialog, "İade Listesi", "İade edilecek en az bir ürünün miktarını girin.", warningSoundEnabled); return; }
             long refund = 0;
             var quantities = new List<long>();
             foreach (var r in selected)
             {
                 var l = (SalesRefund.Line)r.Tag!;
-                var qv = Convert.ToDecimal(r.Cells[5].Value!);
+                var qv = Entered(r);
                 // Quantities are kept in thousandths (milli-units). Rounding first and then
                 // checking the difference rejects input with more than 3 decimals: 1.2345 becomes
                 // 1234.5, rounds to 1235, and the 0.5 gap fails. Zero or negative input gives q <
@@ -119,7 +119,7 @@ public sealed partial class MainForm : Form
             foreach (DataGridViewRow r in grid.Rows)
             {
                 if (r.Tag is not SalesRefund.Line l) continue;
-                decimal q = decimal.TryParse(Convert.ToString(r.Cells[5].Value), out var parsed) ? parsed : 0m;
+                decimal q = Entered(r);
                 // Same rounding and per-line truncation as the confirm handler, so the displayed
                 // total equals the amount that will be checked and applied.
                 if (q>0) { refund += checked((long)Math.Round(q*1000m, 0, MidpointRounding.AwayFromZero) * l.Gross / l.Sold); count++; }
@@ -127,6 +127,8 @@ public sealed partial class MainForm : Form
             summary.Text = $"Seçilen: {count} ürün • İade tutarı: {Money(refund)} • Kalan iade hakkı: {Money(info.Remaining)}";
             proceed.Enabled = count > 0;
         }
+        // The typed refund quantity (column 5); text that is no number counts as none.
+        decimal Entered(DataGridViewRow r) => decimal.TryParse(Convert.ToString(r.Cells[5].Value), out var entered) ? entered : 0m;
         Control LabeledEntry(string text, TextBox field)
         {
             var c = new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=2,Margin=Padding.Empty};
