@@ -98,6 +98,9 @@ public class DeviceTests
         Ui.Descendants(page).OfType<TextBox>().First(t => t.MaxLength == 100).Text = "Move 5000";
         Click(page, "POS Profilini Pasif Kaydet");
         Assert.Equal("Move 5000", DeviceProfileStore.ReadSafe().Profiles.Single(p => p.Kind == DeviceKind.PaymentTerminal).Model);
+        Ui.Descendants(page).OfType<ComboBox>().First(c => c.Items.Contains("Ethernet / TCP")).SelectedIndex = 2;
+        Click(page, "POS Profilini Pasif Kaydet");
+        Assert.Equal(DeviceConnection.Sdk, DeviceProfileStore.ReadSafe().Profiles.Single(p => p.Kind == DeviceKind.PaymentTerminal).Connection);
 
         var scenario = Ui.Descendants(page).OfType<ComboBox>().First(c => c.Items.Contains("Başarılı ödeme (sanal)"));
         var result = Ui.Descendants(page).OfType<Label>().First(l => l.Text.StartsWith("Hazır • Çevrimdışı simülatör"));
