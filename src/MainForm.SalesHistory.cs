@@ -438,7 +438,7 @@ public sealed partial class MainForm : Form
                     using var acc = new SqliteCommand(@"INSERT OR IGNORE INTO ralranor_transactions(happened_at,amount_kurus,kind,card_id,description,user,reference,reference_key,source,external_id,external_seen_at)
                         VALUES(date('now'),@am,1,(SELECT id FROM ralranor_cards WHERE code=@cd),'Satış İadesi • '||@kat||' • '||@fb||'/'||@sr,@user,@ref,@ref,'obs-refund',@oid,datetime('now'))",db,tx);
                     var pair=Tutar(row.Cells["net_total"].Value?.ToString());
-                    acc.Parameters.AddWithValue("@am",pair[0]);acc.Parameters.AddWithValue("@cd",CustomerCode((int)customerId));
+                    acc.Parameters.AddWithValue("@am",pair[0]*requested/saleQuantity);acc.Parameters.AddWithValue("@cd",CustomerCode((int)customerId));
                     acc.Parameters.AddWithValue("@user",AuthService.CurrentUser!.Username);acc.Parameters.AddWithValue("@ref",customerReference);
                     acc.Parameters.AddWithValue("@kat",row.Cells["category"].Value?.ToString()??"");
                     acc.Parameters.AddWithValue("@fb",origin);

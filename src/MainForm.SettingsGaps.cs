@@ -140,8 +140,8 @@ public sealed partial class MainForm
     SqliteConnection? salesHistoryConnection;
     SqliteConnection db => salesHistoryConnection ??= Db.Open();
     static string Miktar(long milli) => (milli / 1000M).ToString("N2", Turkish);
-    /// <summary>A Turkish amount text ("1.234,56") as kuruş.</summary>
-    static long[] Tutar(string? text) => [(long)decimal.Round(decimal.Parse(string.IsNullOrWhiteSpace(text) ? "0" : text, System.Globalization.NumberStyles.Number, Turkish) * 100M)];
+    /// <summary>A Turkish amount text ("1.234,56", also as the grid shows it: "1.234,56 ₺") as kuruş.</summary>
+    static long[] Tutar(string? text) => [(long)decimal.Round(decimal.Parse(string.IsNullOrWhiteSpace(text) ? "0" : text.Replace("₺", ""), System.Globalization.NumberStyles.Number, Turkish) * 100M)];
     static object? Value(SqliteConnection db, SqliteTransaction? tx, string sql, params (string, object)[] args)
     {
         using var command = new SqliteCommand(sql, db, tx);
