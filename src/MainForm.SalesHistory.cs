@@ -182,7 +182,7 @@ public sealed partial class MainForm : Form
                 hasRefunds = Convert.ToInt64(refundCheck.ExecuteScalar()) > 0;
             string postedRefundOrigins = "";
             string originFallback = hasRefunds
-                ? @"COALESCE(origin.invoice_no,(SELECT i.invoice_no FROM ralranor_stock_invoices i JOIN ralranor_stock_movements m ON m.invoice_id=i.id WHERE m.id=l.movement_id LIMIT 1))"
+                ? @"(SELECT i.invoice_no FROM ralranor_stock_invoices i JOIN ralranor_stock_movements m ON m.invoice_id=i.id WHERE m.id=l.movement_id LIMIT 1)"
                 : @"(SELECT i.invoice_no FROM ralranor_stock_invoices i JOIN ralranor_stock_movements m ON m.invoice_id=i.id WHERE m.id=l.movement_id LIMIT 1)";
             if (AuthService.IsAdmin)
             {
@@ -204,7 +204,7 @@ public sealed partial class MainForm : Form
                  LEFT JOIN ralranor_cards c ON c.id=l.card_id LEFT JOIN ralranor_units u ON u.id=c.unit_id
                  WHERE l.movement_id IS NULL AND " + salesWhere + @"
                  UNION ALL
-                 SELECT NULL document_id, NULL sales_line_id, 'IADE' event_type, m.date event_date, 'SATIS-IADE' invoice_no, p.name customer_name, w.code warehouse_code, " + originFallback + @" origin_invoice_no,
+                 SELECT NULL document_id, NULL sales_line_id, 'IADE' event_type, m.date event_date, 'SATIS-IADE' invoice_no, p.name customer_name, w.code warehouse_code, (SELECT o.invoice_no FROM ralranor_stock_movements r JOIN ralranor_sales_lines sl ON sl.movement_id=r.id JOIN ralranor_sales srs ON srs.id=sl.sales_id JOIN ralranor_stock_invoices o ON o.id=srs.invoice_id WHERE m.source_movement_id=r.id LIMIT 1) origin_invoice_no,
                  c.code code, c.name product_name, c.category, s.unit,
                  COALESCE(m.refunded_quantity_milli,0) quantity_milli, COALESCE(m.sales_price_kurus,0) price_kurus,
                  ROUND((CAST(m.refunded_quantity_milli AS REAL)*c.vat_rate/(100.0+c.vat_rate))*m.sales_price_kurus/1000.0)+ROUND((CAST(m.refunded_quantity_milli AS REAL)*(100.0-c.vat_rate)/(100.0+c.vat_rate))*m.sales_price_kurus/1000.0) total_kurus,
