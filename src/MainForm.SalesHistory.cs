@@ -177,13 +177,8 @@ public sealed partial class MainForm : Form
         Action load = () =>
         {
             string salesWhere = "date(s.created_at) >= @since AND date(s.created_at) <= @until" + (customerId == null ? "" : " AND s.customer_id = @cid2");
-            bool hasRefunds = false;
-            using (var refundCheck = new SqliteCommand("SELECT COUNT(1) FROM ralranor_sales", db))
-                hasRefunds = Convert.ToInt64(refundCheck.ExecuteScalar()) > 0;
             string postedRefundOrigins = "";
-            string originFallback = hasRefunds
-                ? @"(SELECT i.invoice_no FROM ralranor_stock_invoices i JOIN ralranor_stock_movements m ON m.invoice_id=i.id WHERE m.id=l.movement_id LIMIT 1)"
-                : @"(SELECT i.invoice_no FROM ralranor_stock_invoices i JOIN ralranor_stock_movements m ON m.invoice_id=i.id WHERE m.id=l.movement_id LIMIT 1)";
+            string originFallback = @"(SELECT i.invoice_no FROM ralranor_stock_invoices i JOIN ralranor_stock_movements m ON m.invoice_id=i.id WHERE m.id=l.movement_id LIMIT 1)";
             if (AuthService.IsAdmin)
             {
                 postedRefundOrigins = @"
